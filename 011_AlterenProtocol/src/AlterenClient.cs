@@ -298,7 +298,7 @@ namespace Alteren.Protocol {
             return Send(MessageKind.ReplicationDeliveryFeedback, PayloadCodec.Encode(new ReplicationDeliveryFeedback(
                 Zone.ZoneSessionId,
                 Character.CharacterId,
-                _replicationAssembler.LastCompletedBatchId,
+                _replicationAssembler.HighestCompletedBatchId,
                 _replicationAssembler.HighestCompletedBatchTick,
                 _replicationAssembler.RecentCompletedBitmap)));
         }

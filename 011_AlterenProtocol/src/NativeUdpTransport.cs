@@ -466,8 +466,8 @@ namespace Alteren.Protocol
             if (uri.Port <= 0 || uri.Port > ushort.MaxValue)
                 throw new ArgumentException("Endpoint port is invalid.", nameof(endpoint));
             // The host is passed as UTF-8 bytes with an explicit length, not as a terminated
-            // string.
-            var host = Encoding.UTF8.GetBytes(uri.Host);
+            // string; IdnHost drops the brackets of an IPv6 literal.
+            var host = Encoding.UTF8.GetBytes(uri.IdnHost);
             ThrowIfFailed(alteren_net_connect(_handle, host, (UIntPtr)host.Length, (ushort)uri.Port));
         }
 
