@@ -1,0 +1,254 @@
+/*
+ * Stand-in for the network SDK's native library alteren_network: the inventory mirror (items by
+ * slot from InventoryPage, invalidated by a newer InventoryChanged revision) and the queue of
+ * pending move/split commands.
+ */
+#include "alteren_network.h"
+
+#include <stdlib.h>
+#include <string.h>
+
+void an_inventory_reset(an_inventory *inv)
+{
+    if (inv->present && inv->capacity) memset(inv->present, 0, inv->capacity);
+    inv->cached = 0;
+    inv->character = inv->revision = inv->content_revision = 0;
+    inv->slots_total = 0;
+    inv->valid = 0;
+    inv->pending_count = 0;
+}
+
+void an_inventory_free(an_inventory *inv)
+{
+    free(inv->slots);
+    free(inv->present);
+    memset(inv, 0, sizeof *inv);
+}
+
+static int reserve(an_inventory *inv, uint32_t slots)
+{
+    if (slots <= inv->capacity) return 1;
+    uint32_t capacity = inv->capacity ? inv->capacity : 64;
+    while (capacity < slots) capacity *= 2;
+    NativeInventoryItem *grown = realloc(inv->slots, capacity * sizeof *grown);
+    if (!grown) return 0;
+    inv->slots = grown;
+    uint8_t *present = realloc(inv->present, capacity);
+    if (!present) return 0;
+    memset(present + inv->capacity, 0, capacity - inv->capacity);
+    inv->present = present;
+    inv->capacity = capacity;
+    return 1;
+}
+
+/* Commands whose expected revision a newer revision has overtaken are finished. */
+static void retire_before(an_inventory *inv, uint64_t revision)
+{
+    uint32_t kept = 0;
+    for (uint32_t i = 0; i < inv->pending_count; i++) {
+        if (inv->pending[i].expected < revision) inv->accepted_or_advanced++;
+        else inv->pending[kept++] = inv->pending[i];
+    }
+    inv->pending_count = kept;
+}
+
+AN_EXPORT int alteren_net_inventory_clear(uint64_t handle)
+{
+    an_instance *inst = an_lock(handle);
+    if (!inst) return AN_INVALID_ARGUMENT;
+    an_inventory_reset(&inst->inventory);
+    an_unlock();
+    return AN_OK;
+}
+
+AN_EXPORT int alteren_net_inventory_apply_page(uint64_t handle, const NativeInventoryPageHeader *page, const NativeInventoryItem *items, size_t count)
+{
+    if (!page || (count && !items)) return AN_INVALID_ARGUMENT;
+    an_instance *inst = an_lock(handle);
+    if (!inst) return AN_INVALID_ARGUMENT;
+    an_inventory *inv = &inst->inventory;
+    int status = AN_OK;
+    if (count > page->PageSize) {
+        status = an_fail(inst, AN_INVALID_ARGUMENT, "inventory_apply_page: %zu items exceed the page size %u", count, page->PageSize);
+        goto done;
+    }
+    for (size_t i = 0; i < count; i++) {
+        if (items[i].Slot < page->Offset || items[i].Slot >= (uint32_t)page->Offset + page->PageSize) {
+            status = an_fail(inst, AN_INVALID_ARGUMENT, "inventory_apply_page: slot %u lies outside the page at %u", items[i].Slot, page->Offset);
+            goto done;
+        }
+    }
+    if (inv->character == page->CharacterId && page->Revision < inv->revision) goto done; /* stale page */
+    if (inv->character != page->CharacterId || page->Revision > inv->revision) {
+        /* Another character or a newer revision: what is cached no longer holds. */
+        if (inv->present && inv->capacity) memset(inv->present, 0, inv->capacity);
+        inv->cached = 0;
+    }
+    uint32_t end = (uint32_t)page->Offset + page->PageSize;
+    if (!reserve(inv, end > page->SlotsTotal ? end : page->SlotsTotal)) {
+        status = an_fail(inst, AN_SYSTEM, "inventory_apply_page: out of memory");
+        goto done;
+    }
+    for (uint32_t slot = page->Offset; slot < end; slot++) {
+        if (inv->present[slot]) {
+            inv->present[slot] = 0;
+            inv->cached--;
+        }
+    }
+    for (size_t i = 0; i < count; i++) {
+        uint16_t slot = items[i].Slot;
+        inv->slots[slot] = items[i];
+        if (!inv->present[slot]) {
+            inv->present[slot] = 1;
+            inv->cached++;
+        }
+    }
+    inv->character = page->CharacterId;
+    inv->revision = page->Revision;
+    inv->content_revision = page->ContentRevision;
+    inv->slots_total = page->SlotsTotal;
+    inv->valid = 1;
+    retire_before(inv, page->Revision);
+    an_push_event(inst, EV_INVENTORY_REFRESHED, 0, page->CharacterId, page->Revision, page->Offset);
+done:
+    an_unlock();
+    return status;
+}
+
+AN_EXPORT int alteren_net_inventory_note_changed(uint64_t handle, uint64_t character, uint64_t revision)
+{
+    an_instance *inst = an_lock(handle);
+    if (!inst) return AN_INVALID_ARGUMENT;
+    an_inventory *inv = &inst->inventory;
+    if ((inv->character == 0 || inv->character == character) && revision > inv->revision) {
+        inv->character = character;
+        inv->valid = 0;
+        retire_before(inv, revision);
+        an_push_event(inst, EV_INVENTORY_INVALIDATED, 0, character, revision, inv->revision);
+    }
+    an_unlock();
+    return AN_OK;
+}
+
+AN_EXPORT int alteren_net_inventory_get_state(uint64_t handle, NativeInventoryState *state)
+{
+    if (!state) return AN_INVALID_ARGUMENT;
+    an_instance *inst = an_lock(handle);
+    if (!inst) return AN_INVALID_ARGUMENT;
+    an_inventory *inv = &inst->inventory;
+    memset(state, 0, sizeof *state);
+    state->CharacterId = inv->character;
+    state->Revision = inv->revision;
+    state->ContentRevision = inv->content_revision;
+    state->SlotsTotal = inv->slots_total;
+    state->Valid = inv->valid;
+    state->CachedItems = inv->cached;
+    an_unlock();
+    return AN_OK;
+}
+
+AN_EXPORT int alteren_net_inventory_get_item(uint64_t handle, uint16_t slot, NativeInventoryItem *item)
+{
+    if (!item) return AN_INVALID_ARGUMENT;
+    an_instance *inst = an_lock(handle);
+    if (!inst) return AN_INVALID_ARGUMENT;
+    an_inventory *inv = &inst->inventory;
+    int found = slot < inv->capacity && inv->present[slot];
+    if (found) *item = inv->slots[slot];
+    an_unlock();
+    return found ? AN_OK : AN_NOT_FOUND;
+}
+
+AN_EXPORT int alteren_net_inventory_copy_items(uint64_t handle, uint16_t offset, uint16_t count, NativeInventoryItem *output,
+                                               size_t capacity, size_t *written)
+{
+    if (!written) return AN_INVALID_ARGUMENT;
+    *written = 0;
+    an_instance *inst = an_lock(handle);
+    if (!inst) return AN_INVALID_ARGUMENT;
+    an_inventory *inv = &inst->inventory;
+    uint32_t end = (uint32_t)offset + count;
+    if (end > inv->capacity) end = inv->capacity;
+    size_t n = 0;
+    for (uint32_t slot = offset; slot < end && n < capacity; slot++) {
+        if (!inv->present[slot]) continue;
+        if (!output) break;
+        output[n++] = inv->slots[slot];
+    }
+    *written = n;
+    an_unlock();
+    return AN_OK;
+}
+
+AN_EXPORT int alteren_net_inventory_note_command(uint64_t handle, uint64_t request, uint64_t expected, uint32_t kind,
+                                                 uint16_t from, uint16_t to, uint32_t quantity)
+{
+    an_instance *inst = an_lock(handle);
+    if (!inst) return AN_INVALID_ARGUMENT;
+    an_inventory *inv = &inst->inventory;
+    int status = AN_OK;
+    if (kind != 1 && kind != 2) {
+        status = an_fail(inst, AN_INVALID_ARGUMENT, "inventory_note_command: kind %u is neither move (1) nor split (2)", kind);
+        goto done;
+    }
+    if (inv->pending_count == AN_PENDING_CAPACITY) {
+        memmove(inv->pending, inv->pending + 1, (AN_PENDING_CAPACITY - 1) * sizeof inv->pending[0]);
+        inv->pending_count--;
+    }
+    an_pending *entry = &inv->pending[inv->pending_count++];
+    entry->request = request;
+    entry->expected = expected;
+    entry->kind = kind;
+    entry->from = from;
+    entry->to = to;
+    entry->quantity = quantity;
+done:
+    an_unlock();
+    return status;
+}
+
+AN_EXPORT int alteren_net_inventory_note_rejected(uint64_t handle, uint64_t request)
+{
+    an_instance *inst = an_lock(handle);
+    if (!inst) return AN_INVALID_ARGUMENT;
+    an_inventory *inv = &inst->inventory;
+    for (uint32_t i = 0; i < inv->pending_count; i++) {
+        if (inv->pending[i].request != request) continue;
+        memmove(inv->pending + i, inv->pending + i + 1, (inv->pending_count - i - 1) * sizeof inv->pending[0]);
+        inv->pending_count--;
+        inv->rejected++;
+        break;
+    }
+    an_unlock();
+    return AN_OK;
+}
+
+AN_EXPORT int alteren_net_inventory_get_pending_state(uint64_t handle, InventoryPendingState *state)
+{
+    if (!state) return AN_INVALID_ARGUMENT;
+    an_instance *inst = an_lock(handle);
+    if (!inst) return AN_INVALID_ARGUMENT;
+    an_inventory *inv = &inst->inventory;
+    memset(state, 0, sizeof *state);
+    state->PendingCount = inv->pending_count;
+    if (inv->pending_count) {
+        const an_pending *oldest = &inv->pending[0];
+        state->OldestKind = oldest->kind;
+        state->OldestRequestId = oldest->request;
+        state->OldestExpectedRevision = oldest->expected;
+        state->OldestFromSlot = oldest->from;
+        state->OldestToSlot = oldest->to;
+        state->OldestQuantity = oldest->quantity;
+    }
+    state->AcceptedOrAdvanced = inv->accepted_or_advanced;
+    state->Rejected = inv->rejected;
+    an_unlock();
+    return AN_OK;
+}
+
+void an_inventory_fill_stats(an_instance *inst, NativeStats *stats)
+{
+    stats->InventoryPendingCount = inst->inventory.pending_count;
+    stats->InventoryItemCount = inst->inventory.cached;
+    stats->InventoryItemCapacity = inst->inventory.capacity;
+}
