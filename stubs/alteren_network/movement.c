@@ -10,8 +10,7 @@
  *              and latches; the latch clears on a sample without jump. In the air
  *              vy -= 9810 mm/s^2 * dt (not below -50000), dy = (vy_old + vy_new) / 2 * dt.
  *   ground     flat at the committed GroundY: a falling body at or below it lands there.
- *   duration   an input covers dt = ClientTick - RedundantClientTick ms, clamped to 1..250;
- *              50 ms when it has no previous sample (RedundantSequence 0).
+ *   duration   every input sample is one step of 50 ms (the client sends 20 samples a second).
  */
 #include "alteren_network.h"
 
@@ -25,7 +24,7 @@
 #define AN_JUMP_SPEED 5000
 #define AN_GRAVITY 9810
 #define AN_TERMINAL_SPEED 50000
-#define AN_FIRST_INPUT_MS 50
+#define AN_INPUT_STEP_MS 50
 #define AN_MAX_STEP_MS 250
 /* Reconcile: below this error nothing is corrected, above the hard limit the pose snaps. */
 #define AN_SOFT_ERROR_MM 25
@@ -271,8 +270,7 @@ AN_EXPORT int alteren_net_local_movement_prepare_input(uint64_t handle, int8_t f
     input.mode = mode;
     input.jump = jump ? 1 : 0;
     input.yaw_mrad = quantize_yaw(yaw_radians);
-    uint64_t dt = m->has_last ? input.tick - m->last.tick : AN_FIRST_INPUT_MS;
-    input.dt_ms = (uint16_t)(dt > AN_MAX_STEP_MS ? AN_MAX_STEP_MS : dt);
+    input.dt_ms = AN_INPUT_STEP_MS;
     if (m->history_count == AN_INPUT_HISTORY) {
         m->history_head = (m->history_head + 1) % AN_INPUT_HISTORY;
         m->history_count--;

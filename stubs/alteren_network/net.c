@@ -2,8 +2,10 @@
  * Stand-in for the network SDK's native library alteren_network: contract checks, handles,
  * the UDP socket with the 50-byte LIOR header, the client session state by message kind,
  * poll, lifecycle (silence probe), revision gate, client events, stats and last error.
- * Reliable classes are sent once (loopback does not lose datagrams); the header still
- * carries PacketSeq, ChannelSeq, AckSeq and AckBits.
+ * Reliable classes are sent once (loopback does not lose datagrams); the header carries
+ * PacketSeq, ChannelSeq and, as AckSeq/AckBits, what arrived, so the server stops resending.
+ * Inbound duplicates of a PacketSeq (the server's resends) and, once ZoneAccepted has given the
+ * TransportEpoch, datagrams of another SessionEpoch are dropped.
  */
 #define _GNU_SOURCE
 #include "alteren_network.h"
@@ -460,6 +462,13 @@ static int queue_locked(an_instance *inst, const NativeMessageOptions *options, 
                        options->DeliveryClass, options->ChannelId, options->Priority);
     if (length > AN_MAX_DATAGRAM - AN_HEADER_BYTES || (length && !payload))
         return an_fail(inst, AN_INVALID_ARGUMENT, "queue_message: payload of %zu bytes exceeds the datagram budget", length);
+    if (options->Kind == K_AUTH_LOGIN || options->Kind == K_AUTH_REGISTER || options->Kind == K_ZONE_CONNECT) {
+        /* A handshake starts the sequence and acknowledgement counters afresh, on both sides. */
+        inst->packet_seq = 0;
+        memset(inst->channel_seq, 0, sizeof inst->channel_seq);
+        inst->ack_seq = 0;
+        inst->ack_bits = 0;
+    }
     uint8_t datagram[AN_MAX_DATAGRAM];
     memcpy(datagram, "LIOR", 4);
     put16(datagram + 4, AN_PROTOCOL_VERSION);
@@ -584,7 +593,7 @@ static int note_sequence(an_instance *inst, uint32_t seq)
     if (seq == 0) return 1;
     if (inst->ack_seq == 0 || (int32_t)(seq - inst->ack_seq) > 0) {
         uint32_t shift = seq - inst->ack_seq;
-        inst->ack_bits = inst->ack_seq == 0 ? 0 : (shift >= 64 ? 0 : (inst->ack_bits << shift) | (1ull << (shift - 1)));
+        inst->ack_bits = inst->ack_seq == 0 || shift > 64 ? 0 : (shift == 64 ? 0 : inst->ack_bits << shift) | (1ull << (shift - 1));
         inst->ack_seq = seq;
         return 1;
     }
