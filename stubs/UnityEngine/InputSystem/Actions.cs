@@ -1,0 +1,336 @@
+// Part of the engine stand-in: Input System actions, maps and assets read from the engine's
+// .inputactions JSON, bindings with overrides, interactive rebinding and PlayerInput.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using UnityEngine.InputSystem.Controls;
+using UnityEngine.InputSystem.Utilities;
+
+namespace UnityEngine.InputSystem
+{
+    public static class InputSystem
+    {
+        private static InputActionAsset projectWideActions;
+
+        // Project-wide actions: the engine's InputSystem_Actions.inputactions shipped beside the
+        // program, read on first use.
+        public static InputActionAsset actions
+        {
+            get
+            {
+                if (projectWideActions is null)
+                {
+                    var path = Path.Combine(AppContext.BaseDirectory, "InputSystem_Actions.inputactions");
+                    if (File.Exists(path)) projectWideActions = InputActionAsset.FromJson(File.ReadAllText(path));
+                }
+                return projectWideActions;
+            }
+            set => projectWideActions = value;
+        }
+
+        internal static IEnumerable<InputDevice> devices
+        {
+            get
+            {
+                yield return Keyboard.current;
+                yield return Mouse.current;
+            }
+        }
+
+        // Start of a frame: queued device states take effect, then a running rebind sees them.
+        internal static void Update()
+        {
+            foreach (var device in devices) device.Advance();
+            InputActionRebindingExtensions.RebindingOperation.UpdateAll();
+        }
+
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Hook() => EngineHost.BeforeUpdate += Update;
+    }
+
+    public struct InputBinding
+    {
+        [Flags]
+        public enum DisplayStringOptions
+        {
+            DontUseShortDisplayNames = 1 << 0,
+            DontOmitDevice = 1 << 1,
+            DontIncludeInteractions = 1 << 2,
+            IgnoreBindingOverrides = 1 << 3,
+        }
+
+        public string name { get; set; }
+        public Guid id { get; set; }
+        public string path { get; set; }
+        public string overridePath { get; set; }
+        public string groups { get; set; }
+        internal string action { get; set; }
+        public bool isComposite { get; set; }
+        public bool isPartOfComposite { get; set; }
+        public string effectivePath => overridePath ?? path;
+    }
+
+    public enum InputActionType { Value, Button, PassThrough }
+
+    public sealed class InputAction
+    {
+        internal InputBinding[] bindingArray = Array.Empty<InputBinding>();
+
+        public InputAction(string name = null, InputActionType type = default)
+        {
+            this.name = name;
+            this.type = type;
+        }
+
+        public string name { get; }
+        internal InputActionType type { get; }
+        public InputActionMap actionMap { get; internal set; }
+        public ReadOnlyArray<InputBinding> bindings => new ReadOnlyArray<InputBinding>(bindingArray);
+        public bool enabled { get; private set; }
+
+        public void Enable() => enabled = true;
+        public void Disable() => enabled = false;
+    }
+
+    public sealed class InputActionMap
+    {
+        internal InputAction[] actionArray = Array.Empty<InputAction>();
+
+        public InputActionMap(string name = null) => this.name = name;
+
+        public string name { get; }
+        public ReadOnlyArray<InputAction> actions => new ReadOnlyArray<InputAction>(actionArray);
+    }
+
+    public interface IInputActionCollection2 : IEnumerable<InputAction> { }
+
+    public class InputActionAsset : ScriptableObject, IInputActionCollection2
+    {
+        internal InputActionMap[] mapArray = Array.Empty<InputActionMap>();
+
+        public ReadOnlyArray<InputActionMap> actionMaps => new ReadOnlyArray<InputActionMap>(mapArray);
+
+        // "Map/Action" or an action name looked up in every map, ignoring case.
+        public InputAction FindAction(string actionNameOrPath, bool throwIfNotFound = false)
+        {
+            string mapName = null;
+            var actionName = actionNameOrPath ?? string.Empty;
+            var slash = actionName.IndexOf('/');
+            if (slash >= 0)
+            {
+                mapName = actionName.Substring(0, slash);
+                actionName = actionName.Substring(slash + 1);
+            }
+
+            foreach (var map in mapArray)
+            {
+                if (mapName != null && !string.Equals(map.name, mapName, StringComparison.OrdinalIgnoreCase)) continue;
+                foreach (var action in map.actionArray)
+                {
+                    if (string.Equals(action.name, actionName, StringComparison.OrdinalIgnoreCase)) return action;
+                }
+            }
+
+            if (throwIfNotFound) throw new ArgumentException("No action '" + actionNameOrPath + "' in '" + name + "'");
+            return null;
+        }
+
+        public IEnumerator<InputAction> GetEnumerator() => mapArray.SelectMany(m => m.actionArray).GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+        public static InputActionAsset FromJson(string json)
+        {
+            var asset = CreateInstance<InputActionAsset>();
+            using var document = JsonDocument.Parse(json);
+            var root = document.RootElement;
+            asset.name = Text(root, "name");
+            var maps = new List<InputActionMap>();
+            foreach (var mapJson in Items(root, "maps"))
+            {
+                var map = new InputActionMap(Text(mapJson, "name"));
+                var bindings = Items(mapJson, "bindings").Select(b => new InputBinding
+                {
+                    name = Text(b, "name"),
+                    id = Guid.TryParse(Text(b, "id"), out var id) ? id : Guid.NewGuid(),
+                    path = Text(b, "path"),
+                    groups = Text(b, "groups"),
+                    action = Text(b, "action"),
+                    isComposite = Flag(b, "isComposite"),
+                    isPartOfComposite = Flag(b, "isPartOfComposite"),
+                }).ToList();
+                map.actionArray = Items(mapJson, "actions").Select(a =>
+                {
+                    Enum.TryParse<InputActionType>(Text(a, "type"), true, out var type);
+                    var action = new InputAction(Text(a, "name"), type) { actionMap = map };
+                    action.bindingArray = bindings.Where(b => string.Equals(b.action, action.name, StringComparison.OrdinalIgnoreCase)).ToArray();
+                    return action;
+                }).ToArray();
+                maps.Add(map);
+            }
+            asset.mapArray = maps.ToArray();
+            return asset;
+        }
+
+        private static IEnumerable<JsonElement> Items(JsonElement element, string property) =>
+            element.TryGetProperty(property, out var value) && value.ValueKind == JsonValueKind.Array ? value.EnumerateArray() : Enumerable.Empty<JsonElement>();
+
+        private static string Text(JsonElement element, string property) =>
+            element.TryGetProperty(property, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : string.Empty;
+
+        private static bool Flag(JsonElement element, string property) =>
+            element.TryGetProperty(property, out var value) && value.ValueKind == JsonValueKind.True;
+    }
+
+    public static class InputActionRebindingExtensions
+    {
+        public static void ApplyBindingOverride(this InputAction action, int bindingIndex, InputBinding bindingOverride)
+        {
+            action.bindingArray[bindingIndex].overridePath = bindingOverride.overridePath;
+        }
+
+        public static void RemoveAllBindingOverrides(this IInputActionCollection2 actions)
+        {
+            foreach (var action in actions)
+            {
+                for (var i = 0; i < action.bindingArray.Length; i++) action.bindingArray[i].overridePath = null;
+            }
+        }
+
+        // The control's name in words: "<Keyboard>/leftShift" shows as "Left Shift".
+        public static string GetBindingDisplayString(this InputAction action, int bindingIndex, InputBinding.DisplayStringOptions options = default)
+        {
+            var binding = action.bindingArray[bindingIndex];
+            var path = (options & InputBinding.DisplayStringOptions.IgnoreBindingOverrides) != 0 ? binding.path : binding.effectivePath;
+            var control = (path ?? string.Empty).Substring((path ?? string.Empty).LastIndexOf('/') + 1);
+            var words = new System.Text.StringBuilder();
+            for (var i = 0; i < control.Length; i++)
+            {
+                if (i > 0 && char.IsUpper(control[i]) && !char.IsUpper(control[i - 1])) words.Append(' ');
+                words.Append(i == 0 ? char.ToUpperInvariant(control[i]) : control[i]);
+            }
+            return words.ToString();
+        }
+
+        public static RebindingOperation PerformInteractiveRebinding(this InputAction action, int bindingIndex = -1) =>
+            new RebindingOperation(action, bindingIndex);
+
+        // Waits for a control pressed on a device, skipping those outside the match path; the
+        // cancel path cancels. On completion the binding gets the control's path as its override.
+        public sealed class RebindingOperation : IDisposable
+        {
+            private static readonly List<RebindingOperation> running = new List<RebindingOperation>();
+            private readonly InputAction target;
+            private readonly int bindingIndex;
+            private string matchPath;
+            private string cancelPath;
+            private Action<RebindingOperation> onCancel;
+            private Action<RebindingOperation> onComplete;
+
+            internal RebindingOperation(InputAction action, int bindingIndex)
+            {
+                target = action;
+                this.bindingIndex = bindingIndex;
+            }
+
+            public RebindingOperation WithControlsHavingToMatchPath(string path)
+            {
+                matchPath = path;
+                return this;
+            }
+
+            public RebindingOperation WithCancelingThrough(string binding)
+            {
+                cancelPath = binding;
+                return this;
+            }
+
+            public RebindingOperation OnCancel(Action<RebindingOperation> callback)
+            {
+                onCancel = callback;
+                return this;
+            }
+
+            public RebindingOperation OnComplete(Action<RebindingOperation> callback)
+            {
+                onComplete = callback;
+                return this;
+            }
+
+            public RebindingOperation Start()
+            {
+                if (!running.Contains(this)) running.Add(this);
+                return this;
+            }
+
+            public void Cancel()
+            {
+                if (!running.Remove(this)) return;
+                onCancel?.Invoke(this);
+            }
+
+            public void Dispose() => running.Remove(this);
+
+            internal static void UpdateAll()
+            {
+                foreach (var operation in running.ToArray())
+                {
+                    foreach (var device in InputSystem.devices)
+                    {
+                        var pressed = device.controls.OfType<ButtonControl>().FirstOrDefault(c => c.wasPressedThisFrame);
+                        if (pressed != null && operation.Offer(pressed)) break;
+                    }
+                }
+            }
+
+            private bool Offer(ButtonControl control)
+            {
+                var path = "<" + control.device.name + ">/" + control.name;
+                if (cancelPath != null && string.Equals(path, cancelPath, StringComparison.OrdinalIgnoreCase))
+                {
+                    Cancel();
+                    return true;
+                }
+                if (matchPath != null && !path.StartsWith(matchPath, StringComparison.OrdinalIgnoreCase)) return false;
+
+                running.Remove(this);
+                if (bindingIndex >= 0) target.bindingArray[bindingIndex].overridePath = path;
+                onComplete?.Invoke(this);
+                return true;
+            }
+        }
+    }
+
+    public class PlayerInput : MonoBehaviour
+    {
+        [SerializeField] private InputActionAsset m_Actions = InputSystem.actions;
+
+        public InputActionAsset actions
+        {
+            get => m_Actions;
+            set => m_Actions = value;
+        }
+
+        public void ActivateInput()
+        {
+            if (m_Actions is null) return;
+            foreach (var action in m_Actions) action.Enable();
+        }
+
+        public void DeactivateInput()
+        {
+            if (m_Actions is null) return;
+            foreach (var action in m_Actions) action.Disable();
+        }
+
+        private void OnEnable() => ActivateInput();
+        private void OnDisable() => DeactivateInput();
+    }
+}
+
+namespace UnityEngine.InputSystem.UI
+{
+    public class InputSystemUIInputModule : EventSystems.BaseInputModule { }
+}

@@ -1,0 +1,126 @@
+// Part of the engine stand-in: TextMeshPro text and input fields. The input field holds its text
+// and raises onValueChanged on a change; while focused, Enter ends the edit (onSubmit, onEndEdit).
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+
+namespace TMPro
+{
+    public enum TextAlignmentOptions
+    {
+        TopLeft = 257, Top = 258, TopRight = 260,
+        Left = 513, Center = 514, Right = 516,
+        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028,
+    }
+
+    [System.Flags]
+    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
+
+    public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2, PreserveWhitespaceNoWrap = 3 }
+
+    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
+
+    public abstract class TMP_Text : MaskableGraphic
+    {
+        private string value = string.Empty;
+
+        public virtual string text { get => value; set => this.value = value ?? string.Empty; }
+        public float fontSize { get; set; } = 36f;
+        public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
+        public FontStyles fontStyle { get; set; }
+        public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
+        public TextOverflowModes overflowMode { get; set; }
+    }
+
+    public class TextMeshProUGUI : TMP_Text { }
+
+    public class TMP_InputField : Selectable, IPointerClickHandler, IDeselectHandler
+    {
+        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+
+        public class OnChangeEvent : UnityEvent<string> { }
+        public class SubmitEvent : UnityEvent<string> { }
+
+        private string value = string.Empty;
+        private ContentType content;
+
+        public TMP_Text textComponent { get; set; }
+        public Graphic placeholder { get; set; }
+        public int characterLimit { get; set; }
+        public int caretPosition { get; set; }
+        public int selectionAnchorPosition { get; set; }
+        public int selectionFocusPosition { get; set; }
+        public bool isFocused { get; private set; }
+        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
+        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
+
+        public ContentType contentType
+        {
+            get => content;
+            set { content = value; ForceLabelUpdate(); }
+        }
+
+        public string text
+        {
+            get => value;
+            set => SetText(value, true);
+        }
+
+        public void SetTextWithoutNotify(string input) => SetText(input, false);
+
+        private void SetText(string input, bool sendCallback)
+        {
+            input ??= string.Empty;
+            if (characterLimit > 0 && input.Length > characterLimit) input = input.Substring(0, characterLimit);
+            if (value == input) return;
+            value = input;
+            caretPosition = selectionAnchorPosition = selectionFocusPosition = value.Length;
+            ForceLabelUpdate();
+            if (sendCallback) onValueChanged.Invoke(value);
+        }
+
+        // The label shows the text (masked for passwords); the placeholder shows while it is empty.
+        public void ForceLabelUpdate()
+        {
+            if (textComponent != null) textComponent.text = content == ContentType.Password || content == ContentType.Pin ? new string('*', value.Length) : value;
+            if (placeholder != null) placeholder.enabled = value.Length == 0;
+        }
+
+        public void ActivateInputField()
+        {
+            if (IsActive() && IsInteractable()) isFocused = true;
+        }
+
+        public void DeactivateInputField()
+        {
+            if (!isFocused) return;
+            isFocused = false;
+            onEndEdit.Invoke(value);
+        }
+
+        public virtual void OnPointerClick(PointerEventData eventData)
+        {
+            if (eventData.button != PointerEventData.InputButton.Left) return;
+            Select();
+            ActivateInputField();
+        }
+
+        public virtual void OnDeselect(BaseEventData eventData) => DeactivateInputField();
+
+        private void Update()
+        {
+            var keyboard = Keyboard.current;
+            if (!isFocused || keyboard == null) return;
+            if (keyboard[Key.Enter].wasPressedThisFrame || keyboard[Key.NumpadEnter].wasPressedThisFrame)
+            {
+                onSubmit.Invoke(value);
+                DeactivateInputField();
+            }
+        }
+
+        protected override void OnDisable() => DeactivateInputField();
+    }
+}
