@@ -1,0 +1,63 @@
+// Part of the engine stand-in: the one scene and the scene events.
+using System.Linq;
+using UnityEngine.Events;
+
+namespace UnityEngine.SceneManagement
+{
+    public enum LoadSceneMode { Single = 0, Additive = 1 }
+
+    public struct SceneHandle
+    {
+        private readonly ulong raw;
+        internal SceneHandle(ulong raw) { this.raw = raw; }
+        public ulong GetRawData() => raw;
+        public override string ToString() => raw.ToString();
+    }
+
+    public struct Scene
+    {
+        private readonly SceneData data;
+
+        internal Scene(SceneData data) { this.data = data; }
+
+        public string name => data?.name;
+        public SceneHandle handle => new SceneHandle(data == null ? 0UL : (ulong)data.handle);
+        public bool isLoaded => data != null && data.loaded;
+        public int buildIndex => data != null && data.name == EngineHost.SceneName ? 0 : -1;
+        public bool IsValid() => data != null && data.loaded;
+
+        public GameObject[] GetRootGameObjects()
+        {
+            var d = data;
+            return Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include).Where(g => g.transform.parent is null && g.sceneData == d).ToArray();
+        }
+
+        public static bool operator ==(Scene a, Scene b) => a.data == b.data;
+        public static bool operator !=(Scene a, Scene b) => a.data != b.data;
+        public override bool Equals(object other) => other is Scene s && s.data == data;
+        public override int GetHashCode() => data?.handle ?? 0;
+    }
+
+    public static class SceneManager
+    {
+        public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
+        public static event UnityAction<Scene> sceneUnloaded;
+
+        public static Scene GetActiveScene() => new Scene(Engine.ActiveScene);
+
+        public static int sceneCount => 1;
+
+        // Takes effect at the start of the next frame.
+        public static void LoadScene(string sceneName) => Engine.pendingSceneLoad = sceneName;
+        public static void LoadScene(int sceneBuildIndex) => Engine.pendingSceneLoad = EngineHost.SceneName;
+
+        internal static void RaiseSceneLoaded(Scene scene, LoadSceneMode mode) => sceneLoaded?.Invoke(scene, mode);
+        internal static void RaiseSceneUnloaded(Scene scene) => sceneUnloaded?.Invoke(scene);
+
+        internal static void ResetStatics()
+        {
+            sceneLoaded = null;
+            sceneUnloaded = null;
+        }
+    }
+}
