@@ -99,8 +99,8 @@ namespace UnityEngine
             foreach (var o in Objects.Values.ToArray())
             {
                 if (o.destroyed || o is not T t) continue;
-                if (o is GameObject g && !includeInactive && !g.activeInHierarchy) continue;
-                if (o is Component c && (c.gameObject is null || (!includeInactive && !c.gameObject.activeInHierarchy))) continue;
+                if (o is GameObject g && (g.Root().isAsset || (!includeInactive && !g.activeInHierarchy))) continue;
+                if (o is Component c && (c.gameObject is null || c.gameObject.Root().isAsset || (!includeInactive && !c.gameObject.activeInHierarchy))) continue;
                 yield return t;
             }
         }
@@ -369,7 +369,7 @@ namespace UnityEngine
             {
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (!standIn && (f.IsNotSerialized || !(f.IsPublic || f.IsDefined(typeof(SerializeField))))) continue;
+                    if (!standIn && ((f.Attributes & System.Reflection.FieldAttributes.NotSerialized) != 0 || !(f.IsPublic || f.IsDefined(typeof(SerializeField))))) continue;
                     if (f.IsInitOnly && !standIn) continue;
                     var value = f.GetValue(from);
                     if (value is Object o && map.TryGetValue(o, out var mapped)) value = mapped;

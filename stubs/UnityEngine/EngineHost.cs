@@ -104,6 +104,16 @@ namespace UnityEngine
             SceneManager.ResetStatics();
             Application.ResetStatics();
             Time.ResetStatics();
+            Screen.ResetStatics();
+            QualitySettings.ResetStatics();
+            PlayerPrefs.ResetStatics();
+            Resources.ResetStatics();
+            AssetBundle.ResetStatics();
+            Shader.Globals.Clear();
+            Cursor.lockState = CursorLockMode.None;
+            Cursor.visible = true;
+            AudioListener.volume = 1f;
+            Time.timeScale = 1f;
             fixedAccumulator = 0f;
             QuitRequested = false;
         }

@@ -17,6 +17,9 @@ namespace UnityEngine
         private bool active = true;
         private string tagValue = "Untagged";
 
+        // A prefab asset: outside every scene, never active in the hierarchy.
+        internal bool isAsset;
+
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
 
@@ -39,10 +42,10 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public int layer { get; set; }
         public bool activeSelf => active;
-        public bool activeInHierarchy => active && (transformComponent.parent is null || transformComponent.parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => !isAsset && active && (transformComponent.parent is null || transformComponent.parent.gameObject.activeInHierarchy);
         public bool isStatic { get; set; }
 
-        public Scene scene => new Scene(Root().sceneData);
+        public Scene scene => Root().isAsset ? default : new Scene(Root().sceneData);
 
         public string tag
         {

@@ -1,0 +1,95 @@
+// Part of the engine stand-in: colliders, bodies and the straight-down ray against terrain heights.
+using System;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+
+    [Flags]
+    public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
+
+    public struct RaycastHit
+    {
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Collider collider { get; set; }
+        public Transform transform => collider != null ? collider.transform : null;
+    }
+
+    public class Collider : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isTrigger { get; set; }
+
+        public virtual bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        {
+            hitInfo = default;
+            return false;
+        }
+    }
+
+    public sealed class CharacterController : Collider
+    {
+        public float height { get; set; } = 2f;
+        public float radius { get; set; } = 0.5f;
+        public Vector3 center { get; set; }
+        public float stepOffset { get; set; } = 0.3f;
+        public float slopeLimit { get; set; } = 45f;
+        public float skinWidth { get; set; } = 0.08f;
+        public Vector3 velocity { get; private set; }
+        public bool isGrounded { get; private set; }
+
+        // No collision: the move is applied as given.
+        public CollisionFlags Move(Vector3 motion)
+        {
+            transform.position += motion;
+            velocity = Time.deltaTime > 0f ? motion / Time.deltaTime : Vector3.zero;
+            isGrounded = false;
+            return CollisionFlags.None;
+        }
+    }
+
+    public sealed class Rigidbody : Component
+    {
+        public Vector3 linearVelocity { get; set; }
+        public Vector3 angularVelocity { get; set; }
+        public bool isKinematic { get; set; }
+        public bool useGravity { get; set; } = true;
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+    }
+
+    public static class Physics
+    {
+        public static void SyncTransforms() { }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance,
+            int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            hitInfo = default;
+            var found = false;
+            foreach (var collider in Object.FindObjectsByType<TerrainCollider>())
+            {
+                if (collider.Raycast(new Ray(origin, direction), out var hit, maxDistance) && (!found || hit.distance < hitInfo.distance))
+                {
+                    hitInfo = hit;
+                    found = true;
+                }
+            }
+            return found;
+        }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) =>
+            Raycast(origin, direction, out hitInfo, maxDistance, -1, QueryTriggerInteraction.UseGlobal);
+    }
+
+    public static class GeometryUtility
+    {
+        public static Plane[] CalculateFrustumPlanes(Camera camera) => new Plane[6];
+
+        // Nothing is culled in the stand-in.
+        public static bool TestPlanesAABB(Plane[] planes, Bounds bounds) => true;
+    }
+}
