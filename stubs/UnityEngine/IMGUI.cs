@@ -117,7 +117,20 @@ namespace UnityEngine
 
         // Each frame's pass gets a KeyDown event for Enter or Tab pressed this frame, else Repaint.
         [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void Hook() => EngineHost.BeforeOnGUI += () => BeginPass(FrameEvent());
+        internal static void Hook()
+        {
+            EngineHost.BeforeOnGUI += () => BeginPass(FrameEvent());
+            Engine.Resetting += () =>
+            {
+                drawn.Clear();
+                queuedClicks.Clear();
+                queuedText.Clear();
+                passClicks.Clear();
+                passText.Clear();
+                Event.current = null;
+                FocusedControl = string.Empty;
+            };
+        }
 
         private static Event FrameEvent()
         {

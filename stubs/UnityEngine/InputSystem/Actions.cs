@@ -44,11 +44,24 @@ namespace UnityEngine.InputSystem
         internal static void Update()
         {
             foreach (var device in devices) device.Advance();
+            Input.mousePosition = Mouse.current.position.ReadValue();
             InputActionRebindingExtensions.RebindingOperation.UpdateAll();
         }
 
+        // An engine reset releases every control and drops a running rebind.
+        private static void Reset()
+        {
+            foreach (var device in devices) device.Reset();
+            Input.mousePosition = Vector3.zero;
+            InputActionRebindingExtensions.RebindingOperation.ResetAll();
+        }
+
         [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void Hook() => EngineHost.BeforeUpdate += Update;
+        internal static void Hook()
+        {
+            EngineHost.BeforeUpdate += _ => Update();
+            Engine.Resetting += Reset;
+        }
     }
 
     public struct InputBinding
@@ -272,6 +285,8 @@ namespace UnityEngine.InputSystem
             }
 
             public void Dispose() => running.Remove(this);
+
+            internal static void ResetAll() => running.Clear();
 
             internal static void UpdateAll()
             {

@@ -36,6 +36,8 @@ namespace UnityEngine.InputSystem
 
         // Applies the queued state at the start of a frame.
         internal virtual void Advance() { }
+
+        internal virtual void Reset() { }
     }
 
     public abstract class InputControl<TValue> : InputControl where TValue : struct
@@ -60,6 +62,11 @@ namespace UnityEngine.InputSystem
         internal override void Advance()
         {
             foreach (var control in controls) control.Advance();
+        }
+
+        internal override void Reset()
+        {
+            foreach (var control in controls) control.Reset();
         }
     }
 
@@ -144,6 +151,13 @@ namespace UnityEngine.InputSystem.Controls
             wasPressedThisFrame = isPressed && !before;
             wasReleasedThisFrame = !isPressed && before;
         }
+
+        internal override void Reset()
+        {
+            value = 0f;
+            queued = null;
+            wasPressedThisFrame = wasReleasedThisFrame = false;
+        }
     }
 
     public class KeyControl : ButtonControl
@@ -180,6 +194,12 @@ namespace UnityEngine.InputSystem.Controls
         internal override void Advance()
         {
             if (queued.HasValue) value = queued.Value;
+            queued = null;
+        }
+
+        internal override void Reset()
+        {
+            value = Vector2.zero;
             queued = null;
         }
     }
