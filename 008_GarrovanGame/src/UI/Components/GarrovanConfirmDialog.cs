@@ -15,10 +15,11 @@ public sealed class GarrovanConfirmDialog : MonoBehaviour
     Button? confirmButton;
     Button? cancelButton;
     Action? confirmed;
+    Action? cancelled;
 
     /// <summary>
     /// This builds a full-screen overlay under canvasParent and returns the dialog so the caller
-    /// can close it. Cancelling never invokes onConfirm.
+    /// can close it. Cancelling never invokes onConfirm; it invokes onCancel, if given.
     /// </summary>
     public static GarrovanConfirmDialog Show(
         Transform canvasParent,
@@ -26,7 +27,8 @@ public sealed class GarrovanConfirmDialog : MonoBehaviour
         string message,
         string confirmLabel,
         Action onConfirm,
-        string cancelLabel = "Отмена")
+        string cancelLabel = "Отмена",
+        Action? onCancel = null)
     {
         var root = new GameObject(
             "ConfirmDialog",
@@ -45,6 +47,7 @@ public sealed class GarrovanConfirmDialog : MonoBehaviour
         root.GetComponent<Image>().color = new Color(0, 0, 0, 0.72f);
 
         var dialog = root.GetComponent<GarrovanConfirmDialog>();
+        dialog.cancelled = onCancel;
         dialog.Build(title, message, confirmLabel, cancelLabel, onConfirm);
         // As the last sibling, the dialog draws above its siblings and gets pointer events first.
         root.transform.SetAsLastSibling();
@@ -93,7 +96,7 @@ public sealed class GarrovanConfirmDialog : MonoBehaviour
         actionLayout.childForceExpandWidth = true;
         actionLayout.childForceExpandHeight = true;
 
-        cancelButton = CreateButton(actions.transform, "Cancel", cancelLabel, () => Close());
+        cancelButton = CreateButton(actions.transform, "Cancel", cancelLabel, () => Cancel());
         // Cancel is created first, so it sits to the left of Confirm in the horizontal layout.
         confirmButton = CreateButton(actions.transform, "Confirm", confirmLabel, () => Confirm());
     }
@@ -122,6 +125,13 @@ public sealed class GarrovanConfirmDialog : MonoBehaviour
         // The callback is read before Close and invoked after it. The dialog is therefore already
         // scheduled for destruction even if the callback throws or opens another dialog.
         var action = confirmed;
+        Close();
+        action?.Invoke();
+    }
+
+    void Cancel()
+    {
+        var action = cancelled;
         Close();
         action?.Invoke();
     }

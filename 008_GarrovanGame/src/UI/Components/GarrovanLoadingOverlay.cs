@@ -90,7 +90,9 @@ namespace Garrovan.Game.UI.Components
             }
             if (progress == null)
             {
-                var sliderTransform = new GameObject("Progress", typeof(RectTransform), typeof(Slider));
+                // The default slider brings its background and fill images, so the bar is visible.
+                var sliderTransform = DefaultControls.CreateSlider(new DefaultControls.Resources());
+                sliderTransform.name = "Progress";
                 sliderTransform.transform.SetParent(transform, false);
                 progress = sliderTransform.GetComponent<Slider>();
                 var t = (RectTransform)sliderTransform.transform;

@@ -85,7 +85,10 @@ namespace Garrovan.Game.UI.Feedback
             go.transform.SetParent(host, false);
             var rect = (RectTransform)go.transform;
             rect.sizeDelta = new Vector2(390f, 74f);
-            go.GetComponent<LayoutElement>().preferredHeight = 74f;
+            // Placed by hand at the host's top-right corner: the host's layout group would
+            // otherwise override the slide below. One toast shows at a time.
+            go.GetComponent<LayoutElement>().ignoreLayout = true;
+            rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(1f, 1f);
             var image = go.GetComponent<Image>();
             image.color = ResolveColor(type);
             var text = RuntimeMenuKit.CreateText("Message", rect, message, UiPlatformProfile.BodyFontSize, FontStyles.Normal, TextAlignmentOptions.Left);

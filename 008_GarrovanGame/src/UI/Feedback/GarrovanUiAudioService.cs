@@ -1,3 +1,4 @@
+using Garrovan.Game.Client.Application.Settings;
 using Garrovan.Game.Client.Content;
 using UnityEngine;
 
@@ -63,7 +64,11 @@ namespace Garrovan.Game.UI.Feedback
             }
             // Unset sounds and unknown enum values play nothing.
             if (clip != null && source != null)
+            {
+                // The stored interface volume; the listener volume on top is the master volume.
+                source.volume = GameSettingsStore.Current.Audio.UiVolume;
                 source.PlayOneShot(clip);
+            }
         }
 
         private void ResolveDefaultsIfNeeded()

@@ -32,8 +32,12 @@ namespace Garrovan.Game.UI.Settings
 
         public void ResetToDefaults(GameSettingsData workingCopy)
         {
-            // Replaces only the gameplay section; other sections of the working copy are kept.
-            workingCopy.Gameplay = GameSettingsData.CreateDefaults().Gameplay;
+            // Resets only the three flags shown here; the language, kept in the same section,
+            // belongs to the language page.
+            GameplaySettingsData defaults = GameSettingsData.CreateDefaults().Gameplay;
+            workingCopy.Gameplay.ShowFps = defaults.ShowFps;
+            workingCopy.Gameplay.ShowDeveloperOverlay = defaults.ShowDeveloperOverlay;
+            workingCopy.Gameplay.ShowInteractionHints = defaults.ShowInteractionHints;
         }
 
         private static void AddInfoRow(Transform parent, string label, string value)

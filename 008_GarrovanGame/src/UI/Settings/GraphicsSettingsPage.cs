@@ -41,7 +41,7 @@ namespace Garrovan.Game.UI.Settings
             AddStatusCard(root.transform);
             Dropdown resolution = SettingsUiFactory.AddDropdown(
                 root.transform,
-                GameLocalization.Get("settings.graphics.resolution"),
+                "settings.graphics.resolution",
                 resolutions.Select(item => item.Label).ToList());
 
             int resolutionIndex = resolutions.FindIndex(item =>
@@ -71,7 +71,7 @@ namespace Garrovan.Game.UI.Settings
 
             Dropdown quality = SettingsUiFactory.AddDropdown(
                 root.transform,
-                GameLocalization.Get("settings.graphics.quality"),
+                "settings.graphics.quality",
                 QualitySettings.names.Length > 0 ? QualitySettings.names : new[] { "Default" });
 
             int qualityIndex = Array.FindIndex(
@@ -113,7 +113,7 @@ namespace Garrovan.Game.UI.Settings
 
             Dropdown fullscreen = SettingsUiFactory.AddDropdown(
                 root.transform,
-                GameLocalization.Get("settings.graphics.fullscreen"),
+                "settings.graphics.fullscreen",
                 displayModes.Select(GetDisplayModeLabel).ToList());
 
             // Matched on the enum name, the same text written back to DisplayModeName on change.
@@ -139,7 +139,7 @@ namespace Garrovan.Game.UI.Settings
                 settings.Graphics.Fullscreen = mode != FullScreenMode.Windowed;
                 changed?.Invoke();
             });
-            Toggle vsync = SettingsUiFactory.AddToggle(root.transform, GameLocalization.Get("settings.graphics.vsync"));
+            Toggle vsync = SettingsUiFactory.AddToggle(root.transform, "settings.graphics.vsync");
             vsync.SetIsOnWithoutNotify(settings.Graphics.VSync);
             vsync.onValueChanged.AddListener(value =>
             {
@@ -147,7 +147,7 @@ namespace Garrovan.Game.UI.Settings
                 changed?.Invoke();
             });
             Text frameRateText;
-            Slider frameRate = SettingsUiFactory.AddSlider(root.transform, GameLocalization.Get("settings.graphics.fps_limit"), 30f, 240f, out frameRateText);
+            Slider frameRate = SettingsUiFactory.AddSlider(root.transform, "settings.graphics.fps_limit", 30f, 240f, out frameRateText);
             frameRate.wholeNumbers = true;
             // The slider range of 30 to 240 matches the clamp used when the limit is applied.
             frameRate.SetValueWithoutNotify(settings.Graphics.FrameRateLimit);
@@ -160,7 +160,7 @@ namespace Garrovan.Game.UI.Settings
                 changed?.Invoke();
             });
             Text fieldOfViewText;
-            Slider fieldOfView = SettingsUiFactory.AddSlider(root.transform, GameLocalization.Get("settings.graphics.fov"), 50f, 110f, out fieldOfViewText);
+            Slider fieldOfView = SettingsUiFactory.AddSlider(root.transform, "settings.graphics.fov", 50f, 110f, out fieldOfViewText);
             fieldOfView.wholeNumbers = true;
             fieldOfView.SetValueWithoutNotify(settings.Graphics.FieldOfView);
             UpdateIntegerLabel(fieldOfViewText, Mathf.RoundToInt(settings.Graphics.FieldOfView), "°");
@@ -191,6 +191,10 @@ namespace Garrovan.Game.UI.Settings
             if (Application.isMobilePlatform)
             {
                 AddResolutionIfMissing(Screen.width, Screen.height);
+                if (resolutions.Count == 0)
+                {
+                    resolutions.Add(new ResolutionOption(1920, 1080));
+                }
                 return;
             }
 
@@ -254,18 +258,18 @@ namespace Garrovan.Game.UI.Settings
         private static void AddStatusCard(Transform parent)
         {
             GameObject card = SettingsUiFactory.CreateSectionCard(parent, "GraphicsStatusCard");
-            Text header = SettingsUiFactory.AddSectionTitle(card.transform, GameLocalization.Get("settings.graphics.image_settings"));
+            Text header = SettingsUiFactory.AddSectionTitle(card.transform, "settings.graphics.image_settings");
             header.fontSize = 18;
-            Text note = SettingsUiFactory.AddDescription(card.transform, GameLocalization.Get("settings.graphics.apply_note"));
+            Text note = SettingsUiFactory.AddDescription(card.transform, "settings.graphics.apply_note");
             SettingsUiFactory.SetHeight(note.gameObject, 52f);
         }
 
         private static void AddFooterCard(Transform parent)
         {
             GameObject card = SettingsUiFactory.CreateSectionCard(parent, "GraphicsSaveCard");
-            Text title = SettingsUiFactory.AddSectionTitle(card.transform, GameLocalization.Get("settings.graphics.saving"));
+            Text title = SettingsUiFactory.AddSectionTitle(card.transform, "settings.graphics.saving");
             title.fontSize = 18;
-            Text note = SettingsUiFactory.AddDescription(card.transform, GameLocalization.Get("settings.graphics.save_note"));
+            Text note = SettingsUiFactory.AddDescription(card.transform, "settings.graphics.save_note");
             SettingsUiFactory.SetHeight(note.gameObject, 48f);
         }
 

@@ -16,18 +16,22 @@ namespace Garrovan.Game.UI.Settings
             var root = SettingsUiFactory.CreateVerticalContainer(parent, "MobileGraphicsPage", 0, 0, 0, 0, 12f);
 
             var auto = SettingsUiFactory.CreateSectionCard(root.transform, "MobileGraphicsInfo", 16, 6);
-            SettingsUiFactory.AddSectionTitle(auto.transform, L("settings.mobile_graphics.title"));
-            SettingsUiFactory.AddDescription(auto.transform, L("settings.mobile_graphics.description"));
+            SettingsUiFactory.AddSectionTitle(auto.transform, "settings.mobile_graphics.title");
+            SettingsUiFactory.AddDescription(auto.transform, "settings.mobile_graphics.description");
 
             // If no quality levels are defined, a single "Default" entry stands in so the dropdown
             // is never empty.
-            var quality = SettingsUiFactory.AddDropdown(root.transform, L("settings.graphics.quality"), QualitySettings.names.Length > 0 ? QualitySettings.names : new[] { "Default" });
+            var quality = SettingsUiFactory.AddDropdown(root.transform, "settings.graphics.quality", QualitySettings.names.Length > 0 ? QualitySettings.names : new[] { "Default" });
             // The stored level is clamped to 0..count-1, and Max keeps the upper bound at 0 when
             // there are no levels. For example, with 5 levels a stored 7 shows as 4.
             quality.SetValueWithoutNotify(Mathf.Clamp(settings.Graphics.QualityLevel, 0, Mathf.Max(0, QualitySettings.names.Length - 1)));
             quality.onValueChanged.AddListener(value =>
             {
                 settings.Graphics.QualityLevel = value;
+                // The name is what the store and the applier match on, so it is stored as well.
+                settings.Graphics.QualityPresetName = QualitySettings.names.Length > value
+                    ? QualitySettings.names[value]
+                    : string.Empty;
                 // The chosen index is always stored, but it is only applied when real quality
                 // levels exist.
                 if (QualitySettings.names.Length > 0)
@@ -37,7 +41,7 @@ namespace Garrovan.Game.UI.Settings
                 changed?.Invoke();
             });
 
-            var fpsSlider = SettingsUiFactory.AddSlider(root.transform, L("settings.graphics.fps_limit"), 30f, 120f, out var fpsValue);
+            var fpsSlider = SettingsUiFactory.AddSlider(root.transform, "settings.graphics.fps_limit", 30f, 120f, out var fpsValue);
             // Whole numbers make the slider step through integer caps from 30 to 120.
             fpsSlider.wholeNumbers = true;
             fpsSlider.value = Mathf.Clamp(settings.Graphics.FrameRateLimit, 30, 120);
@@ -45,6 +49,8 @@ namespace Garrovan.Game.UI.Settings
             fpsSlider.onValueChanged.AddListener(value =>
             {
                 settings.Graphics.FrameRateLimit = Mathf.RoundToInt(value);
+                // Stored too, or Apply would turn vSync back on and drop the cap.
+                settings.Graphics.VSync = false;
                 fpsValue.text = settings.Graphics.FrameRateLimit + " FPS";
                 // Unity ignores targetFrameRate while vSync is on, so vSync is turned off before
                 // the cap is set.
@@ -53,7 +59,7 @@ namespace Garrovan.Game.UI.Settings
                 changed?.Invoke();
             });
 
-            var fovSlider = SettingsUiFactory.AddSlider(root.transform, L("settings.graphics.fov"), 55f, 100f, out var fovValue);
+            var fovSlider = SettingsUiFactory.AddSlider(root.transform, "settings.graphics.fov", 55f, 100f, out var fovValue);
             fovSlider.wholeNumbers = true;
             fovSlider.value = settings.Graphics.FieldOfView;
             fovValue.text = Mathf.RoundToInt(fovSlider.value) + "°";
@@ -71,7 +77,7 @@ namespace Garrovan.Game.UI.Settings
                 changed?.Invoke();
             });
 
-            SettingsUiFactory.AddDescription(root.transform, L("settings.mobile_graphics.hint"));
+            SettingsUiFactory.AddDescription(root.transform, "settings.mobile_graphics.hint");
             return root;
         }
 
@@ -79,6 +85,7 @@ namespace Garrovan.Game.UI.Settings
         {
             var defaults = GameSettingsData.CreateDefaults().Graphics;
             settings.Graphics.QualityLevel = defaults.QualityLevel;
+            settings.Graphics.QualityPresetName = defaults.QualityPresetName;
             settings.Graphics.FrameRateLimit = 60;
             settings.Graphics.FieldOfView = defaults.FieldOfView;
             // Assigning the fields directly runs none of the slider listeners, so the reset values
@@ -86,6 +93,5 @@ namespace Garrovan.Game.UI.Settings
             GameSettingsApplier.Apply(settings, false);
         }
 
-        private static string L(string key) => GameLocalization.Get(key);
     }
 }

@@ -11,7 +11,7 @@ namespace Garrovan.Game.UI.Settings
 {
     /// <summary>
     /// Modal settings window. Edits go to a cloned working copy and reach GameSettingsStore only
-    /// through Apply; the language active at Show is restored on Hide unless Apply ran in between.
+    /// through Apply; Hide restores the language active at Show, or at the last Apply.
     /// </summary>
     public sealed class SettingsMenuController
     {
@@ -30,7 +30,6 @@ namespace Garrovan.Game.UI.Settings
         private GameObject activePageObject;
         private bool dirty;
         private string languageAtOpen;
-        private bool appliedSinceOpen;
 
         public SettingsMenuController(Transform parent, Action closeRequested)
         {
@@ -217,7 +216,6 @@ namespace Garrovan.Game.UI.Settings
             // thrown away.
             workingCopy = GameSettingsStore.Current.Clone();
             languageAtOpen = Garrovan.Game.Localization.GameLocalization.CurrentLanguage;
-            appliedSinceOpen = false;
             // Keeps the last viewed page across reopenings. The page is rebuilt here so its
             // controls bind to the new working copy rather than the old clone.
             ShowPage(string.IsNullOrWhiteSpace(activePageId) ? pages[0].Id : activePageId);
@@ -233,11 +231,16 @@ namespace Garrovan.Game.UI.Settings
 
         public void Hide()
         {
-            // Rollback applies only when nothing was applied since Show and the language differs.
-            // An empty or null languageAtOpen (Hide before any Show) skips it, so there is never a
-            // switch to a blank language.
-            if (!appliedSinceOpen &&
-                !string.IsNullOrEmpty(languageAtOpen) &&
+            // Live edits that were not applied (the mobile pages change the engine at once) go
+            // back to the stored settings.
+            if (dirty)
+            {
+                GameSettingsApplier.Apply(GameSettingsStore.Current, false);
+            }
+            // Rollback applies only when the language differs from the one at Show or at the last
+            // Apply. An empty or null languageAtOpen (Hide before any Show) skips it, so there is
+            // never a switch to a blank language.
+            if (!string.IsNullOrEmpty(languageAtOpen) &&
                 Garrovan.Game.Localization.GameLocalization.CurrentLanguage != languageAtOpen)
             {
                 Garrovan.Game.Localization.GameLocalization.SetLanguage(languageAtOpen);
@@ -258,9 +261,8 @@ namespace Garrovan.Game.UI.Settings
             // Applies the stored settings rather than workingCopy, so the game runs on exactly
             // what Save kept. The working copy stays in use for further edits.
             GameSettingsApplier.Apply(GameSettingsStore.Current, true);
-            appliedSinceOpen = true;
             // Apply moves the rollback point forward to the language just saved, so a later Hide
-            // in the same session keeps it even if appliedSinceOpen were cleared.
+            // in the same session keeps it.
             languageAtOpen = Garrovan.Game.Localization.GameLocalization.CurrentLanguage;
             SetDirty(false);
         }
@@ -284,7 +286,7 @@ namespace Garrovan.Game.UI.Settings
             ISettingsPage capturedPage = page;
             Button button = SettingsUiFactory.AddButton(navRoot.transform, page.Title, delegate { ShowPage(capturedPage.Id); }, 56f);
             SettingsUiFactory.SetFlexible(button.gameObject, 1f);
-            button.navigation = new Navigation { mode = Navigation.Mode.None };
+            button.navigation = new UnityEngine.UI.Navigation { mode = UnityEngine.UI.Navigation.Mode.None };
             Text label = button.GetComponentInChildren<Text>();
             if (label != null)
             {
@@ -320,8 +322,10 @@ namespace Garrovan.Game.UI.Settings
                 return;
             }
             activePageId = pageId;
-            pageTitle.text = Garrovan.Game.Localization.GameLocalization.Get(page.Title);
-            pageDescription.text = Garrovan.Game.Localization.GameLocalization.Get(GetDescription(page.Id));
+            // The header labels are bound to their keys, so they are rebound rather than set: a
+            // set text would be rewritten by the binding on the next enable or language change.
+            Garrovan.Game.Localization.GameLocalizationUi.Bind(pageTitle, page.Title);
+            Garrovan.Game.Localization.GameLocalizationUi.Bind(pageDescription, GetDescription(page.Id));
             if (activePageObject != null)
             {
                 // Destroy is deferred to the end of the frame, so the old page still takes part in
@@ -411,7 +415,7 @@ namespace Garrovan.Game.UI.Settings
         {
             dirty = value;
             // These are localization keys, like the other label strings here.
-            dirtyIndicator.text = value ? "settings.unsaved" : "settings.saved";
+            Garrovan.Game.Localization.GameLocalizationUi.Bind(dirtyIndicator, value ? "settings.unsaved" : "settings.saved");
             dirtyIndicator.color = value ? new Color(1f, 0.7f, 0.28f, 1f) : new Color(0.45f, 0.78f, 0.6f, 1f);
         }
 
@@ -488,7 +492,7 @@ namespace Garrovan.Game.UI.Settings
             {
                 handle.color = SettingsUiFactory.AccentSoftColor;
             }
-            scrollbar.navigation = new Navigation { mode = Navigation.Mode.None };
+            scrollbar.navigation = new UnityEngine.UI.Navigation { mode = UnityEngine.UI.Navigation.Mode.None };
             return scrollbar;
         }
 
@@ -502,7 +506,7 @@ namespace Garrovan.Game.UI.Settings
             Selectable[] selectables = scope.GetComponentsInChildren<Selectable>(true);
             for (int i = 0; i < selectables.Length; i++)
             {
-                selectables[i].navigation = new Navigation { mode = Navigation.Mode.None };
+                selectables[i].navigation = new UnityEngine.UI.Navigation { mode = UnityEngine.UI.Navigation.Mode.None };
             }
         }
 

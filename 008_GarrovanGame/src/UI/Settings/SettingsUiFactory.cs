@@ -412,9 +412,14 @@ namespace Garrovan.Game.UI.Settings
             // The built-in legacy font is used, so the text needs no font asset in the project.
             text.font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
             // value is a localization key. It is translated here and bound so the text updates
-            // when the language changes. Object names elsewhere use the raw key.
+            // when the language changes. Object names elsewhere use the raw key. An empty value
+            // (a slider's value badge, a status line) is left unbound, so the text its owner sets
+            // later is not blanked by the binding on the next enable.
             text.text = Game.Localization.GameLocalization.Get(value);
-            Game.Localization.GameLocalizationUi.Bind(text, value);
+            if (!string.IsNullOrEmpty(value))
+            {
+                Game.Localization.GameLocalizationUi.Bind(text, value);
+            }
             text.fontSize = size;
             text.alignment = alignment;
             text.fontStyle = style;
