@@ -52,7 +52,7 @@ namespace Garrovan.Game.Client.Input
         }
 
         public static string GetFilePath(DesktopInputContext context)
-            => Path.Combine(Application.persistentDataPath, "input", GetFileName(context));
+            => Path.Combine(UnityEngine.Application.persistentDataPath, "input", GetFileName(context));
 
         private static Dictionary<DesktopContextAction, Key> GetProfile(DesktopInputContext context)
         {
