@@ -1,0 +1,267 @@
+// Stands in for the game's server: one UDP endpoint on 127.0.0.1 for auth and zone traffic (their
+// message kinds do not collide), the zone tick, and the HTTP content server beside it.
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using Alteren.Protocol;
+
+namespace AlterenServer;
+
+/// <summary>
+/// Start(port, httpPort, contentDirectory) binds both listeners (port 0 = a free port; see
+/// <see cref="Port"/> and <see cref="HttpPort"/>) and runs the endpoint on one thread, so all
+/// state is touched by that thread alone; Stop ends it. Everything is held in memory.
+/// </summary>
+public sealed class AlterenServerHost : IDisposable
+{
+    private const ushort ProtocolVersion = 19;
+    private static readonly TimeSpan TickInterval = TimeSpan.FromMilliseconds(ZoneWorld.StepMillis);
+    private static readonly TimeSpan PeerTimeout = TimeSpan.FromSeconds(30);
+
+    private readonly AccountStore _accounts = new();
+    private readonly ZoneWorld _world = new();
+    private readonly Dictionary<IPEndPoint, ServerPeer> _peers = new();
+    private Socket _socket;
+    private StaticFileServer _http;
+    private Thread _thread;
+    private volatile bool _running;
+
+    public int Port { get; private set; }
+    public int HttpPort => _http?.Port ?? 0;
+
+    public void Start(int port, int httpPort, string contentDirectory)
+    {
+        _socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        _socket.Bind(new IPEndPoint(IPAddress.Loopback, port));
+        Port = ((IPEndPoint)_socket.LocalEndPoint).Port;
+        Directory.CreateDirectory(contentDirectory);
+        _http = new StaticFileServer(contentDirectory);
+        _http.Start(httpPort);
+        _running = true;
+        _thread = new Thread(Run) { IsBackground = true, Name = "zone-endpoint" };
+        _thread.Start();
+    }
+
+    public void Stop()
+    {
+        _running = false;
+        _thread?.Join();
+        _socket?.Dispose();
+        _http?.Stop();
+        _thread = null;
+    }
+
+    public void Dispose() => Stop();
+
+    private void Run()
+    {
+        var buffer = new byte[2048];
+        EndPoint from = new IPEndPoint(IPAddress.Any, 0);
+        DateTime nextTick = DateTime.UtcNow + TickInterval;
+        while (_running)
+        {
+            double wait = Math.Clamp((nextTick - DateTime.UtcNow).TotalMicroseconds, 0, TickInterval.TotalMicroseconds);
+            if (_socket.Poll((int)wait, SelectMode.SelectRead))
+            {
+                int length;
+                try { length = _socket.ReceiveFrom(buffer, ref from); }
+                catch (SocketException) { continue; }
+                Guard(() => Handle(buffer.AsSpan(0, length).ToArray(), (IPEndPoint)from, DateTime.UtcNow));
+            }
+            if (DateTime.UtcNow < nextTick) continue;
+            nextTick += TickInterval;
+            Guard(() => Tick(DateTime.UtcNow));
+        }
+    }
+
+    /// <summary>A fault in one request is reported and the endpoint keeps serving.</summary>
+    private static void Guard(Action action)
+    {
+        try { action(); }
+        catch (Exception error) when (error is not OutOfMemoryException) { Console.Error.WriteLine($"[server] {error}"); }
+    }
+
+    private void Tick(DateTime now)
+    {
+        _world.Step();
+        foreach (var peer in _peers.Values.ToList())
+        {
+            if (now - peer.LastHeard < PeerTimeout) { peer.ResendDue(now); continue; }
+            if (peer.Player != null) _world.Leave(peer.Player);
+            _peers.Remove(peer.EndPoint);
+        }
+    }
+
+    private void Handle(byte[] datagram, IPEndPoint from, DateTime now)
+    {
+        DatagramHeader header;
+        byte[] payload;
+        try { header = DatagramCodec.DecodeHeader(datagram, out var span); payload = span.ToArray(); }
+        catch (WireProtocolException) { return; }
+        if (!_peers.TryGetValue(from, out var peer)) _peers[from] = peer = new ServerPeer(_socket, from);
+        if (!peer.Receive(header, now)) return;
+        try { Dispatch(peer, header, payload, now); }
+        catch (WireProtocolException) when (RejectionKind(header.Kind) is MessageKind rejection) { peer.Reject(header, rejection, RejectCode.InvalidRequest); }
+    }
+
+    private void Dispatch(ServerPeer peer, DatagramHeader header, byte[] payload, DateTime now)
+    {
+        MessageKind rejection = RejectionKind(header.Kind) ?? default;
+        switch (header.Kind)
+        {
+            case MessageKind.AuthRegister:
+            {
+                var request = PayloadCodec.DecodeAuthRegisterRequest(payload);
+                if (_accounts.Register(request.AccountName, request.Password, out var account) is RejectCode code) peer.Reject(header, rejection, code);
+                else peer.Reply(header, MessageKind.AuthRegistered, PayloadCodec.Encode(new AuthRegistered(account.Id)));
+                break;
+            }
+            case MessageKind.AuthLogin:
+            {
+                var request = PayloadCodec.DecodeAuthLoginRequest(payload);
+                var account = _accounts.Login(request.AccountName, request.Password);
+                if (account == null) { peer.Reject(header, rejection, RejectCode.InvalidCredentials); break; }
+                string ticket = _accounts.IssueTicket(account, now, out var principal);
+                ulong refreshExpires = (ulong)new DateTimeOffset(now.AddDays(30)).ToUnixTimeSeconds();
+                peer.Reply(header, MessageKind.AuthGranted, PayloadCodec.Encode(new AuthGranted(
+                    ticket, principal, new ZoneEndpoint("127.0.0.1", (ushort)Port), Convert.ToHexString(RandomNumberGenerator.GetBytes(24)), refreshExpires)));
+                break;
+            }
+            case MessageKind.ZoneConnect:
+            {
+                // A resent ZoneConnect (same account and nonce) is answered with the same admission.
+                var request = PayloadCodec.DecodeZoneConnectRequest(payload);
+                if (_accounts.Redeem(request.AdmissionTicket, now, out var account, out var principal) is RejectCode code) { peer.Reject(header, rejection, code); break; }
+                if (peer.Player is not { } player || player.Account != account || player.Accepted.ClientNonce != request.ClientNonce)
+                {
+                    if (peer.Player != null) _world.Leave(peer.Player);
+                    player = peer.Player = new ZonePlayer(peer, account, new ZoneAccepted(
+                        Guid.NewGuid(), RandomNonZero(), RandomNonZero(), principal, request.ClientNonce, ZoneWorld.TickHz,
+                        ZoneWorld.ContentRevision, string.Empty, ZoneWorld.WorldRevision, string.Empty, 0, string.Empty, string.Empty));
+                }
+                peer.Reply(header, MessageKind.ZoneAccepted, PayloadCodec.Encode(player.Accepted));
+                break;
+            }
+            case MessageKind.Ping:
+                peer.Reply(header, MessageKind.Pong, PayloadCodec.Encode(new Pong(PayloadCodec.DecodePing(payload).Nonce, ProtocolVersion)));
+                break;
+            case MessageKind.ZoneHeartbeat:
+            {
+                var request = PayloadCodec.DecodeZoneHeartbeat(payload);
+                if (Player(peer, header, request.ZoneSessionId, null) != null)
+                    peer.Reply(header, MessageKind.ZoneHeartbeatAck, PayloadCodec.Encode(new ZoneHeartbeatAck(request.ZoneSessionId, (ulong)new DateTimeOffset(now).ToUnixTimeSeconds())));
+                break;
+            }
+            case MessageKind.CharacterList:
+            {
+                if (Player(peer, header, PayloadCodec.DecodeCharacterListRequest(payload).ZoneSessionId, null) is { } player)
+                    peer.Reply(header, MessageKind.CharacterListResult, PayloadCodec.Encode(_accounts.List(player.Account)));
+                break;
+            }
+            case MessageKind.CharacterCreate:
+            {
+                var request = PayloadCodec.DecodeCharacterCreateRequest(payload);
+                if (Player(peer, header, request.ZoneSessionId, null) is not { } player) break;
+                if (_accounts.CreateCharacter(player.Account, request, out var character) is RejectCode code) { peer.Reject(header, rejection, code); break; }
+                peer.Reply(header, MessageKind.CharacterCreated, PayloadCodec.Encode(new CharacterCreated(
+                    character.ToSummary(), AccountStore.CharacterSlots, (ushort)player.Account.Characters.Count)));
+                break;
+            }
+            case MessageKind.CharacterSelect:
+            {
+                var request = PayloadCodec.DecodeCharacterSelectRequest(payload);
+                if (Player(peer, header, request.ZoneSessionId, null) is { } player) _world.Select(player, header, request.CharacterId);
+                break;
+            }
+            case MessageKind.CharacterRelease:
+            {
+                var request = PayloadCodec.DecodeCharacterReleaseRequest(payload);
+                if (Player(peer, header, request.ZoneSessionId, null) is { } player) _world.Release(player, header, request.CharacterId);
+                break;
+            }
+            case MessageKind.MovementInput:
+            {
+                var request = PayloadCodec.DecodeMovementInputRequest(payload);
+                if (Player(peer, header, request.ZoneSessionId, request.CharacterId) is { } player) _world.Move(player, header, request);
+                break;
+            }
+            case MessageKind.DeveloperTeleport:
+            {
+                var request = PayloadCodec.DecodeDeveloperTeleportRequest(payload);
+                if (Player(peer, header, request.ZoneSessionId, request.CharacterId) is { } player) _world.Teleport(player, header, request);
+                break;
+            }
+            case MessageKind.DeveloperConsoleCommand:
+            {
+                var request = PayloadCodec.DecodeDeveloperConsoleCommandRequest(payload);
+                if (Player(peer, header, request.ZoneSessionId, request.CharacterId) is not { } player) break;
+                if (DeveloperConsole.Execute(_world, player, request.Command) is { } output)
+                    peer.Reply(header, MessageKind.DeveloperConsoleCommandAccepted, PayloadCodec.Encode(new DeveloperConsoleCommandAccepted(output)));
+                else peer.Reject(header, rejection, RejectCode.InvalidRequest);
+                break;
+            }
+            case MessageKind.GatherRequest:
+            {
+                var request = PayloadCodec.DecodeGatherRequest(payload);
+                if (Player(peer, header, request.ZoneSessionId, request.CharacterId) is { } player) _world.Gather(player, header, request);
+                break;
+            }
+            case MessageKind.InventoryGet:
+            {
+                var request = PayloadCodec.DecodeInventoryGetRequest(payload);
+                if (Player(peer, header, request.ZoneSessionId, request.CharacterId) is { } player) _world.Inventory(player, header, request, null, null);
+                break;
+            }
+            case MessageKind.InventoryMove:
+            {
+                var request = PayloadCodec.DecodeInventoryMoveRequest(payload);
+                if (Player(peer, header, request.ZoneSessionId, request.CharacterId) is { } player) _world.Inventory(player, header, null, request, null);
+                break;
+            }
+            case MessageKind.InventorySplit:
+            {
+                var request = PayloadCodec.DecodeInventorySplitRequest(payload);
+                if (Player(peer, header, request.ZoneSessionId, request.CharacterId) is { } player) _world.Inventory(player, header, null, null, request);
+                break;
+            }
+            case MessageKind.ReplicationResyncRequest:
+            {
+                var request = PayloadCodec.DecodeReplicationResyncRequest(payload);
+                if (Player(peer, header, request.ZoneSessionId, request.CharacterId) is { } player) _world.Resync(player);
+                break;
+            }
+        }
+    }
+
+    /// <summary>
+    /// The zone player the request names (its zone session, and its active character when
+    /// <paramref name="characterId"/> is given); else the request's rejection, if it has one, and null.
+    /// </summary>
+    private static ZonePlayer Player(ServerPeer peer, DatagramHeader header, Guid zoneSessionId, ulong? characterId)
+    {
+        ZonePlayer player = peer.Player;
+        RejectCode? code = player == null || player.Accepted.ZoneSessionId != zoneSessionId ? RejectCode.NotAuthenticated
+            : characterId != null && player.Character?.Id != characterId ? RejectCode.CharacterNotActive
+            : null;
+        if (code == null) return player;
+        if (RejectionKind(header.Kind) is MessageKind rejection) peer.Reject(header, rejection, code.Value);
+        return null;
+    }
+
+    private static MessageKind? RejectionKind(MessageKind request) => request switch
+    {
+        MessageKind.AuthLogin or MessageKind.AuthRegister => MessageKind.AuthRejected,
+        MessageKind.ZoneConnect => MessageKind.ZoneRejected,
+        MessageKind.CharacterCreate => MessageKind.CharacterCreateRejected,
+        MessageKind.CharacterSelect => MessageKind.CharacterRejected,
+        MessageKind.CharacterRelease => MessageKind.CharacterReleaseRejected,
+        MessageKind.MovementInput => MessageKind.MovementRejected,
+        MessageKind.GatherRequest => MessageKind.GatherRejected,
+        MessageKind.InventoryGet or MessageKind.InventoryMove or MessageKind.InventorySplit => MessageKind.InventoryRejected,
+        MessageKind.DeveloperTeleport => MessageKind.DeveloperTeleportRejected,
+        MessageKind.DeveloperConsoleCommand => MessageKind.DeveloperConsoleCommandRejected,
+        _ => null,
+    };
+
+    private static ulong RandomNonZero() => BitConverter.ToUInt64(RandomNumberGenerator.GetBytes(8)) | 1UL;
+}

@@ -1,0 +1,51 @@
+// Stands in for the game's server: the developer console commands a client forwards to the zone.
+using System.Globalization;
+using System.Text;
+
+namespace AlterenServer;
+
+/// <summary>Runs one command line for the player's active character; null for an unknown command.</summary>
+public static class DeveloperConsole
+{
+    private const int MaxOutputBytes = 900;
+
+    public static string Execute(ZoneWorld world, ZonePlayer player, string line)
+    {
+        string[] parts = line.Trim().TrimStart('/').Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (parts.Length == 0) return null;
+        var c = player.Character;
+        string output = parts[0].ToLowerInvariant() switch
+        {
+            "help" => "commands: help, whoami, who, where, speed [factor|xfactor|reset|debug], water, effect, permissions (access)",
+            "whoami" => $"account={player.Account.Name} character={c.Name} id={c.Id} entity={player.EntityId} lease={c.LeaseEpoch}",
+            "who" => $"{world.Active.Count} active: " + string.Join(", ", world.Active.Select(p => $"{p.Character.Name} (entity {p.EntityId}) at {Meters(p.Character.X)},{Meters(p.Character.Y)},{Meters(p.Character.Z)}")),
+            "where" => $"x={Meters(c.X)} y={Meters(c.Y)} z={Meters(c.Z)} yaw={(c.YawMilliradians / 1000.0 * 180 / Math.PI).ToString("F1", CultureInfo.InvariantCulture)} tick={world.Tick}",
+            "speed" => Speed(player, parts.Length > 1 ? parts[1] : null),
+            "water" => $"water: none at x={Meters(c.X)} z={Meters(c.Z)} (ground y={Meters(ZoneWorld.GroundY(c.X, c.Z))})",
+            "effect" => "effects: none active",
+            "permissions" or "access" => $"permissions for {player.Account.Name}: developer (teleport, console, speed)",
+            _ => null,
+        };
+        if (output == null || Encoding.UTF8.GetByteCount(output) <= MaxOutputBytes) return output;
+        return Encoding.UTF8.GetString(Encoding.UTF8.GetBytes(output), 0, MaxOutputBytes - 3).TrimEnd('\uFFFD') + "...";
+    }
+
+    private static string Speed(ZonePlayer player, string argument)
+    {
+        if (argument == "debug")
+            return $"speed x{Number(player.SpeedFactor)} velocity=({player.VelocityX},{player.VelocityY},{player.VelocityZ}) mm/s grounded={player.Grounded} mode={player.Mode} sequence={player.LastSequence}";
+        if (argument == "reset") player.SpeedFactor = 1.0;
+        else if (argument != null)
+        {
+            if (!double.TryParse(argument.TrimStart('x'), NumberStyles.Float, CultureInfo.InvariantCulture, out double factor) || factor < 0.1 || factor > 20)
+                return "speed: factor must be between 0.1 and 20";
+            player.SpeedFactor = factor;
+        }
+        double horizontal = Math.Sqrt((double)player.VelocityX * player.VelocityX + (double)player.VelocityZ * player.VelocityZ) * player.SpeedFactor / 1000.0;
+        return $"speed x{Number(player.SpeedFactor)} (moving {Number(horizontal)} m/s)";
+    }
+
+    private static string Meters(long millimeters) => Number(millimeters / 1000.0);
+
+    private static string Number(double value) => value.ToString("F2", CultureInfo.InvariantCulture);
+}

@@ -1,0 +1,233 @@
+// Stands in for the game's server: the zone's world — active characters, their movement, teleport,
+// gathering, inventory commands and the replication sent to every active client.
+using Alteren.Protocol;
+
+namespace AlterenServer;
+
+/// <summary>A client admitted into the zone, and the character it has active (if any).</summary>
+public sealed class ZonePlayer
+{
+    public ZonePlayer(ServerPeer peer, Account account, ZoneAccepted accepted)
+    {
+        Peer = peer;
+        Account = account;
+        Accepted = accepted;
+    }
+
+    public ServerPeer Peer { get; }
+    public Account Account { get; }
+    public ZoneAccepted Accepted { get; }
+    public CharacterRecord Character { get; set; }
+    public ulong EntityId { get; set; }
+    public int VelocityX { get; set; }
+    public int VelocityY { get; set; }
+    public int VelocityZ { get; set; }
+    public bool Grounded { get; set; } = true;
+    public bool JumpLatched { get; set; }
+    public ulong LastSequence { get; set; }
+    public uint MovementEpoch { get; set; }
+    public double SpeedFactor { get; set; } = 1.0;
+    /// <summary>The pose changed since the last replication tick.</summary>
+    public bool Moved { get; set; }
+    public ulong NextBatchId { get; set; } = 1;
+
+    public AuthoritativeMovementMode Mode => Grounded ? AuthoritativeMovementMode.Ground : AuthoritativeMovementMode.Air;
+    public EntityPose Pose => new(EntityId, Character.X, Character.Y, Character.Z, Character.YawMilliradians, Mode);
+}
+
+/// <summary>
+/// The zone ticks at <see cref="TickHz"/>. Each movement input sample is one kernel step of
+/// <see cref="StepMillis"/> ms (the client sends 20 samples a second), run through the client's own
+/// movement kernel (NativeUdpTransport.TryStepMovementKernel); after each step the height is
+/// clamped to the ground (flat, <see cref="GroundY"/>), which also grounds the entity and stops its
+/// fall. Each tick sends the moved entities as Delta records to every active client.
+/// </summary>
+public sealed class ZoneWorld
+{
+    public const ushort TickHz = 20;
+    public const ushort StepMillis = 1000 / TickHz;
+    public const ulong ContentRevision = 1;
+    public const ulong WorldRevision = 1;
+    public const ulong WorldInstanceId = 1;
+    private const long GatherRangeMillimeters = 4000;
+
+    /// <summary>Resource nodes near the spawn: id → position (mm) and what one gather yields.</summary>
+    private static readonly Dictionary<ulong, (int X, int Z, ulong Definition, uint Quantity, uint MaxStack, uint WeightGrams)> Nodes = new()
+    {
+        [1] = (5000, 5000, 1001, 3, 50, 100),
+        [2] = (-8000, 3000, 1002, 2, 50, 250),
+    };
+
+    private readonly List<ZonePlayer> _active = new();
+    private ulong _nextEntityId = 1;
+
+    public ulong Tick { get; private set; }
+    public IReadOnlyList<ZonePlayer> Active => _active;
+
+    public static int GroundY(long x, long z) => 0;
+
+    public void Select(ZonePlayer player, DatagramHeader request, ulong characterId)
+    {
+        CharacterRecord character = player.Account.Characters.FirstOrDefault(c => c.Id == characterId);
+        if (character == null) { player.Peer.Reject(request, MessageKind.CharacterRejected, RejectCode.CharacterNotFound); return; }
+        if (character.Active && player.Character != character || player.Character != null && player.Character != character)
+        {
+            player.Peer.Reject(request, MessageKind.CharacterRejected, RejectCode.CharacterAlreadyActive);
+            return;
+        }
+        if (player.Character == null)
+        {
+            character.Active = true;
+            character.LeaseEpoch++;
+            player.Character = character;
+            player.EntityId = _nextEntityId++;
+            player.VelocityX = player.VelocityY = player.VelocityZ = 0;
+            player.Grounded = true;
+            player.JumpLatched = false;
+            player.LastSequence = 0;
+            player.MovementEpoch++;
+            _active.Add(player);
+        }
+        player.Peer.Reply(request, MessageKind.CharacterActivated, PayloadCodec.Encode(new CharacterActivated(
+            character.Id, character.LeaseEpoch, WorldInstanceId, player.EntityId, Tick,
+            character.X, character.Y, character.Z, character.YawMilliradians)));
+        SendBatch(player, _active.Select(p => (ReplicationOpKind.Enter, p.Pose)).ToList());
+        foreach (var other in _active.Where(p => p != player))
+            SendBatch(other, new() { (ReplicationOpKind.Enter, player.Pose) });
+    }
+
+    public void Release(ZonePlayer player, DatagramHeader request, ulong characterId)
+    {
+        if (player.Character == null || player.Character.Id != characterId)
+        {
+            player.Peer.Reject(request, MessageKind.CharacterReleaseRejected, RejectCode.CharacterNotActive);
+            return;
+        }
+        CharacterRecord character = player.Character;
+        Leave(player);
+        player.Peer.Reply(request, MessageKind.CharacterReleased, PayloadCodec.Encode(new CharacterReleased(character.Id, character.LeaseEpoch)));
+    }
+
+    /// <summary>Deactivates the player's character (release, lost client) and tells the others.</summary>
+    public void Leave(ZonePlayer player)
+    {
+        if (player.Character == null) return;
+        _active.Remove(player);
+        foreach (var other in _active)
+            SendBatch(other, new() { (ReplicationOpKind.Leave, player.Pose) });
+        player.Character.Active = false;
+        player.Character = null;
+        player.EntityId = 0;
+    }
+
+    /// <summary>Runs the samples not run yet (the redundant copy first when it was missed) and commits the result.</summary>
+    public void Move(ZonePlayer player, DatagramHeader request, MovementInputRequest input)
+    {
+        if (input.Sequence <= player.LastSequence) return;
+        if (input.RedundantSequence > player.LastSequence && input.RedundantSequence < input.Sequence)
+            Step(player, input.RedundantForward, input.RedundantStrafe, input.RedundantYawMilliradians, input.RedundantRequestedMode, input.RedundantJumpRequested);
+        Step(player, input.Forward, input.Strafe, input.YawMilliradians, input.RequestedMode, input.JumpRequested);
+        player.LastSequence = input.Sequence;
+        Commit(player, request.RequestId, MovementDiscontinuityReason.None);
+    }
+
+    /// <summary>Places the character at x/z on the ground (the request's y is not used), yaw as asked.</summary>
+    public void Teleport(ZonePlayer player, DatagramHeader request, DeveloperTeleportRequest teleport)
+    {
+        CharacterRecord character = player.Character;
+        character.X = teleport.XMillimeters;
+        character.Z = teleport.ZMillimeters;
+        character.Y = GroundY(character.X, character.Z);
+        character.YawMilliradians = teleport.YawMilliradians;
+        player.VelocityX = player.VelocityY = player.VelocityZ = 0;
+        player.Grounded = true;
+        player.JumpLatched = false;
+        player.MovementEpoch++;
+        player.Moved = true;
+        player.Peer.Reply(request, MessageKind.DeveloperTeleportAccepted, PayloadCodec.Encode(new DeveloperTeleportAccepted(
+            character.Id, character.X, character.Y, character.Z, character.YawMilliradians, Tick)));
+        Commit(player, request.RequestId, MovementDiscontinuityReason.Teleport);
+    }
+
+    public void Gather(ZonePlayer player, DatagramHeader request, GatherRequest gather)
+    {
+        CharacterRecord character = player.Character;
+        RejectCode? code = null;
+        ulong newInstanceId = 0;
+        if (!Nodes.TryGetValue(gather.NodeId, out var node)) code = RejectCode.TargetNotFound;
+        else if (Math.Sqrt(Math.Pow(character.X - node.X, 2) + Math.Pow(character.Z - node.Z, 2)) > GatherRangeMillimeters) code = RejectCode.OutOfRange;
+        else code = character.Inventory.Add(node.Definition, node.Quantity, node.MaxStack, node.WeightGrams, InventoryItemKind.Resource, out newInstanceId);
+        if (code is RejectCode rejected) { player.Peer.Reject(request, MessageKind.GatherRejected, rejected); return; }
+        player.Peer.Reply(request, MessageKind.GatherAccepted, PayloadCodec.Encode(new GatherAccepted(character.Id, gather.InteractionRequestId, Tick, ContentRevision)));
+        player.Peer.Reply(request, MessageKind.InventoryChanged, PayloadCodec.Encode(new InventoryChanged(character.Id, character.Inventory.Revision, newInstanceId)));
+    }
+
+    /// <summary>Inventory page, move or split, answered with the page, the new revision, or a rejection.</summary>
+    public void Inventory(ZonePlayer player, DatagramHeader request, InventoryGetRequest get, InventoryMoveRequest move, InventorySplitRequest split)
+    {
+        CharacterRecord character = player.Character;
+        CharacterInventory inventory = character.Inventory;
+        if (get != null)
+        {
+            player.Peer.Reply(request, MessageKind.InventoryPage, PayloadCodec.Encode(inventory.Page(character.Id, ContentRevision, get.Offset)));
+            return;
+        }
+        ulong newInstanceId = 0;
+        RejectCode? code = move != null
+            ? inventory.Move(move.ExpectedRevision, move.FromSlot, move.ToSlot, move.Mode)
+            : inventory.Split(split.ExpectedRevision, split.FromSlot, split.ToSlot, split.Quantity, out newInstanceId);
+        if (code is RejectCode rejected) player.Peer.Reject(request, MessageKind.InventoryRejected, rejected);
+        else player.Peer.Reply(request, MessageKind.InventoryChanged, PayloadCodec.Encode(new InventoryChanged(character.Id, inventory.Revision, newInstanceId)));
+    }
+
+    /// <summary>A fresh full baseline: an Enter for every active entity.</summary>
+    public void Resync(ZonePlayer player) =>
+        SendBatch(player, _active.Select(p => (ReplicationOpKind.Enter, p.Pose)).ToList());
+
+    /// <summary>One zone tick: the moved entities go to every active client as Delta records.</summary>
+    public void Step()
+    {
+        Tick++;
+        var moved = _active.Where(p => p.Moved).Select(p => (ReplicationOpKind.Delta, p.Pose)).ToList();
+        if (moved.Count == 0) return;
+        foreach (var player in _active)
+        {
+            player.Moved = false;
+            SendBatch(player, moved);
+        }
+    }
+
+    private static void Step(ZonePlayer player, sbyte forward, sbyte strafe, short yaw, MovementModeRequest mode, bool jump)
+    {
+        if (!NativeUdpTransport.TryStepMovementKernel(player.VelocityX, player.VelocityY, player.VelocityZ, forward, strafe, yaw,
+                mode, jump, player.Grounded, player.JumpLatched, StepMillis, out var output)) return;
+        CharacterRecord character = player.Character;
+        int x = character.X + (int)Math.Round(output.DisplacementXMillimeters * player.SpeedFactor);
+        int z = character.Z + (int)Math.Round(output.DisplacementZMillimeters * player.SpeedFactor);
+        int ground = GroundY(x, z);
+        int y = Math.Max(character.Y + output.DisplacementYMillimeters, ground);
+        player.Grounded = y == ground;
+        player.VelocityX = output.VelocityXMillimetersPerSecond;
+        player.VelocityY = player.Grounded ? Math.Max(0, output.VelocityYMillimetersPerSecond) : output.VelocityYMillimetersPerSecond;
+        player.VelocityZ = output.VelocityZMillimetersPerSecond;
+        player.JumpLatched = output.JumpLatched != 0;
+        player.Moved |= x != character.X || y != character.Y || z != character.Z || yaw != character.YawMilliradians;
+        (character.X, character.Y, character.Z, character.YawMilliradians) = (x, y, z, yaw);
+    }
+
+    private void Commit(ZonePlayer player, ulong requestId, MovementDiscontinuityReason reason)
+    {
+        CharacterRecord c = player.Character;
+        player.Peer.Send(MessageKind.OwnerMovementCommitted, DeliveryClass.UnreliableSequenced, TransportChannel.RealtimeInput, requestId,
+            PayloadCodec.Encode(new OwnerMovementCommitted(c.Id, 1, player.MovementEpoch, reason, player.LastSequence, Tick,
+                c.X, c.Y, c.Z, player.VelocityX, player.VelocityY, player.VelocityZ, player.Mode, player.Grounded,
+                GroundY(c.X, c.Z), player.JumpLatched, c.YawMilliradians)));
+    }
+
+    private void SendBatch(ZonePlayer player, List<(ReplicationOpKind, EntityPose)> operations)
+    {
+        ulong batchId = player.NextBatchId++;
+        foreach (byte[] payload in ReplicationFrameWriter.EncodeBatch(player.Accepted.ReplicationEpoch, Tick, operations))
+            player.Peer.Send(MessageKind.ReplicationFrame, DeliveryClass.Unreliable, TransportChannel.GameplayOperations, batchId, payload);
+    }
+}
