@@ -86,7 +86,7 @@ public sealed class AlterenServerHost : IDisposable
         _world.Step();
         foreach (var peer in _peers.Values.ToList())
         {
-            if (now - peer.LastHeard < PeerTimeout) { peer.ResendDue(now); continue; }
+            if (now - peer.LastHeard < PeerTimeout) continue;
             if (peer.Player != null) _world.Leave(peer.Player);
             _peers.Remove(peer.EndPoint);
         }
@@ -99,7 +99,7 @@ public sealed class AlterenServerHost : IDisposable
         try { header = DatagramCodec.DecodeHeader(datagram, out var span); payload = span.ToArray(); }
         catch (WireProtocolException) { return; }
         if (!_peers.TryGetValue(from, out var peer)) _peers[from] = peer = new ServerPeer(_socket, from);
-        if (!peer.Receive(header, now)) return;
+        peer.Receive(header, now);
         try { Dispatch(peer, header, payload, now); }
         catch (WireProtocolException) when (RejectionKind(header.Kind) is MessageKind rejection) { peer.Reject(header, rejection, RejectCode.InvalidRequest); }
     }

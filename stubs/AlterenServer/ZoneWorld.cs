@@ -25,6 +25,7 @@ public sealed class ZonePlayer
     public bool Grounded { get; set; } = true;
     public bool JumpLatched { get; set; }
     public ulong LastSequence { get; set; }
+    public ulong LastClientTick { get; set; }
     public uint MovementEpoch { get; set; }
     public double SpeedFactor { get; set; } = 1.0;
     /// <summary>The pose changed since the last replication tick.</summary>
@@ -36,11 +37,10 @@ public sealed class ZonePlayer
 }
 
 /// <summary>
-/// The zone ticks at <see cref="TickHz"/>. Each movement input sample is one kernel step of
-/// <see cref="StepMillis"/> ms (the client sends 20 samples a second), run through the client's own
-/// movement kernel (NativeUdpTransport.TryStepMovementKernel); after each step the height is
-/// clamped to the ground (flat, <see cref="GroundY"/>), which also grounds the entity and stops its
-/// fall. Each tick sends the moved entities as Delta records to every active client.
+/// The zone ticks at <see cref="TickHz"/> and sends the entities moved since the last tick as Delta
+/// records to every active client. Movement runs each input sample through the client's own
+/// movement kernel (NativeUdpTransport.TryStepMovementKernel) for the sample's duration, on flat
+/// ground (<see cref="GroundY"/>) — the same steps the client replays over a commit.
 /// </summary>
 public sealed class ZoneWorld
 {
@@ -84,7 +84,7 @@ public sealed class ZoneWorld
             player.VelocityX = player.VelocityY = player.VelocityZ = 0;
             player.Grounded = true;
             player.JumpLatched = false;
-            player.LastSequence = 0;
+            player.LastSequence = player.LastClientTick = 0;
             player.MovementEpoch++;
             _active.Add(player);
         }
@@ -120,14 +120,23 @@ public sealed class ZoneWorld
         player.EntityId = 0;
     }
 
-    /// <summary>Runs the samples not run yet (the redundant copy first when it was missed) and commits the result.</summary>
+    /// <summary>
+    /// Runs the samples not run yet (the redundant copy first when it was missed; not on the first
+    /// input after activation, whose previous sample belongs to before it) and commits the result.
+    /// </summary>
     public void Move(ZonePlayer player, DatagramHeader request, MovementInputRequest input)
     {
         if (input.Sequence <= player.LastSequence) return;
-        if (input.RedundantSequence > player.LastSequence && input.RedundantSequence < input.Sequence)
-            Step(player, input.RedundantForward, input.RedundantStrafe, input.RedundantYawMilliradians, input.RedundantRequestedMode, input.RedundantJumpRequested);
-        Step(player, input.Forward, input.Strafe, input.YawMilliradians, input.RequestedMode, input.JumpRequested);
+        if (player.LastSequence != 0 && input.RedundantSequence > player.LastSequence && input.RedundantSequence < input.Sequence)
+        {
+            ulong previousTick = input.RedundantSequence == player.LastSequence + 1 ? player.LastClientTick : 0;
+            Step(player, input.RedundantForward, input.RedundantStrafe, input.RedundantYawMilliradians, input.RedundantRequestedMode,
+                input.RedundantJumpRequested, StepDuration(input.RedundantClientTick, previousTick));
+        }
+        Step(player, input.Forward, input.Strafe, input.YawMilliradians, input.RequestedMode, input.JumpRequested,
+            StepDuration(input.ClientTick, input.RedundantClientTick));
         player.LastSequence = input.Sequence;
+        player.LastClientTick = input.ClientTick;
         Commit(player, request.RequestId, MovementDiscontinuityReason.None);
     }
 
@@ -197,20 +206,31 @@ public sealed class ZoneWorld
         }
     }
 
-    private static void Step(ZonePlayer player, sbyte forward, sbyte strafe, short yaw, MovementModeRequest mode, bool jump)
+    /// <summary>A sample covers the client ticks (ms) since the one before it, 1..250 ms; 50 ms when that one is unknown.</summary>
+    private static ushort StepDuration(ulong clientTick, ulong previousClientTick) =>
+        previousClientTick == 0 || clientTick <= previousClientTick ? StepMillis : (ushort)Math.Min(clientTick - previousClientTick, 250);
+
+    /// <summary>One kernel step, then the landing: a falling body at or below the ground stands on it.</summary>
+    private static void Step(ZonePlayer player, sbyte forward, sbyte strafe, short yaw, MovementModeRequest mode, bool jump, ushort millis)
     {
         if (!NativeUdpTransport.TryStepMovementKernel(player.VelocityX, player.VelocityY, player.VelocityZ, forward, strafe, yaw,
-                mode, jump, player.Grounded, player.JumpLatched, StepMillis, out var output)) return;
+                mode, jump, player.Grounded, player.JumpLatched, millis, out var output)) return;
         CharacterRecord character = player.Character;
         int x = character.X + (int)Math.Round(output.DisplacementXMillimeters * player.SpeedFactor);
+        int y = character.Y + output.DisplacementYMillimeters;
         int z = character.Z + (int)Math.Round(output.DisplacementZMillimeters * player.SpeedFactor);
-        int ground = GroundY(x, z);
-        int y = Math.Max(character.Y + output.DisplacementYMillimeters, ground);
-        player.Grounded = y == ground;
         player.VelocityX = output.VelocityXMillimetersPerSecond;
-        player.VelocityY = player.Grounded ? Math.Max(0, output.VelocityYMillimetersPerSecond) : output.VelocityYMillimetersPerSecond;
+        player.VelocityY = output.VelocityYMillimetersPerSecond;
         player.VelocityZ = output.VelocityZMillimetersPerSecond;
+        player.Grounded = output.Grounded != 0;
         player.JumpLatched = output.JumpLatched != 0;
+        int ground = GroundY(x, z);
+        if (!player.Grounded && player.VelocityY <= 0 && y <= ground)
+        {
+            y = ground;
+            player.VelocityY = 0;
+            player.Grounded = true;
+        }
         player.Moved |= x != character.X || y != character.Y || z != character.Z || yaw != character.YawMilliradians;
         (character.X, character.Y, character.Z, character.YawMilliradians) = (x, y, z, yaw);
     }
