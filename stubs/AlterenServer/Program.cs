@@ -1,6 +1,7 @@
 // Stands in for the game's server: the command line that runs it.
 //   AlterenServer [--port 47000] [--http-port 47080] [--content DIR]
 // UDP auth + zone endpoint and HTTP content files, both on 127.0.0.1; runs until Ctrl+C or SIGTERM.
+using System.Runtime.InteropServices;
 using AlterenServer;
 
 int port = 47000, httpPort = 47080;
@@ -22,8 +23,7 @@ Console.WriteLine($"listening on 127.0.0.1:{host.Port}");
 Console.WriteLine($"http on http://127.0.0.1:{host.HttpPort}/ serving {Path.GetFullPath(content)}");
 
 var stop = new ManualResetEventSlim();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Set(); };
-AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.Set();
+using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, signal => { signal.Cancel = true; stop.Set(); });
+using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, signal => { signal.Cancel = true; stop.Set(); });
 stop.Wait();
-host.Stop();
 return 0;
