@@ -570,7 +570,7 @@ namespace Garrovan.Game.UI
                         {
                             WriteConsole(
                                 TerrainRuntimeDiagnostics.BuildSummary(
-                                    includeLogs: false));
+                                    verbose: false));
                             break;
                         }
 
@@ -579,7 +579,7 @@ namespace Garrovan.Game.UI
                         {
                             WriteConsole(
                                 TerrainRuntimeDiagnostics.BuildSummary(
-                                    includeLogs: true));
+                                    verbose: true));
                         }
                         else if (action == "logs")
                         {

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Threading.Tasks;
+using Alteren.Protocol;
 using Garrovan.Game.Content;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -47,7 +48,7 @@ namespace Garrovan.Game.Geo
         /// The task returned by ClearAsync is discarded, so its completion and any error are not
         /// observed here.
         /// </summary>
-        public void ClearCache() => cache.ClearAsync();
+        public void ClearCache() => cache.ClearAsync(default);
 
         IEnumerator Load()
         {
@@ -258,7 +259,7 @@ namespace Garrovan.Game.Geo
                 // The cache is keyed by location, manifest version and descriptor. A read that
                 // faults is treated the same as a cache miss, and the file is downloaded again
                 // instead of failing the whole load.
-                Task<byte[]> read = cache.TryReadVerifiedAsync(id, manifest.version, file);
+                Task<byte[]> read = cache.TryReadVerifiedAsync(id, manifest.version, file, default);
                 while (!read.IsCompleted) yield return null;
                 if (!read.IsFaulted) data = read.Result;
 
@@ -275,7 +276,7 @@ namespace Garrovan.Game.Geo
                     // A file is written to the cache only after Download has verified its length
                     // and SHA-256. A failed write aborts the load, even though the data in memory
                     // is still usable.
-                    Task write = cache.WriteVerifiedAsync(id, manifest.version, file, data);
+                    Task write = cache.WriteVerifiedAsync(id, manifest.version, file, data, default);
                     while (!write.IsCompleted) yield return null;
                     if (write.IsFaulted) { Fail(write.Exception?.GetBaseException().Message ?? "Cache write failed."); yield break; }
                 }

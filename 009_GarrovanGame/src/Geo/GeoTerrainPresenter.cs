@@ -476,7 +476,15 @@ namespace Garrovan.Game.Geo
 
             CurrentPackage = package;
             Debug.Log($"Terrain streaming ready: seed={seed}, activeChunks={terrainStreamer.ActiveChunkCount}.", this);
-            SetupWater();
+            try
+            {
+                SetupWater();
+            }
+            catch (Exception exception)
+            {
+                Fail(exception);
+                yield break;
+            }
             Built?.Invoke(generatedTerrain, package);
         }
 

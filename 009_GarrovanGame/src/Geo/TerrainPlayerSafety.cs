@@ -25,7 +25,7 @@ namespace Garrovan.Game.Geo
             player = targetPlayer;
             terrain = targetTerrain;
             streamer = terrainStreamer;
-            standingOffset = 0.07f;
+            standingOffset = Mathf.Max(0.05f, offset);
             nextCheck = 0f;
             hasSafePosition = false;
         }

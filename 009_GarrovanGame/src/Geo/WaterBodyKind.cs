@@ -9,6 +9,7 @@ namespace Garrovan.Game.Geo
         Ocean = 0,
         Lake = 1,
         River = 2,
-        Pool = 3
+        Pool = 3,
+        Fresh = 4
     }
 }
