@@ -13,7 +13,7 @@ namespace Garrovan.Game.Client.Input
 
     public enum DesktopContextAction
     {
-        Back, NextControl, PreviousControl, Submit, ToggleConsole, ToggleDiagnostics
+        Cancel, NextControl, PreviousControl, Submit, ToggleConsole, HoldDiagnostics
     }
 
     /// <summary>

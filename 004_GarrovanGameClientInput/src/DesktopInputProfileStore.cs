@@ -52,7 +52,7 @@ namespace Garrovan.Game.Client.Input
         }
 
         public static string GetFilePath(DesktopInputContext context)
-            => Path.Combine(Application.persistentDataPath, "input", GetFileName(context));
+            => Path.Combine(UnityEngine.Application.persistentDataPath, "input", GetFileName(context));
 
         private static Dictionary<DesktopContextAction, Key> GetProfile(DesktopInputContext context)
         {
@@ -147,9 +147,9 @@ namespace Garrovan.Game.Client.Input
             if (context == DesktopInputContext.Gameplay)
             {
                 if (action == DesktopContextAction.ToggleConsole) return Key.Backquote;
-                // In Gameplay both NextControl and ToggleDiagnostics default to Tab; this store
+                // In Gameplay both NextControl and HoldDiagnostics default to Tab; this store
                 // does not check for duplicates.
-                if (action == DesktopContextAction.ToggleDiagnostics) return Key.Tab;
+                if (action == DesktopContextAction.HoldDiagnostics) return Key.Tab;
             }
             return Key.None;
         }

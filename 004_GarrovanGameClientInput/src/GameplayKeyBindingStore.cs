@@ -22,7 +22,7 @@ namespace Garrovan.Game.Client.Input
         /// </summary>
         private static Dictionary<GameBindingAction, Key> bindings;
 
-        public static string FilePath => Path.Combine(Application.persistentDataPath, "input", "gameplay.keys.json");
+        public static string FilePath => Path.Combine(UnityEngine.Application.persistentDataPath, "input", "gameplay.keys.json");
 
         public static bool TryGet(GameBindingAction action, out Key key)
         {

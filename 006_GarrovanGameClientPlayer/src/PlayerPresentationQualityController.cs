@@ -89,7 +89,7 @@ namespace Garrovan.Game.Client.Player
             ResolveDependencies();
             if (modelBinding == null) return;
 
-            var profile = Application.isMobilePlatform ? mobile : desktop;
+            var profile = UnityEngine.Application.isMobilePlatform ? mobile : desktop;
             modelBinding.ApplyRendererPolicy(
                 profile.ShadowCastingMode,
                 profile.ReceiveShadows,

@@ -128,6 +128,7 @@ namespace Garrovan.Game.Client.Player.Camera
                 return;
             }
 
+            // Third person writes the shoulder height again, because first person set it to 0.
             if (UnityEngine.Application.isMobilePlatform)
             {
                 MobileCameraSettings mobile = settings.Controls.Mobile.Camera ?? MobileCameraSettings.CreateDefaults();
@@ -143,7 +144,7 @@ namespace Garrovan.Game.Client.Player.Camera
                         mobile.PositionDampingX,
                         mobile.PositionDampingY,
                         mobile.PositionDampingZ),
-                    preserveShoulderY: true);
+                    preserveShoulderY: false);
             }
             else
             {
@@ -160,7 +161,7 @@ namespace Garrovan.Game.Client.Player.Camera
                         desktop.PositionDampingX,
                         desktop.PositionDampingY,
                         desktop.PositionDampingZ),
-                    preserveShoulderY: true);
+                    preserveShoulderY: false);
             }
         }
 

@@ -136,17 +136,17 @@ namespace Garrovan.Game.UI.Navigation
         private void Update()
         {
             var context = DesktopInputContextState.Current;
-            if (context == DesktopInputContext.DesktopGameplay)
+            if (context == DesktopInputContext.Gameplay)
             {
                 // In gameplay the console key wins over the pause key in the same frame.
-                if (GameKeyBindings.WasPressedThisFrame(GameBindingAction.OpenConsole))
+                if (GameKeyBindings.WasPressedThisFrame(GameBindingAction.Console))
                 {
                     if (layers.ContainsKey("game.console"))
                         Toggle("game.console");
                     return;
                 }
 
-                if (!GameKeyBindings.WasPressedThisFrame(GameBindingAction.OpenPause))
+                if (!GameKeyBindings.WasPressedThisFrame(GameBindingAction.Pause))
                     return;
 
                 // Pause first acts as back on the top layer; the pause menu opens only when
@@ -159,9 +159,8 @@ namespace Garrovan.Game.UI.Navigation
                 return;
             }
 
-            // Submit moves focus like Tab, with Shift reversing; gamepad gameplay is excluded.
-            if (context != DesktopInputContext.GamepadGameplay &&
-                DesktopInputProfileStore.WasPressedThisFrame(context, DesktopContextAction.Submit))
+            // Submit moves focus like Tab, with Shift reversing.
+            if (DesktopInputProfileStore.WasPressedThisFrame(context, DesktopContextAction.Submit))
             {
                 var forward = !(Keyboard.current != null &&
                     (Keyboard.current.leftShiftKey.isPressed || Keyboard.current.rightShiftKey.isPressed));
