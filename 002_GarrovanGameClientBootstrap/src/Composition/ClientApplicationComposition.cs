@@ -110,7 +110,7 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
             if (hasComposedScene && composedSceneHandle == handle) return;
             if (hasComposedScene) {
                 // Cleanup is requested only on a real change of scene, never for the first one.
-                memory?.Request(ClientMemoryCleanupReason.SceneChanged);
+                memory?.Request(ClientMemoryCleanupReason.SceneTransition);
             }
             composedSceneHandle = handle;
             hasComposedScene = true;
@@ -130,7 +130,7 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
             // Registered callbacks run when the world session ends: player control is turned off
             // and memory cleanup is requested.
             scope.Register(() => RuntimeWorldComposition.SetPlayerControlEnabled(false));
-            scope.Register(() => memory?.Request(ClientMemoryCleanupReason.WorldSessionEnded));
+            scope.Register(() => memory?.Request(ClientMemoryCleanupReason.WorldEnded));
         }
 
         /// <summary>
@@ -140,14 +140,14 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
         public static void ResetForTests()
         {
             SceneManager.sceneLoaded -= OnSceneLoaded;
+            if (lifetimes != null) { lifetimes.WorldSessionStarted -= OnWorldSessionStarted; lifetimes.Dispose(); }
+            lifetimes = null;
             startup?.Dispose();
             startup = null;
             screenFlow?.Dispose();
             screenFlow = null;
             screens?.Dispose();
             screens = null;
-            if (lifetimes != null) { lifetimes.WorldSessionStarted -= OnWorldSessionStarted; lifetimes.Dispose(); }
-            lifetimes = null;
             runtimeFeaturesInstalled = false;
             composedSceneHandle = 0; hasComposedScene = false;
             graphConfigured = false; configuration = null; runtimeWorld?.Dispose(); runtimeWorld = null; contentUpdates = null; memory?.Dispose(); memory = null;

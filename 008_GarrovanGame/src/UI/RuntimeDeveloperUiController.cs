@@ -97,11 +97,11 @@ namespace Garrovan.Game.UI
             consoleLayer = UiScreenRouter.Register(
                 "game.console",
                 new UiLayerOptions(
-                    blocksGameplayInput: true,
-                    modal: true,
-                    localizationInvalidation: false,
-                    hasCloseAction: true,
-                    closeChildrenFirst: false),
+                    blockGameplayInput: true,
+                    showCursor: true,
+                    exclusive: false,
+                    closeOnBack: true,
+                    pauseGame: false),
                 SetConsoleVisible);
             SceneManager.sceneLoaded += OnSceneLoaded;
             SubscribeRuntime();

@@ -1,11 +1,9 @@
 using System;
 using Garrovan.Game.Client.Session.Ports;
-using Garrovan.Game.Runtime.Services.UI;
 using Garrovan.Game.Client.Loading;
 using Garrovan.Game.Client.Application.UI.Flow;
 using Garrovan.Game.Client.Application.Composition;
 using Garrovan.Game.Client.UI;
-using Garrovan.Game.Client.UI.Resources;
 using Garrovan.Game.Localization;
 using Garrovan.Game.UI.Navigation;
 using Garrovan.Game.UI.Settings;
