@@ -44,8 +44,6 @@ public sealed class AccountStore
     private readonly Dictionary<string, (Account Account, VerifiedAuthPrincipal Principal)> _tickets = new(StringComparer.Ordinal);
     private ulong _nextCharacterId = 1;
 
-    public IEnumerable<Account> Accounts => _accounts.Values;
-
     /// <summary>A resent registration (same name and password) gives back the same account.</summary>
     public RejectCode? Register(string name, string password, out Account account)
     {

@@ -53,6 +53,7 @@ public sealed class AlterenServerHost : IDisposable
 
     public void Dispose() => Stop();
 
+    /// <summary>Datagrams and zone ticks on one thread; a fault in one request is reported and the endpoint keeps serving.</summary>
     private void Run()
     {
         var buffer = new byte[2048];
@@ -60,25 +61,21 @@ public sealed class AlterenServerHost : IDisposable
         DateTime nextTick = DateTime.UtcNow + TickInterval;
         while (_running)
         {
-            double wait = Math.Clamp((nextTick - DateTime.UtcNow).TotalMicroseconds, 0, TickInterval.TotalMicroseconds);
-            if (_socket.Poll((int)wait, SelectMode.SelectRead))
+            try
             {
-                int length;
-                try { length = _socket.ReceiveFrom(buffer, ref from); }
-                catch (SocketException) { continue; }
-                Guard(() => Handle(buffer.AsSpan(0, length).ToArray(), (IPEndPoint)from, DateTime.UtcNow));
+                double wait = Math.Clamp((nextTick - DateTime.UtcNow).TotalMicroseconds, 0, TickInterval.TotalMicroseconds);
+                if (_socket.Poll((int)wait, SelectMode.SelectRead))
+                {
+                    int length = _socket.ReceiveFrom(buffer, ref from);
+                    Handle(buffer.AsSpan(0, length), (IPEndPoint)from, DateTime.UtcNow);
+                }
+                if (DateTime.UtcNow < nextTick) continue;
+                nextTick += TickInterval;
+                Tick(DateTime.UtcNow);
             }
-            if (DateTime.UtcNow < nextTick) continue;
-            nextTick += TickInterval;
-            Guard(() => Tick(DateTime.UtcNow));
+            catch (SocketException) { }
+            catch (Exception error) when (error is not OutOfMemoryException) { Console.Error.WriteLine($"[server] {error}"); }
         }
-    }
-
-    /// <summary>A fault in one request is reported and the endpoint keeps serving.</summary>
-    private static void Guard(Action action)
-    {
-        try { action(); }
-        catch (Exception error) when (error is not OutOfMemoryException) { Console.Error.WriteLine($"[server] {error}"); }
     }
 
     private void Tick(DateTime now)
@@ -92,11 +89,11 @@ public sealed class AlterenServerHost : IDisposable
         }
     }
 
-    private void Handle(byte[] datagram, IPEndPoint from, DateTime now)
+    private void Handle(ReadOnlySpan<byte> datagram, IPEndPoint from, DateTime now)
     {
         DatagramHeader header;
-        byte[] payload;
-        try { header = DatagramCodec.DecodeHeader(datagram, out var span); payload = span.ToArray(); }
+        ReadOnlySpan<byte> payload;
+        try { header = DatagramCodec.DecodeHeader(datagram, out payload); }
         catch (WireProtocolException) { return; }
         if (!_peers.TryGetValue(from, out var peer)) _peers[from] = peer = new ServerPeer(_socket, from);
         peer.Receive(header, now);
@@ -104,15 +101,14 @@ public sealed class AlterenServerHost : IDisposable
         catch (WireProtocolException) when (RejectionKind(header.Kind) is MessageKind rejection) { peer.Reject(header, rejection, RejectCode.InvalidRequest); }
     }
 
-    private void Dispatch(ServerPeer peer, DatagramHeader header, byte[] payload, DateTime now)
+    private void Dispatch(ServerPeer peer, DatagramHeader header, ReadOnlySpan<byte> payload, DateTime now)
     {
-        MessageKind rejection = RejectionKind(header.Kind) ?? default;
         switch (header.Kind)
         {
             case MessageKind.AuthRegister:
             {
                 var request = PayloadCodec.DecodeAuthRegisterRequest(payload);
-                if (_accounts.Register(request.AccountName, request.Password, out var account) is RejectCode code) peer.Reject(header, rejection, code);
+                if (_accounts.Register(request.AccountName, request.Password, out var account) is RejectCode code) peer.Reject(header, MessageKind.AuthRejected, code);
                 else peer.Reply(header, MessageKind.AuthRegistered, PayloadCodec.Encode(new AuthRegistered(account.Id)));
                 break;
             }
@@ -120,7 +116,7 @@ public sealed class AlterenServerHost : IDisposable
             {
                 var request = PayloadCodec.DecodeAuthLoginRequest(payload);
                 var account = _accounts.Login(request.AccountName, request.Password);
-                if (account == null) { peer.Reject(header, rejection, RejectCode.InvalidCredentials); break; }
+                if (account == null) { peer.Reject(header, MessageKind.AuthRejected, RejectCode.InvalidCredentials); break; }
                 string ticket = _accounts.IssueTicket(account, now, out var principal);
                 ulong refreshExpires = (ulong)new DateTimeOffset(now.AddDays(30)).ToUnixTimeSeconds();
                 peer.Reply(header, MessageKind.AuthGranted, PayloadCodec.Encode(new AuthGranted(
@@ -131,7 +127,7 @@ public sealed class AlterenServerHost : IDisposable
             {
                 // A resent ZoneConnect (same account and nonce) is answered with the same admission.
                 var request = PayloadCodec.DecodeZoneConnectRequest(payload);
-                if (_accounts.Redeem(request.AdmissionTicket, now, out var account, out var principal) is RejectCode code) { peer.Reject(header, rejection, code); break; }
+                if (_accounts.Redeem(request.AdmissionTicket, now, out var account, out var principal) is RejectCode code) { peer.Reject(header, MessageKind.ZoneRejected, code); break; }
                 if (peer.Player is not { } player || player.Account != account || player.Accepted.ClientNonce != request.ClientNonce)
                 {
                     if (peer.Player != null) _world.Leave(peer.Player);
@@ -162,7 +158,7 @@ public sealed class AlterenServerHost : IDisposable
             {
                 var request = PayloadCodec.DecodeCharacterCreateRequest(payload);
                 if (Player(peer, header, request.ZoneSessionId, null) is not { } player) break;
-                if (_accounts.CreateCharacter(player.Account, request, out var character) is RejectCode code) { peer.Reject(header, rejection, code); break; }
+                if (_accounts.CreateCharacter(player.Account, request, out var character) is RejectCode code) { peer.Reject(header, MessageKind.CharacterCreateRejected, code); break; }
                 peer.Reply(header, MessageKind.CharacterCreated, PayloadCodec.Encode(new CharacterCreated(
                     character.ToSummary(), AccountStore.CharacterSlots, (ushort)player.Account.Characters.Count)));
                 break;
@@ -197,7 +193,7 @@ public sealed class AlterenServerHost : IDisposable
                 if (Player(peer, header, request.ZoneSessionId, request.CharacterId) is not { } player) break;
                 if (DeveloperConsole.Execute(_world, player, request.Command) is { } output)
                     peer.Reply(header, MessageKind.DeveloperConsoleCommandAccepted, PayloadCodec.Encode(new DeveloperConsoleCommandAccepted(output)));
-                else peer.Reject(header, rejection, RejectCode.InvalidRequest);
+                else peer.Reject(header, MessageKind.DeveloperConsoleCommandRejected, RejectCode.InvalidRequest);
                 break;
             }
             case MessageKind.GatherRequest:
@@ -209,19 +205,23 @@ public sealed class AlterenServerHost : IDisposable
             case MessageKind.InventoryGet:
             {
                 var request = PayloadCodec.DecodeInventoryGetRequest(payload);
-                if (Player(peer, header, request.ZoneSessionId, request.CharacterId) is { } player) _world.Inventory(player, header, request, null, null);
+                if (Player(peer, header, request.ZoneSessionId, request.CharacterId) is { } player)
+                    peer.Reply(header, MessageKind.InventoryPage, PayloadCodec.Encode(player.Character.Inventory.Page(player.Character.Id, ZoneWorld.ContentRevision, request.Offset)));
                 break;
             }
             case MessageKind.InventoryMove:
             {
                 var request = PayloadCodec.DecodeInventoryMoveRequest(payload);
-                if (Player(peer, header, request.ZoneSessionId, request.CharacterId) is { } player) _world.Inventory(player, header, null, request, null);
+                if (Player(peer, header, request.ZoneSessionId, request.CharacterId) is { } player)
+                    InventoryChanged(peer, header, player, player.Character.Inventory.Move(request.ExpectedRevision, request.FromSlot, request.ToSlot, request.Mode), 0);
                 break;
             }
             case MessageKind.InventorySplit:
             {
                 var request = PayloadCodec.DecodeInventorySplitRequest(payload);
-                if (Player(peer, header, request.ZoneSessionId, request.CharacterId) is { } player) _world.Inventory(player, header, null, null, request);
+                if (Player(peer, header, request.ZoneSessionId, request.CharacterId) is not { } player) break;
+                RejectCode? code = player.Character.Inventory.Split(request.ExpectedRevision, request.FromSlot, request.ToSlot, request.Quantity, out ulong newInstanceId);
+                InventoryChanged(peer, header, player, code, newInstanceId);
                 break;
             }
             case MessageKind.ReplicationResyncRequest:
@@ -231,6 +231,13 @@ public sealed class AlterenServerHost : IDisposable
                 break;
             }
         }
+    }
+
+    /// <summary>The new inventory revision after a move or split, or its rejection.</summary>
+    private static void InventoryChanged(ServerPeer peer, DatagramHeader header, ZonePlayer player, RejectCode? code, ulong newInstanceId)
+    {
+        if (code is RejectCode rejected) peer.Reject(header, MessageKind.InventoryRejected, rejected);
+        else peer.Reply(header, MessageKind.InventoryChanged, PayloadCodec.Encode(new InventoryChanged(player.Character.Id, player.Character.Inventory.Revision, newInstanceId)));
     }
 
     /// <summary>

@@ -1,5 +1,5 @@
 // Stands in for the game's server: the zone's world — active characters, their movement, teleport,
-// gathering, inventory commands and the replication sent to every active client.
+// gathering and the replication sent to every active client.
 using Alteren.Protocol;
 
 namespace AlterenServer;
@@ -70,7 +70,7 @@ public sealed class ZoneWorld
     {
         CharacterRecord character = player.Account.Characters.FirstOrDefault(c => c.Id == characterId);
         if (character == null) { player.Peer.Reject(request, MessageKind.CharacterRejected, RejectCode.CharacterNotFound); return; }
-        if (character.Active && player.Character != character || player.Character != null && player.Character != character)
+        if (player.Character != character && (character.Active || player.Character != null))
         {
             player.Peer.Reject(request, MessageKind.CharacterRejected, RejectCode.CharacterAlreadyActive);
             return;
@@ -169,24 +169,6 @@ public sealed class ZoneWorld
         if (code is RejectCode rejected) { player.Peer.Reject(request, MessageKind.GatherRejected, rejected); return; }
         player.Peer.Reply(request, MessageKind.GatherAccepted, PayloadCodec.Encode(new GatherAccepted(character.Id, gather.InteractionRequestId, Tick, ContentRevision)));
         player.Peer.Reply(request, MessageKind.InventoryChanged, PayloadCodec.Encode(new InventoryChanged(character.Id, character.Inventory.Revision, newInstanceId)));
-    }
-
-    /// <summary>Inventory page, move or split, answered with the page, the new revision, or a rejection.</summary>
-    public void Inventory(ZonePlayer player, DatagramHeader request, InventoryGetRequest get, InventoryMoveRequest move, InventorySplitRequest split)
-    {
-        CharacterRecord character = player.Character;
-        CharacterInventory inventory = character.Inventory;
-        if (get != null)
-        {
-            player.Peer.Reply(request, MessageKind.InventoryPage, PayloadCodec.Encode(inventory.Page(character.Id, ContentRevision, get.Offset)));
-            return;
-        }
-        ulong newInstanceId = 0;
-        RejectCode? code = move != null
-            ? inventory.Move(move.ExpectedRevision, move.FromSlot, move.ToSlot, move.Mode)
-            : inventory.Split(split.ExpectedRevision, split.FromSlot, split.ToSlot, split.Quantity, out newInstanceId);
-        if (code is RejectCode rejected) player.Peer.Reject(request, MessageKind.InventoryRejected, rejected);
-        else player.Peer.Reply(request, MessageKind.InventoryChanged, PayloadCodec.Encode(new InventoryChanged(character.Id, inventory.Revision, newInstanceId)));
     }
 
     /// <summary>A fresh full baseline: an Enter for every active entity.</summary>
