@@ -141,7 +141,7 @@ public class GarrovanButton : MonoBehaviour, IPointerEnterHandler
         // The tint multiplies the background Image. A white normal colour keeps the theme colour
         // set by RefreshVisual unchanged.
         button!.targetGraphic = background;
-        button.navigation = new Navigation { mode = Navigation.Mode.Automatic };
+        button.navigation = new UnityEngine.UI.Navigation { mode = UnityEngine.UI.Navigation.Mode.Automatic };
         var colors = button.colors;
         colors.normalColor = Color.white;
         colors.highlightedColor = new Color(0.96f, 0.98f, 1f, 1f);

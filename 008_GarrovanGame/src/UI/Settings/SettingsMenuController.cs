@@ -284,7 +284,7 @@ namespace Garrovan.Game.UI.Settings
             ISettingsPage capturedPage = page;
             Button button = SettingsUiFactory.AddButton(navRoot.transform, page.Title, delegate { ShowPage(capturedPage.Id); }, 56f);
             SettingsUiFactory.SetFlexible(button.gameObject, 1f);
-            button.navigation = new Navigation { mode = Navigation.Mode.None };
+            button.navigation = new UnityEngine.UI.Navigation { mode = UnityEngine.UI.Navigation.Mode.None };
             Text label = button.GetComponentInChildren<Text>();
             if (label != null)
             {
@@ -488,7 +488,7 @@ namespace Garrovan.Game.UI.Settings
             {
                 handle.color = SettingsUiFactory.AccentSoftColor;
             }
-            scrollbar.navigation = new Navigation { mode = Navigation.Mode.None };
+            scrollbar.navigation = new UnityEngine.UI.Navigation { mode = UnityEngine.UI.Navigation.Mode.None };
             return scrollbar;
         }
 
@@ -502,7 +502,7 @@ namespace Garrovan.Game.UI.Settings
             Selectable[] selectables = scope.GetComponentsInChildren<Selectable>(true);
             for (int i = 0; i < selectables.Length; i++)
             {
-                selectables[i].navigation = new Navigation { mode = Navigation.Mode.None };
+                selectables[i].navigation = new UnityEngine.UI.Navigation { mode = UnityEngine.UI.Navigation.Mode.None };
             }
         }
 
