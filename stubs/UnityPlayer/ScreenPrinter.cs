@@ -123,6 +123,6 @@ public static class ScreenPrinter
 
     private static string Quote(string value) => "\"" + (value ?? string.Empty).Replace("\n", "\\n") + "\"";
     private static string Bool(bool value) => value ? "true" : "false";
-    private static string Number(float value) => value.ToString("0.###", CultureInfo.InvariantCulture);
+    private static string Number(float value) => (value == 0f ? 0f : value).ToString("0.###", CultureInfo.InvariantCulture);
     private static string Vector(Vector3 v) => "(" + Number(v.x) + ", " + Number(v.y) + ", " + Number(v.z) + ")";
 }

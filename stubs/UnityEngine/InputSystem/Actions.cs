@@ -1,5 +1,6 @@
 // Part of the engine stand-in: Input System actions, maps and assets read from the engine's
-// .inputactions JSON, bindings with overrides, interactive rebinding and PlayerInput.
+// .inputactions JSON, actions that follow their bound controls, binding overrides, interactive
+// rebinding and PlayerInput.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -46,6 +47,20 @@ namespace UnityEngine.InputSystem
             foreach (var device in devices) device.Advance();
             Input.mousePosition = Mouse.current.position.ReadValue();
             InputActionRebindingExtensions.RebindingOperation.UpdateAll();
+            foreach (var action in InputAction.enabledActions.ToArray()) action.Evaluate();
+        }
+
+        // A control by its path, e.g. "<Keyboard>/leftShift" or "<Mouse>/delta"; null for a device
+        // that is not there (a gamepad).
+        internal static InputControl FindControl(string path)
+        {
+            if (string.IsNullOrEmpty(path) || path[0] != '<') return null;
+            var close = path.IndexOf(">/", StringComparison.Ordinal);
+            if (close < 0) return null;
+            var deviceName = path.Substring(1, close - 1);
+            var controlName = path.Substring(close + 2);
+            var device = devices.FirstOrDefault(d => string.Equals(d.name, deviceName, StringComparison.OrdinalIgnoreCase));
+            return device?.controls.FirstOrDefault(c => string.Equals(c.name, controlName, StringComparison.OrdinalIgnoreCase));
         }
 
         // An engine reset releases every control and drops a running rebind.
@@ -54,6 +69,7 @@ namespace UnityEngine.InputSystem
             foreach (var device in devices) device.Reset();
             Input.mousePosition = Vector3.zero;
             InputActionRebindingExtensions.RebindingOperation.ResetAll();
+            InputAction.enabledActions.Clear();
         }
 
         [System.Runtime.CompilerServices.ModuleInitializer]
@@ -88,9 +104,16 @@ namespace UnityEngine.InputSystem
 
     public enum InputActionType { Value, Button, PassThrough }
 
+    // Enabled actions follow their bound controls each frame: a button action starts and performs
+    // when pressed and is canceled on release; a value action starts and performs when it leaves
+    // zero, performs on each change and is canceled back at zero.
     public sealed class InputAction
     {
+        internal static readonly List<InputAction> enabledActions = new List<InputAction>();
         internal InputBinding[] bindingArray = Array.Empty<InputBinding>();
+        internal event Action<CallbackContext> triggered;
+        private Vector2 current;
+        private bool inProgress;
 
         public InputAction(string name = null, InputActionType type = default)
         {
@@ -104,8 +127,110 @@ namespace UnityEngine.InputSystem
         public ReadOnlyArray<InputBinding> bindings => new ReadOnlyArray<InputBinding>(bindingArray);
         public bool enabled { get; private set; }
 
-        public void Enable() => enabled = true;
-        public void Disable() => enabled = false;
+        public void Enable()
+        {
+            if (enabled) return;
+            enabled = true;
+            enabledActions.Add(this);
+        }
+
+        public void Disable()
+        {
+            if (!enabled) return;
+            enabled = false;
+            enabledActions.Remove(this);
+            if (inProgress) Change(false, Vector2.zero);
+        }
+
+        internal void Evaluate()
+        {
+            var value = ReadBindings();
+            var actuated = type == InputActionType.Button ? value.x >= 0.5f : value != Vector2.zero;
+            if (actuated && (!inProgress || value != current)) Change(true, value);
+            else if (!actuated && inProgress) Change(false, Vector2.zero);
+        }
+
+        private void Change(bool actuated, Vector2 value)
+        {
+            var starting = actuated && !inProgress;
+            inProgress = actuated;
+            current = value;
+            if (starting) Raise();
+            Raise();
+        }
+
+        private void Raise()
+        {
+            try
+            {
+                triggered?.Invoke(new CallbackContext(this, current));
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+            }
+        }
+
+        // The strongest of the bindings; a 2D-vector composite combines its up/down/left/right parts.
+        private Vector2 ReadBindings()
+        {
+            var best = Vector2.zero;
+            for (var i = 0; i < bindingArray.Length; i++)
+            {
+                var binding = bindingArray[i];
+                Vector2 value;
+                if (binding.isComposite)
+                {
+                    float up = 0f, down = 0f, left = 0f, right = 0f;
+                    for (; i + 1 < bindingArray.Length && bindingArray[i + 1].isPartOfComposite; i++)
+                    {
+                        var part = bindingArray[i + 1];
+                        var amount = Read(part.effectivePath).x;
+                        switch (part.name?.ToLowerInvariant())
+                        {
+                            case "up": up = Math.Max(up, amount); break;
+                            case "down": down = Math.Max(down, amount); break;
+                            case "left": left = Math.Max(left, amount); break;
+                            case "right": right = Math.Max(right, amount); break;
+                        }
+                    }
+                    value = new Vector2(right - left, up - down);
+                    if (value.sqrMagnitude > 1f) value = value.normalized;
+                }
+                else if (!binding.isPartOfComposite)
+                {
+                    value = Read(binding.effectivePath);
+                }
+                else continue;
+                if (value.sqrMagnitude > best.sqrMagnitude) best = value;
+            }
+            return best;
+        }
+
+        private static Vector2 Read(string path) => InputSystem.FindControl(path) switch
+        {
+            AxisControl axis => new Vector2(axis.ReadValue(), 0f),
+            Vector2Control vector => vector.ReadValue(),
+            _ => Vector2.zero,
+        };
+
+        public struct CallbackContext
+        {
+            private readonly Vector2 value;
+
+            internal CallbackContext(InputAction action, Vector2 value)
+            {
+                this.action = action;
+                this.value = value;
+            }
+
+            public InputAction action { get; }
+
+            public TValue ReadValue<TValue>() where TValue : struct =>
+                value is TValue vector ? vector : value.x is TValue scalar ? scalar : default;
+
+            public bool ReadValueAsButton() => value.magnitude >= 0.5f;
+        }
     }
 
     public sealed class InputActionMap
@@ -321,11 +446,25 @@ namespace UnityEngine.InputSystem
     public class PlayerInput : MonoBehaviour
     {
         [SerializeField] private InputActionAsset m_Actions = InputSystem.actions;
+        private Action<InputAction.CallbackContext> actionTriggered;
+
+        // Raised when an action of the asset starts, performs or is canceled, while enabled.
+        public event Action<InputAction.CallbackContext> onActionTriggered
+        {
+            add => actionTriggered += value;
+            remove => actionTriggered -= value;
+        }
 
         public InputActionAsset actions
         {
             get => m_Actions;
-            set => m_Actions = value;
+            set
+            {
+                var active = isActiveAndEnabled;
+                if (active) OnDisable();
+                m_Actions = value;
+                if (active) OnEnable();
+            }
         }
 
         public void ActivateInput()
@@ -340,8 +479,21 @@ namespace UnityEngine.InputSystem
             foreach (var action in m_Actions) action.Disable();
         }
 
-        private void OnEnable() => ActivateInput();
-        private void OnDisable() => DeactivateInput();
+        private void Relay(InputAction.CallbackContext context) => actionTriggered?.Invoke(context);
+
+        private void OnEnable()
+        {
+            if (m_Actions is null) return;
+            foreach (var action in m_Actions) action.triggered += Relay;
+            ActivateInput();
+        }
+
+        private void OnDisable()
+        {
+            if (m_Actions is null) return;
+            DeactivateInput();
+            foreach (var action in m_Actions) action.triggered -= Relay;
+        }
     }
 }
 

@@ -108,14 +108,25 @@ namespace UnityEngine.InputSystem
 
         private Mouse() : base("Mouse")
         {
+            delta = Add(new Vector2Control(this, "delta"));
             leftButton = Add(new ButtonControl(this, "leftButton"));
             rightButton = Add(new ButtonControl(this, "rightButton"));
             middleButton = Add(new ButtonControl(this, "middleButton"));
         }
 
+        public Vector2Control delta { get; }
         public ButtonControl leftButton { get; }
         public ButtonControl rightButton { get; }
         public ButtonControl middleButton { get; }
+
+        // The delta is how far the position moved at the start of this frame.
+        internal override void Advance()
+        {
+            var before = position.ReadValue();
+            base.Advance();
+            delta.QueueValue(position.ReadValue() - before);
+            delta.Advance();
+        }
     }
 }
 
