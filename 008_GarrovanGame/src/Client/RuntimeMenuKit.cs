@@ -129,10 +129,8 @@ namespace Garrovan.Game.Client
             text.textWrappingMode = TextWrappingModes.NoWrap;
             Stretch(text.rectTransform, 0f, 0f, 0f, 0f);
 
-            input.textViewport = viewport;
             input.textComponent = text;
             input.placeholder = hint;
-            input.lineType = TMP_InputField.LineType.SingleLine;
             return input;
         }
 

@@ -71,6 +71,7 @@ namespace UnityEngine.UI
         public float preferredHeight { get; set; } = -1f;
         public float flexibleWidth { get; set; } = -1f;
         public float flexibleHeight { get; set; } = -1f;
+        public bool ignoreLayout { get; set; }
     }
 
     [RequireComponent(typeof(RectTransform))]

@@ -34,7 +34,7 @@ namespace Garrovan.Game.UI.Settings
 
             positionedList = list;
             Canvas canvas = GetComponentInParent<Canvas>();
-            var canvasRect = canvas != null ? canvas.rootCanvas.transform as RectTransform : null;
+            var canvasRect = canvas != null ? canvas.transform as RectTransform : null;
             if (canvasRect == null)
             {
                 return;
