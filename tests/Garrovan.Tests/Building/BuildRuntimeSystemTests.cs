@@ -1,0 +1,114 @@
+using Garrovan.Game.Client.Application.Composition;
+using Garrovan.Game.Client.Building;
+using Garrovan.Tests.Parts;
+using TMPro;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+
+namespace Garrovan.Tests.Building;
+
+/// <summary>
+/// BuildRuntimeSystem as the composition creates it in GameScene, with the local player at (10, 2, 5)
+/// looking along +X; keys and buttons as the player uses them.
+/// </summary>
+public sealed class BuildRuntimeSystemTests : EngineScope
+{
+    private readonly BuildRuntimeSystem build;
+
+    public BuildRuntimeSystemTests()
+    {
+        StartEngine();
+        var player = new GameObject("PlayerCapsule").transform;
+        player.SetPositionAndRotation(new Vector3(10f, 2f, 5f), Quaternion.Euler(0f, 90f, 0f));
+        build = BuildRuntimeSystem.EnsureCreated(new World(player));
+        EngineHost.Frame(0.02f);
+    }
+
+    private IReadOnlyList<Transform> Placed => build.Controller.Gateway.PlacedObjects;
+
+    [Fact]
+    public void ChosenObjectIsPlacedInFrontOfThePlayer()
+    {
+        Press(Key.B);
+        Click("Build_crate");
+        Assert.Equal(BuildMode.Placing, build.Controller.Mode);
+        Assert.False(Active("PlayerBuildCanvas"));
+        Assert.Contains("Ящик", Find("PlacementInfo").GetComponent<TMP_Text>().text);
+
+        Click("ConfirmPlacement");
+
+        var placed = Assert.Single(Placed);
+        Assert.Equal(("crate", "LocalPlacedWorldObjects"), (placed.name, placed.parent.name));
+        Assert.True((placed.position - new Vector3(13f, 2f, 5f)).sqrMagnitude < 1e-6f);
+        Assert.Equal(BuildMode.Hub, build.Controller.Mode);
+        Assert.False(Active("BuildPlacementHudCanvas"));
+    }
+
+    [Fact]
+    public void EscCancelsThePlacementAndTheWindowsStayShutMeanwhile()
+    {
+        Press(Key.B);
+        Click("Build_fence");
+        Press(Key.B);
+        Press(Key.F8);
+        Assert.False(Active("PlayerBuildCanvas") || Active("AdminObjectEditorCanvas"));
+
+        Press(Key.Escape);
+
+        Assert.Equal(BuildMode.Hub, build.Controller.Mode);
+        Assert.Empty(Placed);
+        Assert.False(Active("BuildPlacementHudCanvas"));
+    }
+
+    [Fact]
+    public void AdminEditorMovesAndRemovesThePlacedObject()
+    {
+        Press(Key.B);
+        Click("Build_crate");
+        Press(Key.Enter);
+
+        Press(Key.F8);
+        Assert.StartsWith("Выбран: crate", Find("SelectedObject").GetComponent<TMP_Text>().text);
+        Click("MoveXPlus");
+        Assert.Equal(14f, Placed[0].position.x, 3);
+        Click("RemoveObject");
+
+        Assert.Empty(Placed);
+    }
+
+    private static void Press(Key key)
+    {
+        Keyboard.current[key].QueueState(true);
+        EngineHost.Frame(0.02f);
+        Keyboard.current[key].QueueState(false);
+        EngineHost.Frame(0.02f);
+    }
+
+    private static GameObject Find(string name) =>
+        Resources.FindObjectsOfTypeAll<GameObject>().Single(g => g.name == name && g.activeInHierarchy);
+
+    private static bool Active(string name) =>
+        Resources.FindObjectsOfTypeAll<GameObject>().Any(g => g.name == name && g.activeInHierarchy);
+
+    private static void Click(string name)
+    {
+        Find(name).GetComponent<Button>().onClick.Invoke();
+        EngineHost.Frame(0.02f);
+    }
+
+    private sealed class World(Transform player) : IRuntimeWorldApplicationPort
+    {
+        public Transform LocalPlayer => player;
+        public bool IsTerrainAvailable => true;
+        public bool IsTerrainLoaded => true;
+        public bool IsTerrainLoading => false;
+        public event Action<string> TerrainStatusChanged { add { } remove { } }
+        public event Action<float> TerrainProgressChanged { add { } remove { } }
+        public event Action<string> TerrainDebugMessageAdded { add { } remove { } }
+        public event Action TerrainLoadingCompleted { add { } remove { } }
+        public event Action<string> TerrainLoadingFailed { add { } remove { } }
+        public bool EnsureWorldReady(out string error) { error = null; return true; }
+        public void ReloadTerrain() { }
+    }
+}
