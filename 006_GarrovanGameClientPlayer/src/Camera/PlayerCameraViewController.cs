@@ -1,3 +1,4 @@
+using Garrovan.Game.Client.Input;
 using Garrovan.Game.Client.Player;
 using Garrovan.Game.Client.Player.Presentation;
 using UnityEngine;
@@ -60,6 +61,12 @@ namespace Garrovan.Game.Client.Player.Camera
             configured = true;
             // Forced so the initial mode is applied even when it equals the current default.
             SetMode(firstPersonByDefault ? PlayerCameraViewMode.FirstPerson : PlayerCameraViewMode.ThirdPerson, force: true);
+        }
+
+        private void Update()
+        {
+            // The toggle-view key switches the view while gameplay has the input.
+            if (GameKeyBindings.WasPressedThisFrame(GameBindingAction.ToggleView)) Toggle();
         }
 
         public void Toggle()
