@@ -123,7 +123,8 @@ namespace Garrovan.Game.Geo
 
             double continent = 0.5 + 0.5 * Fbm(s, s.Seed, wx * s.ContinentScale, wz * s.ContinentScale, Math.Min(3, s.Octaves));
             double hills = Fbm(s, s.Seed + 101, wx * s.HillScale, wz * s.HillScale, s.Octaves);
-            double ridge = 1.0 - Math.Abs(Fbm(s, s.Seed + 202, wx * s.HillScale * 0.5, wz * s.HillScale * 0.5, s.Octaves));
+            // Mountains rise as sharp ridges where the hill noise crosses zero.
+            double ridge = 1.0 - Math.Abs(hills);
             double detail = Noise(s.Seed + 303, x * s.DetailScale, z * s.DetailScale);
 
             double h = 0.12 + 0.45 * continent + 0.12 * hills * continent +

@@ -11,7 +11,6 @@ namespace Garrovan.Game.Geo
         public const string ResourcePath = "Garrovan/Geo/SurfacePresentationRegistry";
 
         private static SurfacePresentationRegistry shipped;
-        private static bool shippedChecked;
 
         public static SurfacePresentationRegistry Resolve(SurfacePresentationRegistry preferred, Object context)
         {
@@ -22,14 +21,9 @@ namespace Garrovan.Game.Geo
                                  string.Join("; ", preferred.ValidateRegistry()), context);
             }
 
-            // The asset is loaded and validated once; later calls reuse the result.
-            if (!shippedChecked)
-            {
-                shippedChecked = true;
-                shipped = Resources.Load<SurfacePresentationRegistry>(ResourcePath);
-                if (shipped != null && shipped.ValidateRegistry().Count > 0) shipped = null;
-            }
-            return shipped;
+            // The loaded asset is kept; it is loaded again only once destroyed.
+            if (shipped == null) shipped = Resources.Load<SurfacePresentationRegistry>(ResourcePath);
+            return shipped != null && shipped.ValidateRegistry().Count == 0 ? shipped : null;
         }
     }
 }

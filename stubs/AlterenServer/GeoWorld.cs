@@ -11,7 +11,7 @@ using Garrovan.Game.Geo;
 
 namespace AlterenServer;
 
-public static class GeoPackage
+public static class GeoWorld
 {
     public const string LocationId = "first_haven";
     public const string Version = "1";
