@@ -31,11 +31,7 @@ namespace UnityEngine
 
     public sealed class CanvasRenderer : Component { }
 
-    public sealed class Font : Object
-    {
-        public Font() { }
-        public Font(string name) { this.name = name; }
-    }
+    public sealed class Font : Object { }
 
     public class RectOffset
     {

@@ -116,8 +116,10 @@ namespace UnityEngine
         public static void QueueTextFieldText(string controlName, string text) => queuedText[controlName ?? string.Empty] = text ?? string.Empty;
 
         // Each frame's pass gets a KeyDown event for Enter or Tab pressed this frame, else Repaint.
+#pragma warning disable CA2255 // the stand-in joins the engine loop when its assembly loads
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void Hook()
+#pragma warning restore CA2255
         {
             EngineHost.BeforeOnGUI += () => BeginPass(FrameEvent());
             Engine.Resetting += () =>

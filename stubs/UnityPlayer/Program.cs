@@ -185,6 +185,8 @@ public static class HostCommands
         if (target != null)
         {
             if (Blocked(target)) return "blocked: " + name + " (a canvas group does not take pointer input)";
+            var selectable = target.GetComponent<Selectable>();
+            if (selectable != null && !selectable.IsInteractable()) return "not interactable: " + name;
             var data = NewPointer(Center(target), PointerEventData.InputButton.Left);
             Hover(target, data);
             var pressed = ExecuteHierarchy<IPointerDownHandler>(target, h => h.OnPointerDown(data));

@@ -72,8 +72,10 @@ namespace UnityEngine.InputSystem
             InputAction.enabledActions.Clear();
         }
 
+#pragma warning disable CA2255 // the stand-in joins the engine loop when its assembly loads
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void Hook()
+#pragma warning restore CA2255
         {
             EngineHost.BeforeUpdate += _ => Update();
             Engine.Resetting += Reset;

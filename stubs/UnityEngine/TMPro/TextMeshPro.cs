@@ -1,5 +1,6 @@
 // Part of the engine stand-in: TextMeshPro text and input fields. The input field holds its text
-// and raises onValueChanged on a change; while focused, Enter ends the edit (onSubmit, onEndEdit).
+// and raises onValueChanged on a change; while it has the keyboard, Enter ends the edit (onSubmit,
+// onEndEdit).
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -43,6 +44,7 @@ namespace TMPro
         public class OnChangeEvent : UnityEvent<string> { }
         public class SubmitEvent : UnityEvent<string> { }
 
+        private static TMP_InputField focused;
         private string value = string.Empty;
         private ContentType content;
 
@@ -89,15 +91,20 @@ namespace TMPro
             if (placeholder != null) placeholder.enabled = value.Length == 0;
         }
 
+        // One field has the keyboard at a time; focusing another ends the edit of the first.
         public void ActivateInputField()
         {
-            if (IsActive() && IsInteractable()) isFocused = true;
+            if (!IsActive() || !IsInteractable()) return;
+            if (focused != null && focused != this) focused.DeactivateInputField();
+            focused = this;
+            isFocused = true;
         }
 
         public void DeactivateInputField()
         {
             if (!isFocused) return;
             isFocused = false;
+            if (focused == this) focused = null;
             onEndEdit.Invoke(value);
         }
 
