@@ -105,6 +105,7 @@ public sealed class AccountStore
             ClassId = request.ClassId,
             Appearance = request.Appearance,
             CreateOperationId = request.OperationId,
+            Y = ZoneWorld.GroundY(0, 0),
         };
         account.Characters.Add(character);
         return null;

@@ -64,7 +64,7 @@ public sealed class ZoneWorld
     public ulong Tick { get; private set; }
     public IReadOnlyList<ZonePlayer> Active => _active;
 
-    public static int GroundY(long x, long z) => 0;
+    public static int GroundY(long x, long z) => (int)Math.Round(GeoWorld.GroundHeightMeters(x / 1000f, z / 1000f) * 1000f);
 
     public void Select(ZonePlayer player, DatagramHeader request, ulong characterId)
     {

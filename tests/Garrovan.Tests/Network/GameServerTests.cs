@@ -81,7 +81,7 @@ public sealed class GameServerTests : IDisposable
         var p = InWorld("dara");
         var accepted = p.Await<DeveloperTeleportAccepted>(p.Client.DeveloperTeleport(12.5f, 40f, -30f, 1f));
 
-        Assert.Equal((12500, 0, -30000, (short)1000), (accepted.XMillimeters, accepted.YMillimeters, accepted.ZMillimeters, accepted.YawMilliradians));
+        Assert.Equal((12500, ZoneWorld.GroundY(12500, -30000), -30000, (short)1000), (accepted.XMillimeters, accepted.YMillimeters, accepted.ZMillimeters, accepted.YawMilliradians));
         p.Until(() => p.Commits.Any(c => c.DiscontinuityReason == MovementDiscontinuityReason.Teleport && c.WorldZMillimeters == -30000));
     }
 
@@ -92,7 +92,7 @@ public sealed class GameServerTests : IDisposable
         p.Await<DeveloperTeleportAccepted>(p.Client.DeveloperTeleport(3f, 0f, 4f));
         var where = p.Await<DeveloperConsoleCommandAccepted>(p.Client.DeveloperConsoleCommand("where"));
 
-        Assert.StartsWith("x=3.00 y=0.00 z=4.00", where.Output);
+        Assert.StartsWith($"x=3.00 y={ZoneWorld.GroundY(3000, 4000) / 1000.0:0.00} z=4.00", where.Output);
     }
 
     [Fact]
