@@ -70,6 +70,8 @@ namespace UnityEngine.InputSystem
             Input.mousePosition = Vector3.zero;
             InputActionRebindingExtensions.RebindingOperation.ResetAll();
             InputAction.enabledActions.Clear();
+            // The reset destroyed the asset with every other object; the next read loads it again.
+            projectWideActions = null;
         }
 
         [System.Runtime.CompilerServices.ModuleInitializer]
