@@ -70,6 +70,8 @@ namespace UnityEngine.InputSystem
             Input.mousePosition = Vector3.zero;
             InputActionRebindingExtensions.RebindingOperation.ResetAll();
             InputAction.enabledActions.Clear();
+            // The reset destroyed the asset with every other object; the next read loads it again.
+            projectWideActions = null;
         }
 
 #pragma warning disable CA2255 // the stand-in joins the engine loop when its assembly loads
