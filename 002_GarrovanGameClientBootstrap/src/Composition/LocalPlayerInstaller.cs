@@ -31,9 +31,10 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
             }
             else
             {
-                player = Object.Instantiate(context.Config.LocalPlayerPrefab, position, rotation);
+                player = Object.Instantiate(context.Config.LocalPlayerPrefab);
                 if (player == null) { error = "Failed to create the local player."; return false; }
                 player.name = "PlayerCapsule";
+                player.transform.SetPositionAndRotation(position, rotation);
             }
             player.tag = "Player";
 

@@ -53,8 +53,10 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
         private void OnEntityEntered(ReplicatedEntityState state)
         {
             if (state == null || state.EntityId == replication.ActiveEntityId || !state.HasTransform || players.ContainsKey(state.EntityId)) return;
-            var player = Instantiate(prefab, state.Position, Quaternion.Euler(0f, state.YawDegrees, 0f), transform);
+            var player = Instantiate(prefab);
             player.name = "RemotePlayer_" + state.EntityId;
+            player.transform.SetParent(transform, false);
+            player.transform.SetPositionAndRotation(state.Position, Quaternion.Euler(0f, state.YawDegrees, 0f));
             var motion = player.GetComponent<RemotePlayerMotionSource>();
             if (motion == null) motion = player.AddComponent<RemotePlayerMotionSource>();
             motion.ResetFromTransform();

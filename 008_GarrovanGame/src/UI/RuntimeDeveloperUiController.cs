@@ -344,7 +344,7 @@ namespace Garrovan.Game.UI
             // Only teleport rejections are echoed to the console; other rejected requests are
             // ignored here.
             if (rejection.Kind ==
-                AlterenFrameKind.DeveloperTeleportRequest)
+                MessageKind.DeveloperTeleportRejected)
             {
                 WriteConsole(
                     "tp REJECTED: " + rejection.Code +
