@@ -2,6 +2,7 @@ using Garrovan.Game.Client.Input;
 using Garrovan.Game.Client.Input.Ports;
 using Garrovan.Game.Client.Player;
 using Garrovan.Game.Client.Player.Composition;
+using Garrovan.Game.Client.Player.Presentation;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Object = UnityEngine.Object;
@@ -38,18 +39,19 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
             }
             player.tag = "Player";
 
-            if (player.transform.Find("PlayerCameraRoot") == null)
-            {
-                var cameraRoot = new GameObject("PlayerCameraRoot").transform;
-                cameraRoot.SetParent(player.transform, false);
-                cameraRoot.localPosition = new Vector3(0f, 1.5f, 0f);
-            }
+            EnsureChild(player.transform, "PlayerCameraRoot", new Vector3(0f, 1.375f, 0f));
+            EnsureChild(EnsureChild(player.transform, "PlayerPresentationRoot", Vector3.zero), "PlayerBodyRoot", Vector3.zero);
+            Ensure<PlayerPresentationRig>(player);
+            Ensure<PlayerModelBinding>(player);
             Ensure<CharacterController>(player);
-            Ensure<PlayerInput>(player);
+            var playerInput = Ensure<PlayerInput>(player);
+            // The stored key bindings reach player inputs present at scene load; this one is new.
+            GameplayBindingCoordinator.ApplyAll(playerInput);
             Ensure<PlayerInputState>(player);
             Ensure<ThirdPersonCameraController>(player);
             Ensure<LocalPlayerMotor>(player);
             Ensure<LocalPlayerBodyFacing>(player);
+            Ensure<LocalPlayerCorrectionPresentation>(player);
             var bridge = Ensure<LocalPlayerInputBridge>(player);
             bridge.Configure(network, player.transform);
 
@@ -77,6 +79,16 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
             }
             position = fallback;
             yawDegrees = 0f;
+        }
+
+        private static Transform EnsureChild(Transform parent, string name, Vector3 localPosition)
+        {
+            var child = parent.Find(name);
+            if (child != null) return child;
+            child = new GameObject(name).transform;
+            child.SetParent(parent, false);
+            child.localPosition = localPosition;
+            return child;
         }
 
         private static T Ensure<T>(GameObject target) where T : Component
