@@ -123,6 +123,21 @@ public sealed class StartTests : IDisposable
     }
 
     [Fact]
+    public void AFailedWorldLoadReleasesTheCharacterAndReturnsToCharacterSelection()
+    {
+        ClientCompositionConfig.Load().RuntimeSettings.geoBaseUrl = "http://127.0.0.1:" + server.HttpPort + "/missing";
+        var entered = false;
+        ClientRuntimeComposition.Ports.Session.CharacterActivated += _ => entered = true;
+        EnterWorld("hale");
+        Until(() => entered);
+
+        Until(() => Run("screen").Contains("button EnterButton \"" + GameLocalization.Get("character.enter_world") + "\"\n"), 30);
+        Assert.Contains("HTTP 404", Run("screen"));
+        Assert.False(GameLoadingScreen.IsVisible);
+        Until(() => !ClientRuntimeComposition.Runtime.IsInWorld);
+    }
+
+    [Fact]
     public void AnotherPlayerInTheWorldAppearsAsARemotePlayer()
     {
         EnterWorld("eryn");
