@@ -352,4 +352,33 @@ void an_movement_fill_stats(an_instance *inst, NativeStats *stats);
 void an_replication_fill_stats(an_instance *inst, NativeStats *stats);
 void an_inventory_fill_stats(an_instance *inst, NativeStats *stats);
 
+/* ---- content files and maps (content.c, map.c) ---- */
+
+typedef struct {
+    uint32_t FileCount, DownloadCount, DeleteCount, VersionBytes;
+    uint64_t TotalBytes, DownloadBytes, ReclaimBytes;
+} NativeContentUpdatePlanInfo;
+
+typedef struct { uint64_t Bytes; uint32_t PathBytes, Sha256Bytes; } NativeContentUpdateFileInfo;
+
+/* A small JSON reader over a NUL-terminated text: a value is the pointer to its first character.
+ * an_json_skip returns the end of the value at v (NULL when malformed); an_json_get the value of
+ * key in the object at v; an_json_first/an_json_next walk an array; an_json_string decodes a string
+ * into a malloc'd text (NULL when v is no string). */
+const char *an_json_skip(const char *v);
+const char *an_json_get(const char *object, const char *key);
+const char *an_json_first(const char *array);
+const char *an_json_next(const char *item);
+char *an_json_string(const char *v);
+int an_json_i64(const char *v, int64_t *out);
+int an_json_double(const char *v, double *out);
+char *an_read_file(const char *path, size_t limit, size_t *length);
+
+/* SHA-256 of a file as 64 lower-case hex digits and its size; -1 when it cannot be read. */
+int an_sha256_file(const char *path, char hex[65], uint64_t *bytes);
+void an_sha256_hex(const uint8_t *data, size_t length, char hex[65]);
+/* Whether the relative path stays inside its root: no empty, "." or ".." segment, no leading '/',
+ * no '\\' or ':'. */
+int an_safe_relative_path(const char *path);
+
 #endif

@@ -32,14 +32,18 @@ namespace Garrovan.Game.ContentUpdates
             var requested = Path.GetFullPath(Path.Combine(
                 rootFull, NormalizeRelative(relativePath)));
             // Full paths are compared after ".." is resolved, so "a/../../x" is rejected here.
-            if (!requested.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
+            if (!requested.StartsWith(rootFull, StringComparison.Ordinal))
                 throw new IOException("Content path escapes channel root: "
                                       + relativePath);
             return requested;
         }
 
         public static string MapFile(string locationId, string relativePath)
-            => FilePath("maps-" + Sanitize(locationId), relativePath);
+            => FilePath(MapChannel(locationId), relativePath);
+
+        /// <summary>Storage channel of a location's installed map.</summary>
+        public static string MapChannel(string locationId)
+            => "maps-" + Sanitize(locationId);
 
         /// <summary>
         /// Unifies both slash styles and strips leading separators so Path.Combine cannot treat the
@@ -53,7 +57,7 @@ namespace Garrovan.Game.ContentUpdates
 
         /// <summary>
         /// Blank input maps to "default"; invalid file-name characters, including separators,
-        /// become '_'.
+        /// become '_', and a name of dots only ("." or "..") becomes '_' as well.
         /// </summary>
         private static string Sanitize(string value)
         {
@@ -62,7 +66,8 @@ namespace Garrovan.Game.ContentUpdates
             foreach (var invalid in Path.GetInvalidFileNameChars())
                 value = value.Replace(invalid, '_');
             // Trim runs after replacement, so a channel of only spaces already returned "default".
-            return value.Trim();
+            value = value.Trim();
+            return value.Trim('.').Length == 0 ? "_" : value;
         }
     }
 }

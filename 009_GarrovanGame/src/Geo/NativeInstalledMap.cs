@@ -53,7 +53,7 @@ namespace Garrovan.Game.Geo
 
         public static bool TryMount(string locationId, out string error)
         {
-            var channelRoot = ContentUpdatePaths.ChannelRoot("maps-" + (locationId ?? string.Empty).Trim());
+            var channelRoot = ContentUpdatePaths.ChannelRoot(ContentUpdatePaths.MapChannel(locationId));
             var metadataPath = Path.Combine(channelRoot, "map_package.json");
             if (!File.Exists(metadataPath))
             {
