@@ -35,6 +35,7 @@ public sealed class AlterenServerHost : IDisposable
         _socket.Bind(new IPEndPoint(IPAddress.Loopback, port));
         Port = ((IPEndPoint)_socket.LocalEndPoint).Port;
         Directory.CreateDirectory(contentDirectory);
+        ContentPublisher.Publish(contentDirectory);
         _http = new StaticFileServer(contentDirectory);
         _http.Start(httpPort);
         _running = true;
