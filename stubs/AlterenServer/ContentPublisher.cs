@@ -11,7 +11,7 @@ public static class ContentPublisher
 {
     public const string ResourcesChannel = "resources";
     public const string MapsChannel = "maps";
-    public const string LocationId = "first_haven";
+    public const string LocationId = GeoWorld.LocationId;
 
     /// <summary>The surface presentation bundle: an asset bundle of the engine stand-in holding the registry.</summary>
     private const string SurfaceBundle = """
@@ -32,6 +32,7 @@ public static class ContentPublisher
         WriteManifest(resources, ResourcesChannel);
         string map = MapDirectory(contentDirectory);
         Directory.CreateDirectory(map);
+        MapPackage.Write(map);
         WriteManifest(map, MapsChannel);
     }
 

@@ -35,7 +35,7 @@ public static class GeoWorld
         default_spawn = new Spawn(),
     };
 
-    private static readonly TerrainGenerationSnapshot Terrain =
+    internal static readonly TerrainGenerationSnapshot Terrain =
         new(Manifest, new ProceduralTerrainProfile(), ProceduralTerrainGenerator.StableSeed(LocationId, Version));
 
     /// <summary>Ground height in metres at world x (east), z (north).</summary>

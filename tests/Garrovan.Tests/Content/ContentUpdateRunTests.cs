@@ -33,7 +33,7 @@ public sealed class ContentUpdateRunTests : EngineScope, IDisposable
     {
         Assert.Null(Update());
         Assert.Equal(1u, Snapshot("resources").DownloadCount);
-        Assert.True(File.Exists(ContentUpdatePaths.StatePath("maps-first_haven")));
+        Assert.True(File.Exists(ContentUpdatePaths.MapFile("first_haven", "map_package.json")));
         Assert.NotNull(RuntimeAssetBundleStore.LoadResourceBundle(ContentPackNames.SurfacePresentationBundle));
 
         Assert.Null(Update());
