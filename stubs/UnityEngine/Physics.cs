@@ -41,13 +41,23 @@ namespace UnityEngine
         public Vector3 velocity { get; private set; }
         public bool isGrounded { get; private set; }
 
-        // No collision: the move is applied as given.
+        // Collides with terrain only: a move that ends at or below the ground ends on it (the pivot
+        // is the capsule's foot) and leaves the controller grounded.
         public CollisionFlags Move(Vector3 motion)
         {
-            transform.position += motion;
-            velocity = Time.deltaTime > 0f ? motion / Time.deltaTime : Vector3.zero;
+            var end = transform.position + motion;
+            // Cast from above the higher of start and end, so a fast fall cannot pass the ground.
+            var reach = height + stepOffset - motion.y;
             isGrounded = false;
-            return CollisionFlags.None;
+            if (motion.y <= 0f && Physics.Raycast(end + Vector3.up * reach, Vector3.down, out var ground, reach + skinWidth)
+                && end.y <= ground.point.y + skinWidth)
+            {
+                end.y = ground.point.y;
+                isGrounded = true;
+            }
+            velocity = Time.deltaTime > 0f ? (end - transform.position) / Time.deltaTime : Vector3.zero;
+            transform.position = end;
+            return isGrounded ? CollisionFlags.Below : CollisionFlags.None;
         }
     }
 
