@@ -11,10 +11,10 @@ namespace Garrovan.Game.Client.Player
     [DisallowMultipleComponent]
     public sealed class LocalPlayerMotor : MonoBehaviour, IPlayerLocomotion, ILocalPlayerOwnedBehaviour
     {
-        [SerializeField, Min(0f)] private float walkSpeed = 2f;
+        [SerializeField, Min(0f)] private float walkSpeed = 2.7f;
         [SerializeField, Min(0f)] private float sprintSpeed = 5.4f;
-        [SerializeField, Min(0f)] private float jumpHeight = 1.2f;
-        [SerializeField] private float gravity = -15f;
+        [SerializeField, Min(0f)] private float jumpHeight = 1.274f;
+        [SerializeField] private float gravity = -9.81f;
 
         private CharacterController controller;
         private IPlayerInputSource input;
