@@ -293,7 +293,6 @@ public sealed class PauseMenuController : MonoBehaviour
         // during the transition.
         SetButtonsInteractable(false);
         UiScreenRouter.CloseAll();
-        UiScreenRouter.SetGameplayCursorState(CursorLockMode.None, true);
 
         ChatInputCapture.Reset();
         UiScreenRouter.SetGameplayCursorState(CursorLockMode.None, true);
@@ -389,7 +388,7 @@ public sealed class PauseMenuController : MonoBehaviour
         SettingsUiFactory.SetHeight(diagnosticText.gameObject, 62f);
         diagnosticText.gameObject.SetActive(false);
 
-        Text resumeHint = SettingsUiFactory.AddDescription(panel.transform, GameLocalization.Get("pause.resume_hint"));
+        Text resumeHint = SettingsUiFactory.AddDescription(panel.transform, "pause.resume_hint");
         resumeHint.alignment = TextAnchor.MiddleCenter;
         return panel.gameObject;
     }

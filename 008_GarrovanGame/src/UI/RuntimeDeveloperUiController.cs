@@ -344,7 +344,7 @@ namespace Garrovan.Game.UI
             // Only teleport rejections are echoed to the console; other rejected requests are
             // ignored here.
             if (rejection.Kind ==
-                AlterenFrameKind.DeveloperTeleportRequest)
+                MessageKind.DeveloperTeleportRejected)
             {
                 WriteConsole(
                     "tp REJECTED: " + rejection.Code +
@@ -543,7 +543,7 @@ namespace Garrovan.Game.UI
                 case "help":
                     WriteConsole(
                         "/help  /net  /terrain [verbose|logs|dump|watch on|off]  /camera  /where  /tp <x> <z> [yaw]  /tp center  /whoami  /permissions  " +
-                        "/speed [10|x2|reset|debug]  /access ...  /move diag on|off|status  /move test  /resync  /clear");
+                        "/speed [10|x2|reset|debug]  /water  /effect  /access ...  /move diag on|off|status  /move test  /resync  /clear");
                     break;
                 case "clear":
                     consoleLines.Clear();

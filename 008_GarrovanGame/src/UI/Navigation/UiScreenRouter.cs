@@ -159,12 +159,18 @@ namespace Garrovan.Game.UI.Navigation
                 return;
             }
 
-            // Submit moves focus like Tab, with Shift reversing.
-            if (DesktopInputProfileStore.WasPressedThisFrame(context, DesktopContextAction.Submit))
+            // NextControl moves focus, with Shift reversing; PreviousControl moves it back.
+            if (DesktopInputProfileStore.WasPressedThisFrame(context, DesktopContextAction.NextControl))
             {
                 var forward = !(Keyboard.current != null &&
                     (Keyboard.current.leftShiftKey.isPressed || Keyboard.current.rightShiftKey.isPressed));
                 MoveUiFocus(forward ? 1 : -1);
+                return;
+            }
+
+            if (DesktopInputProfileStore.WasPressedThisFrame(context, DesktopContextAction.PreviousControl))
+            {
+                MoveUiFocus(-1);
                 return;
             }
 
