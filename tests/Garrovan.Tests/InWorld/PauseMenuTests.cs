@@ -1,6 +1,7 @@
 using Garrovan.Game.Client.Input;
 using Garrovan.Game.UI.Navigation;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 
 namespace Garrovan.Tests.InWorld;
@@ -23,6 +24,22 @@ public sealed class PauseMenuTests : InWorldScope
         Assert.False(Active("PausePanel"));
         Assert.True(DesktopInputContextState.AllowsGameplayInput);
         Assert.Equal(1f, Time.timeScale);
+    }
+
+    [Fact]
+    public void TabMovesTheFocusDownThePanelAndShiftTabBack()
+    {
+        EnterWorld("pia");
+        Press(Key.Escape);
+        Assert.Equal("pause.resumeButton", EventSystem.current.currentSelectedGameObject.name);
+
+        Press(Key.Tab);
+        Assert.Equal("settings.titleButton", EventSystem.current.currentSelectedGameObject.name);
+
+        Keyboard.current[Key.LeftShift].QueueState(true);
+        Press(Key.Tab);
+        Keyboard.current[Key.LeftShift].QueueState(false);
+        Assert.Equal("pause.resumeButton", EventSystem.current.currentSelectedGameObject.name);
     }
 
     [Fact]
