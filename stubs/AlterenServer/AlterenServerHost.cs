@@ -132,6 +132,8 @@ public sealed class AlterenServerHost : IDisposable
                 if (peer.Player is not { } player || player.Account != account || player.Accepted.ClientNonce != request.ClientNonce)
                 {
                     if (peer.Player != null) _world.Leave(peer.Player);
+                    // A new zone session of an account replaces its older one (a client that quit without releasing).
+                    foreach (var old in _peers.Values.Where(p => p != peer && p.Player?.Account == account)) { _world.Leave(old.Player); old.Player = null; }
                     player = peer.Player = new ZonePlayer(peer, account, new ZoneAccepted(
                         Guid.NewGuid(), RandomNonZero(), RandomNonZero(), principal, request.ClientNonce, ZoneWorld.TickHz,
                         ZoneWorld.ContentRevision, string.Empty, ZoneWorld.WorldRevision, string.Empty, 0, string.Empty, string.Empty));
