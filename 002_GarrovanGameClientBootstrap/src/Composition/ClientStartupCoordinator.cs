@@ -1,7 +1,9 @@
 using System;
 using Garrovan.Game.Client.Application.Composition;
+using Garrovan.Game.Client.Auth;
 using Garrovan.Game.Client.Loading;
 using Garrovan.Game.ContentUpdates;
+using Garrovan.Game.Localization;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -19,6 +21,7 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
         private bool checkFinished;
         private bool sceneObserved;
         private bool leftStartup;
+        private string startupFailure;
 
         public ClientStartupCoordinator(ClientScreenFlowCoordinator flow)
         {
@@ -38,20 +41,30 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
             ContentUpdateRuntimeState.BeginStartupCheck();
             try
             {
-                // The content update run belongs here, between BeginStartupCheck and
-                // CompleteStartupCheck; this client has none yet and starts with its installed
-                // content.
+                // The content update runs over the next frames and ends the check itself.
                 if (contentUpdates != null && contentUpdates.TryGetStartupConfiguration(out var configuration) && configuration.Enabled)
-                    Debug.LogWarning("Content updates are enabled, but this client has no update run; starting with the installed content.");
+                {
+                    ClientContentUpdateRun.Begin(configuration, EndStartupCheck);
+                    return;
+                }
             }
             catch (Exception exception)
             {
-                GameLoadingScreen.ReportStartupFailure(exception.Message);
+                EndStartupCheck(exception.Message);
+                return;
             }
-            finally
+            EndStartupCheck(null);
+        }
+
+        /// <summary>A failure is shown and kept for the login screen; the check ends either way.</summary>
+        private void EndStartupCheck(string failure)
+        {
+            if (failure != null)
             {
-                ContentUpdateRuntimeState.CompleteStartupCheck();
+                startupFailure = GameLocalization.Get("loading.failed") + ": " + failure;
+                GameLoadingScreen.ReportStartupFailure(failure);
             }
+            ContentUpdateRuntimeState.CompleteStartupCheck();
         }
 
         public void ObserveScene(Scene scene)
@@ -77,6 +90,8 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
             leftStartup = true;
             GameLoadingScreen.Hide();
             flow.PresentLogin();
+            // The login screen's status line keeps a failed startup check in view.
+            if (startupFailure != null) LoginScreenBootstrap.Show()?.ShowStatus(startupFailure);
         }
 
         public void Dispose()

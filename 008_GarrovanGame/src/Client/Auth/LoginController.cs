@@ -570,6 +570,8 @@ namespace Garrovan.Game.Client.Auth
             passwordVisibilityButton.interactable = value;
         }
 
+        public void ShowStatus(string value) => SetStatus(value);
+
         private void SetStatus(string value)
         {
             var resolvedValue = value ?? string.Empty;
