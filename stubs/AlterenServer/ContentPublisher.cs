@@ -23,12 +23,16 @@ public static class ContentPublisher
 
     public static string MapDirectory(string contentDirectory) => Path.Combine(contentDirectory, "content", MapsChannel, LocationId);
 
-    /// <summary>Writes the channels' files and manifests into the content folder.</summary>
+    /// <summary>
+    /// Writes the channels' files (the resources channel's bundle only when the folder has none, so
+    /// an edited bundle is published as it stands) and their manifests into the content folder.
+    /// </summary>
     public static void Publish(string contentDirectory)
     {
         string resources = ResourcesDirectory(contentDirectory);
         Directory.CreateDirectory(resources);
-        File.WriteAllText(Path.Combine(resources, "pack-surfaces.bundle"), SurfaceBundle);
+        string bundle = Path.Combine(resources, "pack-surfaces.bundle");
+        if (!File.Exists(bundle)) File.WriteAllText(bundle, SurfaceBundle);
         WriteManifest(resources, ResourcesChannel);
         string map = MapDirectory(contentDirectory);
         Directory.CreateDirectory(map);
