@@ -27,7 +27,7 @@ public sealed class InstalledMapTests : IDisposable
 
     public void Dispose()
     {
-        NativeInstalledMap.TryMount("none", out _);
+        NativeInstalledMap.TryMount("none", out _); // no map is installed for "none": unmounts
         _http.Stop();
         EngineHost.Reset();
         Directory.Delete(_root, true);
