@@ -4,7 +4,6 @@ using Garrovan.Game.Client.Auth;
 using Garrovan.Game.Client.Loading;
 using Garrovan.Game.ContentUpdates;
 using Garrovan.Game.Localization;
-using UnityEngine;
 using UnityEngine.SceneManagement;
 
 namespace Garrovan.Game.Client.Bootstrap.Composition
