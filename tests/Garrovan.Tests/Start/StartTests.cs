@@ -26,11 +26,22 @@ public sealed class StartTests : IDisposable
     {
         EngineHost.Reset();
         server.Start(0, 0, content.FullName);
-        var settings = ClientCompositionConfig.Load().RuntimeSettings;
+        // The shipped settings name this machine's ports 47000 and 47080; this run's server has its own.
+        var settings = Settings;
+        string http = "127.0.0.1:" + server.HttpPort;
         settings.gatewayPort = server.Port;
-        settings.geoBaseUrl = "http://127.0.0.1:" + server.HttpPort + "/geo";
+        settings.geoBaseUrl = settings.geoBaseUrl.Replace("127.0.0.1:47080", http);
+        settings.resourcesManifestUrl = settings.resourcesManifestUrl.Replace("127.0.0.1:47080", http);
+        settings.mapManifestUrl = settings.mapManifestUrl.Replace("127.0.0.1:47080", http);
+    }
+
+    private static ClientRuntimeSettings Settings => ClientCompositionConfig.Load().RuntimeSettings;
+
+    private void StartClient()
+    {
         EngineHost.Start(typeof(ClientCompositionConfig).Assembly, dataPath, false);
-        HostCommands.RunFrames(1);
+        // The startup content check runs over the first frames.
+        Until(() => Run("screen").Contains("canvas LoginCanvas"));
     }
 
     public void Dispose()
@@ -47,6 +58,7 @@ public sealed class StartTests : IDisposable
     [Fact]
     public void TheLoginScreenAppearsWithTheConfiguredServer()
     {
+        StartClient();
         var screen = Run("screen");
 
         Assert.Contains("field LoginInput", screen);
@@ -57,6 +69,7 @@ public sealed class StartTests : IDisposable
     [Fact]
     public void AnEmptyLoginShowsTheCodesOwnMessage()
     {
+        StartClient();
         Run("click LoginButton");
 
         Assert.Contains(GameLocalization.Get("auth.enter_login"), Run("screen"));
@@ -65,6 +78,7 @@ public sealed class StartTests : IDisposable
     [Fact]
     public void AWrongPasswordShowsTheServersRejection()
     {
+        StartClient();
         Run("type LoginInput nobody");
         Run("type PasswordInput wrong-password");
         Run("click LoginButton");
@@ -76,6 +90,7 @@ public sealed class StartTests : IDisposable
     [Fact]
     public void RegisteringOpensCharacterSelectionWithNoCharacters()
     {
+        StartClient();
         Register("ayla");
 
         var screen = Run("screen");
@@ -87,6 +102,7 @@ public sealed class StartTests : IDisposable
     [Fact]
     public void ACreatedCharacterIsListed()
     {
+        StartClient();
         Register("brin");
         Run("type CharacterName Brin");
         Run("click SubmitCreate");
@@ -98,6 +114,7 @@ public sealed class StartTests : IDisposable
     [Fact]
     public void EnteringShowsTheLoadingScreenAndBuildsTheWorldAtTheServersSpawn()
     {
+        StartClient();
         EnterWorld("cato");
 
         Until(() => RuntimeWorldComposition.Player != null);
@@ -113,6 +130,7 @@ public sealed class StartTests : IDisposable
     [Fact]
     public void ALoadedWorldTurnsControlOnAndLocksTheCursor()
     {
+        StartClient();
         EnterWorld("dara");
 
         Until(() => RuntimeWorldComposition.TerrainLoader != null && RuntimeWorldComposition.TerrainLoader.IsLoaded, 30);
@@ -125,7 +143,10 @@ public sealed class StartTests : IDisposable
     [Fact]
     public void AFailedWorldLoadReleasesTheCharacterAndReturnsToCharacterSelection()
     {
-        ClientCompositionConfig.Load().RuntimeSettings.geoBaseUrl = "http://127.0.0.1:" + server.HttpPort + "/missing";
+        // No installed map, and no geo package at that address.
+        Settings.contentUpdatesEnabled = false;
+        Settings.geoBaseUrl = Settings.geoBaseUrl.Replace("/geo", "/missing");
+        StartClient();
         var entered = false;
         ClientRuntimeComposition.Ports.Session.CharacterActivated += _ => entered = true;
         EnterWorld("hale");
@@ -140,6 +161,7 @@ public sealed class StartTests : IDisposable
     [Fact]
     public void AnotherPlayerInTheWorldAppearsAsARemotePlayer()
     {
+        StartClient();
         EnterWorld("eryn");
         Until(() => RuntimeWorldComposition.Player != null);
 
@@ -155,6 +177,7 @@ public sealed class StartTests : IDisposable
     [Fact]
     public void ReturningToTheMenuReleasesTheCharacterAndShowsLogin()
     {
+        StartClient();
         EnterWorld("gale");
         Until(() => RuntimeWorldComposition.TerrainLoader != null && RuntimeWorldComposition.TerrainLoader.IsLoaded, 30);
         Run("key Escape press");
