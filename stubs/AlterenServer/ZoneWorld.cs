@@ -30,6 +30,7 @@ public sealed class ZonePlayer
     public double SpeedFactor { get; set; } = 1.0;
     /// <summary>The pose changed since the last replication tick.</summary>
     public bool Moved { get; set; }
+    public bool MovedLastTick { get; set; }
     public ulong NextBatchId { get; set; } = 1;
 
     public AuthoritativeMovementMode Mode => Grounded ? AuthoritativeMovementMode.Ground : AuthoritativeMovementMode.Air;
@@ -179,12 +180,13 @@ public sealed class ZoneWorld
     public void Step()
     {
         Tick++;
-        var moved = _active.Where(p => p.Moved).Select(p => (ReplicationOpKind.Delta, p.Pose)).ToList();
-        if (moved.Count == 0) return;
+        // A player that moved on the tick before gets one more delta at rest, so observers see it stop.
+        var moved = _active.Where(p => p.Moved || p.MovedLastTick).Select(p => (ReplicationOpKind.Delta, p.Pose)).ToList();
         foreach (var player in _active)
         {
+            player.MovedLastTick = player.Moved;
             player.Moved = false;
-            SendBatch(player, moved);
+            if (moved.Count > 0) SendBatch(player, moved);
         }
     }
 
