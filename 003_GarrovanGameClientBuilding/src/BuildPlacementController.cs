@@ -1,12 +1,14 @@
 namespace Garrovan.Game.Client.Building
 {
     using Garrovan.Game.Client.Application.Composition;
+    using Garrovan.Game.UI.Navigation;
     using UnityEngine;
     using UnityEngine.InputSystem;
 
     /// <summary>
     /// Placement of one chosen object in front of the local player: Hub until an object is chosen,
-    /// then Placing until the placement is confirmed (Enter) or cancelled (Esc).
+    /// then Placing until the placement is confirmed (Enter) or cancelled (Esc, the back of its
+    /// router layer, open while Placing).
     /// </summary>
     public sealed class BuildPlacementController : MonoBehaviour
     {
@@ -16,6 +18,7 @@ namespace Garrovan.Game.Client.Building
         private const float PlacementDistance = 3f;
 
         private IRuntimeWorldApplicationPort world;
+        private UiLayerHandle placingLayer;
 
         public BuildMode Mode { get; private set; } = BuildMode.Hub;
 
@@ -54,6 +57,7 @@ namespace Garrovan.Game.Client.Building
 
             this.Selected = definition;
             this.Mode = BuildMode.Placing;
+            UiScreenRouter.Open(this.placingLayer.Id);
             return true;
         }
 
@@ -78,6 +82,40 @@ namespace Garrovan.Game.Client.Building
         {
             this.Selected = null;
             this.Mode = BuildMode.Hub;
+            UiScreenRouter.Close(this.placingLayer.Id);
+        }
+
+        private void Awake()
+        {
+            // Sets no input block and keeps the cursor (an open layer still puts the input context
+            // in Menu); back (Esc) cancels the placement instead of opening the pause menu.
+            this.placingLayer = UiScreenRouter.Register(
+                "build.placing",
+                new UiLayerOptions(
+                    blockGameplayInput: false,
+                    showCursor: false,
+                    exclusive: false,
+                    closeOnBack: true,
+                    pauseGame: false),
+                this.SetPlacingVisible,
+                this.CancelPlacement);
+        }
+
+        private void OnDestroy()
+        {
+            this.placingLayer?.Dispose();
+        }
+
+        /// <summary>
+        /// The router hiding the layer (a full-screen menu over it, a scene reset) ends the
+        /// placement too.
+        /// </summary>
+        private void SetPlacingVisible(bool visible)
+        {
+            if (!visible && this.Mode == BuildMode.Placing)
+            {
+                this.CancelPlacement();
+            }
         }
 
         private void Update()
@@ -95,11 +133,7 @@ namespace Garrovan.Game.Client.Building
                 return;
             }
 
-            if (keyboard.escapeKey.wasPressedThisFrame)
-            {
-                this.CancelPlacement();
-            }
-            else if (keyboard[Key.Enter].wasPressedThisFrame)
+            if (keyboard[Key.Enter].wasPressedThisFrame)
             {
                 this.ConfirmPlacement();
             }

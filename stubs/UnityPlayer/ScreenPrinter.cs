@@ -17,7 +17,8 @@ public static class ScreenPrinter
     public static string Screen()
     {
         var text = new StringBuilder();
-        foreach (var canvas in RootCanvases())
+        // A canvas with no graphic showing draws nothing (a hidden overlay's own canvas).
+        foreach (var canvas in RootCanvases().Where(c => c.GetComponentsInChildren<Graphic>().Any(g => g.enabled)))
         {
             text.AppendLine("canvas " + canvas.name + " (order " + canvas.sortingOrder + ")");
             Describe(canvas.transform, text);
@@ -54,12 +55,12 @@ public static class ScreenPrinter
     }
 
     // The first non-empty text below a widget.
-    public static string Label(GameObject g)
-    {
-        var tmp = g.GetComponentsInChildren<TMP_Text>().FirstOrDefault(t => t.enabled && t.text.Length > 0);
-        if (tmp != null) return tmp.text;
-        return g.GetComponentsInChildren<Text>().FirstOrDefault(t => t.enabled && t.text.Length > 0)?.text ?? string.Empty;
-    }
+    public static string Label(GameObject g) => Texts(g).FirstOrDefault() ?? string.Empty;
+
+    // Every non-empty text below a widget, in order (a slot's label, then its quantity).
+    private static IEnumerable<string> Texts(GameObject g) =>
+        g.GetComponentsInChildren<TMP_Text>().Where(t => t.enabled && t.text.Length > 0).Select(t => t.text)
+            .Concat(g.GetComponentsInChildren<Text>().Where(t => t.enabled && t.text.Length > 0).Select(t => t.text));
 
     private static IEnumerable<Canvas> RootCanvases() =>
         UnityEngine.Object.FindObjectsByType<Canvas>()
@@ -102,7 +103,7 @@ public static class ScreenPrinter
         switch (selectable)
         {
             case Button:
-                return "button " + g.name + " " + Quote(Label(g)) + state;
+                return "button " + g.name + " " + Quote(string.Join(" | ", Texts(g))) + state;
             case Toggle toggle:
                 return "toggle " + g.name + " " + (toggle.isOn ? "on" : "off") + " " + Quote(Label(g)) + state;
             case Slider slider:

@@ -1,6 +1,7 @@
 namespace Garrovan.Game.Client.Building.UI
 {
     using Garrovan.Game.Client;
+    using Garrovan.Game.UI.Navigation;
     using TMPro;
     using UnityEngine;
 
@@ -18,6 +19,7 @@ namespace Garrovan.Game.Client.Building.UI
         private RectTransform list;
         private TMP_Text selectedText;
         private Transform selected;
+        private UiLayerHandle layer;
 
         public bool IsOpen => this.canvasRoot != null && this.canvasRoot.activeSelf;
 
@@ -26,6 +28,8 @@ namespace Garrovan.Game.Client.Building.UI
             this.system = system;
             this.Build();
             this.canvasRoot.SetActive(false);
+            // A window over play: blocks gameplay input, frees the cursor and closes on back (Esc).
+            this.layer = UiScreenRouter.Register("build.admin", new UiLayerOptions(true, true, false, true, false), this.canvasRoot.SetActive);
         }
 
         /// <summary>
@@ -36,12 +40,17 @@ namespace Garrovan.Game.Client.Building.UI
         {
             if (this.IsOpen)
             {
-                this.canvasRoot.SetActive(false);
+                UiScreenRouter.Close(this.layer.Id);
                 return;
             }
 
-            this.canvasRoot.SetActive(true);
+            UiScreenRouter.Open(this.layer.Id);
             this.Refresh();
+        }
+
+        private void OnDestroy()
+        {
+            this.layer?.Dispose();
         }
 
         private LocalBuildPlacementGateway Gateway => this.system.Controller.Gateway;

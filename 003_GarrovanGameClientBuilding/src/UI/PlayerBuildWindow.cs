@@ -1,6 +1,7 @@
 namespace Garrovan.Game.Client.Building.UI
 {
     using Garrovan.Game.Client;
+    using Garrovan.Game.UI.Navigation;
     using TMPro;
     using UnityEngine;
 
@@ -13,6 +14,7 @@ namespace Garrovan.Game.Client.Building.UI
         private BuildRuntimeSystem system;
         private GameObject canvasRoot;
         private TMP_Text statusText;
+        private UiLayerHandle layer;
 
         public bool IsOpen => this.canvasRoot != null && this.canvasRoot.activeSelf;
 
@@ -21,12 +23,19 @@ namespace Garrovan.Game.Client.Building.UI
             this.system = system;
             this.Build();
             this.canvasRoot.SetActive(false);
+            // A window over play: blocks gameplay input, frees the cursor and closes on back (Esc).
+            this.layer = UiScreenRouter.Register("build.player", new UiLayerOptions(true, true, false, true, false), this.canvasRoot.SetActive);
         }
 
         public void Toggle()
         {
             this.statusText.text = string.Empty;
-            this.canvasRoot.SetActive(!this.IsOpen);
+            UiScreenRouter.Toggle(this.layer.Id);
+        }
+
+        private void OnDestroy()
+        {
+            this.layer?.Dispose();
         }
 
         private void Build()
@@ -57,7 +66,7 @@ namespace Garrovan.Game.Client.Building.UI
         {
             if (this.system.Controller.BeginPlacement(definition))
             {
-                this.canvasRoot.SetActive(false);
+                UiScreenRouter.Close(this.layer.Id);
                 return;
             }
 

@@ -1,5 +1,8 @@
+using Alteren.Protocol;
 using Garrovan.Game.Client.Application.Composition;
 using Garrovan.Game.Client.Building;
+using Garrovan.Game.Client.Input;
+using Garrovan.Game.Client.World.Ports;
 using Garrovan.Tests.Parts;
 using TMPro;
 using UnityEngine;
@@ -46,8 +49,11 @@ public sealed class BuildRuntimeSystemTests : EngineScope
     }
 
     [Fact]
-    public void EscCancelsThePlacementAndTheWindowsStayShutMeanwhile()
+    public void EscCancelsThePlacementNotOpeningThePauseMenuAndTheWindowsStayShutMeanwhile()
     {
+        // In the world, where Esc over no open layer opens the pause menu.
+        new GameObject("PauseMenu").AddComponent<PauseMenuController>();
+        DesktopInputContextState.SetWorldState(new World(null));
         Press(Key.B);
         Click("Build_fence");
         Press(Key.B);
@@ -58,7 +64,8 @@ public sealed class BuildRuntimeSystemTests : EngineScope
 
         Assert.Equal(BuildMode.Hub, build.Controller.Mode);
         Assert.Empty(Placed);
-        Assert.False(Active("BuildPlacementHudCanvas"));
+        Assert.False(Active("BuildPlacementHudCanvas") || PauseMenuController.IsOpen);
+        DesktopInputContextState.SetWorldState(null);
     }
 
     [Fact]
@@ -97,9 +104,12 @@ public sealed class BuildRuntimeSystemTests : EngineScope
         EngineHost.Frame(0.02f);
     }
 
-    private sealed class World(Transform player) : IRuntimeWorldApplicationPort
+    private sealed class World(Transform player) : IRuntimeWorldApplicationPort, IWorldLifecyclePort
     {
         public Transform LocalPlayer => player;
+        public bool IsInWorld => true;
+        public event Action WorldReset { add { } remove { } }
+        public event Action<CharacterReleased> CharacterReleased { add { } remove { } }
         public bool IsTerrainAvailable => true;
         public bool IsTerrainLoaded => true;
         public bool IsTerrainLoading => false;

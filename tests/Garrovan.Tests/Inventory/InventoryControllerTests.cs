@@ -34,9 +34,7 @@ public sealed class InventoryControllerTests : IDisposable
         EnterWorld("ivy");
         InventoryController.EnsureCreated(Ports.Inventory);
 
-        Keyboard.current[Key.I].QueueState(true);
-        EngineHost.Frame(0.016f);
-        Keyboard.current[Key.I].QueueState(false);
+        Press(Key.I);
         Until(() => Text(0, "Label") == "#1001" && Text(47, "Label") == "Пусто");
     }
 
@@ -65,6 +63,19 @@ public sealed class InventoryControllerTests : IDisposable
     }
 
     [Fact]
+    public void TheSameKeyOrEscClosesTheWindowAndGivesPlayBack()
+    {
+        Assert.False(DesktopInputContextState.AllowsGameplayInput);
+        Press(Key.I);
+        Assert.Null(Find("InventoryCanvas"));
+
+        Press(Key.I);
+        Press(Key.Escape);
+        Assert.Null(Find("InventoryCanvas"));
+        Assert.True(DesktopInputContextState.AllowsGameplayInput);
+    }
+
+    [Fact]
     public void MoveWithAStaleRevisionShowsTheRejection()
     {
         Drag(0, 10);
@@ -73,6 +84,14 @@ public sealed class InventoryControllerTests : IDisposable
         Until(() => Text(10, "Label") == "#1001");
 
         Assert.Equal("#1002", Text(1, "Label"));
+    }
+
+    private static void Press(Key key)
+    {
+        Keyboard.current[key].QueueState(true);
+        EngineHost.Frame(0.016f);
+        Keyboard.current[key].QueueState(false);
+        EngineHost.Frame(0.016f);
     }
 
     /// <summary>Begin drag, drop and end drag as the event system sends them, with no frame between.</summary>

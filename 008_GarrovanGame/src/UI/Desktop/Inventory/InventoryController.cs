@@ -6,8 +6,10 @@ using Garrovan.Game.Client.Input;
 using Garrovan.Game.Client.Inventory.Ports;
 using Garrovan.Game.Content;
 using Garrovan.Game.UI.Components;
+using Garrovan.Game.UI.Navigation;
 using TMPro;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.UI;
 
 namespace Garrovan.Game.UI.Desktop.Inventory
@@ -43,6 +45,7 @@ namespace Garrovan.Game.UI.Desktop.Inventory
         private GarrovanItemSlot selected;
         private ServerContentCatalog contentCatalog;
         private bool contentCatalogLoaded;
+        private UiLayerHandle layer;
 
         public bool IsOpen => canvasRoot.activeSelf;
 
@@ -63,7 +66,7 @@ namespace Garrovan.Game.UI.Desktop.Inventory
 
         public void Toggle()
         {
-            canvasRoot.SetActive(!IsOpen);
+            UiScreenRouter.Toggle(layer.Id);
             if (IsOpen)
             {
                 SetStatus(string.Empty, false);
@@ -87,20 +90,29 @@ namespace Garrovan.Game.UI.Desktop.Inventory
             RuntimeMenuKit.Layout(statusText.gameObject, 28f);
             RuntimeMenuKit.CreateButton("SplitButton", panel.transform, "Разделить", SplitSelected, 46f);
             canvasRoot.SetActive(false);
+            // A window over play: blocks gameplay input, frees the cursor and closes on back (Esc).
+            layer = UiScreenRouter.Register("inventory", new UiLayerOptions(true, true, false, true, false), canvasRoot.SetActive);
         }
 
         private void OnDestroy()
         {
             Bind(null);
+            layer?.Dispose();
             if (instance == this)
             {
                 instance = null;
             }
         }
 
+        /// <summary>
+        /// While the window is open its layer takes gameplay bindings away, so the same key is read
+        /// from the keyboard to close it.
+        /// </summary>
         private void Update()
         {
-            if (GameKeyBindings.WasPressedThisFrame(GameBindingAction.Inventory))
+            Key key = GameKeyBindings.Get(GameBindingAction.Inventory);
+            bool closePressed = IsOpen && key != Key.None && Keyboard.current != null && Keyboard.current[key].wasPressedThisFrame;
+            if (closePressed || GameKeyBindings.WasPressedThisFrame(GameBindingAction.Inventory))
             {
                 Toggle();
             }
@@ -207,7 +219,7 @@ namespace Garrovan.Game.UI.Desktop.Inventory
 
         private void OnWorldReset()
         {
-            canvasRoot.SetActive(false);
+            UiScreenRouter.Close(layer.Id);
             revision = 0;
             awaitedOffset = -1;
             Array.Clear(items, 0, items.Length);
