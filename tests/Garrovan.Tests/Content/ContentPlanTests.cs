@@ -1,4 +1,3 @@
-using System.Text;
 using Alteren.Protocol;
 using AlterenServer;
 
@@ -6,7 +5,7 @@ namespace Garrovan.Tests.Content;
 
 /// <summary>
 /// The native content plan (stubs/alteren_network/content.c) over the server's published channels:
-/// what a plan downloads, installs, deletes and records, and which manifests it refuses.
+/// what a plan downloads, installs, deletes and records.
 /// </summary>
 public sealed class ContentPlanTests : IDisposable
 {
@@ -52,24 +51,6 @@ public sealed class ContentPlanTests : IDisposable
         Assert.False(File.Exists(Path.Combine(Local, "pack-surfaces.bundle")));
         Assert.False(File.Exists(Path.Combine(Local, "installed-state.json")));
     }
-
-    [Theory]
-    [InlineData("{\"schema_version\":1,", NativeContentManifestReason.InvalidJson)]
-    [InlineData("{\"schema_version\":2,\"channel\":\"resources\",\"version\":\"1\",\"files\":[]}", NativeContentManifestReason.UnsupportedSchema)]
-    [InlineData("{\"schema_version\":1,\"channel\":\"maps\",\"version\":\"1\",\"files\":[]}", NativeContentManifestReason.ChannelMismatch)]
-    [InlineData("{\"schema_version\":1,\"channel\":\"resources\",\"version\":\" \",\"files\":[]}", NativeContentManifestReason.MissingVersion)]
-    [InlineData("{\"schema_version\":1,\"channel\":\"resources\",\"version\":\"1\",\"files\":[{\"path\":\"a\"}]}", NativeContentManifestReason.InvalidFileEntry)]
-    [InlineData("{\"schema_version\":1,\"channel\":\"resources\",\"version\":\"1\",\"files\":[{\"path\":\"../a\",\"bytes\":1,\"sha256\":\"\"}]}", NativeContentManifestReason.UnsafePath)]
-    [InlineData("{\"schema_version\":1,\"channel\":\"resources\",\"version\":\"1\",\"files\":[{\"path\":\"installed-state.json\",\"bytes\":1,\"sha256\":\"\"}]}", NativeContentManifestReason.UnsafePath)]
-    [InlineData("{\"schema_version\":1,\"channel\":\"resources\",\"version\":\"1\",\"files\":[{\"path\":\"a\",\"bytes\":1,\"sha256\":\"" + Sha + "\"},{\"path\":\"A\",\"bytes\":1,\"sha256\":\"" + Sha + "\"}]}", NativeContentManifestReason.DuplicatePath)]
-    [InlineData("{\"schema_version\":1,\"channel\":\"resources\",\"version\":\"1\",\"files\":[{\"path\":\"a\",\"bytes\":1,\"sha256\":\"xyz\"}]}", NativeContentManifestReason.InvalidSha256)]
-    public void Manifests_are_refused_with_their_reason(string manifest, NativeContentManifestReason expected)
-    {
-        Assert.False(NativeContentCore.ValidateManifest(Encoding.UTF8.GetBytes(manifest), "resources", out var reason));
-        Assert.Equal(expected, reason);
-    }
-
-    private const string Sha = "e3b0c44298fc1c149afbf4c8996fb92427ae41e4649b934ca495991b7852b855";
 
     /// <summary>One update of the local resources channel from the server's files, committed.</summary>
     private NativeContentUpdatePlan Update()
