@@ -26,15 +26,6 @@ namespace Garrovan.Game.Client.Player
             Capture();
         }
 
-        /// <summary>
-        /// Reads the model again after it was swapped under the anchor and tells the observers.
-        /// </summary>
-        public void Rebind()
-        {
-            Capture();
-            BindingChanged?.Invoke();
-        }
-
         public void ApplyRendererPolicy(
             ShadowCastingMode shadowCastingMode,
             bool receiveShadows,

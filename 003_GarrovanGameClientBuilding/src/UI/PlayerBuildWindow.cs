@@ -16,8 +16,6 @@ namespace Garrovan.Game.Client.Building.UI
         private TMP_Text statusText;
         private UiLayerHandle layer;
 
-        public bool IsOpen => this.canvasRoot != null && this.canvasRoot.activeSelf;
-
         public void Configure(BuildRuntimeSystem system)
         {
             this.system = system;

@@ -33,8 +33,6 @@ namespace Garrovan.Game.Geo
             Surfaces = list;
             DefaultSurfaceId = defaultSurfaceId;
         }
-
-        public bool TryGet(int id, out SurfaceDefinition surface) => byId.TryGetValue(id, out surface);
     }
 
     /// <summary>
