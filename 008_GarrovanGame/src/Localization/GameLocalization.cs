@@ -93,7 +93,6 @@ namespace Garrovan.Game.Localization
 
             ["common.apply"] = "Применить",
             ["common.back"] = "Назад",
-            ["common.cancel"] = "Отмена",
             ["common.create"] = "Создать",
             ["common.no"] = "Нет",
             ["common.reset"] = "Сбросить",
@@ -105,7 +104,6 @@ namespace Garrovan.Game.Localization
             ["dialog.exit_to_menu.title"] = "Выход в меню",
             ["dialog.exit_to_menu.message"] = "Покинуть мир и вернуться к экрану входа?",
 
-            ["loading.title"] = "Загрузка",
             ["loading.startup"] = "Подготовка клиента...",
             ["loading.world"] = "Загрузка мира...",
             ["loading.failed"] = "Ошибка загрузки",
@@ -269,7 +267,6 @@ namespace Garrovan.Game.Localization
 
             ["common.apply"] = "Apply",
             ["common.back"] = "Back",
-            ["common.cancel"] = "Cancel",
             ["common.create"] = "Create",
             ["common.no"] = "No",
             ["common.reset"] = "Reset",
@@ -281,7 +278,6 @@ namespace Garrovan.Game.Localization
             ["dialog.exit_to_menu.title"] = "Exit to menu",
             ["dialog.exit_to_menu.message"] = "Leave the world and return to the login screen?",
 
-            ["loading.title"] = "Loading",
             ["loading.startup"] = "Preparing the client...",
             ["loading.world"] = "Loading the world...",
             ["loading.failed"] = "Loading failed",
