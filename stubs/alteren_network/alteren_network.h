@@ -8,6 +8,7 @@
 #ifndef ALTEREN_NETWORK_H
 #define ALTEREN_NETWORK_H
 
+#include <pthread.h>
 #include <stddef.h>
 #include <stdint.h>
 
@@ -343,6 +344,19 @@ uint64_t an_now_ms(void);
 void an_push_event(an_instance *inst, uint32_t kind, uint32_t flags, uint64_t subject, uint64_t value0, uint64_t value1);
 int an_copy_text(const char *text, size_t length, uint8_t *buffer, size_t capacity, size_t *out_length);
 int64_t an_div_round(int64_t numerator, int64_t denominator);
+
+/* Handle registries of objects outside the instances (content.c plans, map.c maps): each
+ * registered object starts with an an_node. an_registry_lock returns the object of the handle with
+ * the registry locked (NULL and unlocked when there is none); an_registry_unlock releases it and
+ * returns status; an_registry_add gives the object the next handle; an_registry_remove unlinks the
+ * object of the handle and returns it (NULL when there is none). */
+typedef struct an_node { uint64_t handle; struct an_node *next; } an_node;
+typedef struct { pthread_mutex_t lock; an_node *head; uint64_t next_handle; } an_registry;
+#define AN_REGISTRY_INIT { PTHREAD_MUTEX_INITIALIZER, NULL, 1 }
+an_node *an_registry_lock(an_registry *registry, uint64_t handle);
+int an_registry_unlock(an_registry *registry, int status);
+uint64_t an_registry_add(an_registry *registry, an_node *node);
+an_node *an_registry_remove(an_registry *registry, uint64_t handle);
 
 /* Area hooks used by net.c. */
 void an_inventory_reset(an_inventory *inventory);

@@ -14,7 +14,6 @@
 
 #include <ctype.h>
 #include <errno.h>
-#include <pthread.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -436,7 +435,7 @@ static void put_string(FILE *f, const char *s)
 /* ---- plans ---- */
 
 typedef struct plan {
-    uint64_t handle;
+    an_node node; /* first: the plan's handle in g_plans */
     char *root;
     manifest m;
     uint32_t *downloads, download_count;
@@ -444,27 +443,13 @@ typedef struct plan {
     char **deletes;
     uint32_t delete_count;
     uint64_t total, download_bytes, reclaim;
-    struct plan *next;
 } plan;
 
-static pthread_mutex_t g_plans_lock = PTHREAD_MUTEX_INITIALIZER;
-static plan *g_plans;
-static uint64_t g_next_plan = 1;
+static an_registry g_plans = AN_REGISTRY_INIT;
 
-static plan *plan_lock(uint64_t handle)
-{
-    pthread_mutex_lock(&g_plans_lock);
-    for (plan *p = g_plans; p; p = p->next)
-        if (p->handle == handle) return p;
-    pthread_mutex_unlock(&g_plans_lock);
-    return NULL;
-}
+static plan *plan_lock(uint64_t handle) { return (plan *)an_registry_lock(&g_plans, handle); }
 
-static int plan_unlock(int status)
-{
-    pthread_mutex_unlock(&g_plans_lock);
-    return status;
-}
+static int plan_unlock(int status) { return an_registry_unlock(&g_plans, status); }
 
 static void plan_free(plan *p)
 {
@@ -550,25 +535,16 @@ AN_EXPORT int alteren_net_content_plan_open(const uint8_t *json, size_t length, 
         plan_free(p);
         return AN_SYSTEM;
     }
-    pthread_mutex_lock(&g_plans_lock);
-    p->handle = g_next_plan++;
-    p->next = g_plans;
-    g_plans = p;
-    *out_handle = p->handle;
-    return plan_unlock(AN_OK);
+    *out_handle = an_registry_add(&g_plans, &p->node);
+    return AN_OK;
 }
 
 AN_EXPORT int alteren_net_content_plan_close(uint64_t handle)
 {
-    pthread_mutex_lock(&g_plans_lock);
-    for (plan **link = &g_plans; *link; link = &(*link)->next) {
-        if ((*link)->handle != handle) continue;
-        plan *p = *link;
-        *link = p->next;
-        plan_free(p);
-        return plan_unlock(AN_OK);
-    }
-    return plan_unlock(AN_INVALID_ARGUMENT);
+    plan *p = (plan *)an_registry_remove(&g_plans, handle);
+    if (!p) return AN_INVALID_ARGUMENT;
+    plan_free(p);
+    return AN_OK;
 }
 
 AN_EXPORT int alteren_net_content_plan_get_info(uint64_t handle, NativeContentUpdatePlanInfo *info)

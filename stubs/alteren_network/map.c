@@ -22,7 +22,6 @@
 #include "alteren_network.h"
 
 #include <math.h>
-#include <pthread.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -73,7 +72,7 @@ enum { STREAM_ENTERED = 0, STREAM_LEFT = 1 };
 typedef struct { uint64_t id; int64_t surface, bounds[4]; int bounded, fresh; int32_t flow_x, flow_z; } water_body;
 
 typedef struct map {
-    uint64_t handle;
+    an_node node; /* first: the map's handle in g_maps */
     NativeMapPackageInfo info;
     char *world_checksum, *package_checksum, *generator;
     uint32_t height_samples, class_samples, columns;
@@ -85,12 +84,9 @@ typedef struct map {
     uint8_t *streamed;
     uint32_t object_count;
     NativeMapCacheStats stats;
-    struct map *next;
 } map;
 
-static pthread_mutex_t g_maps_lock = PTHREAD_MUTEX_INITIALIZER;
-static map *g_maps;
-static uint64_t g_next_map = 1;
+static an_registry g_maps = AN_REGISTRY_INIT;
 
 static void map_free(map *m)
 {
@@ -283,20 +279,9 @@ static uint32_t map_load(map *m, const char *root)
     return reason;
 }
 
-static map *map_lock(uint64_t handle)
-{
-    pthread_mutex_lock(&g_maps_lock);
-    for (map *m = g_maps; m; m = m->next)
-        if (m->handle == handle) return m;
-    pthread_mutex_unlock(&g_maps_lock);
-    return NULL;
-}
+static map *map_lock(uint64_t handle) { return (map *)an_registry_lock(&g_maps, handle); }
 
-static int map_unlock(int status)
-{
-    pthread_mutex_unlock(&g_maps_lock);
-    return status;
-}
+static int map_unlock(int status) { return an_registry_unlock(&g_maps, status); }
 
 AN_EXPORT int alteren_net_map_open(const uint8_t *root, size_t length, uint64_t *out_handle, uint32_t *reason)
 {
@@ -310,25 +295,16 @@ AN_EXPORT int alteren_net_map_open(const uint8_t *root, size_t length, uint64_t 
         if (m) map_free(m);
         return AN_PROTOCOL;
     }
-    pthread_mutex_lock(&g_maps_lock);
-    m->handle = g_next_map++;
-    m->next = g_maps;
-    g_maps = m;
-    *out_handle = m->handle;
-    return map_unlock(AN_OK);
+    *out_handle = an_registry_add(&g_maps, &m->node);
+    return AN_OK;
 }
 
 AN_EXPORT int alteren_net_map_close(uint64_t handle)
 {
-    pthread_mutex_lock(&g_maps_lock);
-    for (map **link = &g_maps; *link; link = &(*link)->next) {
-        if ((*link)->handle != handle) continue;
-        map *m = *link;
-        *link = m->next;
-        map_free(m);
-        return map_unlock(AN_OK);
-    }
-    return map_unlock(AN_INVALID_ARGUMENT);
+    map *m = (map *)an_registry_remove(&g_maps, handle);
+    if (!m) return AN_INVALID_ARGUMENT;
+    map_free(m);
+    return AN_OK;
 }
 
 AN_EXPORT int alteren_net_map_get_info(uint64_t handle, NativeMapPackageInfo *info)

@@ -95,6 +95,45 @@ void an_unlock(void)
     pthread_mutex_unlock(&g_lock);
 }
 
+an_node *an_registry_lock(an_registry *registry, uint64_t handle)
+{
+    pthread_mutex_lock(&registry->lock);
+    for (an_node *node = registry->head; node; node = node->next)
+        if (node->handle == handle) return node;
+    pthread_mutex_unlock(&registry->lock);
+    return NULL;
+}
+
+int an_registry_unlock(an_registry *registry, int status)
+{
+    pthread_mutex_unlock(&registry->lock);
+    return status;
+}
+
+uint64_t an_registry_add(an_registry *registry, an_node *node)
+{
+    pthread_mutex_lock(&registry->lock);
+    uint64_t handle = node->handle = registry->next_handle++;
+    node->next = registry->head;
+    registry->head = node;
+    pthread_mutex_unlock(&registry->lock);
+    return handle;
+}
+
+an_node *an_registry_remove(an_registry *registry, uint64_t handle)
+{
+    pthread_mutex_lock(&registry->lock);
+    an_node *found = NULL;
+    for (an_node **link = &registry->head; *link; link = &(*link)->next) {
+        if ((*link)->handle != handle) continue;
+        found = *link;
+        *link = found->next;
+        break;
+    }
+    pthread_mutex_unlock(&registry->lock);
+    return found;
+}
+
 int an_fail(an_instance *inst, int status, const char *format, ...)
 {
     va_list args;
