@@ -370,13 +370,6 @@ static uint32_t manifest_read(const uint8_t *json, size_t length, const uint8_t 
     return reason;
 }
 
-static char *copy_text(const uint8_t *bytes, size_t length)
-{
-    char *text = malloc(length + 1);
-    if (text) memcpy(text, bytes, length), text[length] = 0;
-    return text;
-}
-
 static char *join(const char *root, const char *relative)
 {
     size_t root_length = strlen(root);
@@ -500,7 +493,7 @@ AN_EXPORT int alteren_net_content_validate_manifest(const uint8_t *json, size_t 
 AN_EXPORT int alteren_net_content_file_matches(const uint8_t *path, size_t path_length, uint64_t bytes, const uint8_t *sha256, size_t sha256_length, uint32_t *matches)
 {
     if (!path || !sha256 || !matches) return AN_INVALID_ARGUMENT;
-    char *file = copy_text(path, path_length), *digest = copy_text(sha256, sha256_length);
+    char *file = strndup((const char *)path, path_length), *digest = strndup((const char *)sha256, sha256_length);
     int result = file && valid_sha256(digest) ? file_matches(file, bytes, digest) : -2;
     free(file);
     free(digest);
@@ -521,7 +514,7 @@ AN_EXPORT int alteren_net_content_plan_open(const uint8_t *json, size_t length, 
         free(p);
         return AN_PROTOCOL;
     }
-    int ok = (p->root = copy_text(root, root_length)) && (p->downloads = calloc(p->m.count + 1, sizeof *p->downloads))
+    int ok = (p->root = strndup((const char *)root, root_length)) && (p->downloads = calloc(p->m.count + 1, sizeof *p->downloads))
         && (p->installed = calloc(p->m.count + 1, 1)) && plan_deletes(p);
     for (uint32_t i = 0; ok && i < p->m.count; i++) {
         content_file *f = &p->m.files[i];
@@ -612,7 +605,7 @@ AN_EXPORT int alteren_net_content_plan_install_download(uint64_t handle, uint32_
     if (!p) return AN_INVALID_ARGUMENT;
     if (download >= p->download_count) return plan_unlock(AN_NOT_FOUND);
     content_file *f = &p->m.files[p->downloads[download]];
-    char *from = copy_text(temp, temp_length), *to = join(p->root, f->path);
+    char *from = strndup((const char *)temp, temp_length), *to = join(p->root, f->path);
     int matches = from && to ? file_matches(from, f->bytes, f->sha256) : -1;
     int status = matches < 0 ? AN_NOT_FOUND : !matches ? AN_PROTOCOL : move_file(from, to) ? AN_SYSTEM : AN_OK;
     if (status == AN_OK) p->installed[download] = 1;
