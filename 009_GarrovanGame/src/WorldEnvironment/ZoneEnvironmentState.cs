@@ -89,12 +89,6 @@ namespace Garrovan.Game.WorldEnvironment
         public GroundState Ground;
         public IReadOnlyList<WaterBodyDeltaData> WaterBodies = Array.Empty<WaterBodyDeltaData>();
     }
-}
-
-namespace Garrovan.Game.WorldEnvironment
-{
-    using System;
-    using System.Collections.Generic;
 
     public sealed class ZoneEnvironmentState
     {
