@@ -10,8 +10,6 @@ namespace Garrovan.Game.Geo
     /// </summary>
     public sealed class SurfaceCatalog
     {
-        private readonly Dictionary<int, SurfaceDefinition> byId = new Dictionary<int, SurfaceDefinition>();
-
         public IReadOnlyList<SurfaceDefinition> Surfaces { get; }
         public int DefaultSurfaceId { get; }
 
@@ -19,16 +17,16 @@ namespace Garrovan.Game.Geo
         {
             if (surfaces == null) throw new ArgumentNullException(nameof(surfaces));
             var list = new List<SurfaceDefinition>();
+            var ids = new HashSet<int>();
             foreach (SurfaceDefinition surface in surfaces)
             {
                 if (surface == null) throw new InvalidOperationException("Surface catalog contains a null surface.");
                 if (surface.id < 0 || surface.id > 255) throw new InvalidOperationException($"Surface id {surface.id} is outside 0..255.");
-                if (byId.ContainsKey(surface.id)) throw new InvalidOperationException($"Surface id {surface.id} is defined twice.");
-                byId.Add(surface.id, surface);
+                if (!ids.Add(surface.id)) throw new InvalidOperationException($"Surface id {surface.id} is defined twice.");
                 list.Add(surface);
             }
 
-            if (!byId.ContainsKey(defaultSurfaceId))
+            if (!ids.Contains(defaultSurfaceId))
                 throw new InvalidOperationException($"Default surface id {defaultSurfaceId} is not in the catalog.");
             Surfaces = list;
             DefaultSurfaceId = defaultSurfaceId;
