@@ -54,6 +54,7 @@ namespace Garrovan.Game.Geo
         {
             public Vector2Int coordinate;
             public Tier tier;
+            public int alphaResolution;
             public Task<float[,]> heights;
             public Task<byte[]> classes;
             public bool IsCompleted => heights.IsCompleted && (classes == null || classes.IsCompleted);
@@ -323,8 +324,8 @@ namespace Garrovan.Game.Geo
 
         private Job StartJob(Vector2Int coordinate, Tier tier)
         {
-            int heightResolution = tier == Tier.High ? settings.heightmapResolution : tier == Tier.Medium ? settings.mediumHeightmapResolution : settings.lowHeightmapResolution;
-            int alphaResolution = tier == Tier.High ? settings.alphamapResolution : tier == Tier.Medium ? settings.mediumAlphamapResolution : settings.lowAlphamapResolution;
+            int heightResolution = ByTier(tier, settings.heightmapResolution, settings.mediumHeightmapResolution, settings.lowHeightmapResolution);
+            int alphaResolution = ByTier(tier, settings.alphamapResolution, settings.mediumAlphamapResolution, settings.lowAlphamapResolution);
             float x = originX + coordinate.x * settings.chunkSize;
             float z = originZ + coordinate.y * settings.chunkSize;
             CancellationToken ct = lifetime.Token;
@@ -332,6 +333,7 @@ namespace Garrovan.Game.Geo
             {
                 coordinate = coordinate,
                 tier = tier,
+                alphaResolution = alphaResolution,
                 heights = nativeHeights
                     ? NativeInstalledMap.SampleNormalizedHeightsAsync(heightResolution, x, z, settings.chunkSize, settings.chunkSize, ct)
                     : ProceduralTerrainGenerator.GenerateRegionAsync(snapshot, heightResolution, x, z, settings.chunkSize, settings.chunkSize, ct),
@@ -345,7 +347,7 @@ namespace Garrovan.Game.Geo
         {
             float[,] heights = job.heights.Result;
             byte[] classes = job.classes?.Result;
-            int alpha = job.tier == Tier.High ? settings.alphamapResolution : job.tier == Tier.Medium ? settings.mediumAlphamapResolution : settings.lowAlphamapResolution;
+            int alpha = job.alphaResolution;
 
             var data = new TerrainData
             {
@@ -378,9 +380,9 @@ namespace Garrovan.Game.Geo
             Terrain terrain = terrainObject.GetComponent<Terrain>();
             terrain.allowAutoConnect = true;
             terrain.drawInstanced = graphics.drawInstanced;
-            terrain.heightmapPixelError = job.tier == Tier.High ? settings.highDetailPixelError : job.tier == Tier.Medium ? settings.mediumDetailPixelError : settings.lowDetailPixelError;
-            terrain.basemapDistance = job.tier == Tier.High ? graphics.detailedBasemapDistance : job.tier == Tier.Medium ? graphics.mediumBasemapDistance : graphics.backgroundBasemapDistance;
-            bool shadows = job.tier == Tier.High ? graphics.detailedShadows : job.tier == Tier.Medium ? graphics.mediumShadows : graphics.backgroundShadows;
+            terrain.heightmapPixelError = ByTier(job.tier, settings.highDetailPixelError, settings.mediumDetailPixelError, settings.lowDetailPixelError);
+            terrain.basemapDistance = ByTier(job.tier, graphics.detailedBasemapDistance, graphics.mediumBasemapDistance, graphics.backgroundBasemapDistance);
+            bool shadows = ByTier(job.tier, graphics.detailedShadows, graphics.mediumShadows, graphics.backgroundShadows);
             terrain.shadowCastingMode = shadows ? ShadowCastingMode.On : ShadowCastingMode.Off;
             TerrainMaterialBinding.Apply(terrain, terrainMaterial);
 
@@ -419,6 +421,8 @@ namespace Garrovan.Game.Geo
             int distance = Distance(coordinate, CurrentCenterCoordinate);
             return distance <= settings.highDetailRadius ? Tier.High : distance <= settings.mediumDetailRadius ? Tier.Medium : Tier.Low;
         }
+
+        private static T ByTier<T>(Tier tier, T high, T medium, T low) => tier == Tier.High ? high : tier == Tier.Medium ? medium : low;
 
         private Vector2Int WorldToChunk(Vector3 position) => new Vector2Int(
             Mathf.FloorToInt((position.x - originX) / settings.chunkSize),
