@@ -8,14 +8,7 @@ namespace Garrovan.Game.Client.Player
     public static class PlayerComponentContracts
     {
         public static T FindOnSelfOrParent<T>(Transform transform) where T : class
-        {
-            for (var current = transform; current != null; current = current.parent)
-            {
-                var found = current.GetComponent<T>();
-                if (found != null) return found;
-            }
-            return null;
-        }
+            => transform != null ? transform.GetComponentInParent<T>(true) : null;
 
         /// <summary>
         /// Like FindOnSelfOrParent, but skips components that are disabled or on inactive objects.
