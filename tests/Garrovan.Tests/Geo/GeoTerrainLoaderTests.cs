@@ -33,14 +33,21 @@ public sealed class GeoTerrainLoaderTests : IDisposable
     {
         EngineHost.Reset();
         EngineHost.Start(typeof(GeoTerrainLoaderTests).Assembly, Path.Combine(_root, "data"), false);
+        return LoadWorld(_http.Port, Vector3.zero);
+    }
+
+    /// <summary>ConfigureRuntime and ReloadLocation against the geo server on the port, with the player where the server put it.</summary>
+    internal static (GeoTerrainLoader Loader, Transform Player, string Error) LoadWorld(int port, Vector3 position)
+    {
         QualitySettings.SetQualityLevel(2); // "Medium": 7 x 7 chunks
         Transform player = new GameObject("Player").transform;
+        player.position = position;
         GeoTerrainLoader loader = new GameObject("GeoTerrainLoader").AddComponent<GeoTerrainLoader>();
         string error = null;
         bool done = false;
         loader.LoadingCompleted += () => done = true;
         loader.LoadingFailed += message => (error, done) = (message, true);
-        loader.ConfigureRuntime($"http://127.0.0.1:{_http.Port}/geo", GeoWorld.LocationId, player, null, null, 513, 256);
+        loader.ConfigureRuntime($"http://127.0.0.1:{port}/geo", GeoWorld.LocationId, player, null, null, 513, 256);
         loader.ReloadLocation();
         RunUntil(() => done);
         return (loader, player, error);

@@ -99,25 +99,6 @@ public sealed class InstalledMapTests : IDisposable
     }
 
     /// <summary>The world load as the world installer joins it, with the player where the server put it.</summary>
-    private (GeoTerrainLoader Loader, Transform Player, string Error) Load(Vector3 position)
-    {
-        QualitySettings.SetQualityLevel(2);
-        Transform player = new GameObject("Player").transform;
-        player.position = position;
-        GeoTerrainLoader loader = new GameObject("GeoTerrainLoader").AddComponent<GeoTerrainLoader>();
-        string error = null;
-        bool done = false;
-        loader.LoadingCompleted += () => done = true;
-        loader.LoadingFailed += message => (error, done) = (message, true);
-        loader.ConfigureRuntime($"http://127.0.0.1:{_http.Port}/geo", GeoWorld.LocationId, player, null, null, 513, 256);
-        loader.ReloadLocation();
-        DateTime deadline = DateTime.UtcNow.AddSeconds(60);
-        while (!done && DateTime.UtcNow < deadline)
-        {
-            EngineHost.Frame(0.02f);
-            Thread.Sleep(1);
-        }
-        Assert.True(done, "timed out");
-        return (loader, player, error);
-    }
+    private (GeoTerrainLoader Loader, Transform Player, string Error) Load(Vector3 position) =>
+        GeoTerrainLoaderTests.LoadWorld(_http.Port, position);
 }
