@@ -40,7 +40,7 @@ public static class GeoWorld
 
     /// <summary>Ground height in metres at world x (east), z (north).</summary>
     public static float GroundHeightMeters(float x, float z) =>
-        MinHeight + (MaxHeight - MinHeight) * ProceduralTerrainGenerator.GenerateRegionAsync(Terrain, 2, x, z, 0f, 0f, CancellationToken.None).Result[0, 0];
+        MinHeight + (MaxHeight - MinHeight) * ProceduralTerrainGenerator.SampleHeight(Terrain, x, z);
 
     /// <summary>Writes the package into contentDirectory/geo/locations/first_haven/.</summary>
     public static void Publish(string contentDirectory)
