@@ -17,7 +17,6 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
     {
         private readonly ClientScreenFlowCoordinator flow;
         private bool begun;
-        private bool checkFinished;
         private bool sceneObserved;
         private bool leftStartup;
         private string startupFailure;
@@ -36,7 +35,7 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
             if (begun) return;
             begun = true;
             GameLoadingScreen.ShowForStartup();
-            ContentUpdateRuntimeState.StartupCheckFinished += OnStartupCheckFinished;
+            ContentUpdateRuntimeState.StartupCheckFinished += TryLeaveStartup;
             ContentUpdateRuntimeState.BeginStartupCheck();
             try
             {
@@ -77,15 +76,9 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
             TryLeaveStartup();
         }
 
-        private void OnStartupCheckFinished()
-        {
-            checkFinished = true;
-            TryLeaveStartup();
-        }
-
         private void TryLeaveStartup()
         {
-            if (leftStartup || !checkFinished || !sceneObserved) return;
+            if (leftStartup || !ContentUpdateRuntimeState.StartupCheckCompleted || !sceneObserved) return;
             leftStartup = true;
             GameLoadingScreen.Hide();
             flow.PresentLogin();
@@ -95,7 +88,7 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
 
         public void Dispose()
         {
-            ContentUpdateRuntimeState.StartupCheckFinished -= OnStartupCheckFinished;
+            ContentUpdateRuntimeState.StartupCheckFinished -= TryLeaveStartup;
         }
     }
 }
