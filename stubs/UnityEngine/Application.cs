@@ -11,23 +11,14 @@ namespace UnityEngine
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
 
         public static event LogCallback logMessageReceived;
-        public static event LogCallback logMessageReceivedThreaded;
 
         public static string persistentDataPath { get; internal set; } = Path.Combine(Path.GetTempPath(), "garrovan-data");
-        public static string dataPath => AppContext.BaseDirectory;
-        public static string streamingAssetsPath => Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
-        public static string temporaryCachePath => Path.Combine(Path.GetTempPath(), "garrovan-cache");
         public static bool isMobilePlatform { get; internal set; }
         public static bool isPlaying => true;
         public static bool isEditor => false;
-        public static bool isFocused => true;
         public static RuntimePlatform platform => isMobilePlatform ? RuntimePlatform.Android : RuntimePlatform.LinuxPlayer;
         public static string unityVersion => "6000.0.0f1";
-        public static string version => "1.0";
-        public static string productName => "Garrovan";
-        public static string companyName => "Garrovan";
         public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; }
 
         public static void Quit() => EngineHost.RequestQuit();
         public static void Quit(int exitCode) => EngineHost.RequestQuit();
@@ -39,13 +30,11 @@ namespace UnityEngine
         {
             if (echoToConsole) Console.Error.WriteLine((type == LogType.Log ? "" : type + ": ") + condition);
             logMessageReceived?.Invoke(condition, stackTrace, type);
-            logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
         }
 
         internal static void ResetStatics()
         {
             logMessageReceived = null;
-            logMessageReceivedThreaded = null;
             isMobilePlatform = false;
             targetFrameRate = -1;
         }

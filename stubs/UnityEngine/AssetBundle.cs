@@ -36,12 +36,6 @@ namespace UnityEngine
             }
         }
 
-        public T LoadAsset<T>(string name) where T : Object
-        {
-            if (!assets.TryGetValue(name, out var json)) return null;
-            return (T)Resources.FromJsonAsset(typeof(T), json, name);
-        }
-
         public void Unload(bool unloadAllLoadedObjects)
         {
             Loaded.Remove(this);

@@ -19,7 +19,6 @@ namespace UnityEngine
         public string tag { get => owner.tag; set => owner.tag = value; }
         public override string name { get => owner?.name ?? base.name; set { if (owner is null) base.name = value; else owner.name = value; } }
 
-        public bool CompareTag(string tag) => owner.CompareTag(tag);
         public T GetComponent<T>() => owner.GetComponent<T>();
         public Component GetComponent(Type type) => owner.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
@@ -60,10 +59,6 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.Coroutines.Start(this, routine);
 
         public void StopCoroutine(Coroutine routine) => Engine.Coroutines.Stop(routine);
-
-        public void StopAllCoroutines() => Engine.Coroutines.StopAll(this);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object

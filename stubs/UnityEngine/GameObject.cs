@@ -43,7 +43,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public bool activeSelf => active;
         public bool activeInHierarchy => !isAsset && active && (transformComponent.parent is null || transformComponent.parent.gameObject.activeInHierarchy);
-        public bool isStatic { get; set; }
 
         public Scene scene => Root().isAsset ? default : new Scene(Root().sceneData);
 
@@ -144,12 +143,6 @@ namespace UnityEngine
         {
             if (!DefinedTags.Contains(tag)) throw new UnityException("Tag: " + tag + " is not defined.");
             return Engine.FindObjects<GameObject>(false).FirstOrDefault(g => g.tagValue == tag);
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            if (!DefinedTags.Contains(tag)) throw new UnityException("Tag: " + tag + " is not defined.");
-            return Engine.FindObjects<GameObject>(false).Where(g => g.tagValue == tag).ToArray();
         }
 
         internal void ReplaceTransform(Transform replacement)

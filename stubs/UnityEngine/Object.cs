@@ -57,7 +57,6 @@ namespace UnityEngine
         public static T FindAnyObjectByType<T>() where T : Object => Engine.FindObjects<T>(false).FirstOrDefault();
         public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object =>
             Engine.FindObjects<T>(findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => FindAnyObjectByType<T>();
         public static T[] FindObjectsByType<T>() where T : Object => Engine.FindObjects<T>(false).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive) where T : Object =>
             Engine.FindObjects<T>(findObjectsInactive == FindObjectsInactive.Include).ToArray();

@@ -19,7 +19,6 @@ namespace UnityEngine
         public static int height { get; internal set; } = 1080;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
         public static Rect safeArea => new Rect(0f, 0f, width, height);
-        public static float dpi => 96f;
 
         public static Resolution[] resolutions => new[]
         {

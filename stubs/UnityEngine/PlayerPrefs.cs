@@ -54,23 +54,15 @@ namespace UnityEngine
 
         public static void SetString(string key, string value) => Set(key, "string", value ?? "");
         public static void SetInt(string key, int value) => Set(key, "int", value.ToString(CultureInfo.InvariantCulture));
-        public static void SetFloat(string key, float value) => Set(key, "float", value.ToString("R", CultureInfo.InvariantCulture));
 
         public static string GetString(string key, string defaultValue = "") => TryGet(key, "string", out var v) ? v : defaultValue;
         public static int GetInt(string key, int defaultValue = 0) => TryGet(key, "int", out var v) ? int.Parse(v, CultureInfo.InvariantCulture) : defaultValue;
-        public static float GetFloat(string key, float defaultValue = 0f) => TryGet(key, "float", out var v) ? float.Parse(v, CultureInfo.InvariantCulture) : defaultValue;
 
         public static bool HasKey(string key) => Values.ContainsKey(key);
 
         public static void DeleteKey(string key)
         {
             if (Values.Remove(key)) Save();
-        }
-
-        public static void DeleteAll()
-        {
-            Values.Clear();
-            Save();
         }
 
         public static void Save()

@@ -41,7 +41,6 @@ namespace UnityEngine
         public static T[] FindObjectsOfTypeAll<T>() where T : Object =>
             Engine.AllObjects().OfType<T>().Where(o => o != null).ToArray();
 
-        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation { isDone = true };
 
         internal static Object FromJsonAsset(Type type, string json, string name)
         {

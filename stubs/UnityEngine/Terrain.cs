@@ -63,15 +63,6 @@ namespace UnityEngine
                     heights[yBase + z, xBase + x] = Mathf.Clamp01(values[z, x]);
         }
 
-        public float[,] GetHeights(int xBase, int yBase, int width, int height)
-        {
-            var result = new float[height, width];
-            for (var z = 0; z < height; z++)
-                for (var x = 0; x < width; x++)
-                    result[z, x] = heights[yBase + z, xBase + x];
-            return result;
-        }
-
         public float GetHeight(int x, int y) =>
             heights[Mathf.Clamp(y, 0, resolution - 1), Mathf.Clamp(x, 0, resolution - 1)] * sizeValue.y;
 

@@ -80,16 +80,11 @@ namespace UnityEngine
             return result;
         }
 
-        public Color GetPixel(int x, int y) =>
-            pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-
         public void SetPixels(Color[] colors)
         {
             if (colors.Length != pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             Array.Copy(colors, pixels, colors.Length);
         }
-
-        public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
 
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }

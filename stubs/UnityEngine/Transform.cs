@@ -18,7 +18,6 @@ namespace UnityEngine
             set => SetParent(value, true);
         }
 
-        public Transform root => parentTransform is null ? this : parentTransform.root;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
@@ -26,7 +25,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => localPositionValue; set => localPositionValue = value; }
         public Quaternion localRotation { get => localRotationValue; set => localRotationValue = value.Normalized(); }
         public Vector3 localScale { get => localScaleValue; set => localScaleValue = value; }
-        public Vector3 localEulerAngles { get => localRotationValue.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Vector3 lossyScale => parentTransform is null ? localScaleValue : Vector3.Scale(parentTransform.lossyScale, localScaleValue);
 
@@ -44,11 +42,8 @@ namespace UnityEngine
 
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 point) => position + rotation * Vector3.Scale(lossyScale, point);
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
 
         public Vector3 InverseTransformPoint(Vector3 point)
         {
@@ -57,7 +52,6 @@ namespace UnityEngine
             return new Vector3(s.x == 0f ? 0f : local.x / s.x, s.y == 0f ? 0f : local.y / s.y, s.z == 0f ? 0f : local.z / s.z);
         }
 
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
@@ -65,15 +59,8 @@ namespace UnityEngine
             this.rotation = rotation;
         }
 
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
-        {
-            this.localPosition = localPosition;
-            this.localRotation = localRotation;
-        }
-
         public void Rotate(float xAngle, float yAngle, float zAngle) => localRotation = localRotationValue * Quaternion.Euler(xAngle, yAngle, zAngle);
         public void Rotate(Vector3 eulers) => Rotate(eulers.x, eulers.y, eulers.z);
-        public void Translate(Vector3 translation) => position += translation;
 
         public void SetParent(Transform parent) => SetParent(parent, true);
 
@@ -121,15 +108,6 @@ namespace UnityEngine
                 t = next;
             }
             return t;
-        }
-
-        public bool IsChildOf(Transform parent)
-        {
-            for (var t = this; t is not null; t = t.parentTransform)
-            {
-                if (ReferenceEquals(t, parent)) return true;
-            }
-            return false;
         }
 
         public int GetSiblingIndex() => parentTransform is null ? 0 : parentTransform.children.IndexOf(this);
@@ -234,17 +212,6 @@ namespace UnityEngine
             fourCornersArray[2] = new Vector3(origin.x + r.xMax, origin.y + r.yMax, 0f);
             fourCornersArray[3] = new Vector3(origin.x + r.xMax, origin.y + r.yMin, 0f);
         }
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            var parentSize = ParentSize();
-            var s = sizeDelta;
-            if (axis == Axis.Horizontal) s.x = size - parentSize.x * (anchorMax.x - anchorMin.x);
-            else s.y = size - parentSize.y * (anchorMax.y - anchorMin.y);
-            sizeDelta = s;
-        }
-
-        public enum Axis { Horizontal, Vertical }
 
         internal void CopyRectFrom(RectTransform other)
         {

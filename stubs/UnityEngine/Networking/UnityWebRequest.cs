@@ -95,7 +95,6 @@ namespace UnityEngine.Networking
             result = outcome;
         }
 
-        public void Abort() => cancel.Cancel();
 
         public void Dispose() => cancel.Cancel();
     }

@@ -25,9 +25,6 @@ namespace UnityEngine
         public static void SetGlobalFloat(int nameID, float value) => Globals[nameID] = value;
         public static void SetGlobalInt(int nameID, int value) => Globals[nameID] = value;
         public static void SetGlobalVector(int nameID, Vector4 value) => Globals[nameID] = value;
-        public static void SetGlobalColor(int nameID, Color value) => Globals[nameID] = value;
-        public static float GetGlobalFloat(int nameID) => Globals.TryGetValue(nameID, out var v) && v is float f ? f : 0f;
-        public static Vector4 GetGlobalVector(int nameID) => Globals.TryGetValue(nameID, out var v) && v is Vector4 f ? f : Vector4.zero;
     }
 
     public class Material : Object
@@ -56,10 +53,6 @@ namespace UnityEngine
         public bool HasProperty(string name) => true;
         public float GetFloat(string name) => floats.TryGetValue(name, out var v) ? v : 0f;
         public void SetFloat(string name, float value) => floats[name] = value;
-        public void SetColor(string name, Color value) { if (name == "_Color" || name == "_BaseColor") color = value; }
-        public void SetTexture(string name, Texture value) { if (name == "_MainTex" || name == "_BaseMap") mainTexture = value; }
-        public void EnableKeyword(string keyword) { }
-        public void DisableKeyword(string keyword) { }
     }
 
     public sealed class Mesh : Object
@@ -93,19 +86,11 @@ namespace UnityEngine
             foreach (var v in vertices) { min = Vector3.Min(min, v); max = Vector3.Max(max, v); }
             bounds = new Bounds((min + max) * 0.5f, max - min);
         }
-
-        public void Clear()
-        {
-            vertices = new Vector3[0];
-            triangles = new int[0];
-            uv = new Vector2[0];
-        }
     }
 
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public enum MotionVectorGenerationMode { Camera = 0, Object = 1, ForceNoMotion = 2 }

@@ -22,18 +22,8 @@ namespace UnityEngine.SceneManagement
 
         public string name => data?.name;
         public SceneHandle handle => new SceneHandle(data == null ? 0UL : (ulong)data.handle);
-        public bool isLoaded => data != null && data.loaded;
-        public int buildIndex => data != null && data.name == EngineHost.SceneName ? 0 : -1;
         public bool IsValid() => data != null && data.loaded;
 
-        public GameObject[] GetRootGameObjects()
-        {
-            var d = data;
-            return Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include).Where(g => g.transform.parent is null && g.sceneData == d).ToArray();
-        }
-
-        public static bool operator ==(Scene a, Scene b) => a.data == b.data;
-        public static bool operator !=(Scene a, Scene b) => a.data != b.data;
         public override bool Equals(object other) => other is Scene s && s.data == data;
         public override int GetHashCode() => data?.handle ?? 0;
     }
@@ -44,8 +34,6 @@ namespace UnityEngine.SceneManagement
         public static event UnityAction<Scene> sceneUnloaded;
 
         public static Scene GetActiveScene() => new Scene(Engine.ActiveScene);
-
-        public static int sceneCount => 1;
 
         // Takes effect at the start of the next frame.
         public static void LoadScene(string sceneName) => Engine.pendingSceneLoad = sceneName;
