@@ -54,6 +54,7 @@ namespace UnityEngine
     internal static class Engine
     {
         private static readonly SortedDictionary<int, Object> Objects = new SortedDictionary<int, Object>();
+        // Kept in execution order (then creation order), so the frame passes need not sort.
         private static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
         private static readonly List<Object> PendingDestroy = new List<Object>();
         private static SceneData activeScene;
@@ -78,7 +79,11 @@ namespace UnityEngine
         internal static void Register(Object o)
         {
             Objects[o.instanceId] = o;
-            if (o is MonoBehaviour mb) Behaviours.Add(mb);
+            if (o is MonoBehaviour mb)
+            {
+                var order = Messages.For(mb.GetType()).Order;
+                Behaviours.Insert(Behaviours.FindLastIndex(b => Messages.For(b.GetType()).Order <= order) + 1, mb);
+            }
         }
 
         private static void Unregister(Object o)
@@ -400,11 +405,11 @@ namespace UnityEngine
         // ---- frame passes ----
 
         private static List<MonoBehaviour> With(Func<Messages, MethodInfo> pick) =>
-            Behaviours.Where(b => pick(Messages.For(b.GetType())) != null).OrderBy(b => Messages.For(b.GetType()).Order).ToList();
+            Behaviours.Where(b => pick(Messages.For(b.GetType())) != null).ToList();
 
         internal static void RunStart()
         {
-            foreach (var b in Behaviours.OrderBy(x => Messages.For(x.GetType()).Order).ToList())
+            foreach (var b in Behaviours.ToArray())
             {
                 if (b.started || !b.awoken || !b.isActiveAndEnabled) continue;
                 b.started = true;
