@@ -16,15 +16,24 @@ namespace Garrovan.Game.Client.Content
 
         public static ContentAssetResolver Shared => shared ?? (shared = new ContentAssetResolver());
 
+        /// <summary>The shipped catalog, loaded on first use; null when the build has none.</summary>
+        public ServerContentCatalog Catalog
+        {
+            get
+            {
+                if (!catalogLoaded)
+                {
+                    catalogLoaded = true;
+                    catalog = Resources.Load<ServerContentCatalog>(CatalogPath);
+                }
+
+                return catalog;
+            }
+        }
+
         public AudioClip ResolveAudio(string contentKey, string resourcesPath, AudioClip fallback)
         {
-            if (!catalogLoaded)
-            {
-                catalogLoaded = true;
-                catalog = Resources.Load<ServerContentCatalog>(CatalogPath);
-            }
-
-            if (catalog != null && catalog.TryGet(contentKey, out ServerContentEntry entry) &&
+            if (Catalog != null && Catalog.TryGet(contentKey, out ServerContentEntry entry) &&
                 entry.Enabled && entry.PrimaryAsset is AudioClip catalogClip)
             {
                 return catalogClip;

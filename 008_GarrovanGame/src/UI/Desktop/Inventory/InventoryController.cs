@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Alteren.Protocol;
 using Garrovan.Game.Client;
+using Garrovan.Game.Client.Content;
 using Garrovan.Game.Client.Input;
 using Garrovan.Game.Client.Inventory.Ports;
 using Garrovan.Game.Content;
@@ -27,7 +28,6 @@ namespace Garrovan.Game.UI.Desktop.Inventory
         /// </summary>
         private const ushort PageSlots = 24;
         private const int SlotsPerRow = 8;
-        private const string ContentCatalogPath = "Garrovan/Content/ServerContentCatalog";
 
         private static InventoryController instance;
 
@@ -43,8 +43,6 @@ namespace Garrovan.Game.UI.Desktop.Inventory
         /// </summary>
         private int awaitedOffset = -1;
         private GarrovanItemSlot selected;
-        private ServerContentCatalog contentCatalog;
-        private bool contentCatalogLoaded;
         private UiLayerHandle layer;
 
         public bool IsOpen => canvasRoot.activeSelf;
@@ -279,12 +277,7 @@ namespace Garrovan.Game.UI.Desktop.Inventory
 
         private ServerContentEntry FindContent(ulong definitionId)
         {
-            if (!contentCatalogLoaded)
-            {
-                contentCatalogLoaded = true;
-                contentCatalog = Resources.Load<ServerContentCatalog>(ContentCatalogPath);
-            }
-
+            ServerContentCatalog contentCatalog = ContentAssetResolver.Shared.Catalog;
             return contentCatalog != null && contentCatalog.TryGet((int)definitionId, out ServerContentEntry entry) ? entry : null;
         }
 
