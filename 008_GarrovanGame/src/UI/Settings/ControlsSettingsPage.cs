@@ -16,8 +16,8 @@ namespace Garrovan.Game.UI.Settings
     /// </summary>
     internal sealed class ControlsSettingsPage : ISettingsPage
     {
-        private readonly List<KeyValuePair<GameBindingAction, Text>> keyLabels = new List<KeyValuePair<GameBindingAction, Text>>();
-        private readonly List<KeyValuePair<string, Text>> gamepadLabels = new List<KeyValuePair<string, Text>>();
+        private readonly Dictionary<GameBindingAction, Text> keyLabels = new Dictionary<GameBindingAction, Text>();
+        private readonly Dictionary<string, Text> gamepadLabels = new Dictionary<string, Text>();
         private PlayerInput playerInput;
 
         public string Id => "controls";
@@ -83,7 +83,7 @@ namespace Garrovan.Game.UI.Settings
                         GameKeyBindings.Reset(action, true);
                         RefreshKeyLabels();
                     });
-                keyLabels.Add(new KeyValuePair<GameBindingAction, Text>(action, label));
+                keyLabels.Add(action, label);
             }
 
             SettingsUiFactory.AddButton(card.transform, "settings.controls.reset_all", () =>
@@ -97,7 +97,7 @@ namespace Garrovan.Game.UI.Settings
         private void BeginKeyCapture(GameBindingAction action)
         {
             RefreshKeyLabels();
-            Bind(FindLabel(keyLabels, action), "settings.controls.press_key");
+            Bind(keyLabels[action], "settings.controls.press_key");
             KeyRebindCapture.Begin(
                 key =>
                 {
@@ -123,17 +123,15 @@ namespace Garrovan.Game.UI.Settings
             SettingsUiFactory.AddSectionTitle(card.transform, "settings.controls.gamepad_bindings");
             // Gamepad overrides live on the local player's PlayerInput, which exists only in the world.
             playerInput = UnityEngine.Object.FindAnyObjectByType<PlayerInput>();
-            var actionNames = new List<string>();
             foreach (GameBindingDefinition definition in GameKeyBindings.Definitions)
             {
                 string actionName = definition.InputActionName;
-                if (!definition.IsPlayerInputBinding || actionNames.Contains(actionName) ||
+                if (!definition.IsPlayerInputBinding || gamepadLabels.ContainsKey(actionName) ||
                     !GamepadBindingOverrides.CanRebind(playerInput, actionName))
                 {
                     continue;
                 }
 
-                actionNames.Add(actionName);
                 // Move is one stick for the four movement rows.
                 string labelKey = string.IsNullOrEmpty(definition.CompositePartName) ? definition.LabelKey : "settings.controls.move";
                 Text label = AddBindingRow(
@@ -145,10 +143,10 @@ namespace Garrovan.Game.UI.Settings
                         GamepadBindingOverrides.Reset(playerInput, actionName);
                         RefreshGamepadLabels();
                     });
-                gamepadLabels.Add(new KeyValuePair<string, Text>(actionName, label));
+                gamepadLabels.Add(actionName, label);
             }
 
-            if (actionNames.Count == 0)
+            if (gamepadLabels.Count == 0)
             {
                 SettingsUiFactory.AddDescription(card.transform, "settings.controls.gamepad_unavailable");
                 return;
@@ -165,7 +163,7 @@ namespace Garrovan.Game.UI.Settings
         private void BeginGamepadCapture(string actionName)
         {
             RefreshGamepadLabels();
-            Bind(FindLabel(gamepadLabels, actionName), "settings.controls.press_button");
+            Bind(gamepadLabels[actionName], "settings.controls.press_button");
             GamepadBindingOverrides.Begin(playerInput, actionName, _ => RefreshGamepadLabels(), RefreshGamepadLabels);
         }
 
@@ -195,19 +193,6 @@ namespace Garrovan.Game.UI.Settings
             SettingsUiFactory.SetWidth(resetButton.gameObject, 130f);
             Bind(resetButton.GetComponentInChildren<Text>(), "common.reset");
             return binding.GetComponentInChildren<Text>();
-        }
-
-        private static Text FindLabel<T>(List<KeyValuePair<T, Text>> labels, T id)
-        {
-            foreach (KeyValuePair<T, Text> pair in labels)
-            {
-                if (EqualityComparer<T>.Default.Equals(pair.Key, id))
-                {
-                    return pair.Value;
-                }
-            }
-
-            return null;
         }
 
         /// <summary>Labels keep a localization binding, so text is changed through it, not set by hand.</summary>
