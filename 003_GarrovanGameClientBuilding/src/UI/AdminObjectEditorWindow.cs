@@ -28,8 +28,7 @@ namespace Garrovan.Game.Client.Building.UI
             this.system = system;
             this.Build();
             this.canvasRoot.SetActive(false);
-            // A window over play: blocks gameplay input, frees the cursor and closes on back (Esc).
-            this.layer = UiScreenRouter.Register("build.admin", new UiLayerOptions(true, true, false, true, false), this.canvasRoot.SetActive);
+            this.layer = UiScreenRouter.Register("build.admin", UiLayerOptions.Window, this.canvasRoot.SetActive);
         }
 
         /// <summary>

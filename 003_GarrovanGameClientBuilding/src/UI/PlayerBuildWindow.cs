@@ -21,8 +21,7 @@ namespace Garrovan.Game.Client.Building.UI
             this.system = system;
             this.Build();
             this.canvasRoot.SetActive(false);
-            // A window over play: blocks gameplay input, frees the cursor and closes on back (Esc).
-            this.layer = UiScreenRouter.Register("build.player", new UiLayerOptions(true, true, false, true, false), this.canvasRoot.SetActive);
+            this.layer = UiScreenRouter.Register("build.player", UiLayerOptions.Window, this.canvasRoot.SetActive);
         }
 
         public void Toggle()

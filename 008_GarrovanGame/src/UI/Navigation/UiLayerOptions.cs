@@ -18,6 +18,9 @@ namespace Garrovan.Game.UI.Navigation
         /// <summary>A full-screen menu: blocks play, frees the cursor, hides other layers, closes on back and pauses.</summary>
         public static UiLayerOptions FullscreenMenu => new UiLayerOptions(true, true, true, true, true);
 
+        /// <summary>A window over play: blocks play, frees the cursor and closes on back; the game runs on.</summary>
+        public static UiLayerOptions Window => new UiLayerOptions(true, true, false, true, false);
+
         public bool BlockGameplayInput { get; }
         public bool ShowCursor { get; }
         /// <summary>Opening it hides every open layer that is not exclusive itself.</summary>

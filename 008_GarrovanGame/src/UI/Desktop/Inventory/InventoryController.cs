@@ -88,8 +88,7 @@ namespace Garrovan.Game.UI.Desktop.Inventory
             RuntimeMenuKit.Layout(statusText.gameObject, 28f);
             RuntimeMenuKit.CreateButton("SplitButton", panel.transform, "Разделить", SplitSelected, 46f);
             canvasRoot.SetActive(false);
-            // A window over play: blocks gameplay input, frees the cursor and closes on back (Esc).
-            layer = UiScreenRouter.Register("inventory", new UiLayerOptions(true, true, false, true, false), canvasRoot.SetActive);
+            layer = UiScreenRouter.Register("inventory", UiLayerOptions.Window, canvasRoot.SetActive);
         }
 
         private void OnDestroy()
