@@ -1,10 +1,8 @@
 using Alteren.Protocol;
-using AlterenServer;
-using Garrovan.Game.Client.Bootstrap.Composition;
 using Garrovan.Game.Client.Input;
-using Garrovan.Game.Client.Networking;
 using Garrovan.Game.UI.Components;
 using Garrovan.Game.UI.Desktop.Inventory;
+using Garrovan.Tests.InWorld;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -17,37 +15,16 @@ namespace Garrovan.Tests.Inventory;
 /// The inventory window over the composition's inventory port, in the world of the server stand-in,
 /// whose character starts with 20 of item 1001 in slot 0 and 5 of item 1002 in slot 1 (48 slots).
 /// </summary>
-public sealed class InventoryControllerTests : IDisposable
+public sealed class InventoryControllerTests : InWorldScope
 {
-    private readonly string dataPath = Path.Combine(Path.GetTempPath(), "garrovan-inventory-" + Guid.NewGuid().ToString("N"));
-    private readonly AlterenServerHost server = new();
-    private readonly DirectoryInfo content = Directory.CreateTempSubdirectory("alteren-content-");
-
     public InventoryControllerTests()
     {
-        EngineHost.Reset();
-        EngineHost.Start(typeof(InventoryControllerTests).Assembly, dataPath, false);
-        server.Start(0, 0, content.FullName);
-        ClientRuntimeComposition.EnsureInstalled();
-        Ports.Session.ConfigureAuthEndpoint("127.0.0.1", server.Port);
-        DesktopInputContextState.SetWorldState(Ports.World);
         EnterWorld("ivy");
         InventoryController.EnsureCreated(Ports.Inventory);
 
         Press(Key.I);
         Until(() => Text(0, "Label") == "#1001" && Text(47, "Label") == "Пусто");
     }
-
-    public void Dispose()
-    {
-        ClientRuntimeComposition.ResetForTests();
-        EngineHost.Reset();
-        server.Stop();
-        content.Delete(true);
-        if (Directory.Exists(dataPath)) Directory.Delete(dataPath, true);
-    }
-
-    private static ClientRuntimePortBundle Ports => ClientRuntimeComposition.Ports;
 
     [Fact]
     public void DraggedItemMovesAndTheSelectedStackSplits()
@@ -86,14 +63,6 @@ public sealed class InventoryControllerTests : IDisposable
         Assert.Equal("#1002", Text(1, "Label"));
     }
 
-    private static void Press(Key key)
-    {
-        Keyboard.current[key].QueueState(true);
-        EngineHost.Frame(0.016f);
-        Keyboard.current[key].QueueState(false);
-        EngineHost.Frame(0.016f);
-    }
-
     /// <summary>Begin drag, drop and end drag as the event system sends them, with no frame between.</summary>
     private static void Drag(int from, int to)
     {
@@ -109,31 +78,4 @@ public sealed class InventoryControllerTests : IDisposable
     private static GarrovanItemSlot Slot(int slot) => Find("InventorySlot" + slot)?.GetComponent<GarrovanItemSlot>();
 
     private static string Text(int slot, string child) => Slot(slot)?.transform.Find(child).GetComponent<TMP_Text>().text;
-
-    private static void EnterWorld(string name)
-    {
-        bool loggedIn = false;
-        CharacterCreated created = null;
-        CharacterActivated activated = null;
-        Ports.Session.CharacterCreated += c => created = c;
-        Ports.Session.CharacterActivated += a => activated = a;
-        Ports.Session.ConnectAndLogin(name, "secret", true, () => loggedIn = true, Assert.Fail);
-        Until(() => loggedIn);
-        Ports.Session.CreateCharacter(name);
-        Until(() => created != null);
-        Ports.Session.SelectCharacter(created.Character.CharacterId);
-        Until(() => activated != null);
-    }
-
-    /// <summary>Runs engine frames until the condition holds, at most five seconds.</summary>
-    private static void Until(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(5);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "no answer from the server in time");
-            EngineHost.Frame(0.016f);
-            Thread.Sleep(2);
-        }
-    }
 }
