@@ -20,7 +20,8 @@ namespace Garrovan.Game.Client.Building
         private IRuntimeWorldApplicationPort world;
         private UiLayerHandle placingLayer;
 
-        public BuildMode Mode { get; private set; } = BuildMode.Hub;
+        /// <summary>Placing while an object is chosen, Hub otherwise.</summary>
+        public BuildMode Mode => this.Selected != null ? BuildMode.Placing : BuildMode.Hub;
 
         public BuildObjectDefinition Selected { get; private set; }
 
@@ -56,7 +57,6 @@ namespace Garrovan.Game.Client.Building
             }
 
             this.Selected = definition;
-            this.Mode = BuildMode.Placing;
             UiScreenRouter.Open(this.placingLayer.Id);
             return true;
         }
@@ -81,7 +81,6 @@ namespace Garrovan.Game.Client.Building
         public void CancelPlacement()
         {
             this.Selected = null;
-            this.Mode = BuildMode.Hub;
             UiScreenRouter.Close(this.placingLayer.Id);
         }
 
