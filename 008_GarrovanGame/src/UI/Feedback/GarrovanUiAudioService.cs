@@ -1,5 +1,5 @@
-using Garrovan.Game.Client.Application.Settings;
 using Garrovan.Game.Client.Content;
+using Garrovan.Game.UI.Settings;
 using UnityEngine;
 
 namespace Garrovan.Game.UI.Feedback
@@ -66,7 +66,7 @@ namespace Garrovan.Game.UI.Feedback
             if (clip != null && source != null)
             {
                 // The stored interface volume; the listener volume on top is the master volume.
-                source.volume = GameSettingsStore.Current.Audio.UiVolume;
+                source.volume = GameSettingsApplier.UiVolume;
                 source.PlayOneShot(clip);
             }
         }
