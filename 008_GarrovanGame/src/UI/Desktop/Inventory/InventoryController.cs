@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Alteren.Protocol;
 using Garrovan.Game.Client;
+using Garrovan.Game.Client.Content;
 using Garrovan.Game.Client.Input;
 using Garrovan.Game.Client.Inventory.Ports;
 using Garrovan.Game.Content;
@@ -27,7 +28,6 @@ namespace Garrovan.Game.UI.Desktop.Inventory
         /// </summary>
         private const ushort PageSlots = 24;
         private const int SlotsPerRow = 8;
-        private const string ContentCatalogPath = "Garrovan/Content/ServerContentCatalog";
 
         private static InventoryController instance;
 
@@ -43,8 +43,6 @@ namespace Garrovan.Game.UI.Desktop.Inventory
         /// </summary>
         private int awaitedOffset = -1;
         private GarrovanItemSlot selected;
-        private ServerContentCatalog contentCatalog;
-        private bool contentCatalogLoaded;
         private UiLayerHandle layer;
 
         public bool IsOpen => canvasRoot.activeSelf;
@@ -90,8 +88,7 @@ namespace Garrovan.Game.UI.Desktop.Inventory
             RuntimeMenuKit.Layout(statusText.gameObject, 28f);
             RuntimeMenuKit.CreateButton("SplitButton", panel.transform, "Разделить", SplitSelected, 46f);
             canvasRoot.SetActive(false);
-            // A window over play: blocks gameplay input, frees the cursor and closes on back (Esc).
-            layer = UiScreenRouter.Register("inventory", new UiLayerOptions(true, true, false, true, false), canvasRoot.SetActive);
+            layer = UiScreenRouter.Register("inventory", UiLayerOptions.Window, canvasRoot.SetActive);
         }
 
         private void OnDestroy()
@@ -279,12 +276,7 @@ namespace Garrovan.Game.UI.Desktop.Inventory
 
         private ServerContentEntry FindContent(ulong definitionId)
         {
-            if (!contentCatalogLoaded)
-            {
-                contentCatalogLoaded = true;
-                contentCatalog = Resources.Load<ServerContentCatalog>(ContentCatalogPath);
-            }
-
+            ServerContentCatalog contentCatalog = ContentAssetResolver.Shared.Catalog;
             return contentCatalog != null && contentCatalog.TryGet((int)definitionId, out ServerContentEntry entry) ? entry : null;
         }
 
