@@ -38,9 +38,12 @@ public static class GeoWorld
     internal static readonly TerrainGenerationSnapshot Terrain =
         new(Manifest, new ProceduralTerrainProfile(), ProceduralTerrainGenerator.StableSeed(LocationId, Version));
 
-    /// <summary>Ground height in metres at world x (east), z (north).</summary>
+    /// <summary>
+    /// Ground height in metres at world x (east), z (north): the first sample of a region of no
+    /// extent at that point, which the generator computes there as in any region.
+    /// </summary>
     public static float GroundHeightMeters(float x, float z) =>
-        MinHeight + (MaxHeight - MinHeight) * ProceduralTerrainGenerator.SampleHeight(Terrain, x, z);
+        MinHeight + (MaxHeight - MinHeight) * ProceduralTerrainGenerator.GenerateRegionAsync(Terrain, 2, x, z, 0f, 0f, CancellationToken.None).Result[0, 0];
 
     /// <summary>Writes the package into contentDirectory/geo/locations/first_haven/.</summary>
     public static void Publish(string contentDirectory)

@@ -73,10 +73,6 @@ namespace Garrovan.Game.Geo
             }, ct);
         }
 
-        /// <summary>The normalized height at one world point, as a generated region holds it there.</summary>
-        public static float SampleHeight(in TerrainGenerationSnapshot snapshot, float x, float z) =>
-            (float)Height(snapshot, x, z, PlateauHeight(snapshot));
-
         private static void FillRow(float[,] heights, int row, in TerrainGenerationSnapshot s, double plateau,
             double originX, double originZ, double sizeX, double sizeZ)
         {
