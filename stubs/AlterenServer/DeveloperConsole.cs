@@ -21,7 +21,7 @@ public static class DeveloperConsole
             "who" => $"{world.Active.Count} active: " + string.Join(", ", world.Active.Select(p => $"{p.Character.Name} (entity {p.EntityId}) at {Meters(p.Character.X)},{Meters(p.Character.Y)},{Meters(p.Character.Z)}")),
             "where" => $"x={Meters(c.X)} y={Meters(c.Y)} z={Meters(c.Z)} yaw={(c.YawMilliradians / 1000.0 * 180 / Math.PI).ToString("F1", CultureInfo.InvariantCulture)} tick={world.Tick}",
             "speed" => Speed(player, parts.Length > 1 ? parts[1] : null),
-            "water" => $"water: none at x={Meters(c.X)} z={Meters(c.Z)} (ground y={Meters(ZoneWorld.GroundY(c.X, c.Z))})",
+            "water" => Water(c.X, c.Z),
             "effect" => "effects: none active",
             "permissions" or "access" => $"permissions for {player.Account.Name}: developer (teleport, console, speed)",
             _ => null,
@@ -43,6 +43,15 @@ public static class DeveloperConsole
         }
         double horizontal = Math.Sqrt((double)player.VelocityX * player.VelocityX + (double)player.VelocityZ * player.VelocityZ) * player.SpeedFactor / 1000.0;
         return $"speed x{Number(player.SpeedFactor)} (moving {Number(horizontal)} m/s)";
+    }
+
+    /// <summary>The map's water body against the ground at x/z, as the map's water sampling has it: water where its surface stands above the ground.</summary>
+    private static string Water(int x, int z)
+    {
+        int ground = ZoneWorld.GroundY(x, z);
+        string at = $"at x={Meters(x)} z={Meters(z)} (ground y={Meters(ground)})";
+        long depth = MapPackage.WaterSurfaceMillimeters - ground;
+        return depth > 0 ? $"water: body {MapPackage.WaterBodyId} {at}, surface y={Meters(MapPackage.WaterSurfaceMillimeters)}, depth {Meters(depth)} m" : $"water: none {at}";
     }
 
     private static string Meters(long millimeters) => Number(millimeters / 1000.0);

@@ -13,6 +13,9 @@ public static class MapPackage
 {
     public const float EdgeMeters = 2048f;
     public const float SeaLevelMeters = GeoWorld.MinHeight + (GeoWorld.MaxHeight - GeoWorld.MinHeight) * 0.24f;
+    /// <summary>The one water body: at sea level and without bounds, so it covers all ground below that.</summary>
+    public const ulong WaterBodyId = 1;
+    public static readonly long WaterSurfaceMillimeters = (long)Math.Round(SeaLevelMeters * 1000f);
     /// <summary>Samples a side, 4 m apart.</summary>
     private const int Samples = 513;
     private const float PartitionMeters = 256f;
@@ -56,7 +59,7 @@ public static class MapPackage
         }
         byte[] water = JsonSerializer.SerializeToUtf8Bytes(new
         {
-            bodies = new[] { new { id = 1, surface_y_mm = (long)Math.Round(SeaLevelMeters * 1000f), fresh = false, flow_x_milli = 0, flow_z_milli = 0 } },
+            bodies = new[] { new { id = WaterBodyId, surface_y_mm = WaterSurfaceMillimeters, fresh = false, flow_x_milli = 0, flow_z_milli = 0 } },
         });
         byte[] objects = JsonSerializer.SerializeToUtf8Bytes(new
         {
