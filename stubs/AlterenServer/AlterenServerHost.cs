@@ -25,6 +25,8 @@ public sealed class AlterenServerHost : IDisposable
     private StaticFileServer _http;
     private Thread _thread;
     private volatile bool _running;
+    /// <summary>What ZoneAccepted names: the published resources manifest's version and the map's world checksum.</summary>
+    private string _contentChecksum, _worldChecksum;
 
     public int Port { get; private set; }
     public int HttpPort => _http?.Port ?? 0;
@@ -36,7 +38,8 @@ public sealed class AlterenServerHost : IDisposable
         Port = ((IPEndPoint)_socket.LocalEndPoint).Port;
         Directory.CreateDirectory(contentDirectory);
         GeoWorld.Publish(contentDirectory);
-        ContentPublisher.Publish(contentDirectory);
+        _contentChecksum = ContentPublisher.Publish(contentDirectory);
+        _worldChecksum = MapPackage.WorldChecksum;
         _http = new StaticFileServer(contentDirectory);
         _http.Start(httpPort);
         _running = true;
@@ -137,7 +140,7 @@ public sealed class AlterenServerHost : IDisposable
                     foreach (var old in _peers.Values.Where(p => p != peer && p.Player?.Account == account)) { _world.Leave(old.Player); old.Player = null; }
                     player = peer.Player = new ZonePlayer(peer, account, new ZoneAccepted(
                         Guid.NewGuid(), RandomNonZero(), RandomNonZero(), principal, request.ClientNonce, ZoneWorld.TickHz,
-                        ZoneWorld.ContentRevision, string.Empty, ZoneWorld.WorldRevision, string.Empty, 0, string.Empty, string.Empty));
+                        ZoneWorld.ContentRevision, _contentChecksum, ZoneWorld.WorldRevision, _worldChecksum, 0, string.Empty, string.Empty));
                 }
                 peer.Reply(header, MessageKind.ZoneAccepted, PayloadCodec.Encode(player.Accepted));
                 break;

@@ -25,26 +25,28 @@ public static class ContentPublisher
 
     /// <summary>
     /// Writes the channels' files (the resources channel's bundle only when the folder has none, so
-    /// an edited bundle is published as it stands) and their manifests into the content folder.
+    /// an edited bundle is published as it stands) and their manifests into the content folder;
+    /// returns the resources channel's manifest version.
     /// </summary>
-    public static void Publish(string contentDirectory)
+    public static string Publish(string contentDirectory)
     {
         string resources = ResourcesDirectory(contentDirectory);
         Directory.CreateDirectory(resources);
         string bundle = Path.Combine(resources, "pack-surfaces.bundle");
         if (!File.Exists(bundle)) File.WriteAllText(bundle, SurfaceBundle);
-        WriteManifest(resources, ResourcesChannel);
+        string version = WriteManifest(resources, ResourcesChannel);
         string map = MapDirectory(contentDirectory);
         Directory.CreateDirectory(map);
         MapPackage.Write(map);
         WriteManifest(map, MapsChannel);
+        return version;
     }
 
     /// <summary>
     /// Lists every file of the folder but the manifest itself. The version is taken from that list,
-    /// so a changed file gives the channel a new version.
+    /// so a changed file gives the channel a new version, which is returned.
     /// </summary>
-    public static void WriteManifest(string directory, string channel)
+    public static string WriteManifest(string directory, string channel)
     {
         var files = Directory.EnumerateFiles(directory, "*", SearchOption.AllDirectories)
             .Select(file => Path.GetRelativePath(directory, file).Replace('\\', '/'))
@@ -59,5 +61,6 @@ public static class ContentPublisher
         string version = Convert.ToHexStringLower(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(files)))[..12];
         File.WriteAllBytes(Path.Combine(directory, "manifest.json"),
             JsonSerializer.SerializeToUtf8Bytes(new { schema_version = 1, channel, version, files }));
+        return version;
     }
 }

@@ -30,6 +30,9 @@ public static class MapPackage
     /// <summary>Generated once per process: the files by path.</summary>
     private static readonly Lazy<Dictionary<string, byte[]>> Files = new(Build);
 
+    /// <summary>The package's world_checksum: the SHA-256 of its height grid.</summary>
+    public static string WorldChecksum => Sha256(Files.Value["height.i32"]);
+
     /// <summary>Writes the package files into the directory.</summary>
     public static void Write(string directory)
     {
