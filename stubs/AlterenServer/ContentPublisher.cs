@@ -4,6 +4,7 @@
 // stubs/alteren_network/content.c); a file's URL is its path relative to the manifest.
 using System.Security.Cryptography;
 using System.Text.Json;
+using Garrovan.Game.Geo;
 
 namespace AlterenServer;
 
@@ -13,11 +14,13 @@ public static class ContentPublisher
     public const string MapsChannel = "maps";
     public const string LocationId = GeoWorld.LocationId;
 
-    /// <summary>The surface presentation bundle: an asset bundle of the engine stand-in holding the registry.</summary>
-    private const string SurfaceBundle = """
-        {"assets":{"SurfacePresentationRegistry":{"fallbackLayer":"Garrovan/Geo/Layers/Fallback","entries":[
-          {"textureKey":"grass","layer":"Garrovan/Geo/Layers/Grass"},{"textureKey":"rock","layer":"Garrovan/Geo/Layers/Rock"}]}}}
-        """;
+    /// <summary>
+    /// The surface presentation bundle: an asset bundle of the engine stand-in holding the registry
+    /// the game ships in its Resources (copied beside this program with the game's files).
+    /// </summary>
+    private static string SurfaceBundle() =>
+        "{\"assets\":{\"SurfacePresentationRegistry\":" +
+        File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Resources", SurfacePresentationRegistryProvider.ResourcePath + ".json")) + "}}";
 
     public static string ResourcesDirectory(string contentDirectory) => Path.Combine(contentDirectory, "content", ResourcesChannel);
 
@@ -33,7 +36,7 @@ public static class ContentPublisher
         string resources = ResourcesDirectory(contentDirectory);
         Directory.CreateDirectory(resources);
         string bundle = Path.Combine(resources, "pack-surfaces.bundle");
-        if (!File.Exists(bundle)) File.WriteAllText(bundle, SurfaceBundle);
+        if (!File.Exists(bundle)) File.WriteAllText(bundle, SurfaceBundle());
         string version = WriteManifest(resources, ResourcesChannel);
         string map = MapDirectory(contentDirectory);
         Directory.CreateDirectory(map);
