@@ -203,12 +203,6 @@ public sealed class AlterenServerHost : IDisposable
                 else peer.Reject(header, MessageKind.DeveloperConsoleCommandRejected, RejectCode.InvalidRequest);
                 break;
             }
-            case MessageKind.GatherRequest:
-            {
-                var request = PayloadCodec.DecodeGatherRequest(payload);
-                if (Player(peer, header, request.ZoneSessionId, request.CharacterId) is { } player) _world.Gather(player, header, request);
-                break;
-            }
             case MessageKind.InventoryGet:
             {
                 var request = PayloadCodec.DecodeInventoryGetRequest(payload);
@@ -270,7 +264,6 @@ public sealed class AlterenServerHost : IDisposable
         MessageKind.CharacterSelect => MessageKind.CharacterRejected,
         MessageKind.CharacterRelease => MessageKind.CharacterReleaseRejected,
         MessageKind.MovementInput => MessageKind.MovementRejected,
-        MessageKind.GatherRequest => MessageKind.GatherRejected,
         MessageKind.InventoryGet or MessageKind.InventoryMove or MessageKind.InventorySplit => MessageKind.InventoryRejected,
         MessageKind.DeveloperTeleport => MessageKind.DeveloperTeleportRejected,
         MessageKind.DeveloperConsoleCommand => MessageKind.DeveloperConsoleCommandRejected,

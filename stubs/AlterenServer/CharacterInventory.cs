@@ -69,28 +69,6 @@ public sealed class CharacterInventory
         return null;
     }
 
-    /// <summary>Adds gathered units: onto stacks of the same definition first, then into the first empty slot.</summary>
-    public RejectCode? Add(ulong definitionId, uint quantity, uint maxStack, uint weightGrams, InventoryItemKind kind, out ulong newInstanceId)
-    {
-        newInstanceId = 0;
-        for (ushort slot = 0; slot < SlotsTotal && quantity > 0; slot++)
-        {
-            var item = _slots[slot];
-            if (item == null || item.DefinitionId != definitionId || item.Quantity >= item.MaxStack) continue;
-            uint added = Math.Min(quantity, item.MaxStack - item.Quantity);
-            _slots[slot] = With(item, slot, item.Quantity + added);
-            quantity -= added;
-        }
-        if (quantity > 0)
-        {
-            int empty = Array.IndexOf(_slots, null);
-            if (empty < 0) return RejectCode.InventoryFull;
-            newInstanceId = Put((ushort)empty, definitionId, quantity, maxStack, weightGrams, kind);
-        }
-        Revision++;
-        return null;
-    }
-
     private RejectCode? Check(ulong expectedRevision, ushort from, ushort to)
     {
         if (expectedRevision != Revision) return RejectCode.InventoryRevisionMismatch;
@@ -98,12 +76,10 @@ public sealed class CharacterInventory
         return null;
     }
 
-    private ulong Put(ushort slot, ulong definitionId, uint quantity, uint maxStack, uint weightGrams, InventoryItemKind kind)
+    private void Put(ushort slot, ulong definitionId, uint quantity, uint maxStack, uint weightGrams, InventoryItemKind kind)
     {
-        ulong instanceId = NextInstanceId();
         uint durability = kind == InventoryItemKind.Tool ? 100u : 0u;
-        _slots[slot] = new InventoryItemEntry(slot, instanceId, definitionId, quantity, maxStack, weightGrams, durability, durability, InventoryBinding.Unbound, kind);
-        return instanceId;
+        _slots[slot] = new InventoryItemEntry(slot, NextInstanceId(), definitionId, quantity, maxStack, weightGrams, durability, durability, InventoryBinding.Unbound, kind);
     }
 
     private static InventoryItemEntry With(InventoryItemEntry item, ushort slot, uint quantity, ulong instanceId = 0) =>

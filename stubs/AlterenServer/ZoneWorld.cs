@@ -1,5 +1,5 @@
-// Stands in for the game's server: the zone's world — active characters, their movement, teleport,
-// gathering and the replication sent to every active client.
+// Stands in for the game's server: the zone's world — active characters, their movement, teleport
+// and the replication sent to every active client.
 using Alteren.Protocol;
 
 namespace AlterenServer;
@@ -50,14 +50,6 @@ public sealed class ZoneWorld
     public const ulong ContentRevision = 1;
     public const ulong WorldRevision = 1;
     public const ulong WorldInstanceId = 1;
-    private const long GatherRangeMillimeters = 4000;
-
-    /// <summary>Resource nodes near the spawn: id → position (mm) and what one gather yields.</summary>
-    private static readonly Dictionary<ulong, (int X, int Z, ulong Definition, uint Quantity, uint MaxStack, uint WeightGrams)> Nodes = new()
-    {
-        [1] = (5000, 5000, 1001, 3, 50, 100),
-        [2] = (-8000, 3000, 1002, 2, 50, 250),
-    };
 
     private readonly List<ZonePlayer> _active = new();
     private ulong _nextEntityId = 1;
@@ -157,19 +149,6 @@ public sealed class ZoneWorld
         player.Peer.Reply(request, MessageKind.DeveloperTeleportAccepted, PayloadCodec.Encode(new DeveloperTeleportAccepted(
             character.Id, character.X, character.Y, character.Z, character.YawMilliradians, Tick)));
         Commit(player, request.RequestId, MovementDiscontinuityReason.Teleport);
-    }
-
-    public void Gather(ZonePlayer player, DatagramHeader request, GatherRequest gather)
-    {
-        CharacterRecord character = player.Character;
-        RejectCode? code = null;
-        ulong newInstanceId = 0;
-        if (!Nodes.TryGetValue(gather.NodeId, out var node)) code = RejectCode.TargetNotFound;
-        else if (Math.Sqrt(Math.Pow(character.X - node.X, 2) + Math.Pow(character.Z - node.Z, 2)) > GatherRangeMillimeters) code = RejectCode.OutOfRange;
-        else code = character.Inventory.Add(node.Definition, node.Quantity, node.MaxStack, node.WeightGrams, InventoryItemKind.Resource, out newInstanceId);
-        if (code is RejectCode rejected) { player.Peer.Reject(request, MessageKind.GatherRejected, rejected); return; }
-        player.Peer.Reply(request, MessageKind.GatherAccepted, PayloadCodec.Encode(new GatherAccepted(character.Id, gather.InteractionRequestId, Tick, ContentRevision)));
-        player.Peer.Reply(request, MessageKind.InventoryChanged, PayloadCodec.Encode(new InventoryChanged(character.Id, character.Inventory.Revision, newInstanceId)));
     }
 
     /// <summary>A fresh full baseline: an Enter for every active entity.</summary>
