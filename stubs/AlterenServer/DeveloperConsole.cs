@@ -16,9 +16,7 @@ public static class DeveloperConsole
         var c = player.Character;
         string output = parts[0].ToLowerInvariant() switch
         {
-            "help" => "commands: help, whoami, who, where, speed [factor|xfactor|reset|debug], water, effect, permissions (access)",
             "whoami" => $"account={player.Account.Name} character={c.Name} id={c.Id} entity={player.EntityId} lease={c.LeaseEpoch}",
-            "who" => $"{world.Active.Count} active: " + string.Join(", ", world.Active.Select(p => $"{p.Character.Name} (entity {p.EntityId}) at {Meters(p.Character.X)},{Meters(p.Character.Y)},{Meters(p.Character.Z)}")),
             "where" => $"x={Meters(c.X)} y={Meters(c.Y)} z={Meters(c.Z)} yaw={(c.YawMilliradians / 1000.0 * 180 / Math.PI).ToString("F1", CultureInfo.InvariantCulture)} tick={world.Tick}",
             "speed" => Speed(player, parts.Length > 1 ? parts[1] : null),
             "water" => Water(c.X, c.Z),

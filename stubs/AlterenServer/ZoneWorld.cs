@@ -55,7 +55,6 @@ public sealed class ZoneWorld
     private ulong _nextEntityId = 1;
 
     public ulong Tick { get; private set; }
-    public IReadOnlyList<ZonePlayer> Active => _active;
 
     public static int GroundY(long x, long z) => (int)Math.Round(GeoWorld.GroundHeightMeters(x / 1000f, z / 1000f) * 1000f);
 
