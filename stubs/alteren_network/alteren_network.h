@@ -56,12 +56,6 @@ enum an_state {
     ST_CHARACTER_RELEASING = 8, ST_DISPOSED = 9
 };
 
-/* NativeUdpTransport.ClientEventKind. */
-enum an_event_kind {
-    EV_SESSION_CHANGED = 1, EV_ENTITY_ENTERED = 2, EV_ENTITY_CHANGED = 3, EV_ENTITY_LEFT = 4,
-    EV_INVENTORY_REFRESHED = 5, EV_INVENTORY_INVALIDATED = 6, EV_DISCONNECTED = 7, EV_UPDATE_REQUIRED = 8
-};
-
 typedef struct { uint32_t TxCapacity, RxCapacity, WorkerSleepMicros, TxBurst, RxBurst; } NativeConfig;
 
 typedef struct {
@@ -87,8 +81,6 @@ typedef struct {
     uint64_t LastInboundAgeMillis, NextHeartbeatInMillis, ProbeRequestId, FailureGeneration, HeartbeatsSent, ProbesSent;
     uint32_t FailureReason, ProbePending;
 } NativeLifecycleState;
-
-typedef struct { uint32_t EventKind, Flags; uint64_t SubjectId, Value0, Value1; } NativeClientEvent;
 
 typedef struct { int32_t CellX, CellY, CellZ; int16_t LocalX, LocalY, LocalZ; uint16_t Yaw; } NativeReplicationTransform;
 
@@ -228,7 +220,6 @@ typedef struct {
 
 /* ---- per-handle state ---- */
 
-#define AN_EVENT_CAPACITY 1024u
 #define AN_INPUT_HISTORY 256u
 #define AN_ERROR_SAMPLES 128u
 #define AN_ENTITY_HISTORY 32u
@@ -319,8 +310,6 @@ typedef struct {
     NativeStats stats;
     char error[2048];
     size_t error_len;
-    NativeClientEvent events[AN_EVENT_CAPACITY];
-    uint32_t event_head, event_count;
     /* Zone identity from ZoneAccepted and the revision gate set by the caller. */
     int zone_admitted, zone_known;
     uint64_t zone_content_revision, zone_world_revision;
@@ -341,7 +330,6 @@ an_instance *an_lock(uint64_t handle);
 void an_unlock(void);
 int an_fail(an_instance *inst, int status, const char *format, ...) __attribute__((format(printf, 3, 4)));
 uint64_t an_now_ms(void);
-void an_push_event(an_instance *inst, uint32_t kind, uint32_t flags, uint64_t subject, uint64_t value0, uint64_t value1);
 int an_copy_text(const char *text, size_t length, uint8_t *buffer, size_t capacity, size_t *out_length);
 int64_t an_div_round(int64_t numerator, int64_t denominator);
 

@@ -109,7 +109,6 @@ AN_EXPORT int alteren_net_inventory_apply_page(uint64_t handle, const NativeInve
     inv->slots_total = page->SlotsTotal;
     inv->valid = 1;
     retire_before(inv, page->Revision);
-    an_push_event(inst, EV_INVENTORY_REFRESHED, 0, page->CharacterId, page->Revision, page->Offset);
 done:
     an_unlock();
     return status;
@@ -124,7 +123,6 @@ AN_EXPORT int alteren_net_inventory_note_changed(uint64_t handle, uint64_t chara
         inv->character = character;
         inv->valid = 0;
         retire_before(inv, revision);
-        an_push_event(inst, EV_INVENTORY_INVALIDATED, 0, character, revision, inv->revision);
     }
     an_unlock();
     return AN_OK;

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the network SDK's native library alteren_network: contract checks, handles,
  * the UDP socket with the 50-byte LIOR header, the client session state by message kind,
- * poll, lifecycle (silence probe), revision gate, client events, stats and last error.
+ * poll, lifecycle (silence probe), revision gate, stats and last error.
  * Reliable classes are sent once (loopback does not lose datagrams); the header carries
  * PacketSeq, ChannelSeq and, as AckSeq/AckBits, what arrived, so the server stops resending.
  * Inbound duplicates of a PacketSeq (the server's resends) and, once ZoneAccepted has given the
@@ -30,7 +30,6 @@ _Static_assert(offsetof(NativeStats, MovementInputHistoryOverflows) == 280, "Nat
 _Static_assert(offsetof(NativeStats, MovementCommitAgeMillis) == 344, "NativeStats movement u32 block");
 _Static_assert(sizeof(NativeLifecycleConfig) == 12, "NativeLifecycleConfig");
 _Static_assert(sizeof(NativeLifecycleState) == 56, "NativeLifecycleState");
-_Static_assert(sizeof(NativeClientEvent) == 32, "NativeClientEvent");
 _Static_assert(sizeof(NativeReplicationTransform) == 20, "NativeReplicationTransform");
 _Static_assert(sizeof(NativeReplicationStatus) == 16, "NativeReplicationStatus");
 _Static_assert(sizeof(NativeReplicatedEntity) == 232, "NativeReplicatedEntity");
@@ -156,23 +155,6 @@ int an_copy_text(const char *text, size_t length, uint8_t *buffer, size_t capaci
     return AN_OK;
 }
 
-void an_push_event(an_instance *inst, uint32_t kind, uint32_t flags, uint64_t subject, uint64_t value0, uint64_t value1)
-{
-    if (inst->event_count == AN_EVENT_CAPACITY) {
-        /* The oldest event gives way to the newest. */
-        inst->event_head = (inst->event_head + 1) % AN_EVENT_CAPACITY;
-        inst->event_count--;
-        inst->stats.ClientEventsDropped++;
-    }
-    NativeClientEvent *slot = &inst->events[(inst->event_head + inst->event_count) % AN_EVENT_CAPACITY];
-    slot->EventKind = kind;
-    slot->Flags = flags;
-    slot->SubjectId = subject;
-    slot->Value0 = value0;
-    slot->Value1 = value1;
-    inst->event_count++;
-}
-
 static void put16(uint8_t *p, uint16_t v) { p[0] = (uint8_t)(v >> 8); p[1] = (uint8_t)v; }
 static void put32(uint8_t *p, uint32_t v) { for (int i = 0; i < 4; i++) p[i] = (uint8_t)(v >> (24 - 8 * i)); }
 static void put64(uint8_t *p, uint64_t v) { for (int i = 0; i < 8; i++) p[i] = (uint8_t)(v >> (56 - 8 * i)); }
@@ -182,10 +164,7 @@ static uint64_t get64(const uint8_t *p) { uint64_t v = 0; for (int i = 0; i < 8;
 
 static void set_state(an_instance *inst, uint32_t state)
 {
-    if (inst->state == state) return;
-    uint32_t previous = inst->state;
     inst->state = state;
-    an_push_event(inst, EV_SESSION_CHANGED, 0, 0, state, previous);
 }
 
 static void close_socket(an_instance *inst)
@@ -401,7 +380,6 @@ static void update_gate(an_instance *inst)
         if (inst->gate_map_sum[0] && strcasecmp(inst->gate_map_sum, inst->zone_map_sum) != 0)
             flags |= 8u;
     }
-    if (flags && flags != inst->mismatch) an_push_event(inst, EV_UPDATE_REQUIRED, flags, 0, flags, 0);
     inst->mismatch = flags;
 }
 
@@ -587,7 +565,6 @@ static void lifecycle_tick(an_instance *inst, uint64_t now)
         inst->failed = 1;
         inst->failure_generation++;
         inst->failure_reason = 1;
-        an_push_event(inst, EV_DISCONNECTED, 0, 0, inst->failure_reason, inst->failure_generation);
     }
 }
 
@@ -794,40 +771,6 @@ AN_EXPORT int alteren_net_get_revision_gate(uint64_t handle, NativeRevisionGateI
     return AN_OK;
 }
 
-/* ---- client events ---- */
-
-static int take_event(uint64_t handle, uint64_t mask, NativeClientEvent *value)
-{
-    if (!value) return AN_INVALID_ARGUMENT;
-    an_instance *inst = an_lock(handle);
-    if (!inst) return AN_INVALID_ARGUMENT;
-    int status = AN_NO_DATA;
-    for (uint32_t i = 0; i < inst->event_count; i++) {
-        NativeClientEvent *candidate = &inst->events[(inst->event_head + i) % AN_EVENT_CAPACITY];
-        if (candidate->EventKind >= 64 || !(mask & (1ull << candidate->EventKind))) continue;
-        *value = *candidate;
-        /* Close the gap, keeping the order of the rest. */
-        for (uint32_t j = i; j + 1 < inst->event_count; j++)
-            inst->events[(inst->event_head + j) % AN_EVENT_CAPACITY] = inst->events[(inst->event_head + j + 1) % AN_EVENT_CAPACITY];
-        inst->event_count--;
-        status = AN_OK;
-        break;
-    }
-    an_unlock();
-    return status;
-}
-
-AN_EXPORT int alteren_net_client_poll_event(uint64_t handle, NativeClientEvent *value)
-{
-    return take_event(handle, ~0ull, value);
-}
-
-/* Mask bit (1 << EventKind) selects a kind, e.g. 1 << 5 for InventoryRefreshed. */
-AN_EXPORT int alteren_net_client_poll_event_matching(uint64_t handle, uint64_t mask, NativeClientEvent *value)
-{
-    return take_event(handle, mask, value);
-}
-
 /* ---- stats ---- */
 
 AN_EXPORT int alteren_net_get_stats(uint64_t handle, NativeStats *stats)
@@ -837,8 +780,6 @@ AN_EXPORT int alteren_net_get_stats(uint64_t handle, NativeStats *stats)
     if (!inst) return AN_INVALID_ARGUMENT;
     *stats = inst->stats;
     stats->Connected = inst->fd >= 0 ? 1u : 0u;
-    stats->ClientEventQueueDepth = inst->event_count;
-    stats->ClientEventQueueCapacity = AN_EVENT_CAPACITY;
     an_movement_fill_stats(inst, stats);
     an_replication_fill_stats(inst, stats);
     an_inventory_fill_stats(inst, stats);

@@ -143,7 +143,6 @@ AN_EXPORT int alteren_net_replication_apply_batch(uint64_t handle, uint64_t tick
         if (op->OpKind == 0) {
             if (!entity) continue;
             remove_entity(r, entity);
-            an_push_event(inst, EV_ENTITY_LEFT, 0, op->EntityId, tick, 0);
         } else if (op->OpKind == 1) {
             if (!entity) entity = add(r, op->EntityId);
             if (!entity) {
@@ -154,11 +153,9 @@ AN_EXPORT int alteren_net_replication_apply_batch(uint64_t handle, uint64_t tick
             entity->e.EntityId = op->EntityId;
             entity->history_count = 0;
             apply_components(entity, op, tick, now);
-            an_push_event(inst, EV_ENTITY_ENTERED, entity->e.Flags, op->EntityId, tick, op->ChangeMask);
         } else {
             if (!entity) continue;
             apply_components(entity, op, tick, now);
-            an_push_event(inst, EV_ENTITY_CHANGED, entity->e.Flags, op->EntityId, tick, op->ChangeMask);
         }
     }
 done:
