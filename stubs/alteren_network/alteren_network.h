@@ -213,11 +213,6 @@ typedef struct {
 
 typedef struct { uint64_t SessionEpoch; uint32_t AckSeq; uint64_t AckBits, SrttMicros, RtoMicros; } NativeTransportState;
 
-typedef struct {
-    uint64_t ContentRevision, WorldRevision;
-    uint32_t MapPackageVersion, Reserved0, ContentChecksumBytes, WorldChecksumBytes, MapChecksumBytes, LastMismatchFlags;
-} NativeRevisionGateInfo;
-
 /* ---- per-handle state ---- */
 
 #define AN_INPUT_HISTORY 256u
@@ -310,15 +305,7 @@ typedef struct {
     NativeStats stats;
     char error[2048];
     size_t error_len;
-    /* Zone identity from ZoneAccepted and the revision gate set by the caller. */
-    int zone_admitted, zone_known;
-    uint64_t zone_content_revision, zone_world_revision;
-    uint16_t zone_map_version;
-    char zone_content_sum[129], zone_world_sum[129], zone_map_sum[129];
-    uint64_t gate_content_revision, gate_world_revision;
-    uint16_t gate_map_version;
-    char gate_content_sum[129], gate_world_sum[129], gate_map_sum[129];
-    uint32_t mismatch;
+    int zone_admitted;
     an_inventory inventory;
     an_movement movement;
     an_replication replication;

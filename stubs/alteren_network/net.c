@@ -1,7 +1,7 @@
 /*
  * Stand-in for the network SDK's native library alteren_network: contract checks, handles,
  * the UDP socket with the 50-byte LIOR header, the client session state by message kind,
- * poll, lifecycle (silence probe), revision gate, stats and last error.
+ * poll, lifecycle (silence probe), stats and last error.
  * Reliable classes are sent once (loopback does not lose datagrams); the header carries
  * PacketSeq, ChannelSeq and, as AckSeq/AckBits, what arrived, so the server stops resending.
  * Inbound duplicates of a PacketSeq (the server's resends) and, once ZoneAccepted has given the
@@ -18,7 +18,6 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
-#include <strings.h>
 #include <sys/socket.h>
 #include <time.h>
 #include <unistd.h>
@@ -53,7 +52,6 @@ _Static_assert(sizeof(NativeLocalMovementRebase) == 48, "NativeLocalMovementReba
 _Static_assert(sizeof(NativeLocalMovementPresentation) == 40, "NativeLocalMovementPresentation");
 _Static_assert(sizeof(LocalMovementCorrection) == 64, "LocalMovementCorrection");
 _Static_assert(sizeof(NativeTransportState) == 40, "NativeTransportState");
-_Static_assert(sizeof(NativeRevisionGateInfo) == 40, "NativeRevisionGateInfo");
 
 #define AN_MAX_INSTANCES 64
 #define AN_PROBE_ID_BASE 0xA17E000000000000ull
@@ -321,7 +319,6 @@ AN_EXPORT int alteren_net_connect(uint64_t handle, const uint8_t *host, size_t h
     memset(inst->channel_seq, 0, sizeof inst->channel_seq);
     inst->ack_seq = 0;
     inst->ack_bits = 0;
-    inst->zone_known = 0;
     inst->zone_admitted = 0;
     inst->last_inbound_ms = an_now_ms();
     inst->probe_pending = 0;
@@ -351,63 +348,6 @@ static void note_outbound(an_instance *inst, uint16_t kind)
     }
 }
 
-/* Reads a u16-prefixed string of at most 128 bytes at *offset. */
-static int read_text(const uint8_t *payload, size_t length, size_t *offset, char *out)
-{
-    if (*offset + 2 > length) return 0;
-    size_t bytes = get16(payload + *offset);
-    if (bytes > 128 || *offset + 2 + bytes > length) return 0;
-    memcpy(out, payload + *offset + 2, bytes);
-    out[bytes] = 0;
-    *offset += 2 + bytes;
-    return 1;
-}
-
-static void update_gate(an_instance *inst)
-{
-    uint32_t flags = 0;
-    if (inst->zone_known) {
-        if (inst->gate_content_revision != 0 &&
-            (inst->gate_content_revision != inst->zone_content_revision ||
-             (inst->gate_content_sum[0] && strcasecmp(inst->gate_content_sum, inst->zone_content_sum) != 0)))
-            flags |= 1u;
-        if (inst->gate_world_revision != 0 &&
-            (inst->gate_world_revision != inst->zone_world_revision ||
-             (inst->gate_world_sum[0] && strcasecmp(inst->gate_world_sum, inst->zone_world_sum) != 0)))
-            flags |= 2u;
-        if (inst->gate_map_version != 0 && inst->gate_map_version != inst->zone_map_version)
-            flags |= 4u;
-        if (inst->gate_map_sum[0] && strcasecmp(inst->gate_map_sum, inst->zone_map_sum) != 0)
-            flags |= 8u;
-    }
-    inst->mismatch = flags;
-}
-
-/* ZoneAccepted: ZoneSessionId(16) TransportEpoch(8) ReplicationEpoch(8) Principal(48) ClientNonce(8)
- * TickHz(2) ContentRevision(8) ContentChecksum WorldRevision(8) WorldChecksum MapPackageVersion(2)
- * MapPackageUrl MapPackageChecksum. */
-static void note_zone_accepted(an_instance *inst, const uint8_t *payload, size_t length)
-{
-    if (length < 24) return;
-    inst->session_epoch = get64(payload + 16);
-    size_t offset = 90;
-    if (offset + 8 > length) return;
-    inst->zone_content_revision = get64(payload + offset);
-    offset += 8;
-    if (!read_text(payload, length, &offset, inst->zone_content_sum) || offset + 8 > length) return;
-    inst->zone_world_revision = get64(payload + offset);
-    offset += 8;
-    if (!read_text(payload, length, &offset, inst->zone_world_sum) || offset + 2 > length) return;
-    inst->zone_map_version = get16(payload + offset);
-    offset += 2;
-    if (offset + 2 > length) return;
-    size_t url = get16(payload + offset);
-    offset += 2 + url;
-    if (!read_text(payload, length, &offset, inst->zone_map_sum)) return;
-    inst->zone_known = 1;
-    update_gate(inst);
-}
-
 static void note_inbound(an_instance *inst, uint16_t kind, const uint8_t *payload, size_t length)
 {
     switch (kind) {
@@ -415,7 +355,8 @@ static void note_inbound(an_instance *inst, uint16_t kind, const uint8_t *payloa
     case K_AUTH_REJECTED: set_state(inst, ST_ENDPOINT_CONNECTED); break;
     case K_ZONE_ACCEPTED:
         inst->zone_admitted = 1;
-        note_zone_accepted(inst, payload, length);
+        /* ZoneAccepted: ZoneSessionId(16), then TransportEpoch(8), the SessionEpoch of zone traffic. */
+        if (length >= 24) inst->session_epoch = get64(payload + 16);
         set_state(inst, ST_ZONE_CONNECTED);
         break;
     case K_ZONE_REJECTED: set_state(inst, ST_AUTHENTICATED); break;
@@ -711,62 +652,6 @@ AN_EXPORT int alteren_net_get_transport_state(uint64_t handle, NativeTransportSt
     state->SessionEpoch = inst->session_epoch;
     state->AckSeq = inst->ack_seq;
     state->AckBits = inst->ack_bits;
-    an_unlock();
-    return AN_OK;
-}
-
-/* ---- revision gate ---- */
-
-static int copy_sum(an_instance *inst, char *target, const uint8_t *sum, size_t length)
-{
-    if (length > 128 || (length && !sum)) return an_fail(inst, AN_INVALID_ARGUMENT, "revision gate: checksum longer than 128 bytes");
-    if (length) memcpy(target, sum, length);
-    target[length] = 0;
-    return AN_OK;
-}
-
-AN_EXPORT int alteren_net_set_content_revision_gate(uint64_t handle, uint64_t revision, const uint8_t *sum, size_t length)
-{
-    an_instance *inst = an_lock(handle);
-    if (!inst) return AN_INVALID_ARGUMENT;
-    int status = copy_sum(inst, inst->gate_content_sum, sum, length);
-    if (status == AN_OK) {
-        inst->gate_content_revision = revision;
-        update_gate(inst);
-    }
-    an_unlock();
-    return status;
-}
-
-AN_EXPORT int alteren_net_set_map_revision_gate(uint64_t handle, uint64_t world_revision, const uint8_t *world_sum, size_t world_length,
-                                                uint16_t package_version, const uint8_t *package_sum, size_t package_length)
-{
-    an_instance *inst = an_lock(handle);
-    if (!inst) return AN_INVALID_ARGUMENT;
-    int status = copy_sum(inst, inst->gate_world_sum, world_sum, world_length);
-    if (status == AN_OK) status = copy_sum(inst, inst->gate_map_sum, package_sum, package_length);
-    if (status == AN_OK) {
-        inst->gate_world_revision = world_revision;
-        inst->gate_map_version = package_version;
-        update_gate(inst);
-    }
-    an_unlock();
-    return status;
-}
-
-AN_EXPORT int alteren_net_get_revision_gate(uint64_t handle, NativeRevisionGateInfo *info)
-{
-    if (!info) return AN_INVALID_ARGUMENT;
-    an_instance *inst = an_lock(handle);
-    if (!inst) return AN_INVALID_ARGUMENT;
-    memset(info, 0, sizeof *info);
-    info->ContentRevision = inst->gate_content_revision;
-    info->WorldRevision = inst->gate_world_revision;
-    info->MapPackageVersion = inst->gate_map_version;
-    info->ContentChecksumBytes = (uint32_t)strlen(inst->gate_content_sum);
-    info->WorldChecksumBytes = (uint32_t)strlen(inst->gate_world_sum);
-    info->MapChecksumBytes = (uint32_t)strlen(inst->gate_map_sum);
-    info->LastMismatchFlags = inst->mismatch;
     an_unlock();
     return AN_OK;
 }
