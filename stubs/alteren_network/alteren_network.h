@@ -75,8 +75,6 @@ typedef struct {
     uint32_t MovementErrorP95Millimeters, MovementErrorP99Millimeters, MovementResyncPending;
 } NativeStats;
 
-typedef struct { uint32_t HeartbeatIntervalMillis, SilenceTimeoutMillis, ProbeGraceMillis; } NativeLifecycleConfig;
-
 typedef struct {
     uint64_t LastInboundAgeMillis, NextHeartbeatInMillis, ProbeRequestId, FailureGeneration, HeartbeatsSent, ProbesSent;
     uint32_t FailureReason, ProbePending;
@@ -299,7 +297,6 @@ typedef struct {
     uint64_t ack_bits;
     uint64_t created_ms, last_inbound_ms, last_heartbeat_ms, probe_sent_ms;
     NativeConfig config;
-    NativeLifecycleConfig lifecycle;
     uint64_t failure_generation, heartbeats_sent, probes_sent, probe_request_id, next_probe_id;
     uint32_t failure_reason, probe_pending, failed;
     NativeStats stats;

@@ -27,7 +27,6 @@ _Static_assert(sizeof(NativeStats) == 368, "NativeStats");
 _Static_assert(offsetof(NativeStats, TxQueueDepth) == 200, "NativeStats u32 block");
 _Static_assert(offsetof(NativeStats, MovementInputHistoryOverflows) == 280, "NativeStats movement block");
 _Static_assert(offsetof(NativeStats, MovementCommitAgeMillis) == 344, "NativeStats movement u32 block");
-_Static_assert(sizeof(NativeLifecycleConfig) == 12, "NativeLifecycleConfig");
 _Static_assert(sizeof(NativeLifecycleState) == 56, "NativeLifecycleState");
 _Static_assert(sizeof(NativeReplicationTransform) == 20, "NativeReplicationTransform");
 _Static_assert(sizeof(NativeReplicationStatus) == 16, "NativeReplicationStatus");
@@ -55,6 +54,10 @@ _Static_assert(sizeof(NativeTransportState) == 40, "NativeTransportState");
 
 #define AN_MAX_INSTANCES 64
 #define AN_PROBE_ID_BASE 0xA17E000000000000ull
+/* Lifecycle: a heartbeat a second; probe after 5 s of zone silence, fail 2 s later. */
+#define AN_HEARTBEAT_MS 1000u
+#define AN_SILENCE_MS 5000u
+#define AN_PROBE_GRACE_MS 2000u
 
 static pthread_mutex_t g_lock = PTHREAD_MUTEX_INITIALIZER;
 static an_instance *g_instances[AN_MAX_INSTANCES];
@@ -206,10 +209,6 @@ AN_EXPORT int alteren_net_create_with_config(const NativeConfig *config, uint64_
     inst->config = *config;
     inst->created_ms = an_now_ms();
     inst->last_inbound_ms = inst->created_ms;
-    /* Defaults until set_lifecycle_config: probe after 5 s of zone silence, fail 2 s later. */
-    inst->lifecycle.HeartbeatIntervalMillis = 1000;
-    inst->lifecycle.SilenceTimeoutMillis = 5000;
-    inst->lifecycle.ProbeGraceMillis = 2000;
     inst->stats.Generation = 1;
     pthread_mutex_lock(&g_lock);
     int slot = -1;
@@ -459,7 +458,7 @@ AN_EXPORT int alteren_net_queue_message(uint64_t handle, const NativeMessageOpti
     return status;
 }
 
-static int send_raw(uint64_t handle, const uint8_t *data, size_t length, int droppable)
+AN_EXPORT int alteren_net_send(uint64_t handle, const uint8_t *data, size_t length)
 {
     an_instance *inst = an_lock(handle);
     if (!inst) return AN_INVALID_ARGUMENT;
@@ -468,31 +467,20 @@ static int send_raw(uint64_t handle, const uint8_t *data, size_t length, int dro
     else if (!data || length < AN_HEADER_BYTES || length > AN_MAX_DATAGRAM || memcmp(data, "LIOR", 4) != 0)
         status = an_fail(inst, AN_INVALID_ARGUMENT, "send: not a LIOR datagram");
     else {
-        status = transmit(inst, data, length, droppable);
+        status = transmit(inst, data, length, 0);
         if (status == AN_OK) note_outbound(inst, get16(data + 8));
     }
     an_unlock();
     return status;
 }
 
-AN_EXPORT int alteren_net_send(uint64_t handle, const uint8_t *data, size_t length)
-{
-    return send_raw(handle, data, length, 0);
-}
-
-AN_EXPORT int alteren_net_enqueue(uint64_t handle, const uint8_t *data, size_t length, uint8_t priority, uint64_t coalesce_key)
-{
-    (void)coalesce_key;
-    return send_raw(handle, data, length, priority >= 2);
-}
-
 /* ---- lifecycle ---- */
 
 static void lifecycle_tick(an_instance *inst, uint64_t now)
 {
-    if (inst->fd < 0 || inst->failed || inst->lifecycle.SilenceTimeoutMillis == 0) return;
+    if (inst->fd < 0 || inst->failed) return;
     if (inst->state < ST_ZONE_CONNECTED || inst->state == ST_DISPOSED) return;
-    if (!inst->probe_pending && now - inst->last_inbound_ms >= inst->lifecycle.SilenceTimeoutMillis) {
+    if (!inst->probe_pending && now - inst->last_inbound_ms >= AN_SILENCE_MS) {
         uint8_t nonce[8];
         inst->probe_request_id = AN_PROBE_ID_BASE | ++inst->next_probe_id;
         put64(nonce, inst->probe_request_id);
@@ -501,22 +489,12 @@ static void lifecycle_tick(an_instance *inst, uint64_t now)
         inst->probe_pending = 1;
         inst->probe_sent_ms = now;
         inst->probes_sent++;
-    } else if (inst->probe_pending && now - inst->probe_sent_ms >= inst->lifecycle.ProbeGraceMillis) {
+    } else if (inst->probe_pending && now - inst->probe_sent_ms >= AN_PROBE_GRACE_MS) {
         inst->probe_pending = 0;
         inst->failed = 1;
         inst->failure_generation++;
         inst->failure_reason = 1;
     }
-}
-
-AN_EXPORT int alteren_net_set_lifecycle_config(uint64_t handle, const NativeLifecycleConfig *config)
-{
-    if (!config) return AN_INVALID_ARGUMENT;
-    an_instance *inst = an_lock(handle);
-    if (!inst) return AN_INVALID_ARGUMENT;
-    inst->lifecycle = *config;
-    an_unlock();
-    return AN_OK;
 }
 
 AN_EXPORT int alteren_net_get_lifecycle_state(uint64_t handle, NativeLifecycleState *state)
@@ -528,9 +506,9 @@ AN_EXPORT int alteren_net_get_lifecycle_state(uint64_t handle, NativeLifecycleSt
     lifecycle_tick(inst, now);
     memset(state, 0, sizeof *state);
     state->LastInboundAgeMillis = now - inst->last_inbound_ms;
-    if (inst->state >= ST_ZONE_CONNECTED && inst->lifecycle.HeartbeatIntervalMillis) {
+    if (inst->state >= ST_ZONE_CONNECTED) {
         uint64_t since = now - inst->last_heartbeat_ms;
-        state->NextHeartbeatInMillis = since >= inst->lifecycle.HeartbeatIntervalMillis ? 0 : inst->lifecycle.HeartbeatIntervalMillis - since;
+        state->NextHeartbeatInMillis = since >= AN_HEARTBEAT_MS ? 0 : AN_HEARTBEAT_MS - since;
     }
     state->ProbeRequestId = inst->probe_pending ? inst->probe_request_id : 0;
     state->FailureGeneration = inst->failure_generation;
@@ -630,15 +608,6 @@ AN_EXPORT int alteren_net_get_client_state(uint64_t handle, uint32_t *state)
     an_instance *inst = an_lock(handle);
     if (!inst) return AN_INVALID_ARGUMENT;
     *state = inst->state;
-    an_unlock();
-    return AN_OK;
-}
-
-AN_EXPORT int alteren_net_set_session_epoch(uint64_t handle, uint64_t epoch)
-{
-    an_instance *inst = an_lock(handle);
-    if (!inst) return AN_INVALID_ARGUMENT;
-    inst->session_epoch = epoch;
     an_unlock();
     return AN_OK;
 }
