@@ -85,15 +85,6 @@ typedef struct { int32_t CellX, CellY, CellZ; int16_t LocalX, LocalY, LocalZ; ui
 typedef struct { uint64_t Definition; uint8_t Stacks, Reserved0, Reserved1, Reserved2; uint32_t ExpiresInTicks; } NativeReplicationStatus;
 
 typedef struct {
-    uint64_t EntityId, LastTick;
-    uint32_t Flags, Kind, MovementMode;
-    NativeReplicationTransform Transform;
-    int64_t WorldXMillimeters, WorldYMillimeters, WorldZMillimeters;
-    uint32_t YawMillidegrees, ReservedWorld0, Health, Stamina, LifeStateKind, LifeStateTicks, StatusCount;
-    NativeReplicationStatus Status[8];
-} NativeReplicatedEntity;
-
-typedef struct {
     uint64_t EntityId;
     uint32_t OpKind, ChangeMask, PayloadFlags, Kind, MovementMode;
     NativeReplicationTransform Transform;
@@ -257,7 +248,7 @@ typedef struct {
 } an_sample;
 
 typedef struct {
-    NativeReplicatedEntity e;
+    uint64_t id;
     an_sample history[AN_ENTITY_HISTORY];
     uint32_t history_head, history_count;
 } an_entity;

@@ -30,8 +30,6 @@ _Static_assert(offsetof(NativeStats, MovementCommitAgeMillis) == 344, "NativeSta
 _Static_assert(sizeof(NativeLifecycleState) == 56, "NativeLifecycleState");
 _Static_assert(sizeof(NativeReplicationTransform) == 20, "NativeReplicationTransform");
 _Static_assert(sizeof(NativeReplicationStatus) == 16, "NativeReplicationStatus");
-_Static_assert(sizeof(NativeReplicatedEntity) == 232, "NativeReplicatedEntity");
-_Static_assert(offsetof(NativeReplicatedEntity, Status) == 104, "NativeReplicatedEntity statuses");
 _Static_assert(sizeof(NativeReplicationOperation) == 200, "NativeReplicationOperation");
 _Static_assert(offsetof(NativeReplicationOperation, Status) == 72, "NativeReplicationOperation statuses");
 _Static_assert(sizeof(NativeReplicationInterpolationState) == 40, "NativeReplicationInterpolationState");

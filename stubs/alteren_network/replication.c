@@ -11,15 +11,13 @@
 #include <string.h>
 
 #define AN_CELL_MM 65536
-#define AN_PAYLOAD_VALUE_HEALTH 0x10000u
-#define AN_PAYLOAD_VALUE_STAMINA 0x20000u
 #define AN_MAX_EXTRAPOLATION_MS 250u
 #define AN_DEFAULT_INTERVAL_MS 50u
 
 static an_entity *find(an_replication *r, uint64_t id)
 {
     for (uint32_t i = 0; i < r->count; i++)
-        if (r->entities[i].e.EntityId == id) return &r->entities[i];
+        if (r->entities[i].id == id) return &r->entities[i];
     return NULL;
 }
 
@@ -34,7 +32,7 @@ static an_entity *add(an_replication *r, uint64_t id)
     }
     an_entity *entity = &r->entities[r->count++];
     memset(entity, 0, sizeof *entity);
-    entity->e.EntityId = id;
+    entity->id = id;
     return entity;
 }
 
@@ -48,62 +46,24 @@ static an_sample *sample_at(an_entity *entity, uint32_t index)
     return &entity->history[(entity->history_head + index) % AN_ENTITY_HISTORY];
 }
 
-static void apply_components(an_entity *entity, const NativeReplicationOperation *op, uint64_t tick, uint64_t now)
+/* The operation's transform, when it carries one (payload flag 0x01), as the entity's sample of the tick. */
+static void apply_transform(an_entity *entity, const NativeReplicationOperation *op, uint64_t tick, uint64_t now)
 {
-    NativeReplicatedEntity *e = &entity->e;
-    uint32_t present = op->PayloadFlags;
-    if (present & 0x01u) {
-        e->Flags |= 0x01u;
-        e->Transform = op->Transform;
-        e->WorldXMillimeters = (int64_t)op->Transform.CellX * AN_CELL_MM + op->Transform.LocalX;
-        e->WorldYMillimeters = (int64_t)op->Transform.CellY * AN_CELL_MM + op->Transform.LocalY;
-        e->WorldZMillimeters = (int64_t)op->Transform.CellZ * AN_CELL_MM + op->Transform.LocalZ;
-        e->YawMillidegrees = (uint32_t)(((uint64_t)op->Transform.Yaw * 360000u + 32768u) / 65536u) % 360000u;
-        an_sample *last = entity->history_count ? sample_at(entity, entity->history_count - 1) : NULL;
-        if (!last || last->tick != tick) {
-            if (entity->history_count == AN_ENTITY_HISTORY) {
-                entity->history_head = (entity->history_head + 1) % AN_ENTITY_HISTORY;
-                entity->history_count--;
-            }
-            last = sample_at(entity, entity->history_count++);
+    if (!(op->PayloadFlags & 0x01u)) return;
+    an_sample *last = entity->history_count ? sample_at(entity, entity->history_count - 1) : NULL;
+    if (!last || last->tick != tick) {
+        if (entity->history_count == AN_ENTITY_HISTORY) {
+            entity->history_head = (entity->history_head + 1) % AN_ENTITY_HISTORY;
+            entity->history_count--;
         }
-        last->tick = tick;
-        last->at_ms = now;
-        last->x = e->WorldXMillimeters;
-        last->y = e->WorldYMillimeters;
-        last->z = e->WorldZMillimeters;
-        last->yaw = e->YawMillidegrees;
+        last = sample_at(entity, entity->history_count++);
     }
-    if (present & 0x02u) {
-        e->Flags = (e->Flags | 0x02u) & ~AN_PAYLOAD_VALUE_HEALTH;
-        e->Flags |= present & AN_PAYLOAD_VALUE_HEALTH;
-        e->Health = (present & AN_PAYLOAD_VALUE_HEALTH) ? op->Health : 0;
-    }
-    if (present & 0x04u) {
-        e->Flags = (e->Flags | 0x04u) & ~AN_PAYLOAD_VALUE_STAMINA;
-        e->Flags |= present & AN_PAYLOAD_VALUE_STAMINA;
-        e->Stamina = (present & AN_PAYLOAD_VALUE_STAMINA) ? op->Stamina : 0;
-    }
-    if (present & 0x08u) {
-        e->Flags |= 0x08u;
-        e->LifeStateKind = op->LifeStateKind;
-        e->LifeStateTicks = op->LifeStateTicks;
-    }
-    if (present & 0x10u) {
-        e->Flags |= 0x10u;
-        e->StatusCount = op->StatusCount;
-        memset(e->Status, 0, sizeof e->Status);
-        memcpy(e->Status, op->Status, op->StatusCount * sizeof op->Status[0]);
-    }
-    if (present & 0x20u) {
-        e->Flags |= 0x20u;
-        e->Kind = op->Kind;
-    }
-    if (present & 0x40u) {
-        e->Flags |= 0x40u;
-        e->MovementMode = op->MovementMode;
-    }
-    e->LastTick = tick;
+    last->tick = tick;
+    last->at_ms = now;
+    last->x = (int64_t)op->Transform.CellX * AN_CELL_MM + op->Transform.LocalX;
+    last->y = (int64_t)op->Transform.CellY * AN_CELL_MM + op->Transform.LocalY;
+    last->z = (int64_t)op->Transform.CellZ * AN_CELL_MM + op->Transform.LocalZ;
+    last->yaw = (uint32_t)(((uint64_t)op->Transform.Yaw * 360000u + 32768u) / 65536u) % 360000u;
 }
 
 AN_EXPORT int alteren_net_replication_apply_batch(uint64_t handle, uint64_t tick, const NativeReplicationOperation *ops, size_t count)
@@ -149,13 +109,11 @@ AN_EXPORT int alteren_net_replication_apply_batch(uint64_t handle, uint64_t tick
                 status = an_fail(inst, AN_SYSTEM, "replication_apply_batch: out of memory");
                 goto done;
             }
-            memset(&entity->e, 0, sizeof entity->e);
-            entity->e.EntityId = op->EntityId;
             entity->history_count = 0;
-            apply_components(entity, op, tick, now);
+            apply_transform(entity, op, tick, now);
         } else {
             if (!entity) continue;
-            apply_components(entity, op, tick, now);
+            apply_transform(entity, op, tick, now);
         }
     }
 done:
@@ -176,27 +134,6 @@ AN_EXPORT int alteren_net_replication_clear(uint64_t handle)
     return AN_OK;
 }
 
-AN_EXPORT int alteren_net_replication_entity_count(uint64_t handle, uint32_t *count)
-{
-    if (!count) return AN_INVALID_ARGUMENT;
-    an_instance *inst = an_lock(handle);
-    if (!inst) return AN_INVALID_ARGUMENT;
-    *count = inst->replication.count;
-    an_unlock();
-    return AN_OK;
-}
-
-AN_EXPORT int alteren_net_replication_get_entity(uint64_t handle, uint64_t id, NativeReplicatedEntity *entity)
-{
-    if (!entity) return AN_INVALID_ARGUMENT;
-    an_instance *inst = an_lock(handle);
-    if (!inst) return AN_INVALID_ARGUMENT;
-    an_entity *found = find(&inst->replication, id);
-    if (found) *entity = found->e;
-    an_unlock();
-    return found ? AN_OK : AN_NOT_FOUND;
-}
-
 static int64_t lerp(int64_t a, int64_t b, uint64_t numerator, uint64_t denominator)
 {
     return a + an_div_round((b - a) * (int64_t)numerator, (int64_t)denominator);
@@ -214,7 +151,7 @@ static uint32_t lerp_yaw(uint32_t a, uint32_t b, int64_t numerator, int64_t deno
 static uint32_t sample_entity(an_entity *entity, uint64_t at, NativeReplicationRenderTransform *out)
 {
     memset(out, 0, sizeof *out);
-    out->EntityId = entity->e.EntityId;
+    out->EntityId = entity->id;
     uint32_t n = entity->history_count;
     an_sample *first = sample_at(entity, 0), *newest = sample_at(entity, n - 1);
     const an_sample *pose = newest;
@@ -273,26 +210,13 @@ static void adaptive_sample(an_replication *r, an_entity *entity, uint64_t now, 
     uint32_t delay = adaptive_delay(r);
     uint32_t ahead = sample_entity(entity, now - delay, transform);
     memset(state, 0, sizeof *state);
-    state->EntityId = entity->e.EntityId;
+    state->EntityId = entity->id;
     state->DelayMillis = delay;
     state->SnapshotIntervalMillis = r->has_interval ? r->interval_ms : AN_DEFAULT_INTERVAL_MS;
     state->JitterMillis = r->jitter_ms;
     state->Flags = r->has_interval && entity->history_count >= 2 ? 1u : 0u;
     state->ExtrapolationMillis = ahead;
     state->MaxExtrapolationMillis = AN_MAX_EXTRAPOLATION_MS;
-}
-
-AN_EXPORT int alteren_net_replication_sample_adaptive_render_transform(uint64_t handle, uint64_t id, NativeReplicationRenderTransform *transform,
-                                                                       NativeReplicationInterpolationState *state)
-{
-    if (!transform || !state) return AN_INVALID_ARGUMENT;
-    an_instance *inst = an_lock(handle);
-    if (!inst) return AN_INVALID_ARGUMENT;
-    an_entity *entity = find(&inst->replication, id);
-    int status = entity && entity->history_count ? AN_OK : AN_NOT_FOUND;
-    if (status == AN_OK) adaptive_sample(&inst->replication, entity, an_now_ms(), transform, state);
-    an_unlock();
-    return status;
 }
 
 AN_EXPORT int alteren_net_replication_sample_adaptive_render_transforms(uint64_t handle, NativeReplicationRenderTransform *transforms,
@@ -318,18 +242,6 @@ AN_EXPORT int alteren_net_replication_sample_adaptive_render_transforms(uint64_t
             written++;
         }
     }
-    an_unlock();
-    return status;
-}
-
-AN_EXPORT int alteren_net_replication_sample_render_transform(uint64_t handle, uint64_t id, uint32_t delay_ms, NativeReplicationRenderTransform *transform)
-{
-    if (!transform) return AN_INVALID_ARGUMENT;
-    an_instance *inst = an_lock(handle);
-    if (!inst) return AN_INVALID_ARGUMENT;
-    an_entity *entity = find(&inst->replication, id);
-    int status = entity && entity->history_count ? AN_OK : AN_NOT_FOUND;
-    if (status == AN_OK) sample_entity(entity, an_now_ms() - delay_ms, transform);
     an_unlock();
     return status;
 }
