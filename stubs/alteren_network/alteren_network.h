@@ -123,14 +123,6 @@ typedef struct {
     uint32_t CachedItems;
 } NativeInventoryState;
 
-typedef struct {
-    uint32_t PendingCount, OldestKind;
-    uint64_t OldestRequestId, OldestExpectedRevision;
-    uint16_t OldestFromSlot, OldestToSlot;
-    uint32_t OldestQuantity;
-    uint64_t AcceptedOrAdvanced, Rejected;
-} InventoryPendingState;
-
 typedef struct { float WorldX, WorldZ; } NativeMovementDirection;
 
 typedef struct {
@@ -261,11 +253,7 @@ typedef struct {
     int has_interval;
 } an_replication;
 
-typedef struct {
-    uint64_t request, expected;
-    uint32_t kind, quantity;
-    uint16_t from, to;
-} an_pending;
+typedef struct { uint64_t request, expected; } an_pending;
 
 typedef struct {
     NativeInventoryItem *slots;
@@ -275,7 +263,6 @@ typedef struct {
     uint16_t slots_total, valid;
     an_pending pending[AN_PENDING_CAPACITY];
     uint32_t pending_count;
-    uint64_t accepted_or_advanced, rejected;
 } an_inventory;
 
 typedef struct {

@@ -45,10 +45,8 @@ static int reserve(an_inventory *inv, uint32_t slots)
 static void retire_before(an_inventory *inv, uint64_t revision)
 {
     uint32_t kept = 0;
-    for (uint32_t i = 0; i < inv->pending_count; i++) {
-        if (inv->pending[i].expected < revision) inv->accepted_or_advanced++;
-        else inv->pending[kept++] = inv->pending[i];
-    }
+    for (uint32_t i = 0; i < inv->pending_count; i++)
+        if (inv->pending[i].expected >= revision) inv->pending[kept++] = inv->pending[i];
     inv->pending_count = kept;
 }
 
@@ -181,6 +179,8 @@ AN_EXPORT int alteren_net_inventory_copy_items(uint64_t handle, uint16_t offset,
 AN_EXPORT int alteren_net_inventory_note_command(uint64_t handle, uint64_t request, uint64_t expected, uint32_t kind,
                                                  uint16_t from, uint16_t to, uint32_t quantity)
 {
+    /* A pending command is its request and expected revision: what retires or rejects it. */
+    (void)from, (void)to, (void)quantity;
     an_instance *inst = an_lock(handle);
     if (!inst) return AN_INVALID_ARGUMENT;
     an_inventory *inv = &inst->inventory;
@@ -193,13 +193,7 @@ AN_EXPORT int alteren_net_inventory_note_command(uint64_t handle, uint64_t reque
         memmove(inv->pending, inv->pending + 1, (AN_PENDING_CAPACITY - 1) * sizeof inv->pending[0]);
         inv->pending_count--;
     }
-    an_pending *entry = &inv->pending[inv->pending_count++];
-    entry->request = request;
-    entry->expected = expected;
-    entry->kind = kind;
-    entry->from = from;
-    entry->to = to;
-    entry->quantity = quantity;
+    inv->pending[inv->pending_count++] = (an_pending){request, expected};
 done:
     an_unlock();
     return status;
@@ -214,32 +208,8 @@ AN_EXPORT int alteren_net_inventory_note_rejected(uint64_t handle, uint64_t requ
         if (inv->pending[i].request != request) continue;
         memmove(inv->pending + i, inv->pending + i + 1, (inv->pending_count - i - 1) * sizeof inv->pending[0]);
         inv->pending_count--;
-        inv->rejected++;
         break;
     }
-    an_unlock();
-    return AN_OK;
-}
-
-AN_EXPORT int alteren_net_inventory_get_pending_state(uint64_t handle, InventoryPendingState *state)
-{
-    if (!state) return AN_INVALID_ARGUMENT;
-    an_instance *inst = an_lock(handle);
-    if (!inst) return AN_INVALID_ARGUMENT;
-    an_inventory *inv = &inst->inventory;
-    memset(state, 0, sizeof *state);
-    state->PendingCount = inv->pending_count;
-    if (inv->pending_count) {
-        const an_pending *oldest = &inv->pending[0];
-        state->OldestKind = oldest->kind;
-        state->OldestRequestId = oldest->request;
-        state->OldestExpectedRevision = oldest->expected;
-        state->OldestFromSlot = oldest->from;
-        state->OldestToSlot = oldest->to;
-        state->OldestQuantity = oldest->quantity;
-    }
-    state->AcceptedOrAdvanced = inv->accepted_or_advanced;
-    state->Rejected = inv->rejected;
     an_unlock();
     return AN_OK;
 }

@@ -37,7 +37,6 @@ _Static_assert(sizeof(NativeReplicationRenderTransform) == 48, "NativeReplicatio
 _Static_assert(sizeof(NativeInventoryPageHeader) == 32, "NativeInventoryPageHeader");
 _Static_assert(sizeof(NativeInventoryItem) == 48, "NativeInventoryItem");
 _Static_assert(sizeof(NativeInventoryState) == 32, "NativeInventoryState");
-_Static_assert(sizeof(InventoryPendingState) == 48, "InventoryPendingState");
 _Static_assert(sizeof(NativeMovementDirection) == 8, "NativeMovementDirection");
 _Static_assert(sizeof(NativeMovementKernelInput) == 24, "NativeMovementKernelInput");
 _Static_assert(sizeof(MovementKernelOutput) == 28, "MovementKernelOutput");
