@@ -335,7 +335,6 @@ const char *an_json_first(const char *array);
 const char *an_json_next(const char *item);
 char *an_json_string(const char *v);
 int an_json_i64(const char *v, int64_t *out);
-int an_json_double(const char *v, double *out);
 char *an_read_file(const char *path, size_t limit, size_t *length);
 
 /* SHA-256 of a file as 64 lower-case hex digits and its size; -1 when it cannot be read. */

@@ -245,17 +245,6 @@ int an_json_i64(const char *v, int64_t *out)
     return 0;
 }
 
-int an_json_double(const char *v, double *out)
-{
-    v = ws(v);
-    if (!v) return -1;
-    char *end;
-    double value = strtod(v, &end);
-    if (end == v) return -1;
-    *out = value;
-    return 0;
-}
-
 char *an_read_file(const char *path, size_t limit, size_t *length)
 {
     FILE *file = fopen(path, "rb");
@@ -479,28 +468,6 @@ static int plan_deletes(plan *p)
     free(text);
     free(state_path);
     return ok;
-}
-
-AN_EXPORT int alteren_net_content_validate_manifest(const uint8_t *json, size_t length, const uint8_t *channel, size_t channel_length, uint32_t *reason)
-{
-    if (!json || !channel || !reason) return AN_INVALID_ARGUMENT;
-    manifest m;
-    *reason = manifest_read(json, length, channel, channel_length, &m);
-    manifest_free(&m);
-    return *reason ? AN_PROTOCOL : AN_OK;
-}
-
-AN_EXPORT int alteren_net_content_file_matches(const uint8_t *path, size_t path_length, uint64_t bytes, const uint8_t *sha256, size_t sha256_length, uint32_t *matches)
-{
-    if (!path || !sha256 || !matches) return AN_INVALID_ARGUMENT;
-    char *file = strndup((const char *)path, path_length), *digest = strndup((const char *)sha256, sha256_length);
-    int result = file && valid_sha256(digest) ? file_matches(file, bytes, digest) : -2;
-    free(file);
-    free(digest);
-    if (result == -2) return AN_INVALID_ARGUMENT;
-    if (result < 0) return AN_NOT_FOUND;
-    *matches = (uint32_t)result;
-    return AN_OK;
 }
 
 AN_EXPORT int alteren_net_content_plan_open(const uint8_t *json, size_t length, const uint8_t *channel, size_t channel_length,
