@@ -25,6 +25,8 @@ public sealed class AlterenServerHost : IDisposable
     private StaticFileServer _http;
     private Thread _thread;
     private volatile bool _running;
+    /// <summary>What ZoneAccepted names: the published resources manifest's version and the map's world checksum.</summary>
+    private string _contentChecksum, _worldChecksum;
 
     public int Port { get; private set; }
     public int HttpPort => _http?.Port ?? 0;
@@ -36,7 +38,8 @@ public sealed class AlterenServerHost : IDisposable
         Port = ((IPEndPoint)_socket.LocalEndPoint).Port;
         Directory.CreateDirectory(contentDirectory);
         GeoWorld.Publish(contentDirectory);
-        ContentPublisher.Publish(contentDirectory);
+        _contentChecksum = ContentPublisher.Publish(contentDirectory);
+        _worldChecksum = MapPackage.WorldChecksum;
         _http = new StaticFileServer(contentDirectory);
         _http.Start(httpPort);
         _running = true;
@@ -137,7 +140,7 @@ public sealed class AlterenServerHost : IDisposable
                     foreach (var old in _peers.Values.Where(p => p != peer && p.Player?.Account == account)) { _world.Leave(old.Player); old.Player = null; }
                     player = peer.Player = new ZonePlayer(peer, account, new ZoneAccepted(
                         Guid.NewGuid(), RandomNonZero(), RandomNonZero(), principal, request.ClientNonce, ZoneWorld.TickHz,
-                        ZoneWorld.ContentRevision, string.Empty, ZoneWorld.WorldRevision, string.Empty, 0, string.Empty, string.Empty));
+                        ZoneWorld.ContentRevision, _contentChecksum, ZoneWorld.WorldRevision, _worldChecksum, 0, string.Empty, string.Empty));
                 }
                 peer.Reply(header, MessageKind.ZoneAccepted, PayloadCodec.Encode(player.Accepted));
                 break;
@@ -198,12 +201,6 @@ public sealed class AlterenServerHost : IDisposable
                 if (DeveloperConsole.Execute(_world, player, request.Command) is { } output)
                     peer.Reply(header, MessageKind.DeveloperConsoleCommandAccepted, PayloadCodec.Encode(new DeveloperConsoleCommandAccepted(output)));
                 else peer.Reject(header, MessageKind.DeveloperConsoleCommandRejected, RejectCode.InvalidRequest);
-                break;
-            }
-            case MessageKind.GatherRequest:
-            {
-                var request = PayloadCodec.DecodeGatherRequest(payload);
-                if (Player(peer, header, request.ZoneSessionId, request.CharacterId) is { } player) _world.Gather(player, header, request);
                 break;
             }
             case MessageKind.InventoryGet:
@@ -267,7 +264,6 @@ public sealed class AlterenServerHost : IDisposable
         MessageKind.CharacterSelect => MessageKind.CharacterRejected,
         MessageKind.CharacterRelease => MessageKind.CharacterReleaseRejected,
         MessageKind.MovementInput => MessageKind.MovementRejected,
-        MessageKind.GatherRequest => MessageKind.GatherRejected,
         MessageKind.InventoryGet or MessageKind.InventoryMove or MessageKind.InventorySplit => MessageKind.InventoryRejected,
         MessageKind.DeveloperTeleport => MessageKind.DeveloperTeleportRejected,
         MessageKind.DeveloperConsoleCommand => MessageKind.DeveloperConsoleCommandRejected,

@@ -4,6 +4,7 @@
 // stubs/alteren_network/content.c); a file's URL is its path relative to the manifest.
 using System.Security.Cryptography;
 using System.Text.Json;
+using Garrovan.Game.Geo;
 
 namespace AlterenServer;
 
@@ -13,11 +14,13 @@ public static class ContentPublisher
     public const string MapsChannel = "maps";
     public const string LocationId = GeoWorld.LocationId;
 
-    /// <summary>The surface presentation bundle: an asset bundle of the engine stand-in holding the registry.</summary>
-    private const string SurfaceBundle = """
-        {"assets":{"SurfacePresentationRegistry":{"fallbackLayer":"Garrovan/Geo/Layers/Fallback","entries":[
-          {"textureKey":"grass","layer":"Garrovan/Geo/Layers/Grass"},{"textureKey":"rock","layer":"Garrovan/Geo/Layers/Rock"}]}}}
-        """;
+    /// <summary>
+    /// The surface presentation bundle: an asset bundle of the engine stand-in holding the registry
+    /// the game ships in its Resources (copied beside this program with the game's files).
+    /// </summary>
+    private static string SurfaceBundle() =>
+        "{\"assets\":{\"SurfacePresentationRegistry\":" +
+        File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Resources", SurfacePresentationRegistryProvider.ResourcePath + ".json")) + "}}";
 
     public static string ResourcesDirectory(string contentDirectory) => Path.Combine(contentDirectory, "content", ResourcesChannel);
 
@@ -25,26 +28,28 @@ public static class ContentPublisher
 
     /// <summary>
     /// Writes the channels' files (the resources channel's bundle only when the folder has none, so
-    /// an edited bundle is published as it stands) and their manifests into the content folder.
+    /// an edited bundle is published as it stands) and their manifests into the content folder;
+    /// returns the resources channel's manifest version.
     /// </summary>
-    public static void Publish(string contentDirectory)
+    public static string Publish(string contentDirectory)
     {
         string resources = ResourcesDirectory(contentDirectory);
         Directory.CreateDirectory(resources);
         string bundle = Path.Combine(resources, "pack-surfaces.bundle");
-        if (!File.Exists(bundle)) File.WriteAllText(bundle, SurfaceBundle);
-        WriteManifest(resources, ResourcesChannel);
+        if (!File.Exists(bundle)) File.WriteAllText(bundle, SurfaceBundle());
+        string version = WriteManifest(resources, ResourcesChannel);
         string map = MapDirectory(contentDirectory);
         Directory.CreateDirectory(map);
         MapPackage.Write(map);
         WriteManifest(map, MapsChannel);
+        return version;
     }
 
     /// <summary>
     /// Lists every file of the folder but the manifest itself. The version is taken from that list,
-    /// so a changed file gives the channel a new version.
+    /// so a changed file gives the channel a new version, which is returned.
     /// </summary>
-    public static void WriteManifest(string directory, string channel)
+    public static string WriteManifest(string directory, string channel)
     {
         var files = Directory.EnumerateFiles(directory, "*", SearchOption.AllDirectories)
             .Select(file => Path.GetRelativePath(directory, file).Replace('\\', '/'))
@@ -59,5 +64,6 @@ public static class ContentPublisher
         string version = Convert.ToHexStringLower(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(files)))[..12];
         File.WriteAllBytes(Path.Combine(directory, "manifest.json"),
             JsonSerializer.SerializeToUtf8Bytes(new { schema_version = 1, channel, version, files }));
+        return version;
     }
 }

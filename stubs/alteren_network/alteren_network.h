@@ -56,12 +56,6 @@ enum an_state {
     ST_CHARACTER_RELEASING = 8, ST_DISPOSED = 9
 };
 
-/* NativeUdpTransport.ClientEventKind. */
-enum an_event_kind {
-    EV_SESSION_CHANGED = 1, EV_ENTITY_ENTERED = 2, EV_ENTITY_CHANGED = 3, EV_ENTITY_LEFT = 4,
-    EV_INVENTORY_REFRESHED = 5, EV_INVENTORY_INVALIDATED = 6, EV_DISCONNECTED = 7, EV_UPDATE_REQUIRED = 8
-};
-
 typedef struct { uint32_t TxCapacity, RxCapacity, WorkerSleepMicros, TxBurst, RxBurst; } NativeConfig;
 
 typedef struct {
@@ -81,27 +75,14 @@ typedef struct {
     uint32_t MovementErrorP95Millimeters, MovementErrorP99Millimeters, MovementResyncPending;
 } NativeStats;
 
-typedef struct { uint32_t HeartbeatIntervalMillis, SilenceTimeoutMillis, ProbeGraceMillis; } NativeLifecycleConfig;
-
 typedef struct {
     uint64_t LastInboundAgeMillis, NextHeartbeatInMillis, ProbeRequestId, FailureGeneration, HeartbeatsSent, ProbesSent;
     uint32_t FailureReason, ProbePending;
 } NativeLifecycleState;
 
-typedef struct { uint32_t EventKind, Flags; uint64_t SubjectId, Value0, Value1; } NativeClientEvent;
-
 typedef struct { int32_t CellX, CellY, CellZ; int16_t LocalX, LocalY, LocalZ; uint16_t Yaw; } NativeReplicationTransform;
 
 typedef struct { uint64_t Definition; uint8_t Stacks, Reserved0, Reserved1, Reserved2; uint32_t ExpiresInTicks; } NativeReplicationStatus;
-
-typedef struct {
-    uint64_t EntityId, LastTick;
-    uint32_t Flags, Kind, MovementMode;
-    NativeReplicationTransform Transform;
-    int64_t WorldXMillimeters, WorldYMillimeters, WorldZMillimeters;
-    uint32_t YawMillidegrees, ReservedWorld0, Health, Stamina, LifeStateKind, LifeStateTicks, StatusCount;
-    NativeReplicationStatus Status[8];
-} NativeReplicatedEntity;
 
 typedef struct {
     uint64_t EntityId;
@@ -141,14 +122,6 @@ typedef struct {
     uint16_t SlotsTotal, Valid;
     uint32_t CachedItems;
 } NativeInventoryState;
-
-typedef struct {
-    uint32_t PendingCount, OldestKind;
-    uint64_t OldestRequestId, OldestExpectedRevision;
-    uint16_t OldestFromSlot, OldestToSlot;
-    uint32_t OldestQuantity;
-    uint64_t AcceptedOrAdvanced, Rejected;
-} InventoryPendingState;
 
 typedef struct { float WorldX, WorldZ; } NativeMovementDirection;
 
@@ -221,14 +194,8 @@ typedef struct {
 
 typedef struct { uint64_t SessionEpoch; uint32_t AckSeq; uint64_t AckBits, SrttMicros, RtoMicros; } NativeTransportState;
 
-typedef struct {
-    uint64_t ContentRevision, WorldRevision;
-    uint32_t MapPackageVersion, Reserved0, ContentChecksumBytes, WorldChecksumBytes, MapChecksumBytes, LastMismatchFlags;
-} NativeRevisionGateInfo;
-
 /* ---- per-handle state ---- */
 
-#define AN_EVENT_CAPACITY 1024u
 #define AN_INPUT_HISTORY 256u
 #define AN_ERROR_SAMPLES 128u
 #define AN_ENTITY_HISTORY 32u
@@ -273,7 +240,7 @@ typedef struct {
 } an_sample;
 
 typedef struct {
-    NativeReplicatedEntity e;
+    uint64_t id;
     an_sample history[AN_ENTITY_HISTORY];
     uint32_t history_head, history_count;
 } an_entity;
@@ -286,11 +253,7 @@ typedef struct {
     int has_interval;
 } an_replication;
 
-typedef struct {
-    uint64_t request, expected;
-    uint32_t kind, quantity;
-    uint16_t from, to;
-} an_pending;
+typedef struct { uint64_t request, expected; } an_pending;
 
 typedef struct {
     NativeInventoryItem *slots;
@@ -300,7 +263,6 @@ typedef struct {
     uint16_t slots_total, valid;
     an_pending pending[AN_PENDING_CAPACITY];
     uint32_t pending_count;
-    uint64_t accepted_or_advanced, rejected;
 } an_inventory;
 
 typedef struct {
@@ -313,23 +275,12 @@ typedef struct {
     uint64_t ack_bits;
     uint64_t created_ms, last_inbound_ms, last_heartbeat_ms, probe_sent_ms;
     NativeConfig config;
-    NativeLifecycleConfig lifecycle;
     uint64_t failure_generation, heartbeats_sent, probes_sent, probe_request_id, next_probe_id;
     uint32_t failure_reason, probe_pending, failed;
     NativeStats stats;
     char error[2048];
     size_t error_len;
-    NativeClientEvent events[AN_EVENT_CAPACITY];
-    uint32_t event_head, event_count;
-    /* Zone identity from ZoneAccepted and the revision gate set by the caller. */
-    int zone_admitted, zone_known;
-    uint64_t zone_content_revision, zone_world_revision;
-    uint16_t zone_map_version;
-    char zone_content_sum[129], zone_world_sum[129], zone_map_sum[129];
-    uint64_t gate_content_revision, gate_world_revision;
-    uint16_t gate_map_version;
-    char gate_content_sum[129], gate_world_sum[129], gate_map_sum[129];
-    uint32_t mismatch;
+    int zone_admitted;
     an_inventory inventory;
     an_movement movement;
     an_replication replication;
@@ -341,7 +292,6 @@ an_instance *an_lock(uint64_t handle);
 void an_unlock(void);
 int an_fail(an_instance *inst, int status, const char *format, ...) __attribute__((format(printf, 3, 4)));
 uint64_t an_now_ms(void);
-void an_push_event(an_instance *inst, uint32_t kind, uint32_t flags, uint64_t subject, uint64_t value0, uint64_t value1);
 int an_copy_text(const char *text, size_t length, uint8_t *buffer, size_t capacity, size_t *out_length);
 int64_t an_div_round(int64_t numerator, int64_t denominator);
 
@@ -385,7 +335,6 @@ const char *an_json_first(const char *array);
 const char *an_json_next(const char *item);
 char *an_json_string(const char *v);
 int an_json_i64(const char *v, int64_t *out);
-int an_json_double(const char *v, double *out);
 char *an_read_file(const char *path, size_t limit, size_t *length);
 
 /* SHA-256 of a file as 64 lower-case hex digits and its size; -1 when it cannot be read. */

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the network SDK's native library alteren_network: contract checks, handles,
  * the UDP socket with the 50-byte LIOR header, the client session state by message kind,
- * poll, lifecycle (silence probe), revision gate, client events, stats and last error.
+ * poll, lifecycle (silence probe), stats and last error.
  * Reliable classes are sent once (loopback does not lose datagrams); the header carries
  * PacketSeq, ChannelSeq and, as AckSeq/AckBits, what arrived, so the server stops resending.
  * Inbound duplicates of a PacketSeq (the server's resends) and, once ZoneAccepted has given the
@@ -18,7 +18,6 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
-#include <strings.h>
 #include <sys/socket.h>
 #include <time.h>
 #include <unistd.h>
@@ -28,13 +27,9 @@ _Static_assert(sizeof(NativeStats) == 368, "NativeStats");
 _Static_assert(offsetof(NativeStats, TxQueueDepth) == 200, "NativeStats u32 block");
 _Static_assert(offsetof(NativeStats, MovementInputHistoryOverflows) == 280, "NativeStats movement block");
 _Static_assert(offsetof(NativeStats, MovementCommitAgeMillis) == 344, "NativeStats movement u32 block");
-_Static_assert(sizeof(NativeLifecycleConfig) == 12, "NativeLifecycleConfig");
 _Static_assert(sizeof(NativeLifecycleState) == 56, "NativeLifecycleState");
-_Static_assert(sizeof(NativeClientEvent) == 32, "NativeClientEvent");
 _Static_assert(sizeof(NativeReplicationTransform) == 20, "NativeReplicationTransform");
 _Static_assert(sizeof(NativeReplicationStatus) == 16, "NativeReplicationStatus");
-_Static_assert(sizeof(NativeReplicatedEntity) == 232, "NativeReplicatedEntity");
-_Static_assert(offsetof(NativeReplicatedEntity, Status) == 104, "NativeReplicatedEntity statuses");
 _Static_assert(sizeof(NativeReplicationOperation) == 200, "NativeReplicationOperation");
 _Static_assert(offsetof(NativeReplicationOperation, Status) == 72, "NativeReplicationOperation statuses");
 _Static_assert(sizeof(NativeReplicationInterpolationState) == 40, "NativeReplicationInterpolationState");
@@ -42,7 +37,6 @@ _Static_assert(sizeof(NativeReplicationRenderTransform) == 48, "NativeReplicatio
 _Static_assert(sizeof(NativeInventoryPageHeader) == 32, "NativeInventoryPageHeader");
 _Static_assert(sizeof(NativeInventoryItem) == 48, "NativeInventoryItem");
 _Static_assert(sizeof(NativeInventoryState) == 32, "NativeInventoryState");
-_Static_assert(sizeof(InventoryPendingState) == 48, "InventoryPendingState");
 _Static_assert(sizeof(NativeMovementDirection) == 8, "NativeMovementDirection");
 _Static_assert(sizeof(NativeMovementKernelInput) == 24, "NativeMovementKernelInput");
 _Static_assert(sizeof(MovementKernelOutput) == 28, "MovementKernelOutput");
@@ -54,10 +48,13 @@ _Static_assert(sizeof(NativeLocalMovementRebase) == 48, "NativeLocalMovementReba
 _Static_assert(sizeof(NativeLocalMovementPresentation) == 40, "NativeLocalMovementPresentation");
 _Static_assert(sizeof(LocalMovementCorrection) == 64, "LocalMovementCorrection");
 _Static_assert(sizeof(NativeTransportState) == 40, "NativeTransportState");
-_Static_assert(sizeof(NativeRevisionGateInfo) == 40, "NativeRevisionGateInfo");
 
 #define AN_MAX_INSTANCES 64
 #define AN_PROBE_ID_BASE 0xA17E000000000000ull
+/* Lifecycle: a heartbeat a second; probe after 5 s of zone silence, fail 2 s later. */
+#define AN_HEARTBEAT_MS 1000u
+#define AN_SILENCE_MS 5000u
+#define AN_PROBE_GRACE_MS 2000u
 
 static pthread_mutex_t g_lock = PTHREAD_MUTEX_INITIALIZER;
 static an_instance *g_instances[AN_MAX_INSTANCES];
@@ -156,23 +153,6 @@ int an_copy_text(const char *text, size_t length, uint8_t *buffer, size_t capaci
     return AN_OK;
 }
 
-void an_push_event(an_instance *inst, uint32_t kind, uint32_t flags, uint64_t subject, uint64_t value0, uint64_t value1)
-{
-    if (inst->event_count == AN_EVENT_CAPACITY) {
-        /* The oldest event gives way to the newest. */
-        inst->event_head = (inst->event_head + 1) % AN_EVENT_CAPACITY;
-        inst->event_count--;
-        inst->stats.ClientEventsDropped++;
-    }
-    NativeClientEvent *slot = &inst->events[(inst->event_head + inst->event_count) % AN_EVENT_CAPACITY];
-    slot->EventKind = kind;
-    slot->Flags = flags;
-    slot->SubjectId = subject;
-    slot->Value0 = value0;
-    slot->Value1 = value1;
-    inst->event_count++;
-}
-
 static void put16(uint8_t *p, uint16_t v) { p[0] = (uint8_t)(v >> 8); p[1] = (uint8_t)v; }
 static void put32(uint8_t *p, uint32_t v) { for (int i = 0; i < 4; i++) p[i] = (uint8_t)(v >> (24 - 8 * i)); }
 static void put64(uint8_t *p, uint64_t v) { for (int i = 0; i < 8; i++) p[i] = (uint8_t)(v >> (56 - 8 * i)); }
@@ -182,10 +162,7 @@ static uint64_t get64(const uint8_t *p) { uint64_t v = 0; for (int i = 0; i < 8;
 
 static void set_state(an_instance *inst, uint32_t state)
 {
-    if (inst->state == state) return;
-    uint32_t previous = inst->state;
     inst->state = state;
-    an_push_event(inst, EV_SESSION_CHANGED, 0, 0, state, previous);
 }
 
 static void close_socket(an_instance *inst)
@@ -229,10 +206,6 @@ AN_EXPORT int alteren_net_create_with_config(const NativeConfig *config, uint64_
     inst->config = *config;
     inst->created_ms = an_now_ms();
     inst->last_inbound_ms = inst->created_ms;
-    /* Defaults until set_lifecycle_config: probe after 5 s of zone silence, fail 2 s later. */
-    inst->lifecycle.HeartbeatIntervalMillis = 1000;
-    inst->lifecycle.SilenceTimeoutMillis = 5000;
-    inst->lifecycle.ProbeGraceMillis = 2000;
     inst->stats.Generation = 1;
     pthread_mutex_lock(&g_lock);
     int slot = -1;
@@ -342,7 +315,6 @@ AN_EXPORT int alteren_net_connect(uint64_t handle, const uint8_t *host, size_t h
     memset(inst->channel_seq, 0, sizeof inst->channel_seq);
     inst->ack_seq = 0;
     inst->ack_bits = 0;
-    inst->zone_known = 0;
     inst->zone_admitted = 0;
     inst->last_inbound_ms = an_now_ms();
     inst->probe_pending = 0;
@@ -372,64 +344,6 @@ static void note_outbound(an_instance *inst, uint16_t kind)
     }
 }
 
-/* Reads a u16-prefixed string of at most 128 bytes at *offset. */
-static int read_text(const uint8_t *payload, size_t length, size_t *offset, char *out)
-{
-    if (*offset + 2 > length) return 0;
-    size_t bytes = get16(payload + *offset);
-    if (bytes > 128 || *offset + 2 + bytes > length) return 0;
-    memcpy(out, payload + *offset + 2, bytes);
-    out[bytes] = 0;
-    *offset += 2 + bytes;
-    return 1;
-}
-
-static void update_gate(an_instance *inst)
-{
-    uint32_t flags = 0;
-    if (inst->zone_known) {
-        if (inst->gate_content_revision != 0 &&
-            (inst->gate_content_revision != inst->zone_content_revision ||
-             (inst->gate_content_sum[0] && strcasecmp(inst->gate_content_sum, inst->zone_content_sum) != 0)))
-            flags |= 1u;
-        if (inst->gate_world_revision != 0 &&
-            (inst->gate_world_revision != inst->zone_world_revision ||
-             (inst->gate_world_sum[0] && strcasecmp(inst->gate_world_sum, inst->zone_world_sum) != 0)))
-            flags |= 2u;
-        if (inst->gate_map_version != 0 && inst->gate_map_version != inst->zone_map_version)
-            flags |= 4u;
-        if (inst->gate_map_sum[0] && strcasecmp(inst->gate_map_sum, inst->zone_map_sum) != 0)
-            flags |= 8u;
-    }
-    if (flags && flags != inst->mismatch) an_push_event(inst, EV_UPDATE_REQUIRED, flags, 0, flags, 0);
-    inst->mismatch = flags;
-}
-
-/* ZoneAccepted: ZoneSessionId(16) TransportEpoch(8) ReplicationEpoch(8) Principal(48) ClientNonce(8)
- * TickHz(2) ContentRevision(8) ContentChecksum WorldRevision(8) WorldChecksum MapPackageVersion(2)
- * MapPackageUrl MapPackageChecksum. */
-static void note_zone_accepted(an_instance *inst, const uint8_t *payload, size_t length)
-{
-    if (length < 24) return;
-    inst->session_epoch = get64(payload + 16);
-    size_t offset = 90;
-    if (offset + 8 > length) return;
-    inst->zone_content_revision = get64(payload + offset);
-    offset += 8;
-    if (!read_text(payload, length, &offset, inst->zone_content_sum) || offset + 8 > length) return;
-    inst->zone_world_revision = get64(payload + offset);
-    offset += 8;
-    if (!read_text(payload, length, &offset, inst->zone_world_sum) || offset + 2 > length) return;
-    inst->zone_map_version = get16(payload + offset);
-    offset += 2;
-    if (offset + 2 > length) return;
-    size_t url = get16(payload + offset);
-    offset += 2 + url;
-    if (!read_text(payload, length, &offset, inst->zone_map_sum)) return;
-    inst->zone_known = 1;
-    update_gate(inst);
-}
-
 static void note_inbound(an_instance *inst, uint16_t kind, const uint8_t *payload, size_t length)
 {
     switch (kind) {
@@ -437,7 +351,8 @@ static void note_inbound(an_instance *inst, uint16_t kind, const uint8_t *payloa
     case K_AUTH_REJECTED: set_state(inst, ST_ENDPOINT_CONNECTED); break;
     case K_ZONE_ACCEPTED:
         inst->zone_admitted = 1;
-        note_zone_accepted(inst, payload, length);
+        /* ZoneAccepted: ZoneSessionId(16), then TransportEpoch(8), the SessionEpoch of zone traffic. */
+        if (length >= 24) inst->session_epoch = get64(payload + 16);
         set_state(inst, ST_ZONE_CONNECTED);
         break;
     case K_ZONE_REJECTED: set_state(inst, ST_AUTHENTICATED); break;
@@ -540,7 +455,7 @@ AN_EXPORT int alteren_net_queue_message(uint64_t handle, const NativeMessageOpti
     return status;
 }
 
-static int send_raw(uint64_t handle, const uint8_t *data, size_t length, int droppable)
+AN_EXPORT int alteren_net_send(uint64_t handle, const uint8_t *data, size_t length)
 {
     an_instance *inst = an_lock(handle);
     if (!inst) return AN_INVALID_ARGUMENT;
@@ -549,31 +464,20 @@ static int send_raw(uint64_t handle, const uint8_t *data, size_t length, int dro
     else if (!data || length < AN_HEADER_BYTES || length > AN_MAX_DATAGRAM || memcmp(data, "LIOR", 4) != 0)
         status = an_fail(inst, AN_INVALID_ARGUMENT, "send: not a LIOR datagram");
     else {
-        status = transmit(inst, data, length, droppable);
+        status = transmit(inst, data, length, 0);
         if (status == AN_OK) note_outbound(inst, get16(data + 8));
     }
     an_unlock();
     return status;
 }
 
-AN_EXPORT int alteren_net_send(uint64_t handle, const uint8_t *data, size_t length)
-{
-    return send_raw(handle, data, length, 0);
-}
-
-AN_EXPORT int alteren_net_enqueue(uint64_t handle, const uint8_t *data, size_t length, uint8_t priority, uint64_t coalesce_key)
-{
-    (void)coalesce_key;
-    return send_raw(handle, data, length, priority >= 2);
-}
-
 /* ---- lifecycle ---- */
 
 static void lifecycle_tick(an_instance *inst, uint64_t now)
 {
-    if (inst->fd < 0 || inst->failed || inst->lifecycle.SilenceTimeoutMillis == 0) return;
+    if (inst->fd < 0 || inst->failed) return;
     if (inst->state < ST_ZONE_CONNECTED || inst->state == ST_DISPOSED) return;
-    if (!inst->probe_pending && now - inst->last_inbound_ms >= inst->lifecycle.SilenceTimeoutMillis) {
+    if (!inst->probe_pending && now - inst->last_inbound_ms >= AN_SILENCE_MS) {
         uint8_t nonce[8];
         inst->probe_request_id = AN_PROBE_ID_BASE | ++inst->next_probe_id;
         put64(nonce, inst->probe_request_id);
@@ -582,23 +486,12 @@ static void lifecycle_tick(an_instance *inst, uint64_t now)
         inst->probe_pending = 1;
         inst->probe_sent_ms = now;
         inst->probes_sent++;
-    } else if (inst->probe_pending && now - inst->probe_sent_ms >= inst->lifecycle.ProbeGraceMillis) {
+    } else if (inst->probe_pending && now - inst->probe_sent_ms >= AN_PROBE_GRACE_MS) {
         inst->probe_pending = 0;
         inst->failed = 1;
         inst->failure_generation++;
         inst->failure_reason = 1;
-        an_push_event(inst, EV_DISCONNECTED, 0, 0, inst->failure_reason, inst->failure_generation);
     }
-}
-
-AN_EXPORT int alteren_net_set_lifecycle_config(uint64_t handle, const NativeLifecycleConfig *config)
-{
-    if (!config) return AN_INVALID_ARGUMENT;
-    an_instance *inst = an_lock(handle);
-    if (!inst) return AN_INVALID_ARGUMENT;
-    inst->lifecycle = *config;
-    an_unlock();
-    return AN_OK;
 }
 
 AN_EXPORT int alteren_net_get_lifecycle_state(uint64_t handle, NativeLifecycleState *state)
@@ -610,9 +503,9 @@ AN_EXPORT int alteren_net_get_lifecycle_state(uint64_t handle, NativeLifecycleSt
     lifecycle_tick(inst, now);
     memset(state, 0, sizeof *state);
     state->LastInboundAgeMillis = now - inst->last_inbound_ms;
-    if (inst->state >= ST_ZONE_CONNECTED && inst->lifecycle.HeartbeatIntervalMillis) {
+    if (inst->state >= ST_ZONE_CONNECTED) {
         uint64_t since = now - inst->last_heartbeat_ms;
-        state->NextHeartbeatInMillis = since >= inst->lifecycle.HeartbeatIntervalMillis ? 0 : inst->lifecycle.HeartbeatIntervalMillis - since;
+        state->NextHeartbeatInMillis = since >= AN_HEARTBEAT_MS ? 0 : AN_HEARTBEAT_MS - since;
     }
     state->ProbeRequestId = inst->probe_pending ? inst->probe_request_id : 0;
     state->FailureGeneration = inst->failure_generation;
@@ -716,15 +609,6 @@ AN_EXPORT int alteren_net_get_client_state(uint64_t handle, uint32_t *state)
     return AN_OK;
 }
 
-AN_EXPORT int alteren_net_set_session_epoch(uint64_t handle, uint64_t epoch)
-{
-    an_instance *inst = an_lock(handle);
-    if (!inst) return AN_INVALID_ARGUMENT;
-    inst->session_epoch = epoch;
-    an_unlock();
-    return AN_OK;
-}
-
 AN_EXPORT int alteren_net_get_transport_state(uint64_t handle, NativeTransportState *state)
 {
     if (!state) return AN_INVALID_ARGUMENT;
@@ -738,96 +622,6 @@ AN_EXPORT int alteren_net_get_transport_state(uint64_t handle, NativeTransportSt
     return AN_OK;
 }
 
-/* ---- revision gate ---- */
-
-static int copy_sum(an_instance *inst, char *target, const uint8_t *sum, size_t length)
-{
-    if (length > 128 || (length && !sum)) return an_fail(inst, AN_INVALID_ARGUMENT, "revision gate: checksum longer than 128 bytes");
-    if (length) memcpy(target, sum, length);
-    target[length] = 0;
-    return AN_OK;
-}
-
-AN_EXPORT int alteren_net_set_content_revision_gate(uint64_t handle, uint64_t revision, const uint8_t *sum, size_t length)
-{
-    an_instance *inst = an_lock(handle);
-    if (!inst) return AN_INVALID_ARGUMENT;
-    int status = copy_sum(inst, inst->gate_content_sum, sum, length);
-    if (status == AN_OK) {
-        inst->gate_content_revision = revision;
-        update_gate(inst);
-    }
-    an_unlock();
-    return status;
-}
-
-AN_EXPORT int alteren_net_set_map_revision_gate(uint64_t handle, uint64_t world_revision, const uint8_t *world_sum, size_t world_length,
-                                                uint16_t package_version, const uint8_t *package_sum, size_t package_length)
-{
-    an_instance *inst = an_lock(handle);
-    if (!inst) return AN_INVALID_ARGUMENT;
-    int status = copy_sum(inst, inst->gate_world_sum, world_sum, world_length);
-    if (status == AN_OK) status = copy_sum(inst, inst->gate_map_sum, package_sum, package_length);
-    if (status == AN_OK) {
-        inst->gate_world_revision = world_revision;
-        inst->gate_map_version = package_version;
-        update_gate(inst);
-    }
-    an_unlock();
-    return status;
-}
-
-AN_EXPORT int alteren_net_get_revision_gate(uint64_t handle, NativeRevisionGateInfo *info)
-{
-    if (!info) return AN_INVALID_ARGUMENT;
-    an_instance *inst = an_lock(handle);
-    if (!inst) return AN_INVALID_ARGUMENT;
-    memset(info, 0, sizeof *info);
-    info->ContentRevision = inst->gate_content_revision;
-    info->WorldRevision = inst->gate_world_revision;
-    info->MapPackageVersion = inst->gate_map_version;
-    info->ContentChecksumBytes = (uint32_t)strlen(inst->gate_content_sum);
-    info->WorldChecksumBytes = (uint32_t)strlen(inst->gate_world_sum);
-    info->MapChecksumBytes = (uint32_t)strlen(inst->gate_map_sum);
-    info->LastMismatchFlags = inst->mismatch;
-    an_unlock();
-    return AN_OK;
-}
-
-/* ---- client events ---- */
-
-static int take_event(uint64_t handle, uint64_t mask, NativeClientEvent *value)
-{
-    if (!value) return AN_INVALID_ARGUMENT;
-    an_instance *inst = an_lock(handle);
-    if (!inst) return AN_INVALID_ARGUMENT;
-    int status = AN_NO_DATA;
-    for (uint32_t i = 0; i < inst->event_count; i++) {
-        NativeClientEvent *candidate = &inst->events[(inst->event_head + i) % AN_EVENT_CAPACITY];
-        if (candidate->EventKind >= 64 || !(mask & (1ull << candidate->EventKind))) continue;
-        *value = *candidate;
-        /* Close the gap, keeping the order of the rest. */
-        for (uint32_t j = i; j + 1 < inst->event_count; j++)
-            inst->events[(inst->event_head + j) % AN_EVENT_CAPACITY] = inst->events[(inst->event_head + j + 1) % AN_EVENT_CAPACITY];
-        inst->event_count--;
-        status = AN_OK;
-        break;
-    }
-    an_unlock();
-    return status;
-}
-
-AN_EXPORT int alteren_net_client_poll_event(uint64_t handle, NativeClientEvent *value)
-{
-    return take_event(handle, ~0ull, value);
-}
-
-/* Mask bit (1 << EventKind) selects a kind, e.g. 1 << 5 for InventoryRefreshed. */
-AN_EXPORT int alteren_net_client_poll_event_matching(uint64_t handle, uint64_t mask, NativeClientEvent *value)
-{
-    return take_event(handle, mask, value);
-}
-
 /* ---- stats ---- */
 
 AN_EXPORT int alteren_net_get_stats(uint64_t handle, NativeStats *stats)
@@ -837,8 +631,6 @@ AN_EXPORT int alteren_net_get_stats(uint64_t handle, NativeStats *stats)
     if (!inst) return AN_INVALID_ARGUMENT;
     *stats = inst->stats;
     stats->Connected = inst->fd >= 0 ? 1u : 0u;
-    stats->ClientEventQueueDepth = inst->event_count;
-    stats->ClientEventQueueCapacity = AN_EVENT_CAPACITY;
     an_movement_fill_stats(inst, stats);
     an_replication_fill_stats(inst, stats);
     an_inventory_fill_stats(inst, stats);
