@@ -26,7 +26,8 @@ public sealed class AlterenServerHost : IDisposable
     private Thread _thread;
     private volatile bool _running;
     /// <summary>What ZoneAccepted names: the published resources manifest's version and the map's world checksum.</summary>
-    private string _contentChecksum, _worldChecksum;
+    private string _contentChecksum;
+    private string _worldChecksum;
 
     public int Port { get; private set; }
     public int HttpPort => _http?.Port ?? 0;
