@@ -32,10 +32,6 @@ namespace Garrovan.Game.UI.Components
         {
             BuildIfNeeded();
             titleText.text = title ?? string.Empty;
-            if (overlay == null && closeOnOverlay && transform.parent != null)
-            {
-                BuildOverlay();
-            }
             if (overlay != null)
             {
                 var button = overlay.GetComponent<Button>();
@@ -54,12 +50,7 @@ namespace Garrovan.Game.UI.Components
         public void Open()
         {
             // As the last sibling, the window draws above its siblings and gets pointer events
-            // first; the overlay goes right below it.
-            if (overlay != null)
-            {
-                overlay.gameObject.SetActive(true);
-                overlay.transform.SetAsLastSibling();
-            }
+            // first.
             gameObject.SetActive(true);
             transform.SetAsLastSibling();
         }
@@ -69,30 +60,7 @@ namespace Garrovan.Game.UI.Components
             // Closed is raised after deactivation, so handlers see the window as inactive. It
             // fires for the close button, the overlay and direct calls alike.
             gameObject.SetActive(false);
-            if (overlay != null)
-            {
-                overlay.gameObject.SetActive(false);
-            }
             Closed?.Invoke();
-        }
-
-        /// <summary>
-        /// A dimming image over the whole parent, a sibling of the window so that it covers what is
-        /// behind the window; with closeOnOverlay a click on it closes the window.
-        /// </summary>
-        private void BuildOverlay()
-        {
-            var overlayObject = new GameObject(name + "Overlay", typeof(RectTransform), typeof(CanvasRenderer), typeof(Image));
-            overlayObject.transform.SetParent(transform.parent, false);
-            overlayObject.transform.SetSiblingIndex(transform.GetSiblingIndex());
-            var rect = (RectTransform)overlayObject.transform;
-            rect.anchorMin = Vector2.zero;
-            rect.anchorMax = Vector2.one;
-            rect.offsetMin = Vector2.zero;
-            rect.offsetMax = Vector2.zero;
-            overlay = overlayObject.GetComponent<Image>();
-            overlay.color = GarrovanUiTheme.Overlay;
-            overlayObject.SetActive(gameObject.activeSelf);
         }
 
         private void BuildIfNeeded()
