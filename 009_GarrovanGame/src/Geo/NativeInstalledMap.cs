@@ -58,7 +58,6 @@ namespace Garrovan.Game.Geo
             if (!File.Exists(metadataPath))
             {
                 error = "Installed map_package.json not found: " + metadataPath;
-                Unmount();
                 return false;
             }
 
@@ -74,35 +73,27 @@ namespace Garrovan.Game.Geo
 
                 try
                 {
-                    // Opening happens before the swap; a failed open unmounts the package of the
-                    // other root, so the legacy path never runs against a stale map.
+                    // Opening happens before the swap, so a failed open leaves the current package
+                    // and root mounted.
                     var next = NativeMapPackage.Open(channelRoot);
-                    Unmount();
+                    var previous = package;
                     package = next;
                     mountedRoot = channelRoot;
+                    if (previous != null)
+                    {
+                        // A streaming task may still hold the old package outside the lock, so its
+                        // disposal waits until the last running update finishes.
+                        if (Volatile.Read(ref prefetchRunning) != 0) DeferredDisposals.Add(previous);
+                        else previous.Dispose();
+                    }
                     error = string.Empty;
                     return true;
                 }
                 catch (Exception ex)
                 {
                     error = ex.Message;
-                    Unmount();
                     return false;
                 }
-            }
-        }
-
-        static void Unmount()
-        {
-            lock (Sync)
-            {
-                if (package == null) return;
-                // A streaming task may still hold the old package outside the lock, so its
-                // disposal waits until the last running update finishes.
-                if (Volatile.Read(ref prefetchRunning) != 0) DeferredDisposals.Add(package);
-                else package.Dispose();
-                package = null;
-                mountedRoot = string.Empty;
             }
         }
 

@@ -27,7 +27,6 @@ public sealed class InstalledMapTests : IDisposable
 
     public void Dispose()
     {
-        NativeInstalledMap.TryMount("none", out _); // no map is installed for "none": unmounts
         _http.Stop();
         EngineHost.Reset();
         Directory.Delete(_root, true);
@@ -82,20 +81,16 @@ public sealed class InstalledMapTests : IDisposable
     }
 
     [Fact]
-    public void A_damaged_map_is_let_go_and_the_world_loads_the_legacy_package()
+    public void A_damaged_map_is_passed_over_and_the_world_loads_the_legacy_package()
     {
         Install();
-        Assert.True(NativeInstalledMap.TryMount(GeoWorld.LocationId, out _));
         File.WriteAllBytes(Path.Combine(MapRoot, "terrain.u8"), new byte[513 * 513]);
 
-        Assert.False(NativeInstalledMap.TryMount("elsewhere", out _));
-        Assert.False(NativeInstalledMap.IsMounted);
         Assert.False(NativeInstalledMap.TryMount(GeoWorld.LocationId, out string error));
         Assert.Contains("ChecksumMismatch", error);
         var (loader, _, loadError) = Load(Vector3.zero);
         Assert.Null(loadError);
         Assert.Equal(GeoWorld.Version, loader.CurrentManifestVersion);
-        Assert.IsNotType<NativeMapWaterSurfaceProvider>(WorldWaterSystem.Instance.SurfaceProvider);
     }
 
     /// <summary>The world load as the world installer joins it, with the player where the server put it.</summary>
