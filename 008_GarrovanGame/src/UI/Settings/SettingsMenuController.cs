@@ -11,7 +11,7 @@ namespace Garrovan.Game.UI.Settings
 {
     /// <summary>
     /// Modal settings window. Edits go to a cloned working copy and reach GameSettingsStore only
-    /// through Apply; Hide restores the language active at Show, or at the last Apply.
+    /// through Apply; the language active at Show is restored on Hide unless Apply ran in between.
     /// </summary>
     public sealed class SettingsMenuController
     {
@@ -30,6 +30,7 @@ namespace Garrovan.Game.UI.Settings
         private GameObject activePageObject;
         private bool dirty;
         private string languageAtOpen;
+        private bool appliedSinceOpen;
 
         public SettingsMenuController(Transform parent, Action closeRequested)
         {
@@ -216,6 +217,7 @@ namespace Garrovan.Game.UI.Settings
             // thrown away.
             workingCopy = GameSettingsStore.Current.Clone();
             languageAtOpen = Garrovan.Game.Localization.GameLocalization.CurrentLanguage;
+            appliedSinceOpen = false;
             // Keeps the last viewed page across reopenings. The page is rebuilt here so its
             // controls bind to the new working copy rather than the old clone.
             ShowPage(string.IsNullOrWhiteSpace(activePageId) ? pages[0].Id : activePageId);
@@ -231,16 +233,11 @@ namespace Garrovan.Game.UI.Settings
 
         public void Hide()
         {
-            // Live edits that were not applied (the mobile pages change the engine at once) go
-            // back to the stored settings.
-            if (dirty)
-            {
-                GameSettingsApplier.Apply(GameSettingsStore.Current, false);
-            }
-            // Rollback applies only when the language differs from the one at Show or at the last
-            // Apply. An empty or null languageAtOpen (Hide before any Show) skips it, so there is
-            // never a switch to a blank language.
-            if (!string.IsNullOrEmpty(languageAtOpen) &&
+            // Rollback applies only when nothing was applied since Show and the language differs.
+            // An empty or null languageAtOpen (Hide before any Show) skips it, so there is never a
+            // switch to a blank language.
+            if (!appliedSinceOpen &&
+                !string.IsNullOrEmpty(languageAtOpen) &&
                 Garrovan.Game.Localization.GameLocalization.CurrentLanguage != languageAtOpen)
             {
                 Garrovan.Game.Localization.GameLocalization.SetLanguage(languageAtOpen);
@@ -261,8 +258,9 @@ namespace Garrovan.Game.UI.Settings
             // Applies the stored settings rather than workingCopy, so the game runs on exactly
             // what Save kept. The working copy stays in use for further edits.
             GameSettingsApplier.Apply(GameSettingsStore.Current, true);
+            appliedSinceOpen = true;
             // Apply moves the rollback point forward to the language just saved, so a later Hide
-            // in the same session keeps it.
+            // in the same session keeps it even if appliedSinceOpen were cleared.
             languageAtOpen = Garrovan.Game.Localization.GameLocalization.CurrentLanguage;
             SetDirty(false);
         }
