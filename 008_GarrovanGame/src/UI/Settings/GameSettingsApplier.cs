@@ -17,8 +17,6 @@ namespace Garrovan.Game.UI.Settings
     {
         private static GameSettingsApplier instance;
         private static IRuntimeWorldPresentationState worldPresentation;
-        // Set while a quality level switch waits for the runtime terrain to go away.
-        private static bool qualitySwitchPending;
 
         /// <summary>
         /// Clears statics when the domain is not reloaded between play sessions, so a destroyed
@@ -29,7 +27,6 @@ namespace Garrovan.Game.UI.Settings
         {
             instance = null;
             worldPresentation = null;
-            qualitySwitchPending = false;
         }
 
         /// <summary>
@@ -202,11 +199,6 @@ namespace Garrovan.Game.UI.Settings
             }
 
             ThirdPersonCameraRuntimeSettings.ApplyToWorld();
-            // A quality switch deferred while terrain was alive is retried at the next scene load.
-            if (qualitySwitchPending)
-            {
-                ApplyQualityPreset(data.Graphics);
-            }
         }
 
         private static void ApplyQualityPreset(GraphicsSettingsData graphics)
@@ -237,12 +229,10 @@ namespace Garrovan.Game.UI.Settings
 
             // Switching the quality level can swap the render pipeline, so the switch is held back
             // while runtime terrain exists; the runtime knobs below still apply at once.
-            qualitySwitchPending = false;
             if (QualitySettings.GetQualityLevel() != requestedQualityLevel)
             {
                 if (terrainAlive)
                 {
-                    qualitySwitchPending = true;
                     Debug.LogWarning(
                         $"Quality preset '{qualityNames[requestedQualityLevel]}' was saved, but the SRP/QualityLevel switch is deferred until the next world load because runtime Terrain is already alive. Safe runtime graphics knobs are applied immediately.");
                 }
