@@ -159,18 +159,12 @@ namespace Garrovan.Game.UI.Navigation
                 return;
             }
 
-            // NextControl moves focus, with Shift reversing; PreviousControl moves it back.
+            // NextControl (Tab) moves focus, with Shift reversing.
             if (DesktopInputProfileStore.WasPressedThisFrame(context, DesktopContextAction.NextControl))
             {
                 var forward = !(Keyboard.current != null &&
                     (Keyboard.current.leftShiftKey.isPressed || Keyboard.current.rightShiftKey.isPressed));
                 MoveUiFocus(forward ? 1 : -1);
-                return;
-            }
-
-            if (DesktopInputProfileStore.WasPressedThisFrame(context, DesktopContextAction.PreviousControl))
-            {
-                MoveUiFocus(-1);
                 return;
             }
 
