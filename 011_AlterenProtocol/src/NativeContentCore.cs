@@ -134,7 +134,9 @@ namespace Alteren.Protocol
         public static bool ValidateManifest(byte[] manifestJson, string expectedChannel, out NativeContentManifestReason reason)
         {
             if (manifestJson == null) throw new ArgumentNullException(nameof(manifestJson));
-            if (string.IsNullOrWhiteSpace(expectedChannel)) throw new ArgumentException("Expected channel is required.", nameof(expectedChannel));
+            // Only null or empty is refused here, while CreateUpdatePlan also refuses
+            // whitespace-only channels.
+            if (string.IsNullOrEmpty(expectedChannel)) throw new ArgumentException("Expected channel is required.", nameof(expectedChannel));
             EnsureAbi();
             byte[] channel = Encoding.UTF8.GetBytes(expectedChannel);
             int status = alteren_net_content_validate_manifest(

@@ -32,7 +32,7 @@ namespace Garrovan.Game.ContentUpdates
             var requested = Path.GetFullPath(Path.Combine(
                 rootFull, NormalizeRelative(relativePath)));
             // Full paths are compared after ".." is resolved, so "a/../../x" is rejected here.
-            if (!requested.StartsWith(rootFull, StringComparison.Ordinal))
+            if (!requested.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("Content path escapes channel root: "
                                       + relativePath);
             return requested;
@@ -57,7 +57,7 @@ namespace Garrovan.Game.ContentUpdates
 
         /// <summary>
         /// Blank input maps to "default"; invalid file-name characters, including separators,
-        /// become '_', and a name of dots only ("." or "..") becomes '_' as well.
+        /// become '_'.
         /// </summary>
         private static string Sanitize(string value)
         {
@@ -66,8 +66,7 @@ namespace Garrovan.Game.ContentUpdates
             foreach (var invalid in Path.GetInvalidFileNameChars())
                 value = value.Replace(invalid, '_');
             // Trim runs after replacement, so a channel of only spaces already returned "default".
-            value = value.Trim();
-            return value.Trim('.').Length == 0 ? "_" : value;
+            return value.Trim();
         }
     }
 }

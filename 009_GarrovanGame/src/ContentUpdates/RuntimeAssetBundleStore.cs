@@ -47,7 +47,7 @@ namespace Garrovan.Game.ContentUpdates
 
             // Unity refuses to load a second bundle with the same name, so an already-loaded one
             // matching with or without extension is reused.
-            var bundleName = Path.GetFileName(relativePath.Replace('\\', '/'));
+            var bundleName = Path.GetFileName(relativePath);
             foreach (var existing in AssetBundle.GetAllLoadedAssetBundles())
             {
                 if (existing == null)

@@ -389,7 +389,7 @@ namespace Garrovan.Game.Geo
             if (string.IsNullOrWhiteSpace(remote.TrackedFilePath))
             {
                 sb.Append("  surface_bundle=")
-                    .Append(ContentPackNames.SurfacePresentationBundle)
+                    .Append("pack-surfaces.bundle")
                     .AppendLine(" remoteStatus=NOT_IN_MANIFEST");
                 return;
             }
