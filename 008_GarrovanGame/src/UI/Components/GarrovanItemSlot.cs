@@ -81,9 +81,10 @@ namespace Garrovan.Game.UI.Components
             clicked = onClick;
             secondaryClicked = onSecondaryClick;
             tooltip = tooltipText ?? string.Empty;
-            // An item id or an icon makes the slot occupied; a label alone (such as Clear's
-            // "Пусто") does not.
-            Occupied = itemInstanceId != 0 || sprite != null;
+            // Any one of these three makes the slot occupied. A slot with only a label is
+            // therefore occupied, but it still cannot be dragged, because OnBeginDrag needs a
+            // nonzero instance id.
+            Occupied = itemInstanceId != 0 || sprite != null || !string.IsNullOrWhiteSpace(label);
             icon.sprite = sprite;
             icon.enabled = sprite != null;
             labelText.text = label ?? string.Empty;

@@ -85,12 +85,9 @@ namespace Garrovan.Game.UI.Components
                 var clear = new GameObject("Clear", typeof(RectTransform), typeof(CanvasRenderer), typeof(Image), typeof(Button), typeof(GarrovanIconButton));
                 clear.transform.SetParent(transform, false);
                 clearButton = clear.GetComponent<GarrovanIconButton>();
-                // The Text setter does not notify, so Changed is raised here for the cleared field.
-                clearButton.Configure("×", () =>
-                {
-                    Text = string.Empty;
-                    Changed?.Invoke(string.Empty);
-                });
+                // This goes through the Text setter, so pressing clear empties the field without
+                // raising Changed.
+                clearButton.Configure("×", () => Text = string.Empty);
                 var r = (RectTransform)clear.transform;
                 r.anchorMin = r.anchorMax = new Vector2(1, .5f);
                 r.pivot = new Vector2(1, .5f);
