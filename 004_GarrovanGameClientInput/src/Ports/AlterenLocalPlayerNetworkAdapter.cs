@@ -23,7 +23,7 @@ namespace Garrovan.Game.Client.Input.Ports
 
         public bool IsInWorld => runtime.IsInWorld;
         public ulong ActiveEntityId => runtime.ActiveEntityId;
-        public int EntityCount => runtime.Entities?.Count ?? 0;
+        public int EntityCount => runtime.Entities.Count;
         public string StateName => runtime.State.ToString();
         public string NetworkStage => runtime.NetworkStage;
 
