@@ -191,10 +191,6 @@ namespace Garrovan.Game.UI.Settings
             if (Application.isMobilePlatform)
             {
                 AddResolutionIfMissing(Screen.width, Screen.height);
-                if (resolutions.Count == 0)
-                {
-                    resolutions.Add(new ResolutionOption(1920, 1080));
-                }
                 return;
             }
 
