@@ -140,14 +140,14 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
         public static void ResetForTests()
         {
             SceneManager.sceneLoaded -= OnSceneLoaded;
-            if (lifetimes != null) { lifetimes.WorldSessionStarted -= OnWorldSessionStarted; lifetimes.Dispose(); }
-            lifetimes = null;
             startup?.Dispose();
             startup = null;
             screenFlow?.Dispose();
             screenFlow = null;
             screens?.Dispose();
             screens = null;
+            if (lifetimes != null) { lifetimes.WorldSessionStarted -= OnWorldSessionStarted; lifetimes.Dispose(); }
+            lifetimes = null;
             runtimeFeaturesInstalled = false;
             composedSceneHandle = 0; hasComposedScene = false;
             graphConfigured = false; configuration = null; runtimeWorld?.Dispose(); runtimeWorld = null; contentUpdates = null; memory?.Dispose(); memory = null;
