@@ -1,6 +1,7 @@
 // Part of the engine stand-in: assets under Resources/<path>.json beside the program.
 // A ScriptableObject asset is filled by JsonUtility; a field that references another asset holds
-// that asset's Resources path, and a prefab reference gives a blank placeholder GameObject.
+// that asset's Resources path, and a prefab reference gives a blank placeholder GameObject, which
+// carries the tag and engine components its prefab's JSON names, where there is one.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -25,7 +26,7 @@ namespace UnityEngine
             var name = Path.GetFileName(path);
             Object asset;
             if (typeof(ScriptableObject).IsAssignableFrom(systemTypeInstance)) asset = FromJsonAsset(systemTypeInstance, File.ReadAllText(file), name);
-            else if (systemTypeInstance == typeof(GameObject) || systemTypeInstance == typeof(Object)) asset = Placeholder(name);
+            else if (systemTypeInstance == typeof(GameObject) || systemTypeInstance == typeof(Object)) asset = Prefab(name, File.ReadAllText(file));
             else return null;
             Loaded[path] = asset;
             return asset;
@@ -73,6 +74,24 @@ namespace UnityEngine
         }
 
         private static GameObject Placeholder(string name) => new GameObject(name) { isAsset = true, sceneData = null };
+
+        // A prefab's JSON: { "tag": "MainCamera", "components": [ "UnityEngine.Camera" ] }, engine
+        // components by full name.
+        private static GameObject Prefab(string name, string json)
+        {
+            var data = JsonUtility.FromJson<PrefabData>(json);
+            var prefab = Placeholder(name);
+            if (!string.IsNullOrEmpty(data.tag)) prefab.tag = data.tag;
+            foreach (var component in data.components ?? Array.Empty<string>()) prefab.AddComponent(typeof(Object).Assembly.GetType(component, true));
+            return prefab;
+        }
+
+        [Serializable]
+        private sealed class PrefabData
+        {
+            public string tag;
+            public string[] components;
+        }
 
         internal static void ResetStatics() => Loaded.Clear();
     }

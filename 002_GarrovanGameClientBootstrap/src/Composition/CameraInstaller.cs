@@ -46,10 +46,7 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
             // even then.
             if (anyCamera != null) { try { anyCamera.gameObject.tag = "MainCamera"; } catch { } return anyCamera.gameObject; }
             if (prefab == null) return null;
-            var camera = Object.Instantiate(prefab); camera.name = "MainCamera";
-            // A blank placeholder prefab gets the camera the scene code reads through Camera.main.
-            if (camera.GetComponent<UnityEngine.Camera>() == null) { camera.AddComponent<UnityEngine.Camera>(); camera.tag = "MainCamera"; }
-            return camera;
+            var camera = Object.Instantiate(prefab); camera.name = "MainCamera"; return camera;
         }
         private static GameObject ResolveFollowCamera(GameObject prefab)
         {
