@@ -3,7 +3,6 @@ namespace Alteren.Protocol;
 /// <summary>Why the native content verifier refused a manifest; 0 when it did not.</summary>
 public enum NativeContentManifestReason : uint
 {
-    None = 0,
     InvalidJson = 1,
     UnsupportedSchema = 2,
     ChannelMismatch = 3,
@@ -17,7 +16,6 @@ public enum NativeContentManifestReason : uint
 
 public enum NativeMapOpenReason : uint
 {
-    None = 0,
     NotFound = 1,
     InvalidManifest = 2,
     UnsupportedVersion = 3,
@@ -27,32 +25,19 @@ public enum NativeMapOpenReason : uint
 
 public enum NativeContentCatalogOpenReason : uint
 {
-    None = 0,
-    NotFound = 1,
-    InvalidFormat = 2,
-    UnsupportedVersion = 3,
-    IoError = 4,
 }
 
 public enum NativeMapArtifactKind : uint
 {
-    Unknown = 0,
-    Height = 1,
-    TerrainClass = 2,
-    WorldObjects = 3,
-    Water = 4,
 }
 
 public enum NativeMapEncoding : uint
 {
-    Raw = 0,
-    Deflate = 1,
 }
 
 [Flags]
 public enum NativeContentEntryFlags : uint
 {
-    None = 0,
     Enabled = 0x1,
     Deprecated = 0x2,
 }
@@ -60,13 +45,11 @@ public enum NativeContentEntryFlags : uint
 [Flags]
 public enum NativeWorldObjectFlags : uint
 {
-    None = 0,
 }
 
 [Flags]
 public enum NativeWaterFlags : uint
 {
-    None = 0,
     Present = 0x1,
     FreshWater = 0x2,
 }
