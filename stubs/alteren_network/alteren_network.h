@@ -192,8 +192,6 @@ typedef struct {
     uint8_t Grounded, JumpLatched, ReservedVertical0, ReservedVertical1;
 } LocalMovementCorrection;
 
-typedef struct { uint64_t SessionEpoch; uint32_t AckSeq; uint64_t AckBits, SrttMicros, RtoMicros; } NativeTransportState;
-
 /* ---- per-handle state ---- */
 
 #define AN_INPUT_HISTORY 256u

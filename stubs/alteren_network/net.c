@@ -47,7 +47,6 @@ _Static_assert(sizeof(NativeMessageOptions) == 24, "NativeMessageOptions");
 _Static_assert(sizeof(NativeLocalMovementRebase) == 48, "NativeLocalMovementRebase");
 _Static_assert(sizeof(NativeLocalMovementPresentation) == 40, "NativeLocalMovementPresentation");
 _Static_assert(sizeof(LocalMovementCorrection) == 64, "LocalMovementCorrection");
-_Static_assert(sizeof(NativeTransportState) == 40, "NativeTransportState");
 
 #define AN_MAX_INSTANCES 64
 #define AN_PROBE_ID_BASE 0xA17E000000000000ull
@@ -605,19 +604,6 @@ AN_EXPORT int alteren_net_get_client_state(uint64_t handle, uint32_t *state)
     an_instance *inst = an_lock(handle);
     if (!inst) return AN_INVALID_ARGUMENT;
     *state = inst->state;
-    an_unlock();
-    return AN_OK;
-}
-
-AN_EXPORT int alteren_net_get_transport_state(uint64_t handle, NativeTransportState *state)
-{
-    if (!state) return AN_INVALID_ARGUMENT;
-    an_instance *inst = an_lock(handle);
-    if (!inst) return AN_INVALID_ARGUMENT;
-    memset(state, 0, sizeof *state);
-    state->SessionEpoch = inst->session_epoch;
-    state->AckSeq = inst->ack_seq;
-    state->AckBits = inst->ack_bits;
     an_unlock();
     return AN_OK;
 }
