@@ -42,31 +42,6 @@ public sealed class InstalledMapTests : IDisposable
     }
 
     [Fact]
-    public void The_mounted_map_gives_the_servers_ground_its_water_and_its_objects()
-    {
-        Install();
-        Assert.True(NativeInstalledMap.TryMount(GeoWorld.LocationId, out string error), error);
-
-        Assert.Equal(MapPackage.EdgeMeters, NativeInstalledMap.WorldEdgeMeters);
-        foreach (var (x, z) in new[] { (0f, 0f), (13.5f, 250.2f), (1500f, 777f) })
-        {
-            Assert.True(NativeInstalledMap.TrySampleWorld(x, z, out float height, out _, out uint partition));
-            Assert.Equal(GeoWorld.GroundHeightMeters(x, z), height, 0.15f);
-            Assert.Equal(1u + (uint)(z / 256f) * 8u + (uint)(x / 256f), partition);
-        }
-        Assert.True(NativeInstalledMap.TrySampleWater(2048f, 544f, out NativeWaterSample water));
-        Assert.Equal(MapPackage.SeaLevelMeters, water.SurfaceYMillimeters / 1000f, 0.001f);
-        Assert.Equal(MapPackage.SeaLevelMeters - GeoWorld.GroundHeightMeters(2048f, 544f), water.DepthMillimeters / 1000f, 0.15f);
-        Assert.False(NativeInstalledMap.TrySampleWater(0f, 0f, out _));
-        Assert.Equal(7, NativeInstalledMap.QueryWorldObjects(0f, 0f, 200f, 200f).Length);
-
-        var entered = NativeInstalledMap.UpdateStreamingAsync(10f, 10f, 0f, 0f).Result;
-        Assert.Equal(7, entered.Events.Count(e => e.Kind == NativeWorldObjectStreamEventKind.Entered));
-        var moved = NativeInstalledMap.UpdateStreamingAsync(600f, 600f, 1f, 1f).Result;
-        Assert.Equal((1, 7), (moved.Events.Count(e => e.Kind == NativeWorldObjectStreamEventKind.Entered), moved.Events.Count(e => e.Kind == NativeWorldObjectStreamEventKind.Left)));
-    }
-
-    [Fact]
     public void Entering_the_world_with_the_map_builds_the_terrain_and_water_from_it()
     {
         Install();

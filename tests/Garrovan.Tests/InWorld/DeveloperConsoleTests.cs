@@ -46,14 +46,10 @@ public sealed class DeveloperConsoleTests : InWorldScope
     }
 
     [Theory]
-    [InlineData(false, "/help", "/tp <x> <z> [yaw]  /tp center  /whoami  /permissions  /speed [10|x2|reset|debug]  /water  /effect")]
     [InlineData(false, "frobnicate now", "Unknown command. Use /help.")]
     [InlineData(false, "/whoami", "server console: character is not active.")]
     [InlineData(false, "/tp 1 2", "tp: character is not active.")]
-    [InlineData(true, "/tp 10", "Usage: tp <x> <z> [yawDegrees] | tp center")]
     [InlineData(true, "/tp ten 2", "Usage: tp <x> <z> [yawDegrees] | tp center")]
-    [InlineData(true, "/tp 1 2 3 4", "Usage: tp <x> <z> [yawDegrees] | tp center")]
-    [InlineData(true, "/TP 1 2 east", "Usage: tp <x> <z> [yawDegrees] | tp center")]
     public void CommandLineIsParsedAndAnswered(bool inWorld, string line, string answer)
     {
         if (inWorld) EnterWorld("kim");

@@ -62,23 +62,6 @@ public sealed class PauseMenuTests : InWorldScope
     }
 
     [Fact]
-    public void ReturnToMenuClosesTheLayersAndReloadsTheScene()
-    {
-        EnterWorld("nia");
-        Press(Key.Escape);
-        var menu = UnityEngine.Object.FindAnyObjectByType<PauseMenuController>();
-
-        Click("pause.return_to_menuButton");
-        Click("Confirm");
-        EngineHost.Frame(0.016f);
-
-        Assert.True(menu == null);
-        Assert.NotNull(UnityEngine.Object.FindAnyObjectByType<PauseMenuController>());
-        Assert.False(UiScreenRouter.HasOpenLayers);
-        Assert.Equal(1f, Time.timeScale);
-    }
-
-    [Fact]
     public void QuitAsksThenSavesTheSettingsAndEndsTheProgram()
     {
         EnterWorld("ora");

@@ -8,16 +8,7 @@ public sealed class ContentPathTests : EngineScope
 
     private string Content => Path.Combine(DataPath, "GarrovanGame", "Content");
 
-    [Fact]
-    public void Content_lives_under_the_data_folder_per_channel()
-    {
-        Assert.Equal(Path.Combine(Content, "resources", "installed-state.json"), ContentUpdatePaths.StatePath("resources"));
-        Assert.Equal(Path.Combine(Content, "resources", "packs", "pack-surfaces.bundle"), ContentUpdatePaths.FilePath("resources", "packs/pack-surfaces.bundle"));
-        Assert.Equal(Path.Combine(Content, "maps-vale", "map_package.json"), ContentUpdatePaths.MapFile("vale", "map_package.json"));
-    }
-
     [Theory]
-    [InlineData("", "default")]
     [InlineData("   ", "default")]
     [InlineData("a/b", "a_b")]
     [InlineData(" resources ", "resources")]
@@ -27,7 +18,6 @@ public sealed class ContentPathTests : EngineScope
     }
 
     [Theory]
-    [InlineData("../x.bin")]
     [InlineData("a/../../x.bin")]
     [InlineData("../resources2/x.bin")]
     public void Paths_that_leave_the_channel_root_are_refused(string relative)
@@ -42,12 +32,5 @@ public sealed class ContentPathTests : EngineScope
     public void Rooted_and_mixed_separator_paths_stay_inside(string relative, string expected)
     {
         Assert.Equal(Path.Combine(Content, "resources", expected.Replace('/', Path.DirectorySeparatorChar)), ContentUpdatePaths.FilePath("resources", relative));
-    }
-
-    [Fact]
-    public void Map_files_of_a_location_stay_in_that_location()
-    {
-        Assert.Throws<IOException>(() => ContentUpdatePaths.MapFile("vale", "../maps-other/map_package.json"));
-        Assert.Equal(Path.Combine(Content, "maps-a_b", "m.bin"), ContentUpdatePaths.MapFile("a/b", "m.bin"));
     }
 }

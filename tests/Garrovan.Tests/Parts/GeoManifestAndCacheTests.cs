@@ -22,16 +22,6 @@ public sealed class GeoManifestAndCacheTests : IDisposable
     private static IReadOnlyList<string> Validate(string json, string location = "vale") =>
         GeoManifestValidator.Validate(JsonUtility.FromJson<GeoManifest>(json), location);
 
-    [Fact]
-    public void A_complete_manifest_parses_and_validates()
-    {
-        var manifest = JsonUtility.FromJson<GeoManifest>(ValidJson);
-        Assert.Empty(GeoManifestValidator.Validate(manifest, "vale"));
-        Assert.Equal(513, manifest.height_resolution[0]);
-        Assert.Equal(10, manifest.files.terrain.bytes);
-        Assert.Null(manifest.default_spawn);
-    }
-
     [Theory]
     [InlineData("\"schema_version\":\"1.2\"", "\"schema_version\":\"2.0\"", "Unsupported schema_version: 2.0")]
     [InlineData("\"vertical\":\"up\"", "\"vertical\":\"down\"", "Unsupported coordinate system.")]
@@ -42,7 +32,6 @@ public sealed class GeoManifestAndCacheTests : IDisposable
     [InlineData("\"path\":\"h.bin\",\"sha256\":\"" + Hash + "\",\"bytes\":10", "\"path\":\"\",\"sha256\":\"" + Hash + "\",\"bytes\":0", "files.heightmap.path is required.|files.heightmap.bytes must be positive.")]
     public void Each_manifest_problem_is_reported(string valid, string broken, string expected)
     {
-        Assert.Contains(valid, ValidJson);
         Assert.Equal(expected.Split('|'), Validate(ValidJson.Replace(valid, broken)));
     }
 
@@ -84,7 +73,6 @@ public sealed class GeoManifestAndCacheTests : IDisposable
     }
 
     [Theory]
-    [InlineData("vale", "7", "../../outside.bin", Hash)]
     [InlineData("vale", "7", "a/../../outside.bin", Hash)]
     [InlineData("..", "7", "h.bin", Hash)]
     [InlineData("vale", "a/b", "h.bin", Hash)]

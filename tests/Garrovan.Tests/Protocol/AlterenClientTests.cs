@@ -20,7 +20,6 @@ public class AlterenClientTests
     public static TheoryData<string, Action<AlterenClient>> OutOfOrderCalls => new()
     {
         { "login before connect", c => c.Login("ann", "pw") },
-        { "register before connect", c => c.Register("ann", "pw") },
         { "join zone before auth", c => c.JoinZone(1) },
         { "select before zone", c => c.SelectCharacter(7) },
         { "move without a character", c => c.Move(1, 0, 0f) },

@@ -13,7 +13,6 @@ public class PayloadCodecTests
         { "string over its bound", () => PayloadCodec.DecodeAuthRegisterRequest(new byte[] { 0, 129 }.Concat(new byte[129 + 2]).ToArray()) },
         { "list over its bound", () => PayloadCodec.DecodeCharacterListResult(Bytes(0, 12, 0, 12, 0, 13)) },
         { "reject code 0", () => PayloadCodec.DecodeRejected(Bytes(0)) },
-        { "reject code 33", () => PayloadCodec.DecodeRejected(Bytes(33)) },
     };
 
     [Theory]

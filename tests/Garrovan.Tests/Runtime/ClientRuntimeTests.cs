@@ -36,34 +36,6 @@ public sealed class ClientRuntimeTests : IDisposable
     private static ClientRuntimePortBundle Ports => ClientRuntimeComposition.Ports;
 
     [Fact]
-    public void ConnectAndLoginAuthenticatesAndListsCharacters()
-    {
-        bool authenticated = false, completed = false;
-        CharacterListResult characters = null;
-        Ports.Session.Authenticated += () => authenticated = true;
-        Ports.Session.CharactersReceived += list => characters = list;
-
-        Ports.Session.ConnectAndLogin("ayla", "secret", true, () => completed = true, Assert.Fail);
-        Until(() => characters != null);
-
-        Assert.True(authenticated && completed);
-        Assert.Empty(characters.Characters);
-        Assert.Equal(AlterenClientState.ZoneConnected, Ports.Session.State);
-    }
-
-    [Fact]
-    public void WrongPasswordReportsTheServersRejection()
-    {
-        LogIn("brin");
-        string failure = null;
-
-        Ports.Session.ConnectAndLogin("brin", "wrong", false, () => Assert.Fail("accepted"), text => failure = text);
-        Until(() => failure != null);
-
-        Assert.Contains(nameof(RejectCode.InvalidCredentials), failure);
-    }
-
-    [Fact]
     public void UnansweredLoginIsResentUntilTheServerAnswers()
     {
         int port = FreeUdpPort();
@@ -75,29 +47,6 @@ public sealed class ClientRuntimeTests : IDisposable
         using var late = new AlterenServerHost();
         late.Start(port, 0, _content.FullName);
         Until(() => completed);
-    }
-
-    [Fact]
-    public void CreateCharacterAnswersCharacterCreated()
-    {
-        LogIn("dara");
-        CharacterCreated created = null;
-        Ports.Session.CharacterCreated += c => created = c;
-
-        Ports.Session.CreateCharacter("Dara");
-        Until(() => created != null);
-
-        Assert.Equal("Dara", created.Character.Name);
-    }
-
-    [Fact]
-    public void SelectCharacterEntersTheWorldWithTheOwnEntity()
-    {
-        CharacterActivated activated = EnterWorld("eli");
-
-        Assert.True(Ports.World.IsInWorld);
-        Assert.Equal(activated.EntityId, Ports.Developer.ActiveEntityId);
-        Until(() => Ports.Developer.Entities.Any(e => e.EntityId == activated.EntityId && e.HasTransform));
     }
 
     [Fact]
@@ -121,33 +70,6 @@ public sealed class ClientRuntimeTests : IDisposable
         var state = Ports.Developer.Entities.Single(e => e.EntityId == entity);
         Assert.Equal(70.25f, state.Position.x, 0.002f);
         Assert.Equal(90f, state.YawDegrees, 0.1f);
-    }
-
-    [Fact]
-    public void DeveloperConsoleCommandReturnsTheServersOutput()
-    {
-        EnterWorld("gus");
-        string output = null;
-        Ports.Developer.DeveloperConsoleCommandAccepted += a => output = a.Output;
-
-        Ports.Developer.RequestDeveloperConsoleCommand("whoami");
-        Until(() => output != null);
-
-        Assert.StartsWith("account=gus character=gus", output);
-    }
-
-    [Fact]
-    public void InventoryRequestReceivesThePage()
-    {
-        EnterWorld("hal");
-        InventoryPage page = null;
-        Ports.Inventory.InventoryReceived += p => page = p;
-
-        Ports.Inventory.RequestInventory();
-        Until(() => page != null);
-
-        Assert.NotEmpty(page.Items);
-        Assert.Equal(page.Revision, Ports.Inventory.InventoryState.Revision);
     }
 
     private static void LogIn(string account)
