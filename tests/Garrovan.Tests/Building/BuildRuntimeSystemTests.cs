@@ -3,11 +3,8 @@ using Garrovan.Game.Client.Application.Composition;
 using Garrovan.Game.Client.Building;
 using Garrovan.Game.Client.Input;
 using Garrovan.Game.Client.World.Ports;
-using Garrovan.Tests.Parts;
 using TMPro;
 using UnityEngine;
-using UnityEngine.InputSystem;
-using UnityEngine.UI;
 
 namespace Garrovan.Tests.Building;
 
@@ -33,13 +30,13 @@ public sealed class BuildRuntimeSystemTests : EngineScope
     [Fact]
     public void ChosenObjectIsPlacedInFrontOfThePlayer()
     {
-        Press(Key.B);
-        Click("Build_crate");
+        Run("key B press");
+        Run("click Build_crate");
         Assert.Equal(BuildMode.Placing, build.Controller.Mode);
         Assert.False(Active("PlayerBuildCanvas"));
         Assert.Contains("Ящик", Find("PlacementInfo").GetComponent<TMP_Text>().text);
 
-        Click("ConfirmPlacement");
+        Run("click ConfirmPlacement");
 
         var placed = Assert.Single(Placed);
         Assert.Equal(("crate", "LocalPlacedWorldObjects"), (placed.name, placed.parent.name));
@@ -54,13 +51,13 @@ public sealed class BuildRuntimeSystemTests : EngineScope
         // In the world, where Esc over no open layer opens the pause menu.
         new GameObject("PauseMenu").AddComponent<PauseMenuController>();
         DesktopInputContextState.SetWorldState(new World(null));
-        Press(Key.B);
-        Click("Build_fence");
-        Press(Key.B);
-        Press(Key.F8);
+        Run("key B press");
+        Run("click Build_fence");
+        Run("key B press");
+        Run("key F8 press");
         Assert.False(Active("PlayerBuildCanvas") || Active("AdminObjectEditorCanvas"));
 
-        Press(Key.Escape);
+        Run("key Escape press");
 
         Assert.Equal(BuildMode.Hub, build.Controller.Mode);
         Assert.Empty(Placed);
@@ -71,25 +68,17 @@ public sealed class BuildRuntimeSystemTests : EngineScope
     [Fact]
     public void AdminEditorMovesAndRemovesThePlacedObject()
     {
-        Press(Key.B);
-        Click("Build_crate");
-        Press(Key.Enter);
+        Run("key B press");
+        Run("click Build_crate");
+        Run("key Enter press");
 
-        Press(Key.F8);
+        Run("key F8 press");
         Assert.StartsWith("Выбран: crate", Find("SelectedObject").GetComponent<TMP_Text>().text);
-        Click("MoveXPlus");
+        Run("click MoveXPlus");
         Assert.Equal(14f, Placed[0].position.x, 3);
-        Click("RemoveObject");
+        Run("click RemoveObject");
 
         Assert.Empty(Placed);
-    }
-
-    private static void Press(Key key)
-    {
-        Keyboard.current[key].QueueState(true);
-        EngineHost.Frame(0.02f);
-        Keyboard.current[key].QueueState(false);
-        EngineHost.Frame(0.02f);
     }
 
     private static GameObject Find(string name) =>
@@ -97,12 +86,6 @@ public sealed class BuildRuntimeSystemTests : EngineScope
 
     private static bool Active(string name) =>
         Resources.FindObjectsOfTypeAll<GameObject>().Any(g => g.name == name && g.activeInHierarchy);
-
-    private static void Click(string name)
-    {
-        Find(name).GetComponent<Button>().onClick.Invoke();
-        EngineHost.Frame(0.02f);
-    }
 
     private sealed class World(Transform player) : IRuntimeWorldApplicationPort, IWorldLifecyclePort
     {

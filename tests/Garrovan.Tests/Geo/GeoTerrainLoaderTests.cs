@@ -8,32 +8,14 @@ namespace Garrovan.Tests.Geo;
 /// The world load as the world installer joins it: ConfigureRuntime with the runtime settings and
 /// the player, then ReloadLocation, against the server stand-in's legacy geo package over HTTP.
 /// </summary>
-public sealed class GeoTerrainLoaderTests : IDisposable
+public sealed class GeoTerrainLoaderTests : ClientScope
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "geo-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly StaticFileServer _http;
-
-    public GeoTerrainLoaderTests()
-    {
-        GeoWorld.Publish(Path.Combine(_root, "content"));
-        _http = new StaticFileServer(Path.Combine(_root, "content"));
-        _http.Start(0);
-    }
-
-    public void Dispose()
-    {
-        _http.Stop();
-        EngineHost.Reset();
-        Directory.Delete(_root, true);
-    }
-
-    private string PackageFile(string name) => Path.Combine(_root, "content", "geo", "locations", GeoWorld.LocationId, name);
+    private string PackageFile(string name) => Path.Combine(ContentPath, "geo", "locations", GeoWorld.LocationId, name);
 
     private (GeoTerrainLoader Loader, Transform Player, string Error) Load()
     {
-        EngineHost.Reset();
-        EngineHost.Start(typeof(GeoTerrainLoaderTests).Assembly, Path.Combine(_root, "data"), false);
-        return LoadWorld(_http.Port, Vector3.zero);
+        StartEngine();
+        return LoadWorld(Server.HttpPort, Vector3.zero);
     }
 
     /// <summary>ConfigureRuntime and ReloadLocation against the geo server on the port, with the player where the server put it.</summary>
@@ -49,19 +31,8 @@ public sealed class GeoTerrainLoaderTests : IDisposable
         loader.LoadingFailed += message => (error, done) = (message, true);
         loader.ConfigureRuntime($"http://127.0.0.1:{port}/geo", GeoWorld.LocationId, player, null, null, 513, 256);
         loader.ReloadLocation();
-        RunUntil(() => done);
+        Until(() => done, 60);
         return (loader, player, error);
-    }
-
-    private static void RunUntil(Func<bool> condition)
-    {
-        DateTime deadline = DateTime.UtcNow.AddSeconds(60);
-        while (!condition() && DateTime.UtcNow < deadline)
-        {
-            EngineHost.Frame(0.02f);
-            Thread.Sleep(1); // leaves the cores to the terrain jobs
-        }
-        Assert.True(condition(), "timed out");
     }
 
     [Fact]
@@ -94,7 +65,7 @@ public sealed class GeoTerrainLoaderTests : IDisposable
         Assert.Null(GameObject.Find($"TerrainChunk_{start.x + radius + 2}_{start.y}"));
 
         player.position = new Vector3(2f * streamer.StreamingSettings.chunkSize, 300f, 0f);
-        RunUntil(() => streamer.CurrentCenterCoordinate.x == start.x + 2 && streamer.PendingChunkCount == 0 && streamer.RunningHeightJobCount == 0);
+        Until(() => streamer.CurrentCenterCoordinate.x == start.x + 2 && streamer.PendingChunkCount == 0 && streamer.RunningHeightJobCount == 0, 60);
 
         Assert.NotNull(GameObject.Find($"TerrainChunk_{start.x + radius + 2}_{start.y}"));
         Assert.Null(GameObject.Find($"TerrainChunk_{start.x - radius}_{start.y}"));

@@ -1,4 +1,3 @@
-using Alteren.Protocol;
 using AlterenServer;
 using Garrovan.Game.ContentUpdates;
 using Garrovan.Game.Geo;
@@ -11,26 +10,14 @@ namespace Garrovan.Tests.Geo;
 /// mounted by NativeInstalledMap, sampled by the world load, and passed over for the legacy package
 /// when it is missing or damaged.
 /// </summary>
-public sealed class InstalledMapTests : IDisposable
+public sealed class InstalledMapTests : ClientScope
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "map-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly StaticFileServer _http;
+    public InstalledMapTests() => StartEngine();
 
-    public InstalledMapTests()
-    {
-        GeoWorld.Publish(Path.Combine(_root, "content"));
-        _http = new StaticFileServer(Path.Combine(_root, "content"));
-        _http.Start(0);
-        EngineHost.Reset();
-        EngineHost.Start(typeof(InstalledMapTests).Assembly, Path.Combine(_root, "data"), false);
-    }
-
-    public void Dispose()
+    public override void Dispose()
     {
         NativeInstalledMap.TryMount("none", out _); // no map is installed for "none": unmounts
-        _http.Stop();
-        EngineHost.Reset();
-        Directory.Delete(_root, true);
+        base.Dispose();
     }
 
     private static string MapRoot => ContentUpdatePaths.ChannelRoot(ContentUpdatePaths.MapChannel(GeoWorld.LocationId));
@@ -75,5 +62,5 @@ public sealed class InstalledMapTests : IDisposable
 
     /// <summary>The world load as the world installer joins it, with the player where the server put it.</summary>
     private (GeoTerrainLoader Loader, Transform Player, string Error) Load(Vector3 position) =>
-        GeoTerrainLoaderTests.LoadWorld(_http.Port, position);
+        GeoTerrainLoaderTests.LoadWorld(Server.HttpPort, position);
 }

@@ -1,45 +1,44 @@
 using Garrovan.Game.Client.Input;
 using Garrovan.Game.UI.Navigation;
 using UnityEngine;
-using UnityEngine.InputSystem;
 
 namespace Garrovan.Tests.InWorld;
 
 /// <summary>The developer console: its key, its command line and what it writes back.</summary>
-public sealed class DeveloperConsoleTests : InWorldScope
+public sealed class DeveloperConsoleTests : ClientScope
 {
+    public DeveloperConsoleTests() => StartClient();
+
     private static string Console => string.Join("\n", GUI.LastPass);
 
-    private static void Submit(string line)
-    {
-        GUI.QueueTextFieldText("AlterenDevConsoleInput", line);
-        Press(Key.Enter);
-    }
-
     [Fact]
-    public void ConsoleKeyOpensItAndTeleportLandsOnTheServersGround()
+    public void ConsoleKeyOpensItBlocksPlayAndTeleportLandsOnTheServersGround()
     {
         EnterWorld("iris");
-        Press(Key.Backquote);
+        Run("key Backquote press");
         Assert.True(UiScreenRouter.IsOpen("game.console"));
-        Assert.False(DesktopInputContextState.AllowsGameplayInput);
+        var before = Player.position;
+        Run("key W down");
+        Run("frames 20");
+        Run("key W up");
+        Assert.Equal(before, Player.position);
 
         Submit("/tp 10 0 10");
         Until(() => Console.Contains("tp OK"));
 
         Assert.Contains("tp requested: x=10.00 z=0.00 yaw=10.0", Console);
-        var entity = Ports.Developer.Entities.Single(e => e.EntityId == Ports.Developer.ActiveEntityId);
-        Until(() => Mathf.Abs(entity.Position.x - 10f) < 0.01f);
-        Assert.Contains(FormattableString.Invariant($"tp OK -> x=10.00 y={entity.Position.y:F2} z=0.00"), Console);
-        Press(Key.Escape);
+        Until(() => Mathf.Abs(Player.position.x - 10f) < 0.01f);
+        Assert.Contains(FormattableString.Invariant($"tp OK -> x=10.00 y={Player.position.y:F2} z=0.00"), Console);
+        Run("key Escape press");
         Assert.False(UiScreenRouter.IsOpen("game.console"));
+        Assert.True(DesktopInputContextState.AllowsGameplayInput);
     }
 
     [Fact]
     public void ServerCommandShowsTheServersOutput()
     {
         EnterWorld("juno");
-        Press(Key.Backquote);
+        Run("key Backquote press");
 
         Submit("/whoami");
         Until(() => Console.Contains("account=juno character=juno"));
@@ -53,7 +52,7 @@ public sealed class DeveloperConsoleTests : InWorldScope
     public void CommandLineIsParsedAndAnswered(bool inWorld, string line, string answer)
     {
         if (inWorld) EnterWorld("kim");
-        UiScreenRouter.Open("game.console");
+        Run(inWorld ? "key Backquote press" : "click ConsoleButton");
 
         Submit(line);
 

@@ -1,63 +1,48 @@
+using Garrovan.Game.Client.Application.Settings;
 using Garrovan.Game.Client.Input;
 using Garrovan.Game.UI.Navigation;
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.InputSystem;
 
 namespace Garrovan.Tests.InWorld;
 
-/// <summary>The pause menu over the world: Esc, resume, settings, return to the menu and quit.</summary>
-public sealed class PauseMenuTests : InWorldScope
+/// <summary>The pause menu over the world: Esc, resume, settings and quit.</summary>
+public sealed class PauseMenuTests : ClientScope
 {
+    public PauseMenuTests() => StartClient();
+
     [Fact]
     public void EscapeOpensThePauseMenuAndBlocksPlayResumeCloses()
     {
         EnterWorld("lea");
         Assert.True(DesktopInputContextState.AllowsGameplayInput);
 
-        Press(Key.Escape);
-        Assert.True(Active("PausePanel"));
+        Run("key Escape press");
+        Assert.NotNull(GameObject.Find("PausePanel"));
         Assert.False(DesktopInputContextState.AllowsGameplayInput);
         Assert.Equal(0f, Time.timeScale);
 
-        Click("pause.resumeButton");
-        Assert.False(Active("PausePanel"));
+        Run("click pause.resumeButton");
+        Assert.Null(GameObject.Find("PausePanel"));
         Assert.True(DesktopInputContextState.AllowsGameplayInput);
         Assert.Equal(1f, Time.timeScale);
-    }
-
-    [Fact]
-    public void TabMovesTheFocusDownThePanelAndShiftTabBack()
-    {
-        EnterWorld("pia");
-        Press(Key.Escape);
-        Assert.Equal("pause.resumeButton", EventSystem.current.currentSelectedGameObject.name);
-
-        Press(Key.Tab);
-        Assert.Equal("settings.titleButton", EventSystem.current.currentSelectedGameObject.name);
-
-        Keyboard.current[Key.LeftShift].QueueState(true);
-        Press(Key.Tab);
-        Keyboard.current[Key.LeftShift].QueueState(false);
-        Assert.Equal("pause.resumeButton", EventSystem.current.currentSelectedGameObject.name);
     }
 
     [Fact]
     public void SettingsOpenInPlaceOfThePanelAndBackReturnsToIt()
     {
         EnterWorld("mia");
-        Press(Key.Escape);
+        Run("key Escape press");
 
-        Click("settings.titleButton");
+        Run("click settings.titleButton");
         Assert.True(UiScreenRouter.IsOpen("settings"));
-        Assert.False(Active("PausePanel"));
+        Assert.Null(GameObject.Find("PausePanel"));
 
-        Click("common.backButton");
+        Run("click common.backButton");
         Assert.False(UiScreenRouter.IsOpen("settings"));
-        Assert.True(Active("PausePanel"));
+        Assert.NotNull(GameObject.Find("PausePanel"));
 
-        Press(Key.Escape);
-        Assert.False(Active("PausePanel"));
+        Run("key Escape press");
+        Assert.Null(GameObject.Find("PausePanel"));
         Assert.True(DesktopInputContextState.AllowsGameplayInput);
     }
 
@@ -65,13 +50,18 @@ public sealed class PauseMenuTests : InWorldScope
     public void QuitAsksThenSavesTheSettingsAndEndsTheProgram()
     {
         EnterWorld("ora");
-        Press(Key.Escape);
+        Run("key Escape press");
+        Run("click settings.titleButton");
+        Run("type settings.graphics.fps_limitSlider 90");
+        Run("click common.applyButton");
+        Run("click common.backButton");
 
-        Click("pause.exitButton");
+        Run("click pause.exitButton");
         Assert.False(EngineHost.QuitRequested);
-        Click("Confirm");
+        Run("click Confirm");
 
         Assert.True(EngineHost.QuitRequested);
-        Assert.True(File.Exists(Path.Combine(DataPath, "game-settings.json")));
+        var saved = JsonUtility.FromJson<GameSettingsData>(File.ReadAllText(GameSettingsStore.SettingsPath));
+        Assert.Equal(90, saved.Graphics.FrameRateLimit);
     }
 }

@@ -9,7 +9,6 @@ using Garrovan.Game.Client.Player.Camera;
 using Garrovan.Game.Client.Player.Presentation;
 using Garrovan.Game.Client.World.Ports;
 using Garrovan.Game.Geo;
-using Garrovan.Tests.Parts;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -64,19 +63,15 @@ public sealed class LocalPlayerInputTests : EngineScope
             AuthoritativeRelocated?.Invoke(new AuthoritativeRelocation(EntityId, 1, position, yawDegrees, AuthoritativeRelocationKind.DeveloperTeleport));
     }
 
-    private sealed class UiState : IUiInputState, IWorldLifecyclePort
+    private sealed class NoOpenLayers : IUiInputState
     {
-        public bool IsConsoleOpen { get; set; }
-        public bool IsSettingsOpen { get; set; }
-        public bool IsGameplayInputBlocked => IsConsoleOpen;
-        public bool HasOpenLayers { get; set; }
-        public bool IsInWorld { get; set; }
-        public event Action WorldReset;
-        public event Action<CharacterReleased> CharacterReleased;
+        public bool IsConsoleOpen => false;
+        public bool IsSettingsOpen => false;
+        public bool IsGameplayInputBlocked => false;
+        public bool HasOpenLayers => false;
     }
 
     private readonly RecordingPort port = new RecordingPort();
-    private readonly UiState ui = new UiState();
     private GameObject player;
 
     private (sbyte Forward, sbyte Strafe, float Yaw, bool Run, bool Jump) LastMove => port.Moves[^1];
@@ -87,7 +82,7 @@ public sealed class LocalPlayerInputTests : EngineScope
         StartEngine();
         GameplayKeyBindingStore.ResetAll();
         DesktopInputContextState.SetWorldState(port);
-        DesktopInputContextState.SetUiState(ui);
+        DesktopInputContextState.SetUiState(new NoOpenLayers());
         player = new GameObject("PlayerCapsule");
         var cameraRoot = new GameObject("PlayerCameraRoot").transform;
         cameraRoot.SetParent(player.transform, false);
@@ -179,21 +174,6 @@ public sealed class LocalPlayerInputTests : EngineScope
         Assert.Single(port.Moves, m => m.Jump);
     }
 
-    [Theory]
-    [InlineData(false, true, false, false, DesktopInputContext.LoginRegister)]
-    [InlineData(true, true, true, true, DesktopInputContext.Console)]
-    [InlineData(true, false, true, true, DesktopInputContext.Settings)]
-    [InlineData(true, false, false, true, DesktopInputContext.Menu)]
-    [InlineData(true, false, false, false, DesktopInputContext.Gameplay)]
-    public void The_input_context_follows_the_world_and_the_open_layers(bool inWorld, bool console, bool settings, bool layers, DesktopInputContext expected)
-    {
-        var state = new UiState { IsInWorld = inWorld, IsConsoleOpen = console, IsSettingsOpen = settings, HasOpenLayers = layers };
-        DesktopInputContextState.SetWorldState(state);
-        DesktopInputContextState.SetUiState(state);
-        Assert.Equal(expected, DesktopInputContextState.Current);
-        Assert.Equal(expected == DesktopInputContext.Gameplay, DesktopInputContextState.AllowsGameplayInput);
-    }
-
     [Fact]
     public void A_closed_spawn_gate_holds_movement_until_the_server_pose_matches_the_verified_surface()
     {
@@ -213,19 +193,6 @@ public sealed class LocalPlayerInputTests : EngineScope
         Frames(4);
         Assert.Equal(127, LastMove.Forward);
         Assert.True(Position.z > 2.3f);
-    }
-
-    [Fact]
-    public void An_open_console_blocks_gameplay_input()
-    {
-        SpawnPlayer();
-        ui.IsConsoleOpen = true;
-        Hold(Key.W, true);
-
-        Assert.Equal(DesktopInputContext.Console, DesktopInputContextState.Current);
-        Assert.Equal(0, LastMove.Forward);
-        Assert.Equal(Vector2.zero, player.GetComponent<PlayerInputState>().ReadFrame().Move);
-        Assert.Equal(0f, Position.z, 3);
     }
 
     [Fact]

@@ -1,28 +1,24 @@
 using Alteren.Protocol;
 using Garrovan.Game.Client.Input;
 using Garrovan.Game.UI.Components;
-using Garrovan.Game.UI.Desktop.Inventory;
-using Garrovan.Tests.InWorld;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.InputSystem;
-using UnityEngine.UI;
 
 namespace Garrovan.Tests.Inventory;
 
 /// <summary>
-/// The inventory window over the composition's inventory port, in the world of the server stand-in,
+/// The inventory window in the world, opened with its key, over the server stand-in,
 /// whose character starts with 20 of item 1001 in slot 0 and 5 of item 1002 in slot 1 (48 slots).
 /// </summary>
-public sealed class InventoryControllerTests : InWorldScope
+public sealed class InventoryControllerTests : ClientScope
 {
     public InventoryControllerTests()
     {
+        StartClient();
         EnterWorld("ivy");
-        InventoryController.EnsureCreated(Ports.Inventory);
 
-        Press(Key.I);
+        Run("key I press");
         Until(() => Text(0, "Label") == "#1001" && Text(47, "Label") == "Пусто");
     }
 
@@ -32,8 +28,8 @@ public sealed class InventoryControllerTests : InWorldScope
         Drag(0, 10);
         Until(() => Text(10, "Label") == "#1001" && Text(0, "Label") == "Пусто");
 
-        Slot(10).OnPointerClick(new PointerEventData(EventSystem.current));
-        Find("SplitButton").GetComponent<Button>().onClick.Invoke();
+        Run("click InventorySlot10");
+        Run("click SplitButton");
         Until(() => Text(0, "Quantity") == "×10");
 
         Assert.Equal(("#1001", "×10"), (Text(10, "Label"), Text(10, "Quantity")));
@@ -43,11 +39,11 @@ public sealed class InventoryControllerTests : InWorldScope
     public void TheSameKeyOrEscClosesTheWindowAndGivesPlayBack()
     {
         Assert.False(DesktopInputContextState.AllowsGameplayInput);
-        Press(Key.I);
+        Run("key I press");
         Assert.Null(Find("InventoryCanvas"));
 
-        Press(Key.I);
-        Press(Key.Escape);
+        Run("key I press");
+        Run("key Escape press");
         Assert.Null(Find("InventoryCanvas"));
         Assert.True(DesktopInputContextState.AllowsGameplayInput);
     }

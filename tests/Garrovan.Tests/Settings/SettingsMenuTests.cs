@@ -14,19 +14,17 @@ namespace Garrovan.Tests.Settings;
 /// The settings window as the login screen builds it: a SettingsMenuController on a screen canvas,
 /// shown, edited through its controls and closed with its footer buttons.
 /// </summary>
-public sealed class SettingsMenuTests : IDisposable
+public sealed class SettingsMenuTests : EngineScope
 {
-    private readonly string dataPath = Path.Combine(Path.GetTempPath(), "garrovan-settings-" + Guid.NewGuid().ToString("N"));
     private GameObject canvas;
     private SettingsMenuController menu;
     private int closeRequests;
 
-    private string SettingsFile => Path.Combine(dataPath, "game-settings.json");
+    private string SettingsFile => Path.Combine(DataPath, "game-settings.json");
 
     private void Start(bool mobile = false, string settingsJson = null)
     {
-        EngineHost.Reset();
-        EngineHost.Start(typeof(SettingsMenuTests).Assembly, dataPath, mobile);
+        StartEngine(mobile);
         if (settingsJson != null) File.WriteAllText(SettingsFile, settingsJson);
         GameLocalization.SetLanguage("ru");
         GameSettingsStore.Load();
@@ -38,12 +36,6 @@ public sealed class SettingsMenuTests : IDisposable
         menu = new SettingsMenuController(canvas.transform, () => { closeRequests++; menu.Hide(); });
         menu.Show();
         EngineHost.Frame(0.02f);
-    }
-
-    public void Dispose()
-    {
-        EngineHost.Reset();
-        if (Directory.Exists(dataPath)) Directory.Delete(dataPath, true);
     }
 
     private T Find<T>(string name) where T : Component =>
