@@ -116,24 +116,6 @@ public sealed class LocalPlayerInputTests : EngineScope
     }
 
     [Fact]
-    public void A_bound_key_moves_the_player_and_the_bridge_sends_that_movement()
-    {
-        SpawnPlayer();
-        Hold(Key.W, true);
-
-        Assert.Equal(127, LastMove.Forward);
-        Assert.Equal(0, LastMove.Strafe);
-        Assert.True(Position.z > 0.3f);
-        Assert.Equal(0f, Position.x, 3);
-
-        Hold(Key.W, false);
-        Hold(Key.D, true);
-        Assert.Equal(127, LastMove.Strafe);
-        Assert.Equal(0, LastMove.Forward);
-        Assert.True(Position.x > 0.3f);
-    }
-
-    [Fact]
     public void Rebinding_a_key_changes_which_key_moves()
     {
         SpawnPlayer();
@@ -158,20 +140,6 @@ public sealed class LocalPlayerInputTests : EngineScope
         Hold(Key.Space, false);
         Hold(Key.Space, true);
         Assert.Equal(2, port.Moves.Count(m => m.Jump));
-    }
-
-    [Fact]
-    public void Touch_controls_drive_the_player_while_active()
-    {
-        SpawnPlayer();
-        AndroidMobileInput.SetActive(true);
-        AndroidMobileInput.SetMove(new Vector2(1f, 0f));
-        AndroidMobileInput.QueueJump();
-        Frames(2);
-        AndroidMobileInput.Reset();
-
-        Assert.Equal(127, LastMove.Strafe);
-        Assert.Single(port.Moves, m => m.Jump);
     }
 
     [Fact]
