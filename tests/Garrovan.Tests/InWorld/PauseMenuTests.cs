@@ -55,6 +55,8 @@ public sealed class PauseMenuTests : ClientScope
         Run("type settings.graphics.fps_limitSlider 90");
         Run("click common.applyButton");
         Run("click common.backButton");
+        // Apply wrote the file; without it, what is read back is what the quit saved.
+        File.Delete(GameSettingsStore.SettingsPath);
 
         Run("click pause.exitButton");
         Assert.False(EngineHost.QuitRequested);
