@@ -76,8 +76,7 @@ public sealed class PlayTests : ClientScope
         EnterWorld("moss");
         var start = Player.position;
 
-        Run("drag MoveJoystick 250,500");
-
+        Assert.StartsWith("dragged ", Run("drag MoveJoystick 250,500"));
         Assert.True((Player.position - start).magnitude > 0.1f);
     }
 
