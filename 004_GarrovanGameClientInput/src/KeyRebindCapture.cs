@@ -21,8 +21,6 @@ namespace Garrovan.Game.Client.Input
         public static void Begin(Action<Key> onCompleted, Action onCancelled = null)
         {
             EnsureInstance();
-            // A capture still running is cancelled first, so its caller hears about it.
-            Cancel();
             completed = onCompleted;
             cancelled = onCancelled;
             // Skips one Update so the press that started the capture is not taken as the binding.

@@ -96,6 +96,8 @@ namespace Garrovan.Game.UI.Settings
 
         private void BeginKeyCapture(GameBindingAction action)
         {
+            // Begin drops a running capture without calling its cancel, so the row that waited
+            // for a key gets its binding back here.
             RefreshKeyLabels();
             Bind(keyLabels[action], "settings.controls.press_key");
             KeyRebindCapture.Begin(
