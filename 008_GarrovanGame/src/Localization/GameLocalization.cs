@@ -104,6 +104,13 @@ namespace Garrovan.Game.Localization
             ["dialog.exit_to_menu.title"] = "Выход в меню",
             ["dialog.exit_to_menu.message"] = "Покинуть мир и вернуться к экрану входа?",
 
+            ["inventory.empty"] = "Пусто",
+            ["inventory.no_free_slot"] = "Нет свободного слота",
+            ["inventory.rejected"] = "Сервер отклонил действие: {0}",
+            ["inventory.select_stack"] = "Выберите стопку из нескольких предметов",
+            ["inventory.split"] = "Разделить",
+            ["inventory.title"] = "Инвентарь",
+
             ["loading.startup"] = "Подготовка клиента...",
             ["loading.world"] = "Загрузка мира...",
             ["loading.failed"] = "Ошибка загрузки",
@@ -277,6 +284,13 @@ namespace Garrovan.Game.Localization
             ["dialog.exit_game.message"] = "Close the game? Your settings will be saved.",
             ["dialog.exit_to_menu.title"] = "Exit to menu",
             ["dialog.exit_to_menu.message"] = "Leave the world and return to the login screen?",
+
+            ["inventory.empty"] = "Empty",
+            ["inventory.no_free_slot"] = "No free slot",
+            ["inventory.rejected"] = "The server refused the action: {0}",
+            ["inventory.select_stack"] = "Select a stack of several items",
+            ["inventory.split"] = "Split",
+            ["inventory.title"] = "Inventory",
 
             ["loading.startup"] = "Preparing the client...",
             ["loading.world"] = "Loading the world...",

@@ -6,6 +6,7 @@ using Garrovan.Game.Client.Content;
 using Garrovan.Game.Client.Input;
 using Garrovan.Game.Client.Inventory.Ports;
 using Garrovan.Game.Content;
+using Garrovan.Game.Localization;
 using Garrovan.Game.UI.Components;
 using Garrovan.Game.UI.Navigation;
 using TMPro;
@@ -80,13 +81,13 @@ namespace Garrovan.Game.UI.Desktop.Inventory
             Image panel = RuntimeMenuKit.CreateImage("InventoryPanel", canvasRoot.transform, GarrovanUiTheme.Panel);
             panel.rectTransform.sizeDelta = new Vector2(SlotsPerRow * 78f + 40f, 620f);
             RuntimeMenuKit.AddVerticalLayout(panel.gameObject, 10f, new RectOffset(20, 20, 16, 16));
-            RuntimeMenuKit.Layout(RuntimeMenuKit.CreateText("Title", panel.transform, "Инвентарь", 28f, FontStyles.Bold, TextAlignmentOptions.Center).gameObject, 40f);
+            RuntimeMenuKit.Layout(RuntimeMenuKit.CreateText("Title", panel.transform, "inventory.title", 28f, FontStyles.Bold, TextAlignmentOptions.Center).gameObject, 40f);
             grid = RuntimeMenuKit.CreateContainer("InventoryGrid", panel.transform);
             RuntimeMenuKit.AddVerticalLayout(grid.gameObject, 6f);
             RuntimeMenuKit.Layout(grid.gameObject, flexibleHeight: 1f);
             statusText = RuntimeMenuKit.CreateText("InventoryStatus", panel.transform, string.Empty, 18f, FontStyles.Normal, TextAlignmentOptions.Center);
             RuntimeMenuKit.Layout(statusText.gameObject, 28f);
-            RuntimeMenuKit.CreateButton("SplitButton", panel.transform, "Разделить", SplitSelected, 46f);
+            RuntimeMenuKit.CreateButton("SplitButton", panel.transform, "inventory.split", SplitSelected, 46f);
             canvasRoot.SetActive(false);
             layer = UiScreenRouter.Register("inventory", UiLayerOptions.Window, canvasRoot.SetActive);
         }
@@ -210,7 +211,7 @@ namespace Garrovan.Game.UI.Desktop.Inventory
         {
             if (rejection.Kind == MessageKind.InventoryRejected)
             {
-                SetStatus("Сервер отклонил действие: " + rejection.Code, true);
+                SetStatus(GameLocalization.Format("inventory.rejected", rejection.Code), true);
             }
         }
 
@@ -265,7 +266,7 @@ namespace Garrovan.Game.UI.Desktop.Inventory
             InventoryItemEntry item = items[slot];
             if (item == null)
             {
-                slots[slot].Clear();
+                slots[slot].Clear(GameLocalization.Get("inventory.empty"));
                 return;
             }
 
@@ -318,14 +319,14 @@ namespace Garrovan.Game.UI.Desktop.Inventory
             int from = selected != null ? slots.IndexOf(selected) : -1;
             if (from < 0 || items[from] == null || items[from].Quantity < 2)
             {
-                SetStatus("Выберите стопку из нескольких предметов", true);
+                SetStatus(GameLocalization.Get("inventory.select_stack"), true);
                 return;
             }
 
             int to = Array.IndexOf(items, null);
             if (to < 0)
             {
-                SetStatus("Нет свободного слота", true);
+                SetStatus(GameLocalization.Get("inventory.no_free_slot"), true);
                 return;
             }
 
