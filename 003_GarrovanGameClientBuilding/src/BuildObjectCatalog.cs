@@ -6,7 +6,8 @@ namespace Garrovan.Game.Client.Building
 
     /// <summary>
     /// One placeable object: the id the placed object is named after, the name the build window
-    /// shows, and the prefab placed (without one a bare object stands in).
+    /// shows (a localization key or literal text), and the prefab placed (without one a bare
+    /// object stands in).
     /// </summary>
     [Serializable]
     public sealed class BuildObjectDefinition
@@ -41,9 +42,9 @@ namespace Garrovan.Game.Client.Building
 
             var catalog = CreateInstance<BuildObjectCatalog>();
             catalog.name = "RuntimeBuildObjectCatalog";
-            catalog.objects.Add(new BuildObjectDefinition { id = "crate", displayName = "Ящик" });
-            catalog.objects.Add(new BuildObjectDefinition { id = "fence", displayName = "Забор" });
-            catalog.objects.Add(new BuildObjectDefinition { id = "campfire", displayName = "Костёр" });
+            catalog.objects.Add(new BuildObjectDefinition { id = "crate", displayName = "build.object.crate" });
+            catalog.objects.Add(new BuildObjectDefinition { id = "fence", displayName = "build.object.fence" });
+            catalog.objects.Add(new BuildObjectDefinition { id = "campfire", displayName = "build.object.campfire" });
             return catalog;
         }
     }

@@ -1,6 +1,7 @@
 namespace Garrovan.Game.Client.Building.UI
 {
     using Garrovan.Game.Client;
+    using Garrovan.Game.Localization;
     using Garrovan.Game.UI.Navigation;
     using TMPro;
     using UnityEngine;
@@ -64,7 +65,7 @@ namespace Garrovan.Game.Client.Building.UI
             RuntimeMenuKit.Stretch(column, 0f, 0f, 0f, 0f);
             RuntimeMenuKit.AddVerticalLayout(column.gameObject, 10f, new RectOffset(28, 28, 24, 24));
 
-            var title = RuntimeMenuKit.CreateText("Title", column, "Редактор объектов", 30f, FontStyles.Bold, TextAlignmentOptions.Center);
+            var title = RuntimeMenuKit.CreateText("Title", column, "build.admin.title", 30f, FontStyles.Bold, TextAlignmentOptions.Center);
             RuntimeMenuKit.Layout(title.gameObject, 46f);
             this.list = RuntimeMenuKit.CreateContainer("PlacedObjectList", column);
             RuntimeMenuKit.AddVerticalLayout(this.list.gameObject, 6f);
@@ -83,9 +84,9 @@ namespace Garrovan.Game.Client.Building.UI
             var actions = RuntimeMenuKit.CreateContainer("ObjectButtons", column);
             RuntimeMenuKit.AddHorizontalLayout(actions.gameObject, 8f);
             RuntimeMenuKit.Layout(actions.gameObject, 46f);
-            RuntimeMenuKit.CreateButton("TurnObject", actions, "Повернуть 90°", () => this.Shift(Vector3.zero, TurnStep), 46f);
-            RuntimeMenuKit.CreateButton("RemoveObject", actions, "Удалить", this.RemoveSelected, 46f);
-            RuntimeMenuKit.CreateButton("CloseAdminEditor", actions, "Закрыть", this.Toggle, 46f);
+            RuntimeMenuKit.CreateButton("TurnObject", actions, "build.admin.turn", () => this.Shift(Vector3.zero, TurnStep), 46f);
+            RuntimeMenuKit.CreateButton("RemoveObject", actions, "build.admin.remove", this.RemoveSelected, 46f);
+            RuntimeMenuKit.CreateButton("CloseAdminEditor", actions, "common.close", this.Toggle, 46f);
         }
 
         private void Refresh()
@@ -109,7 +110,9 @@ namespace Garrovan.Game.Client.Building.UI
                 RuntimeMenuKit.CreateButton("Placed_" + i, this.list, Describe(target), () => this.Select(target), 40f);
             }
 
-            this.selectedText.text = this.selected == null ? "Нет поставленных объектов" : "Выбран: " + Describe(this.selected);
+            this.selectedText.text = this.selected == null
+                ? GameLocalization.Get("build.admin.none")
+                : GameLocalization.Format("build.admin.selected", Describe(this.selected));
         }
 
         private void Select(Transform target)

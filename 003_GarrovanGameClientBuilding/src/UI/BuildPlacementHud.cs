@@ -1,6 +1,7 @@
 namespace Garrovan.Game.Client.Building.UI
 {
     using Garrovan.Game.Client;
+    using Garrovan.Game.Localization;
     using TMPro;
     using UnityEngine;
 
@@ -32,8 +33,8 @@ namespace Garrovan.Game.Client.Building.UI
             var buttons = RuntimeMenuKit.CreateContainer("PlacementButtons", bar.transform);
             RuntimeMenuKit.AddHorizontalLayout(buttons.gameObject, 16f);
             RuntimeMenuKit.Layout(buttons.gameObject, 48f);
-            RuntimeMenuKit.CreateButton("ConfirmPlacement", buttons, "Поставить (Enter)", () => this.controller.ConfirmPlacement(), 48f);
-            RuntimeMenuKit.CreateButton("CancelPlacement", buttons, "Отмена (Esc)", this.controller.CancelPlacement, 48f);
+            RuntimeMenuKit.CreateButton("ConfirmPlacement", buttons, "build.place", () => this.controller.ConfirmPlacement(), 48f);
+            RuntimeMenuKit.CreateButton("CancelPlacement", buttons, "build.cancel", this.controller.CancelPlacement, 48f);
             this.canvasRoot.SetActive(false);
         }
 
@@ -48,7 +49,7 @@ namespace Garrovan.Game.Client.Building.UI
             if (placing)
             {
                 var point = this.controller.PlacementPosition;
-                this.infoText.text = string.Format("{0}: ({1:0.0}; {2:0.0}; {3:0.0})", this.controller.Selected.displayName, point.x, point.y, point.z);
+                this.infoText.text = string.Format("{0}: ({1:0.0}; {2:0.0}; {3:0.0})", GameLocalization.Get(this.controller.Selected.displayName), point.x, point.y, point.z);
             }
         }
     }

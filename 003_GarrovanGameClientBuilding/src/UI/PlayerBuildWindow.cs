@@ -1,6 +1,7 @@
 namespace Garrovan.Game.Client.Building.UI
 {
     using Garrovan.Game.Client;
+    using Garrovan.Game.Localization;
     using Garrovan.Game.UI.Navigation;
     using TMPro;
     using UnityEngine;
@@ -45,7 +46,7 @@ namespace Garrovan.Game.Client.Building.UI
             RuntimeMenuKit.Stretch(column, 0f, 0f, 0f, 0f);
             RuntimeMenuKit.AddVerticalLayout(column.gameObject, 10f, new RectOffset(28, 28, 24, 24));
 
-            var title = RuntimeMenuKit.CreateText("Title", column, "Строительство", 30f, FontStyles.Bold, TextAlignmentOptions.Center);
+            var title = RuntimeMenuKit.CreateText("Title", column, "build.title", 30f, FontStyles.Bold, TextAlignmentOptions.Center);
             RuntimeMenuKit.Layout(title.gameObject, 46f);
             foreach (var definition in this.system.Catalog.Objects)
             {
@@ -56,7 +57,7 @@ namespace Garrovan.Game.Client.Building.UI
             this.statusText = RuntimeMenuKit.CreateText("Status", column, string.Empty, 18f, FontStyles.Normal, TextAlignmentOptions.Center);
             this.statusText.color = RuntimeMenuKit.ErrorText;
             RuntimeMenuKit.Layout(this.statusText.gameObject, 30f);
-            RuntimeMenuKit.CreateButton("ClosePlayerBuild", column, "Закрыть", this.Toggle, 50f);
+            RuntimeMenuKit.CreateButton("ClosePlayerBuild", column, "common.close", this.Toggle, 50f);
         }
 
         private void Choose(BuildObjectDefinition definition)
@@ -67,7 +68,7 @@ namespace Garrovan.Game.Client.Building.UI
                 return;
             }
 
-            this.statusText.text = "Некуда ставить: персонаж не в мире";
+            this.statusText.text = GameLocalization.Get("build.not_in_world");
         }
     }
 }
