@@ -16,7 +16,8 @@ namespace Garrovan.Game.UI.Settings
     /// </summary>
     internal sealed class ControlsSettingsPage : ISettingsPage
     {
-        private readonly Dictionary<GameBindingAction, Text> keyLabels = new Dictionary<GameBindingAction, Text>();
+        private readonly Dictionary<GameBindingAction, Text> keyLabels =
+            new Dictionary<GameBindingAction, Text>();
         private readonly Dictionary<string, Text> gamepadLabels = new Dictionary<string, Text>();
         private PlayerInput playerInput;
 
@@ -33,35 +34,54 @@ namespace Garrovan.Game.UI.Settings
 
             GameObject mouse = SettingsUiFactory.CreateSectionCard(root.transform, "ControlsMouseCard");
             SettingsUiFactory.AddSectionTitle(mouse.transform, "settings.controls.mouse");
-            AddSlider(mouse.transform, "settings.controls.mouse_sensitivity", 0.1f, 5f, desktop.MouseSensitivity, "0.00", v => desktop.MouseSensitivity = v, changed);
-            AddSlider(mouse.transform, "settings.controls.camera_smoothing", 0f, 1f, desktop.CameraSmoothing, "0.00", v => desktop.CameraSmoothing = v, changed);
-            AddToggle(mouse.transform, "settings.controls.invert_mouse_x", desktop.InvertMouseX, v => desktop.InvertMouseX = v, changed);
-            AddToggle(mouse.transform, "settings.controls.invert_mouse_y", desktop.InvertMouseY, v => desktop.InvertMouseY = v, changed);
-            AddToggle(mouse.transform, "settings.controls.hold_to_sprint", desktop.HoldToSprint, v => desktop.HoldToSprint = v, changed);
+            AddSlider(mouse.transform, "settings.controls.mouse_sensitivity", 0.1f, 5f,
+                desktop.MouseSensitivity, "0.00", v => desktop.MouseSensitivity = v, changed);
+            AddSlider(mouse.transform, "settings.controls.camera_smoothing", 0f, 1f,
+                desktop.CameraSmoothing, "0.00", v => desktop.CameraSmoothing = v, changed);
+            AddToggle(mouse.transform, "settings.controls.invert_mouse_x",
+                desktop.InvertMouseX, v => desktop.InvertMouseX = v, changed);
+            AddToggle(mouse.transform, "settings.controls.invert_mouse_y",
+                desktop.InvertMouseY, v => desktop.InvertMouseY = v, changed);
+            AddToggle(mouse.transform, "settings.controls.hold_to_sprint",
+                desktop.HoldToSprint, v => desktop.HoldToSprint = v, changed);
 
             GameObject gamepad = SettingsUiFactory.CreateSectionCard(root.transform, "ControlsGamepadCard");
             SettingsUiFactory.AddSectionTitle(gamepad.transform, "settings.controls.gamepad");
-            AddSlider(gamepad.transform, "settings.controls.gamepad_sensitivity", 0.1f, 5f, desktop.GamepadSensitivity, "0.00", v => desktop.GamepadSensitivity = v, changed);
-            AddToggle(gamepad.transform, "settings.controls.gamepad_invert_y", desktop.GamepadInvertY, v => desktop.GamepadInvertY = v, changed);
-            AddToggle(gamepad.transform, "settings.controls.gamepad_vibration", desktop.GamepadVibration, v => desktop.GamepadVibration = v, changed);
+            AddSlider(gamepad.transform, "settings.controls.gamepad_sensitivity", 0.1f, 5f,
+                desktop.GamepadSensitivity, "0.00", v => desktop.GamepadSensitivity = v, changed);
+            AddToggle(gamepad.transform, "settings.controls.gamepad_invert_y",
+                desktop.GamepadInvertY, v => desktop.GamepadInvertY = v, changed);
+            AddToggle(gamepad.transform, "settings.controls.gamepad_vibration",
+                desktop.GamepadVibration, v => desktop.GamepadVibration = v, changed);
 
             GameObject cameraCard = SettingsUiFactory.CreateSectionCard(root.transform, "ControlsCameraCard");
             SettingsUiFactory.AddSectionTitle(cameraCard.transform, "settings.controls.camera");
-            AddSlider(cameraCard.transform, "settings.controls.camera_distance", 2.2f, 7.5f, camera.Distance, "0.0", v => camera.Distance = v, changed);
-            AddSlider(cameraCard.transform, "settings.controls.shoulder_offset", -1f, 1f, camera.ShoulderOffsetX, "0.00", v => camera.ShoulderOffsetX = v, changed);
-            AddSlider(cameraCard.transform, "settings.controls.vertical_arm", 0f, 1.5f, camera.VerticalArmLength, "0.00", v => camera.VerticalArmLength = v, changed);
-            AddSlider(cameraCard.transform, "settings.controls.camera_side", 0f, 1f, camera.CameraSide, "0.00", v => camera.CameraSide = v, changed);
-            AddSlider(cameraCard.transform, "settings.controls.collision_radius", 0.05f, 0.5f, camera.CollisionRadius, "0.00", v => camera.CollisionRadius = v, changed);
-            AddSlider(cameraCard.transform, "settings.controls.pitch_min", -89f, -5f, camera.PitchMin, "0", v => camera.PitchMin = v, changed);
-            AddSlider(cameraCard.transform, "settings.controls.pitch_max", 5f, 89f, camera.PitchMax, "0", v => camera.PitchMax = v, changed);
-            AddSlider(cameraCard.transform, "settings.controls.body_rotation", 1f, 40f, camera.BodyRotationSharpness, "0", v => camera.BodyRotationSharpness = v, changed);
+            AddSlider(cameraCard.transform, "settings.controls.camera_distance", 2.2f, 7.5f,
+                camera.Distance, "0.0", v => camera.Distance = v, changed);
+            AddSlider(cameraCard.transform, "settings.controls.shoulder_offset", -1f, 1f,
+                camera.ShoulderOffsetX, "0.00", v => camera.ShoulderOffsetX = v, changed);
+            AddSlider(cameraCard.transform, "settings.controls.vertical_arm", 0f, 1.5f,
+                camera.VerticalArmLength, "0.00", v => camera.VerticalArmLength = v, changed);
+            AddSlider(cameraCard.transform, "settings.controls.camera_side", 0f, 1f,
+                camera.CameraSide, "0.00", v => camera.CameraSide = v, changed);
+            AddSlider(cameraCard.transform, "settings.controls.collision_radius", 0.05f, 0.5f,
+                camera.CollisionRadius, "0.00", v => camera.CollisionRadius = v, changed);
+            AddSlider(cameraCard.transform, "settings.controls.pitch_min", -89f, -5f,
+                camera.PitchMin, "0", v => camera.PitchMin = v, changed);
+            AddSlider(cameraCard.transform, "settings.controls.pitch_max", 5f, 89f,
+                camera.PitchMax, "0", v => camera.PitchMax = v, changed);
+            AddSlider(cameraCard.transform, "settings.controls.body_rotation", 1f, 40f,
+                camera.BodyRotationSharpness, "0", v => camera.BodyRotationSharpness = v, changed);
 
             BuildKeyBindings(root.transform);
             BuildGamepadBindings(root.transform);
             return root;
         }
 
-        /// <summary>Restores the working copy's desktop controls; key and gamepad bindings keep their own reset.</summary>
+        /// <summary>
+        /// Restores the working copy's desktop controls; key and gamepad bindings keep their own
+        /// reset.
+        /// </summary>
         public void ResetToDefaults(GameSettingsData settings)
         {
             settings.Controls.Desktop = GameSettingsData.CreateDefaults().Controls.Desktop;
@@ -70,7 +90,10 @@ namespace Garrovan.Game.UI.Settings
         private void BuildKeyBindings(Transform parent)
         {
             GameObject card = SettingsUiFactory.CreateSectionCard(parent, "ControlsKeysCard");
-            SettingsUiFactory.AddSectionTitle(card.transform, "settings.controls.keys", "settings.controls.keys_hint");
+            SettingsUiFactory.AddSectionTitle(
+                card.transform,
+                "settings.controls.keys",
+                "settings.controls.keys_hint");
             foreach (GameBindingDefinition definition in GameKeyBindings.Definitions)
             {
                 GameBindingAction action = definition.Action;
@@ -135,7 +158,9 @@ namespace Garrovan.Game.UI.Settings
                 }
 
                 // Move is one stick for the four movement rows.
-                string labelKey = string.IsNullOrEmpty(definition.CompositePartName) ? definition.LabelKey : "settings.controls.move";
+                string labelKey = string.IsNullOrEmpty(definition.CompositePartName)
+                    ? definition.LabelKey
+                    : "settings.controls.move";
                 Text label = AddBindingRow(
                     card.transform,
                     labelKey,
@@ -166,7 +191,11 @@ namespace Garrovan.Game.UI.Settings
         {
             RefreshGamepadLabels();
             Bind(gamepadLabels[actionName], "settings.controls.press_button");
-            GamepadBindingOverrides.Begin(playerInput, actionName, _ => RefreshGamepadLabels(), RefreshGamepadLabels);
+            GamepadBindingOverrides.Begin(
+                playerInput,
+                actionName,
+                _ => RefreshGamepadLabels(),
+                RefreshGamepadLabels);
         }
 
         private void RefreshGamepadLabels()
@@ -177,15 +206,26 @@ namespace Garrovan.Game.UI.Settings
                     ? playerInput.actions.FindAction(pair.Key, false)
                     : null;
                 int index = GamepadBindingOverrides.FindGamepadBindingIndex(playerInput, pair.Key);
-                Bind(pair.Value, action != null && index >= 0 ? action.GetBindingDisplayString(index) : string.Empty);
+                Bind(pair.Value, action != null && index >= 0
+                    ? action.GetBindingDisplayString(index)
+                    : string.Empty);
             }
         }
 
         /// <summary>A row with the action's name, a button showing its binding, and a reset button.</summary>
-        private static Text AddBindingRow(Transform parent, string labelKey, UnityEngine.Events.UnityAction rebind, UnityEngine.Events.UnityAction reset)
+        private static Text AddBindingRow(
+            Transform parent,
+            string labelKey,
+            UnityEngine.Events.UnityAction rebind,
+            UnityEngine.Events.UnityAction reset)
         {
             GameObject row = SettingsUiFactory.CreateSettingRow(parent, labelKey + "Row", 60f);
-            Text name = SettingsUiFactory.CreateText(row.transform, labelKey, 16, TextAnchor.MiddleLeft, FontStyle.Bold);
+            Text name = SettingsUiFactory.CreateText(
+                row.transform,
+                labelKey,
+                16,
+                TextAnchor.MiddleLeft,
+                FontStyle.Bold);
             SettingsUiFactory.SetFlexible(name.gameObject, 1f);
             SettingsUiFactory.SetMinimumWidth(name.gameObject, 290f);
             // Named after the action's key, so each row's button has its own name.
@@ -203,7 +243,15 @@ namespace Garrovan.Game.UI.Settings
             GameLocalizationUi.Bind(label, keyOrText);
         }
 
-        private static void AddSlider(Transform parent, string labelKey, float minimum, float maximum, float value, string format, Action<float> store, Action changed)
+        private static void AddSlider(
+            Transform parent,
+            string labelKey,
+            float minimum,
+            float maximum,
+            float value,
+            string format,
+            Action<float> store,
+            Action changed)
         {
             Slider slider = SettingsUiFactory.AddSlider(parent, labelKey, minimum, maximum, out Text valueText);
             slider.SetValueWithoutNotify(value);
@@ -216,7 +264,12 @@ namespace Garrovan.Game.UI.Settings
             });
         }
 
-        private static void AddToggle(Transform parent, string labelKey, bool value, Action<bool> store, Action changed)
+        private static void AddToggle(
+            Transform parent,
+            string labelKey,
+            bool value,
+            Action<bool> store,
+            Action changed)
         {
             Toggle toggle = SettingsUiFactory.AddToggle(parent, labelKey);
             toggle.SetIsOnWithoutNotify(value);
