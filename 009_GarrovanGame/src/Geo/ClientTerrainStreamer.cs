@@ -42,14 +42,25 @@ namespace Garrovan.Game.Geo
     [DisallowMultipleComponent]
     public sealed class ClientTerrainStreamer : MonoBehaviour
     {
+        /// <summary>
+        /// Detail by distance from the centre chunk: High within highDetailRadius, Medium within
+        /// mediumDetailRadius, Low out to the visible radius.
+        /// </summary>
         private enum Tier { High, Medium, Low }
 
+        /// <summary>
+        /// A shown chunk and the tier it was built at; when its tier changes it is built again.
+        /// </summary>
         private sealed class Chunk
         {
             public Tier tier;
             public Terrain terrain;
         }
 
+        /// <summary>
+        /// A chunk being built on worker tasks: its heights and, from a native map, its surface
+        /// classes. It keeps the alphamap resolution the classes were sampled at.
+        /// </summary>
         private sealed class Job
         {
             public Vector2Int coordinate;
@@ -80,15 +91,20 @@ namespace Garrovan.Game.Geo
         private CancellationTokenSource lifetime;
         private bool nativeHeights;
         private byte defaultSurface;
-        private float originX, originZ, minHeight, verticalRange;
-        private int chunkCountX, chunkCountZ;
+        private float originX;
+        private float originZ;
+        private float minHeight;
+        private float verticalRange;
+        private int chunkCountX;
+        private int chunkCountZ;
         private bool streaming;
         private float nextMovementCheck;
 
         public TerrainStreamingSettings StreamingSettings => settings;
         public bool IsConfigured { get; private set; }
         public Vector2Int CurrentCenterCoordinate { get; private set; }
-        public Terrain CenterTerrain => chunks.TryGetValue(CurrentCenterCoordinate, out Chunk chunk) ? chunk.terrain : null;
+        public Terrain CenterTerrain =>
+            chunks.TryGetValue(CurrentCenterCoordinate, out Chunk chunk) ? chunk.terrain : null;
         public int ActiveChunkCount => chunks.Count;
         public int PendingChunkCount => pending.Count;
         public int RunningHeightJobCount => running.Count;
@@ -117,7 +133,10 @@ namespace Garrovan.Game.Geo
             target = streamTarget;
             terrainMaterial = material;
             GeoManifest manifest = package.Manifest;
-            snapshot = new TerrainGenerationSnapshot(manifest, profile, generationProfile != null ? generationProfile.ResolveSeed(seed) : seed);
+            snapshot = new TerrainGenerationSnapshot(
+                manifest,
+                profile,
+                generationProfile != null ? generationProfile.ResolveSeed(seed) : seed);
             nativeHeights = NativeInstalledMap.IsMounted;
             originX = snapshot.OriginX;
             originZ = snapshot.OriginZ;
@@ -131,10 +150,20 @@ namespace Garrovan.Game.Geo
             chunkCountZ = Mathf.Max(1, Mathf.CeilToInt(snapshot.WorldNorth / settings.chunkSize));
 
             // One palette over every catalogued surface: all chunks share the same layer order.
-            TerrainLayer[] globalLayers = registry.BuildTerrainLayers(package.SurfaceCatalog, out Dictionary<int, int> layerBySurface);
-            if (globalLayers == null || globalLayers.Length == 0) throw new InvalidOperationException("Surface registry produced no TerrainLayers.");
+            TerrainLayer[] globalLayers = registry.BuildTerrainLayers(
+                package.SurfaceCatalog,
+                out Dictionary<int, int> layerBySurface);
+            if (globalLayers == null || globalLayers.Length == 0)
+            {
+                throw new InvalidOperationException("Surface registry produced no TerrainLayers.");
+            }
+
             var surfaceIds = new byte[package.SurfaceCatalog.Surfaces.Count];
-            for (int i = 0; i < surfaceIds.Length; i++) surfaceIds[i] = (byte)package.SurfaceCatalog.Surfaces[i].id;
+            for (int i = 0; i < surfaceIds.Length; i++)
+            {
+                surfaceIds[i] = (byte)package.SurfaceCatalog.Surfaces[i].id;
+            }
+
             palette = TerrainSurfacePalette.Build(surfaceIds, globalLayers, layerBySurface);
             defaultSurface = (byte)package.SurfaceCatalog.DefaultSurfaceId;
 
@@ -234,10 +263,12 @@ namespace Garrovan.Game.Geo
             settings.visibleRadius = settings.mediumDetailRadius + 1;
             settings.unloadRadius = settings.visibleRadius + 1;
             settings.colliderRadius = Mathf.Max(0, graphics.colliderRadiusChunks);
-            settings.heightmapResolution = HeightmapSize(Mathf.Min(graphics.detailedHeightmapResolution, heightmapResolution));
+            settings.heightmapResolution =
+                HeightmapSize(Mathf.Min(graphics.detailedHeightmapResolution, heightmapResolution));
             settings.mediumHeightmapResolution = HeightmapSize(graphics.mediumHeightmapResolution);
             settings.lowHeightmapResolution = HeightmapSize(graphics.backgroundHeightmapResolution);
-            settings.alphamapResolution = Mathf.Clamp(Mathf.Min(graphics.detailedAlphamapResolution, alphamapResolution), 16, 2048);
+            settings.alphamapResolution =
+                Mathf.Clamp(Mathf.Min(graphics.detailedAlphamapResolution, alphamapResolution), 16, 2048);
             settings.mediumAlphamapResolution = Mathf.Clamp(graphics.mediumAlphamapResolution, 16, 2048);
             settings.lowAlphamapResolution = Mathf.Clamp(graphics.backgroundAlphamapResolution, 16, 2048);
             settings.highDetailPixelError = graphics.detailedHeightmapPixelError;
@@ -278,15 +309,18 @@ namespace Garrovan.Game.Geo
                 {
                     var coordinate = new Vector2Int(x, z);
                     if (x < 0 || z < 0 || x >= chunkCountX || z >= chunkCountZ) continue;
-                    if (chunks.TryGetValue(coordinate, out Chunk chunk) && chunk.tier == TierAt(coordinate)) continue;
-                    if (running.Exists(job => job.coordinate == coordinate && job.tier == TierAt(coordinate))) continue;
+                    Tier tier = TierAt(coordinate);
+                    if (chunks.TryGetValue(coordinate, out Chunk chunk) && chunk.tier == tier) continue;
+                    if (running.Exists(job => job.coordinate == coordinate && job.tier == tier)) continue;
                     pending.Add(coordinate);
                 }
             }
             pending.Sort((a, b) => Distance(a, center).CompareTo(Distance(b, center)));
         }
 
-        /// <summary>Starts jobs up to the concurrency limit and applies up to maxApplies finished ones.</summary>
+        /// <summary>
+        /// Starts jobs up to the concurrency limit and applies up to maxApplies finished ones.
+        /// </summary>
         private void Pump(int maxApplies)
         {
             while (running.Count < Mathf.Max(1, maxConcurrentJobs) && pending.Count > 0)
@@ -310,24 +344,40 @@ namespace Garrovan.Game.Geo
                 }
                 if (job.heights.IsCanceled || job.classes != null && job.classes.IsCanceled) continue;
                 // A result for a chunk that left the visible area or changed tier meanwhile is dropped.
-                if (Distance(job.coordinate, CurrentCenterCoordinate) > settings.visibleRadius || TierAt(job.coordinate) != job.tier) continue;
+                if (Distance(job.coordinate, CurrentCenterCoordinate) > settings.visibleRadius ||
+                    TierAt(job.coordinate) != job.tier)
+                {
+                    continue;
+                }
+
                 try
                 {
                     ApplyChunk(job);
                 }
                 catch (Exception exception)
                 {
-                    Debug.LogError($"Terrain chunk {job.coordinate} could not be built: {exception.Message}", this);
+                    Debug.LogError(
+                        $"Terrain chunk {job.coordinate} could not be built: {exception.Message}",
+                        this);
                 }
             }
         }
 
         private Job StartJob(Vector2Int coordinate, Tier tier)
         {
-            int heightResolution = ByTier(tier, settings.heightmapResolution, settings.mediumHeightmapResolution, settings.lowHeightmapResolution);
-            int alphaResolution = ByTier(tier, settings.alphamapResolution, settings.mediumAlphamapResolution, settings.lowAlphamapResolution);
+            int heightResolution = ByTier(
+                tier,
+                settings.heightmapResolution,
+                settings.mediumHeightmapResolution,
+                settings.lowHeightmapResolution);
+            int alphaResolution = ByTier(
+                tier,
+                settings.alphamapResolution,
+                settings.mediumAlphamapResolution,
+                settings.lowAlphamapResolution);
             float x = originX + coordinate.x * settings.chunkSize;
             float z = originZ + coordinate.y * settings.chunkSize;
+            float size = settings.chunkSize;
             CancellationToken ct = lifetime.Token;
             return new Job
             {
@@ -335,10 +385,17 @@ namespace Garrovan.Game.Geo
                 tier = tier,
                 alphaResolution = alphaResolution,
                 heights = nativeHeights
-                    ? NativeInstalledMap.SampleNormalizedHeightsAsync(heightResolution, x, z, settings.chunkSize, settings.chunkSize, ct)
-                    : ProceduralTerrainGenerator.GenerateRegionAsync(snapshot, heightResolution, x, z, settings.chunkSize, settings.chunkSize, ct),
+                    ? NativeInstalledMap.SampleNormalizedHeightsAsync(heightResolution, x, z, size, size, ct)
+                    : ProceduralTerrainGenerator.GenerateRegionAsync(
+                        snapshot,
+                        heightResolution,
+                        x,
+                        z,
+                        size,
+                        size,
+                        ct),
                 classes = nativeHeights
-                    ? NativeInstalledMap.SampleTerrainClassesAsync(alphaResolution, x, z, settings.chunkSize, settings.chunkSize, ct)
+                    ? NativeInstalledMap.SampleTerrainClassesAsync(alphaResolution, x, z, size, size, ct)
                     : null
             };
         }
@@ -380,9 +437,21 @@ namespace Garrovan.Game.Geo
             Terrain terrain = terrainObject.GetComponent<Terrain>();
             terrain.allowAutoConnect = true;
             terrain.drawInstanced = graphics.drawInstanced;
-            terrain.heightmapPixelError = ByTier(job.tier, settings.highDetailPixelError, settings.mediumDetailPixelError, settings.lowDetailPixelError);
-            terrain.basemapDistance = ByTier(job.tier, graphics.detailedBasemapDistance, graphics.mediumBasemapDistance, graphics.backgroundBasemapDistance);
-            bool shadows = ByTier(job.tier, graphics.detailedShadows, graphics.mediumShadows, graphics.backgroundShadows);
+            terrain.heightmapPixelError = ByTier(
+                job.tier,
+                settings.highDetailPixelError,
+                settings.mediumDetailPixelError,
+                settings.lowDetailPixelError);
+            terrain.basemapDistance = ByTier(
+                job.tier,
+                graphics.detailedBasemapDistance,
+                graphics.mediumBasemapDistance,
+                graphics.backgroundBasemapDistance);
+            bool shadows = ByTier(
+                job.tier,
+                graphics.detailedShadows,
+                graphics.mediumShadows,
+                graphics.backgroundShadows);
             terrain.shadowCastingMode = shadows ? ShadowCastingMode.On : ShadowCastingMode.Off;
             TerrainMaterialBinding.Apply(terrain, terrainMaterial);
 
@@ -419,16 +488,21 @@ namespace Garrovan.Game.Geo
         private Tier TierAt(Vector2Int coordinate)
         {
             int distance = Distance(coordinate, CurrentCenterCoordinate);
-            return distance <= settings.highDetailRadius ? Tier.High : distance <= settings.mediumDetailRadius ? Tier.Medium : Tier.Low;
+            return distance <= settings.highDetailRadius ? Tier.High
+                : distance <= settings.mediumDetailRadius ? Tier.Medium
+                : Tier.Low;
         }
 
-        private static T ByTier<T>(Tier tier, T high, T medium, T low) => tier == Tier.High ? high : tier == Tier.Medium ? medium : low;
+        private static T ByTier<T>(Tier tier, T high, T medium, T low) =>
+            tier == Tier.High ? high : tier == Tier.Medium ? medium : low;
 
         private Vector2Int WorldToChunk(Vector3 position) => new Vector2Int(
             Mathf.FloorToInt((position.x - originX) / settings.chunkSize),
             Mathf.FloorToInt((position.z - originZ) / settings.chunkSize));
 
-        private static int Distance(Vector2Int a, Vector2Int b) => Mathf.Max(Mathf.Abs(a.x - b.x), Mathf.Abs(a.y - b.y));
+        /// <summary>Chebyshev distance in chunks, so the radii are squares.</summary>
+        private static int Distance(Vector2Int a, Vector2Int b) =>
+            Mathf.Max(Mathf.Abs(a.x - b.x), Mathf.Abs(a.y - b.y));
 
         private int CountTier(Tier tier)
         {
@@ -437,7 +511,9 @@ namespace Garrovan.Game.Geo
             return count;
         }
 
-        private static int HeightmapSize(int requested) => Mathf.ClosestPowerOfTwo(Mathf.Clamp(requested, 33, 4097) - 1) + 1;
+        /// <summary>The nearest heightmap size the engine takes: 2^n + 1, from 33 to 4097.</summary>
+        private static int HeightmapSize(int requested) =>
+            Mathf.ClosestPowerOfTwo(Mathf.Clamp(requested, 33, 4097) - 1) + 1;
 
         private static void SetCollider(Terrain terrain, bool enabled)
         {
