@@ -19,8 +19,13 @@ namespace Alteren.Game.Client
         private const double ResendIntervalSeconds = 1.0;
         private const int MaxSendAttempts = 5;
         private const double HeartbeatIntervalSeconds = 1.0;
-        private static readonly CharacterAppearance DefaultAppearance = new CharacterAppearance(0, 1, 1, 0x3B2A1E, 0xE0B89A);
+        private static readonly CharacterAppearance DefaultAppearance =
+            new CharacterAppearance(0, 1, 1, 0x3B2A1E, 0xE0B89A);
 
+        /// <summary>
+        /// The login step waiting for its reply; None when no flow runs. Each step is resent until
+        /// answered or out of attempts.
+        /// </summary>
         private enum FlowStep { None, Registering, LoggingIn, JoiningZone }
 
         private readonly AlterenClient client;
@@ -53,17 +58,21 @@ namespace Alteren.Game.Client
             client.MovementAcceptedReceived += response => MovementAccepted?.Invoke(response.Value);
             client.OwnerMovementCommittedReceived += OnOwnerMovementCommitted;
             client.DeveloperTeleportAcceptedReceived += OnDeveloperTeleportAccepted;
-            client.DeveloperConsoleCommandAcceptedReceived += response => DeveloperConsoleCommandAccepted?.Invoke(response.Value);
+            client.DeveloperConsoleCommandAcceptedReceived +=
+                response => DeveloperConsoleCommandAccepted?.Invoke(response.Value);
             client.InventoryPageReceived += response => InventoryReceived?.Invoke(response.Value);
             client.InventoryChangedReceived += response => InventoryChanged?.Invoke(response.Value);
             client.RequestRejected += OnRequestRejected;
             client.ReplicationBatchReceived += OnReplicationBatch;
-            client.ProtocolFaulted += fault => Debug.LogWarning("[ALTEREN] Protocol fault: " + fault.Error.Message);
+            client.ProtocolFaulted +=
+                fault => Debug.LogWarning("[ALTEREN] Protocol fault: " + fault.Error.Message);
         }
 
-        public bool IsInWorld => client.Character != null && client.State == AlterenClientState.CharacterActive;
+        public bool IsInWorld =>
+            client.Character != null && client.State == AlterenClientState.CharacterActive;
         public AlterenClientState State => client.State;
-        public string AuthEndpoint => string.IsNullOrEmpty(authHost) ? string.Empty : authHost + ":" + authPort;
+        public string AuthEndpoint =>
+            string.IsNullOrEmpty(authHost) ? string.Empty : authHost + ":" + authPort;
         public string NetworkStage { get; private set; } = "idle";
         public ulong ActiveEntityId => client.Character?.EntityId ?? 0UL;
         public ulong ZoneContentRevision => client.Zone?.ContentRevision ?? 0UL;
@@ -80,7 +89,9 @@ namespace Alteren.Game.Client
         public event Action<CharacterReleased> CharacterReleased;
         public event Action<AlterenRejection> RequestRejected;
         public event Action<string> ConnectionFailed;
-        /// <summary>The world was lost without a CharacterReleased: a new login or a dead connection.</summary>
+        /// <summary>
+        /// The world was lost without a CharacterReleased: a new login or a dead connection.
+        /// </summary>
         public event Action WorldReset;
         public event Action<DeveloperTeleportAccepted> DeveloperTeleportAccepted;
         public event Action<DeveloperConsoleCommandAccepted> DeveloperConsoleCommandAccepted;
@@ -107,9 +118,19 @@ namespace Alteren.Game.Client
         /// zone accepts the session; <paramref name="failed"/> gets the text of a rejection or of a
         /// step that stayed unanswered after its resends.
         /// </summary>
-        public void ConnectAndLogin(string login, string password, bool registerFirst, Action completed, Action<string> failed)
+        public void ConnectAndLogin(
+            string login,
+            string password,
+            bool registerFirst,
+            Action completed,
+            Action<string> failed)
         {
-            if (string.IsNullOrEmpty(authHost)) throw new InvalidOperationException("The auth endpoint is not configured.");
+            if (string.IsNullOrEmpty(authHost))
+            {
+                throw new InvalidOperationException("The auth endpoint is not configured.");
+            }
+
+            // Read before Connect, which forgets the character.
             bool wasInWorld = IsInWorld;
             client.Connect(AuthEndpoint);
             ClearEntities();
@@ -142,7 +163,8 @@ namespace Alteren.Game.Client
 
         public void Move(sbyte forward, sbyte strafe, float yawRadians, bool run, bool jump)
         {
-            client.Move(forward, strafe, yawRadians, run ? MovementModeRequest.Run : MovementModeRequest.Walk, jump);
+            MovementModeRequest mode = run ? MovementModeRequest.Run : MovementModeRequest.Walk;
+            client.Move(forward, strafe, yawRadians, mode, jump);
         }
 
         public bool TryGetLastAuthoritativeRelocation(out AuthoritativeRelocation relocation)
@@ -155,7 +177,16 @@ namespace Alteren.Game.Client
         /// Reconciles the predicted pose with the native movement state. Mode 0 = no correction,
         /// 1 = soft, higher = hard.
         /// </summary>
-        public bool TryReconcileLocalMovement(Vector3 position, float yawDegrees, float deltaTime, out Vector3 correctedPosition, out float correctedYaw, out uint mode, out float authoritativeVerticalVelocity, out bool authoritativeGrounded, out bool authoritativeJumpLatched)
+        public bool TryReconcileLocalMovement(
+            Vector3 position,
+            float yawDegrees,
+            float deltaTime,
+            out Vector3 correctedPosition,
+            out float correctedYaw,
+            out uint mode,
+            out float authoritativeVerticalVelocity,
+            out bool authoritativeGrounded,
+            out bool authoritativeJumpLatched)
         {
             correctedPosition = position;
             correctedYaw = yawDegrees;
@@ -173,7 +204,10 @@ namespace Alteren.Game.Client
                     Millidegrees(yawDegrees),
                     (uint)Math.Round(Math.Max(0f, deltaTime) * 1000.0),
                     out NativeUdpTransport.LocalMovementCorrection correction)) return false;
-            correctedPosition = new Vector3(correction.WorldXMillimeters / 1000f, correction.WorldYMillimeters / 1000f, correction.WorldZMillimeters / 1000f);
+            correctedPosition = new Vector3(
+                correction.WorldXMillimeters / 1000f,
+                correction.WorldYMillimeters / 1000f,
+                correction.WorldZMillimeters / 1000f);
             correctedYaw = correction.YawMillidegrees / 1000f;
             mode = correction.Mode;
             authoritativeVerticalVelocity = correction.VerticalVelocityMillimetersPerSecond / 1000f;
@@ -222,10 +256,16 @@ namespace Alteren.Game.Client
             client.SplitInventory(revision, from, to, quantity);
         }
 
-        /// <summary>Interpolated render transforms of the replicated entities (native registry).</summary>
-        public int SampleRenderTransforms(ref NativeUdpTransport.ReplicationRenderTransform[] renderTransforms, ref NativeUdpTransport.ReplicationInterpolationState[] interpolationStates)
+        /// <summary>
+        /// Interpolated render transforms of the replicated entities (native registry).
+        /// </summary>
+        public int SampleRenderTransforms(
+            ref NativeUdpTransport.ReplicationRenderTransform[] renderTransforms,
+            ref NativeUdpTransport.ReplicationInterpolationState[] interpolationStates)
         {
-            return client.SampleAdaptiveNativeReplicationRenderTransforms(ref renderTransforms, ref interpolationStates);
+            return client.SampleAdaptiveNativeReplicationRenderTransforms(
+                ref renderTransforms,
+                ref interpolationStates);
         }
 
         /// <summary>
@@ -235,13 +275,17 @@ namespace Alteren.Game.Client
         public void Pump()
         {
             if (client.State == AlterenClientState.Disposed) return;
+            // Replies first, so a step answered this frame is not sent again.
             client.Pump();
             double now = Now();
             if (step != FlowStep.None && now - stepSentAt >= ResendIntervalSeconds)
             {
                 if (stepAttempts >= MaxSendAttempts)
                 {
-                    Fail("No answer from " + (step == FlowStep.JoiningZone ? "the zone server" : "the auth server " + AuthEndpoint) + ".");
+                    string server = step == FlowStep.JoiningZone
+                        ? "the zone server"
+                        : "the auth server " + AuthEndpoint;
+                    Fail("No answer from " + server + ".");
                 }
                 else
                 {
@@ -253,7 +297,8 @@ namespace Alteren.Game.Client
                 nextHeartbeatAt = now + HeartbeatIntervalSeconds;
                 client.Heartbeat();
             }
-            if (client.TryConsumeNetworkLifecycleFailure(out NativeUdpTransport.LifecycleFailureReason reason))
+            if (client.TryConsumeNetworkLifecycleFailure(
+                    out NativeUdpTransport.LifecycleFailureReason reason))
             {
                 string text = "Connection lost: " + reason + ".";
                 bool wasInWorld = IsInWorld;
@@ -281,14 +326,24 @@ namespace Alteren.Game.Client
             stepFirstRequestId = 0;
             switch (next)
             {
-                case FlowStep.Registering: SetStage("registering", "Registering account " + flowLogin + " at " + AuthEndpoint); break;
-                case FlowStep.LoggingIn: SetStage("logging_in", "Logging in as " + flowLogin + " at " + AuthEndpoint); break;
-                case FlowStep.JoiningZone: SetStage("joining_zone", "Joining zone " + client.Auth.Zone.Host + ":" + client.Auth.Zone.Port); break;
+                case FlowStep.Registering:
+                    SetStage("registering", "Registering account " + flowLogin + " at " + AuthEndpoint);
+                    break;
+                case FlowStep.LoggingIn:
+                    SetStage("logging_in", "Logging in as " + flowLogin + " at " + AuthEndpoint);
+                    break;
+                case FlowStep.JoiningZone:
+                    SetStage(
+                        "joining_zone",
+                        "Joining zone " + client.Auth.Zone.Host + ":" + client.Auth.Zone.Port);
+                    break;
             }
             SendStep();
         }
 
-        /// <summary>Sends (or resends) the current unreliable step; replies to any attempt count.</summary>
+        /// <summary>
+        /// Sends (or resends) the current unreliable step; replies to any attempt count.
+        /// </summary>
         private void SendStep()
         {
             ulong id;
@@ -310,6 +365,7 @@ namespace Alteren.Game.Client
 
         private void Fail(string text)
         {
+            // The flow ends before its callback runs, so the callback may start a new one.
             Action<string> failed = flowFailed;
             EndFlow();
             SetStage("failed", text);
@@ -341,6 +397,7 @@ namespace Alteren.Game.Client
         private void OnZoneAccepted(AlterenResponse<ZoneAccepted> response)
         {
             if (!IsStepReply(FlowStep.JoiningZone, response.RequestId)) return;
+            // As in Fail: the flow ends before its callback runs.
             Action completed = flowCompleted;
             EndFlow();
             ClearEntities();
@@ -353,11 +410,13 @@ namespace Alteren.Game.Client
         private void OnRequestRejected(AlterenRejection rejection)
         {
             RequestRejected?.Invoke(rejection);
-            if (IsStepReply(FlowStep.Registering, rejection.RequestId) || IsStepReply(FlowStep.LoggingIn, rejection.RequestId))
+            if (IsStepReply(FlowStep.Registering, rejection.RequestId) ||
+                IsStepReply(FlowStep.LoggingIn, rejection.RequestId))
             {
                 if (rejection.Kind == MessageKind.AuthRejected) Fail("Authentication rejected: " + rejection.Code);
             }
-            else if (IsStepReply(FlowStep.JoiningZone, rejection.RequestId) && rejection.Kind == MessageKind.ZoneRejected)
+            else if (IsStepReply(FlowStep.JoiningZone, rejection.RequestId) &&
+                     rejection.Kind == MessageKind.ZoneRejected)
             {
                 Fail("Zone join rejected: " + rejection.Code);
             }
@@ -373,10 +432,23 @@ namespace Alteren.Game.Client
             ClearEntities();
             uint yawMillidegrees = MilliradiansToMillidegrees(activated.YawMilliradians);
             client.SetLocalMovementEntity(activated.EntityId);
-            client.RebaseLocalMovement(activated.EntityId, activated.ZoneTick, activated.XMillimeters, activated.YMillimeters, activated.ZMillimeters, yawMillidegrees);
+            client.RebaseLocalMovement(
+                activated.EntityId,
+                activated.ZoneTick,
+                activated.XMillimeters,
+                activated.YMillimeters,
+                activated.ZMillimeters,
+                yawMillidegrees);
             SetStage("in_world", "Character " + activated.CharacterId + " active as entity " + activated.EntityId);
             // Kept before the activation event: its listeners build the world and replay it.
-            Relocate(activated.EntityId, activated.ZoneTick, activated.XMillimeters, activated.YMillimeters, activated.ZMillimeters, activated.YawMilliradians, AuthoritativeRelocationKind.CharacterActivation);
+            Relocate(
+                activated.EntityId,
+                activated.ZoneTick,
+                activated.XMillimeters,
+                activated.YMillimeters,
+                activated.ZMillimeters,
+                activated.YawMilliradians,
+                AuthoritativeRelocationKind.CharacterActivation);
             CharacterActivated?.Invoke(activated);
         }
 
@@ -391,9 +463,20 @@ namespace Alteren.Game.Client
         private void OnOwnerMovementCommitted(AlterenResponse<OwnerMovementCommitted> response)
         {
             OwnerMovementCommitted committed = response.Value;
-            if (committed.DiscontinuityReason != MovementDiscontinuityReason.None && client.Character != null && client.Character.CharacterId == committed.CharacterId)
+            // Only a discontinuity of the active character moves it; plain commits only go to the
+            // listeners.
+            if (committed.DiscontinuityReason != MovementDiscontinuityReason.None &&
+                client.Character != null &&
+                client.Character.CharacterId == committed.CharacterId)
             {
-                Relocate(client.Character.EntityId, committed.AuthoritativeTick, committed.WorldXMillimeters, committed.WorldYMillimeters, committed.WorldZMillimeters, committed.YawMilliradians, AuthoritativeRelocationKind.MovementDiscontinuity);
+                Relocate(
+                    client.Character.EntityId,
+                    committed.AuthoritativeTick,
+                    committed.WorldXMillimeters,
+                    committed.WorldYMillimeters,
+                    committed.WorldZMillimeters,
+                    committed.YawMilliradians,
+                    AuthoritativeRelocationKind.MovementDiscontinuity);
             }
             OwnerMovementCommitted?.Invoke(committed);
         }
@@ -403,7 +486,14 @@ namespace Alteren.Game.Client
             DeveloperTeleportAccepted accepted = response.Value;
             if (client.Character != null)
             {
-                Relocate(client.Character.EntityId, accepted.ZoneTick, accepted.XMillimeters, accepted.YMillimeters, accepted.ZMillimeters, accepted.YawMilliradians, AuthoritativeRelocationKind.DeveloperTeleport);
+                Relocate(
+                    client.Character.EntityId,
+                    accepted.ZoneTick,
+                    accepted.XMillimeters,
+                    accepted.YMillimeters,
+                    accepted.ZMillimeters,
+                    accepted.YawMilliradians,
+                    AuthoritativeRelocationKind.DeveloperTeleport);
             }
             DeveloperTeleportAccepted?.Invoke(accepted);
         }
@@ -413,6 +503,7 @@ namespace Alteren.Game.Client
             if (client.HasNativeReplicationRegistry) client.ApplyNativeReplicationBatch(batch);
             foreach (DecodedEntityOp op in batch.Operations)
             {
+                // A leave is reported even for an entity never entered; a delta of one is not.
                 ReplicatedEntityState state = entities.Apply(op, batch.Tick);
                 if (op.OpKind == ReplicationOpKind.Leave) EntityLeft?.Invoke(op.EntityId);
                 else if (state == null) continue;
@@ -421,9 +512,21 @@ namespace Alteren.Game.Client
             }
         }
 
-        private void Relocate(ulong entityId, ulong tick, long x, long y, long z, short yawMilliradians, AuthoritativeRelocationKind kind)
+        private void Relocate(
+            ulong entityId,
+            ulong tick,
+            long x,
+            long y,
+            long z,
+            short yawMilliradians,
+            AuthoritativeRelocationKind kind)
         {
-            lastRelocation = new AuthoritativeRelocation(entityId, tick, new Vector3(x / 1000f, y / 1000f, z / 1000f), MilliradiansToMillidegrees(yawMilliradians) / 1000f, kind);
+            lastRelocation = new AuthoritativeRelocation(
+                entityId,
+                tick,
+                new Vector3(x / 1000f, y / 1000f, z / 1000f),
+                MilliradiansToMillidegrees(yawMilliradians) / 1000f,
+                kind);
             hasRelocation = true;
             AuthoritativeRelocated?.Invoke(lastRelocation);
         }

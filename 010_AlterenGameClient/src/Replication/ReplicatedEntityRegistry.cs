@@ -11,7 +11,8 @@ namespace Alteren.Game.Client.Replication
     public sealed class ReplicatedEntityRegistry
     {
         private const long CellEdgeMillimeters = 65536;
-        private readonly Dictionary<ulong, ReplicatedEntityState> entities = new Dictionary<ulong, ReplicatedEntityState>();
+        private readonly Dictionary<ulong, ReplicatedEntityState> entities =
+            new Dictionary<ulong, ReplicatedEntityState>();
 
         public int Count => entities.Count;
 
