@@ -78,14 +78,30 @@ namespace Garrovan.Game.UI.Desktop.Inventory
             canvasRoot = new GameObject("InventoryCanvas", typeof(RectTransform));
             canvasRoot.transform.SetParent(transform, false);
             RuntimeMenuKit.CreateCanvas(canvasRoot, 12000);
-            Image panel = RuntimeMenuKit.CreateImage("InventoryPanel", canvasRoot.transform, GarrovanUiTheme.Panel);
+            Image panel = RuntimeMenuKit.CreateImage(
+                "InventoryPanel",
+                canvasRoot.transform,
+                GarrovanUiTheme.Panel);
             panel.rectTransform.sizeDelta = new Vector2(SlotsPerRow * 78f + 40f, 620f);
             RuntimeMenuKit.AddVerticalLayout(panel.gameObject, 10f, new RectOffset(20, 20, 16, 16));
-            RuntimeMenuKit.Layout(RuntimeMenuKit.CreateText("Title", panel.transform, "inventory.title", 28f, FontStyles.Bold, TextAlignmentOptions.Center).gameObject, 40f);
+            TMP_Text title = RuntimeMenuKit.CreateText(
+                "Title",
+                panel.transform,
+                "inventory.title",
+                28f,
+                FontStyles.Bold,
+                TextAlignmentOptions.Center);
+            RuntimeMenuKit.Layout(title.gameObject, 40f);
             grid = RuntimeMenuKit.CreateContainer("InventoryGrid", panel.transform);
             RuntimeMenuKit.AddVerticalLayout(grid.gameObject, 6f);
             RuntimeMenuKit.Layout(grid.gameObject, flexibleHeight: 1f);
-            statusText = RuntimeMenuKit.CreateText("InventoryStatus", panel.transform, string.Empty, 18f, FontStyles.Normal, TextAlignmentOptions.Center);
+            statusText = RuntimeMenuKit.CreateText(
+                "InventoryStatus",
+                panel.transform,
+                string.Empty,
+                18f,
+                FontStyles.Normal,
+                TextAlignmentOptions.Center);
             RuntimeMenuKit.Layout(statusText.gameObject, 28f);
             RuntimeMenuKit.CreateButton("SplitButton", panel.transform, "inventory.split", SplitSelected, 46f);
             canvasRoot.SetActive(false);
@@ -109,7 +125,8 @@ namespace Garrovan.Game.UI.Desktop.Inventory
         private void Update()
         {
             Key key = GameKeyBindings.Get(GameBindingAction.Inventory);
-            bool closePressed = IsOpen && key != Key.None && Keyboard.current != null && Keyboard.current[key].wasPressedThisFrame;
+            bool closePressed = IsOpen && key != Key.None && Keyboard.current != null &&
+                Keyboard.current[key].wasPressedThisFrame;
             if (closePressed || GameKeyBindings.WasPressedThisFrame(GameBindingAction.Inventory))
             {
                 Toggle();
@@ -165,6 +182,7 @@ namespace Garrovan.Game.UI.Desktop.Inventory
                 BuildSlots();
             }
 
+            // The page's slots are emptied first: a slot the page leaves out holds nothing.
             int end = Math.Min(page.Offset + PageSlots, items.Length);
             for (int slot = page.Offset; slot < end; slot++)
             {
@@ -184,6 +202,8 @@ namespace Garrovan.Game.UI.Desktop.Inventory
                 Show(slot);
             }
 
+            // Only the awaited page asks for the next, so the pages of an earlier refresh do not
+            // carry its chain on.
             if (page.Offset == awaitedOffset)
             {
                 awaitedOffset = end < items.Length ? end : -1;
@@ -229,6 +249,7 @@ namespace Garrovan.Game.UI.Desktop.Inventory
 
         private void BuildSlots()
         {
+            // Destroy takes effect at the frame's end, so the old rows are hidden at once.
             for (int i = grid.childCount - 1; i >= 0; i--)
             {
                 GameObject row = grid.GetChild(i).gameObject;
@@ -249,10 +270,14 @@ namespace Garrovan.Game.UI.Desktop.Inventory
                     RuntimeMenuKit.Layout(currentRow.gameObject, 72f);
                 }
 
-                GarrovanItemSlot view = GarrovanUiFactory.ItemSlot(currentRow, "InventorySlot" + slot, new Vector2(72f, 72f));
+                GarrovanItemSlot view = GarrovanUiFactory.ItemSlot(
+                    currentRow,
+                    "InventorySlot" + slot,
+                    new Vector2(72f, 72f));
                 view.Bind(0, slot.ToString(), string.Empty, null, 0, Select);
                 ushort target = (ushort)slot;
-                view.gameObject.AddComponent<GarrovanDropTarget>().Configure(view.SlotId, null, source => Drop(source, target));
+                view.gameObject.AddComponent<GarrovanDropTarget>()
+                    .Configure(view.SlotId, null, source => Drop(source, target));
                 slots.Add(view);
             }
         }
@@ -271,14 +296,24 @@ namespace Garrovan.Game.UI.Desktop.Inventory
             }
 
             ServerContentEntry content = FindContent(item.DefinitionId);
-            string label = content != null && !string.IsNullOrWhiteSpace(content.DisplayName) ? content.DisplayName : "#" + item.DefinitionId;
-            slots[slot].Bind(item.InstanceId, slots[slot].SlotId, label, content != null ? content.Icon : null, item.Quantity, Select);
+            string label = content != null && !string.IsNullOrWhiteSpace(content.DisplayName)
+                ? content.DisplayName
+                : "#" + item.DefinitionId;
+            slots[slot].Bind(
+                item.InstanceId,
+                slots[slot].SlotId,
+                label,
+                content != null ? content.Icon : null,
+                item.Quantity,
+                Select);
         }
 
         private ServerContentEntry FindContent(ulong definitionId)
         {
             ServerContentCatalog contentCatalog = ContentAssetResolver.Shared.Catalog;
-            return contentCatalog != null && contentCatalog.TryGet((int)definitionId, out ServerContentEntry entry) ? entry : null;
+            return contentCatalog != null && contentCatalog.TryGet((int)definitionId, out ServerContentEntry entry)
+                ? entry
+                : null;
         }
 
         private void Select(GarrovanItemSlot slot)
