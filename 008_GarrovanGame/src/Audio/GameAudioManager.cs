@@ -16,6 +16,7 @@ namespace Garrovan.Game.Audio
         private IWorldLifecyclePort world;
         private AudioSource music;
         private AudioSource ambience;
+        /// <summary>Null until the first Update, so the first frame always picks the music.</summary>
         private bool? playingWorld;
 
         public static GameAudioManager EnsureCreated(IWorldLifecyclePort worldLifecycle)
@@ -54,7 +55,9 @@ namespace Garrovan.Game.Audio
                 Play(music, inWorld
                     ? assets.ResolveAudio("audio.music.world", "Garrovan/Audio/Music/World", null)
                     : assets.ResolveAudio("audio.music.menu", "Garrovan/Audio/Music/Menu", null));
-                Play(ambience, inWorld ? assets.ResolveAudio("audio.ambience.world", "Garrovan/Audio/Ambience/World", null) : null);
+                Play(ambience, inWorld
+                    ? assets.ResolveAudio("audio.ambience.world", "Garrovan/Audio/Ambience/World", null)
+                    : null);
             }
             music.volume = GameSettingsApplier.MusicVolume;
             ambience.volume = GameSettingsApplier.EffectsVolume;

@@ -21,7 +21,9 @@ namespace Garrovan.Game.Client
         public static readonly Color Button = GarrovanUiTheme.SurfaceRaised;
         public static readonly Color ButtonSelected = GarrovanUiTheme.Primary;
 
-        /// <summary>Makes host an overlay canvas with a scaler and a raycaster, and ensures an EventSystem.</summary>
+        /// <summary>
+        /// Makes host an overlay canvas with a scaler and a raycaster, and ensures an EventSystem.
+        /// </summary>
         public static Canvas CreateCanvas(GameObject host, int sortingOrder)
         {
             Canvas canvas = host.GetComponent<Canvas>() ?? host.AddComponent<Canvas>();
@@ -76,9 +78,19 @@ namespace Garrovan.Game.Client
             return image;
         }
 
-        public static TMP_Text CreateText(string name, Transform parent, string keyOrText, float fontSize, FontStyles style, TextAlignmentOptions alignment)
+        public static TMP_Text CreateText(
+            string name,
+            Transform parent,
+            string keyOrText,
+            float fontSize,
+            FontStyles style,
+            TextAlignmentOptions alignment)
         {
-            var textObject = new GameObject(name, typeof(RectTransform), typeof(CanvasRenderer), typeof(TextMeshProUGUI));
+            var textObject = new GameObject(
+                name,
+                typeof(RectTransform),
+                typeof(CanvasRenderer),
+                typeof(TextMeshProUGUI));
             textObject.transform.SetParent(parent, false);
             TMP_Text text = textObject.GetComponent<TMP_Text>();
             text.fontSize = fontSize;
@@ -91,7 +103,12 @@ namespace Garrovan.Game.Client
             return text;
         }
 
-        public static UnityEngine.UI.Button CreateButton(string name, Transform parent, string labelKey, UnityAction onClick, float height)
+        public static UnityEngine.UI.Button CreateButton(
+            string name,
+            Transform parent,
+            string labelKey,
+            UnityAction onClick,
+            float height)
         {
             Image image = CreateImage(name, parent, Button);
             UnityEngine.UI.Button button = image.gameObject.AddComponent<UnityEngine.UI.Button>();
@@ -102,7 +119,13 @@ namespace Garrovan.Game.Client
             }
 
             Layout(image.gameObject, height, flexibleWidth: 1f);
-            TMP_Text label = CreateText("Label", image.transform, labelKey, 20f, FontStyles.Bold, TextAlignmentOptions.Center);
+            TMP_Text label = CreateText(
+                "Label",
+                image.transform,
+                labelKey,
+                20f,
+                FontStyles.Bold,
+                TextAlignmentOptions.Center);
             Stretch(label.rectTransform, 12f, 4f, 12f, 4f);
             return button;
         }
@@ -119,13 +142,25 @@ namespace Garrovan.Game.Client
             viewport.gameObject.AddComponent<RectMask2D>();
             Stretch(viewport, 16f, 6f, 16f, 6f);
 
-            TMP_Text hint = CreateText("Placeholder", viewport, string.Empty, 20f, FontStyles.Italic, TextAlignmentOptions.Left);
+            TMP_Text hint = CreateText(
+                "Placeholder",
+                viewport,
+                string.Empty,
+                20f,
+                FontStyles.Italic,
+                TextAlignmentOptions.Left);
             hint.text = placeholder ?? string.Empty;
             hint.color = MutedText;
             hint.textWrappingMode = TextWrappingModes.NoWrap;
             Stretch(hint.rectTransform, 0f, 0f, 0f, 0f);
 
-            TMP_Text text = CreateText("Text", viewport, string.Empty, 20f, FontStyles.Normal, TextAlignmentOptions.Left);
+            TMP_Text text = CreateText(
+                "Text",
+                viewport,
+                string.Empty,
+                20f,
+                FontStyles.Normal,
+                TextAlignmentOptions.Left);
             text.textWrappingMode = TextWrappingModes.NoWrap;
             Stretch(text.rectTransform, 0f, 0f, 0f, 0f);
 
@@ -145,9 +180,13 @@ namespace Garrovan.Game.Client
         }
 
         /// <summary>Children fill the width; heights come from their LayoutElements.</summary>
-        public static VerticalLayoutGroup AddVerticalLayout(GameObject target, float spacing, RectOffset padding = null)
+        public static VerticalLayoutGroup AddVerticalLayout(
+            GameObject target,
+            float spacing,
+            RectOffset padding = null)
         {
-            VerticalLayoutGroup layout = target.GetComponent<VerticalLayoutGroup>() ?? target.AddComponent<VerticalLayoutGroup>();
+            VerticalLayoutGroup layout = target.GetComponent<VerticalLayoutGroup>()
+                                         ?? target.AddComponent<VerticalLayoutGroup>();
             layout.spacing = spacing;
             layout.padding = padding ?? new RectOffset();
             layout.childAlignment = TextAnchor.UpperCenter;
@@ -159,9 +198,13 @@ namespace Garrovan.Game.Client
         }
 
         /// <summary>Children share the width and fill the height.</summary>
-        public static HorizontalLayoutGroup AddHorizontalLayout(GameObject target, float spacing, RectOffset padding = null)
+        public static HorizontalLayoutGroup AddHorizontalLayout(
+            GameObject target,
+            float spacing,
+            RectOffset padding = null)
         {
-            HorizontalLayoutGroup layout = target.GetComponent<HorizontalLayoutGroup>() ?? target.AddComponent<HorizontalLayoutGroup>();
+            HorizontalLayoutGroup layout = target.GetComponent<HorizontalLayoutGroup>()
+                                           ?? target.AddComponent<HorizontalLayoutGroup>();
             layout.spacing = spacing;
             layout.padding = padding ?? new RectOffset();
             layout.childAlignment = TextAnchor.MiddleCenter;
@@ -173,7 +216,12 @@ namespace Garrovan.Game.Client
         }
 
         /// <summary>Sets the given layout sizes; -1 leaves a size as it is.</summary>
-        public static LayoutElement Layout(GameObject target, float preferredHeight = -1f, float preferredWidth = -1f, float flexibleWidth = -1f, float flexibleHeight = -1f)
+        public static LayoutElement Layout(
+            GameObject target,
+            float preferredHeight = -1f,
+            float preferredWidth = -1f,
+            float flexibleWidth = -1f,
+            float flexibleHeight = -1f)
         {
             LayoutElement element = target.GetComponent<LayoutElement>() ?? target.AddComponent<LayoutElement>();
             if (preferredHeight >= 0f)

@@ -19,7 +19,11 @@ namespace Garrovan.Game.Client.Auth
         private static IClientScreenHost screens;
         private static LoginController current;
 
-        public static void Configure(IWorldLifecyclePort worldLifecycle, IClientSessionPort clientSession, IClientConfigurationProvider clientConfiguration, IClientScreenHost screenHost)
+        public static void Configure(
+            IWorldLifecyclePort worldLifecycle,
+            IClientSessionPort clientSession,
+            IClientConfigurationProvider clientConfiguration,
+            IClientScreenHost screenHost)
         {
             world = worldLifecycle;
             session = clientSession;

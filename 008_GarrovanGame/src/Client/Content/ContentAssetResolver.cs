@@ -39,7 +39,9 @@ namespace Garrovan.Game.Client.Content
                 return catalogClip;
             }
 
-            AudioClip resourceClip = string.IsNullOrEmpty(resourcesPath) ? null : Resources.Load<AudioClip>(resourcesPath);
+            AudioClip resourceClip = string.IsNullOrEmpty(resourcesPath)
+                ? null
+                : Resources.Load<AudioClip>(resourcesPath);
             return resourceClip != null ? resourceClip : fallback;
         }
     }

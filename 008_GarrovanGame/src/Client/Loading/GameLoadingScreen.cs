@@ -24,14 +24,27 @@ namespace Garrovan.Game.Client.Loading
 
         public static bool IsVisible => overlay != null && overlay.gameObject.activeSelf;
 
-        public static void ConfigureDependencies(IClientSessionPort clientSession, IRuntimeWorldApplicationPort runtimeWorld, IClientScreenHost screenHost)
+        public static void ConfigureDependencies(
+            IClientSessionPort clientSession,
+            IRuntimeWorldApplicationPort runtimeWorld,
+            IClientScreenHost screenHost)
         {
-            if (world != null) { world.TerrainProgressChanged -= OnTerrainProgress; world.TerrainStatusChanged -= OnTerrainStatus; }
+            if (world != null)
+            {
+                world.TerrainProgressChanged -= OnTerrainProgress;
+                world.TerrainStatusChanged -= OnTerrainStatus;
+            }
+
             if (session != null) session.ConnectionFailed -= OnConnectionFailed;
             session = clientSession;
             world = runtimeWorld;
             screens = screenHost;
-            if (world != null) { world.TerrainProgressChanged += OnTerrainProgress; world.TerrainStatusChanged += OnTerrainStatus; }
+            if (world != null)
+            {
+                world.TerrainProgressChanged += OnTerrainProgress;
+                world.TerrainStatusChanged += OnTerrainStatus;
+            }
+
             if (session != null) session.ConnectionFailed += OnConnectionFailed;
         }
 
@@ -55,6 +68,7 @@ namespace Garrovan.Game.Client.Loading
             if (overlay != null) overlay.Hide();
         }
 
+        /// <summary>A negative progress shows the overlay without a bar.</summary>
         private static void Show(string message, float progress, bool forWorld)
         {
             showingWorld = forWorld;
@@ -86,7 +100,12 @@ namespace Garrovan.Game.Client.Loading
             var root = new GameObject("GameLoadingScreen");
             Object.DontDestroyOnLoad(root);
             RuntimeMenuKit.CreateCanvas(root, 32000);
-            var view = new GameObject("LoadingOverlay", typeof(RectTransform), typeof(CanvasRenderer), typeof(Image), typeof(GarrovanLoadingOverlay));
+            var view = new GameObject(
+                "LoadingOverlay",
+                typeof(RectTransform),
+                typeof(CanvasRenderer),
+                typeof(Image),
+                typeof(GarrovanLoadingOverlay));
             view.transform.SetParent(root.transform, false);
             overlay = view.GetComponent<GarrovanLoadingOverlay>();
             screens?.AttachTransitionOverlay(OverlayId, root);

@@ -17,20 +17,37 @@ namespace Garrovan.Game.Client.UI
             Root = new GameObject("LoginCanvas", typeof(RectTransform));
             Root.transform.SetParent(parent, false);
             RuntimeMenuKit.CreateCanvas(Root, 100);
-            RectTransform panel = RuntimeMenuKit.CreateModalRoot(Root.transform, "LoginPanel", new Vector2(620f, 860f));
+            RectTransform panel = RuntimeMenuKit.CreateModalRoot(
+                Root.transform,
+                "LoginPanel",
+                new Vector2(620f, 860f));
 
             RectTransform column = RuntimeMenuKit.CreateContainer("LoginColumn", panel);
             RuntimeMenuKit.Stretch(column, 0f, 0f, 0f, 0f);
             RuntimeMenuKit.AddVerticalLayout(column.gameObject, 10f, new RectOffset(40, 40, 30, 30));
 
-            RuntimeMenuKit.Layout(RuntimeMenuKit.CreateText("Title", column, "GARROVAN", 40f, FontStyles.Bold, TextAlignmentOptions.Center).gameObject, 56f);
+            TMP_Text title = RuntimeMenuKit.CreateText(
+                "Title",
+                column,
+                "GARROVAN",
+                40f,
+                FontStyles.Bold,
+                TextAlignmentOptions.Center);
+            RuntimeMenuKit.Layout(title.gameObject, 56f);
             AddLabel(column, "auth.login");
             LoginInput = RuntimeMenuKit.CreateInput("LoginInput", column, GameLocalization.Get("auth.login"), 54f);
             AddLabel(column, "auth.password");
             RectTransform passwordRow = AddRow(column, "PasswordRow", 54f);
-            PasswordInput = RuntimeMenuKit.CreateInput("PasswordInput", passwordRow, GameLocalization.Get("auth.password"), 54f);
+            PasswordInput = RuntimeMenuKit.CreateInput(
+                "PasswordInput",
+                passwordRow,
+                GameLocalization.Get("auth.password"),
+                54f);
             PasswordInput.contentType = TMP_InputField.ContentType.Password;
-            PasswordVisibilityButton = AddSideButton("PasswordVisibilityButton", passwordRow, "auth.password.show");
+            PasswordVisibilityButton = AddSideButton(
+                "PasswordVisibilityButton",
+                passwordRow,
+                "auth.password.show");
 
             RememberLoginToggle = SettingsUiFactory.AddToggle(column, "auth.remember");
             RememberLoginToggle.gameObject.name = "RememberLoginToggle";
@@ -41,9 +58,21 @@ namespace Garrovan.Game.Client.UI
             SettingsButton = RuntimeMenuKit.CreateButton("SettingsButton", toolsRow, "settings.title", null, 46f);
             ConsoleButton = RuntimeMenuKit.CreateButton("ConsoleButton", toolsRow, "console.title", null, 46f);
 
-            StatusText = RuntimeMenuKit.CreateText("StatusText", column, string.Empty, 18f, FontStyles.Normal, TextAlignmentOptions.Center);
+            StatusText = RuntimeMenuKit.CreateText(
+                "StatusText",
+                column,
+                string.Empty,
+                18f,
+                FontStyles.Normal,
+                TextAlignmentOptions.Center);
             RuntimeMenuKit.Layout(StatusText.gameObject, 52f);
-            ServerDebugText = RuntimeMenuKit.CreateText("ServerDebugText", column, string.Empty, 14f, FontStyles.Normal, TextAlignmentOptions.Left);
+            ServerDebugText = RuntimeMenuKit.CreateText(
+                "ServerDebugText",
+                column,
+                string.Empty,
+                14f,
+                FontStyles.Normal,
+                TextAlignmentOptions.Left);
             RuntimeMenuKit.Layout(ServerDebugText.gameObject, 66f);
         }
 
@@ -66,7 +95,13 @@ namespace Garrovan.Game.Client.UI
 
         internal static void AddLabel(Transform parent, string key)
         {
-            TMP_Text label = RuntimeMenuKit.CreateText(key + ".label", parent, key, 18f, FontStyles.Normal, TextAlignmentOptions.Left);
+            TMP_Text label = RuntimeMenuKit.CreateText(
+                key + ".label",
+                parent,
+                key,
+                18f,
+                FontStyles.Normal,
+                TextAlignmentOptions.Left);
             label.color = RuntimeMenuKit.MutedText;
             RuntimeMenuKit.Layout(label.gameObject, 26f);
         }

@@ -18,29 +18,73 @@ namespace Garrovan.Game.Client.UI
             root = new GameObject("RegistrationWindow", typeof(RectTransform));
             root.transform.SetParent(parent, false);
             RuntimeMenuKit.Stretch((RectTransform)root.transform, 0f, 0f, 0f, 0f);
-            RectTransform panel = RuntimeMenuKit.CreateModalRoot(root.transform, "RegistrationPanel", new Vector2(620f, 760f));
+            RectTransform panel = RuntimeMenuKit.CreateModalRoot(
+                root.transform,
+                "RegistrationPanel",
+                new Vector2(620f, 760f));
 
             RectTransform column = RuntimeMenuKit.CreateContainer("RegistrationColumn", panel);
             RuntimeMenuKit.Stretch(column, 0f, 0f, 0f, 0f);
             RuntimeMenuKit.AddVerticalLayout(column.gameObject, 10f, new RectOffset(40, 40, 30, 30));
 
-            RuntimeMenuKit.Layout(RuntimeMenuKit.CreateText("RegistrationTitle", column, "auth.registration.title", 32f, FontStyles.Bold, TextAlignmentOptions.Center).gameObject, 50f);
+            TMP_Text title = RuntimeMenuKit.CreateText(
+                "RegistrationTitle",
+                column,
+                "auth.registration.title",
+                32f,
+                FontStyles.Bold,
+                TextAlignmentOptions.Center);
+            RuntimeMenuKit.Layout(title.gameObject, 50f);
             LoginScreenView.AddLabel(column, "auth.login");
-            LoginInput = RuntimeMenuKit.CreateInput("RegistrationLoginInput", column, GameLocalization.Get("auth.login"), 54f);
+            LoginInput = RuntimeMenuKit.CreateInput(
+                "RegistrationLoginInput",
+                column,
+                GameLocalization.Get("auth.login"),
+                54f);
             LoginScreenView.AddLabel(column, "auth.password");
             RectTransform passwordRow = LoginScreenView.AddRow(column, "RegistrationPasswordRow", 54f);
-            PasswordInput = RuntimeMenuKit.CreateInput("RegistrationPasswordInput", passwordRow, GameLocalization.Get("auth.password"), 54f);
-            PasswordVisibilityButton = LoginScreenView.AddSideButton("RegistrationPasswordVisibilityButton", passwordRow, "auth.password.show");
+            PasswordInput = RuntimeMenuKit.CreateInput(
+                "RegistrationPasswordInput",
+                passwordRow,
+                GameLocalization.Get("auth.password"),
+                54f);
+            PasswordVisibilityButton = LoginScreenView.AddSideButton(
+                "RegistrationPasswordVisibilityButton",
+                passwordRow,
+                "auth.password.show");
             LoginScreenView.AddLabel(column, "auth.password_confirm");
             RectTransform confirmRow = LoginScreenView.AddRow(column, "PasswordConfirmRow", 54f);
-            PasswordConfirmInput = RuntimeMenuKit.CreateInput("PasswordConfirmInput", confirmRow, GameLocalization.Get("auth.password_confirm"), 54f);
-            ConfirmVisibilityButton = LoginScreenView.AddSideButton("ConfirmVisibilityButton", confirmRow, "auth.password.show");
+            PasswordConfirmInput = RuntimeMenuKit.CreateInput(
+                "PasswordConfirmInput",
+                confirmRow,
+                GameLocalization.Get("auth.password_confirm"),
+                54f);
+            ConfirmVisibilityButton = LoginScreenView.AddSideButton(
+                "ConfirmVisibilityButton",
+                confirmRow,
+                "auth.password.show");
 
-            statusText = RuntimeMenuKit.CreateText("RegistrationStatusText", column, string.Empty, 17f, FontStyles.Normal, TextAlignmentOptions.Center);
+            statusText = RuntimeMenuKit.CreateText(
+                "RegistrationStatusText",
+                column,
+                string.Empty,
+                17f,
+                FontStyles.Normal,
+                TextAlignmentOptions.Center);
             RuntimeMenuKit.Layout(statusText.gameObject, 66f);
             RectTransform actions = LoginScreenView.AddRow(column, "RegistrationActions", 56f);
-            SubmitButton = RuntimeMenuKit.CreateButton("SubmitButton", actions, "auth.registration.submit", null, 56f);
-            CancelButton = RuntimeMenuKit.CreateButton("RegistrationCancelButton", actions, "common.back", null, 56f);
+            SubmitButton = RuntimeMenuKit.CreateButton(
+                "SubmitButton",
+                actions,
+                "auth.registration.submit",
+                null,
+                56f);
+            CancelButton = RuntimeMenuKit.CreateButton(
+                "RegistrationCancelButton",
+                actions,
+                "common.back",
+                null,
+                56f);
             root.SetActive(false);
         }
 

@@ -6,7 +6,12 @@ namespace Garrovan.Game.UI.Navigation
     /// </summary>
     public readonly struct UiLayerOptions
     {
-        public UiLayerOptions(bool blockGameplayInput, bool showCursor, bool exclusive, bool closeOnBack, bool pauseGame)
+        public UiLayerOptions(
+            bool blockGameplayInput,
+            bool showCursor,
+            bool exclusive,
+            bool closeOnBack,
+            bool pauseGame)
         {
             BlockGameplayInput = blockGameplayInput;
             ShowCursor = showCursor;
@@ -15,10 +20,15 @@ namespace Garrovan.Game.UI.Navigation
             PauseGame = pauseGame;
         }
 
-        /// <summary>A full-screen menu: blocks play, frees the cursor, hides other layers, closes on back and pauses.</summary>
+        /// <summary>
+        /// A full-screen menu: blocks play, frees the cursor, hides other layers, closes on back and
+        /// pauses.
+        /// </summary>
         public static UiLayerOptions FullscreenMenu => new UiLayerOptions(true, true, true, true, true);
 
-        /// <summary>A window over play: blocks play, frees the cursor and closes on back; the game runs on.</summary>
+        /// <summary>
+        /// A window over play: blocks play, frees the cursor and closes on back; the game runs on.
+        /// </summary>
         public static UiLayerOptions Window => new UiLayerOptions(true, true, false, true, false);
 
         public bool BlockGameplayInput { get; }
