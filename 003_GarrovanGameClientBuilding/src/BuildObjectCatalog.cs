@@ -42,9 +42,12 @@ namespace Garrovan.Game.Client.Building
 
             var catalog = CreateInstance<BuildObjectCatalog>();
             catalog.name = "RuntimeBuildObjectCatalog";
-            catalog.objects.Add(new BuildObjectDefinition { id = "crate", displayName = "build.object.crate" });
-            catalog.objects.Add(new BuildObjectDefinition { id = "fence", displayName = "build.object.fence" });
-            catalog.objects.Add(new BuildObjectDefinition { id = "campfire", displayName = "build.object.campfire" });
+            catalog.objects.Add(
+                new BuildObjectDefinition { id = "crate", displayName = "build.object.crate" });
+            catalog.objects.Add(
+                new BuildObjectDefinition { id = "fence", displayName = "build.object.fence" });
+            catalog.objects.Add(
+                new BuildObjectDefinition { id = "campfire", displayName = "build.object.campfire" });
             return catalog;
         }
     }

@@ -22,7 +22,10 @@ namespace Garrovan.Game.Client.Building.UI
             this.system = system;
             this.Build();
             this.canvasRoot.SetActive(false);
-            this.layer = UiScreenRouter.Register("build.player", UiLayerOptions.Window, this.canvasRoot.SetActive);
+            this.layer = UiScreenRouter.Register(
+                "build.player",
+                UiLayerOptions.Window,
+                this.canvasRoot.SetActive);
         }
 
         public void Toggle()
@@ -41,20 +44,40 @@ namespace Garrovan.Game.Client.Building.UI
             this.canvasRoot = new GameObject("PlayerBuildCanvas", typeof(RectTransform));
             this.canvasRoot.transform.SetParent(this.transform, false);
             RuntimeMenuKit.CreateCanvas(this.canvasRoot, 20000);
-            var panel = RuntimeMenuKit.CreateModalRoot(this.canvasRoot.transform, "PlayerBuildPanel", new Vector2(520f, 560f));
+            var panel = RuntimeMenuKit.CreateModalRoot(
+                this.canvasRoot.transform,
+                "PlayerBuildPanel",
+                new Vector2(520f, 560f));
             var column = RuntimeMenuKit.CreateContainer("PlayerBuildColumn", panel);
             RuntimeMenuKit.Stretch(column, 0f, 0f, 0f, 0f);
             RuntimeMenuKit.AddVerticalLayout(column.gameObject, 10f, new RectOffset(28, 28, 24, 24));
 
-            var title = RuntimeMenuKit.CreateText("Title", column, "build.title", 30f, FontStyles.Bold, TextAlignmentOptions.Center);
+            var title = RuntimeMenuKit.CreateText(
+                "Title",
+                column,
+                "build.title",
+                30f,
+                FontStyles.Bold,
+                TextAlignmentOptions.Center);
             RuntimeMenuKit.Layout(title.gameObject, 46f);
             foreach (var definition in this.system.Catalog.Objects)
             {
                 var chosen = definition;
-                RuntimeMenuKit.CreateButton("Build_" + definition.id, column, definition.displayName, () => this.Choose(chosen), 50f);
+                RuntimeMenuKit.CreateButton(
+                    "Build_" + definition.id,
+                    column,
+                    definition.displayName,
+                    () => this.Choose(chosen),
+                    50f);
             }
 
-            this.statusText = RuntimeMenuKit.CreateText("Status", column, string.Empty, 18f, FontStyles.Normal, TextAlignmentOptions.Center);
+            this.statusText = RuntimeMenuKit.CreateText(
+                "Status",
+                column,
+                string.Empty,
+                18f,
+                FontStyles.Normal,
+                TextAlignmentOptions.Center);
             this.statusText.color = RuntimeMenuKit.ErrorText;
             RuntimeMenuKit.Layout(this.statusText.gameObject, 30f);
             RuntimeMenuKit.CreateButton("ClosePlayerBuild", column, "common.close", this.Toggle, 50f);
