@@ -33,16 +33,22 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
         private IEnumerator Run(ContentUpdateStartupConfiguration configuration, Action<string> finished)
         {
             string failure = null;
+            string mapChannel = ContentUpdatePaths.MapChannel(configuration.LocationId);
             var channels = new[]
             {
                 (ResourcesChannel, ResourcesChannel, configuration.ResourcesManifestUrl),
-                (MapsChannel, ContentUpdatePaths.MapChannel(configuration.LocationId), configuration.MapManifestUrl),
+                (MapsChannel, mapChannel, configuration.MapManifestUrl),
             };
             foreach (var (manifestChannel, storageChannel, url) in channels)
             {
                 if (string.IsNullOrWhiteSpace(url)) continue;
                 string error = null;
-                yield return UpdateChannel(manifestChannel, storageChannel, url, configuration.RequestTimeoutSeconds, e => error = e);
+                yield return UpdateChannel(
+                    manifestChannel,
+                    storageChannel,
+                    url,
+                    configuration.RequestTimeoutSeconds,
+                    e => error = e);
                 if (error == null) continue;
                 Debug.LogWarning("Content update of " + manifestChannel + " failed: " + error);
                 failure ??= manifestChannel + ": " + error;
@@ -51,7 +57,12 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
             finished?.Invoke(failure);
         }
 
-        private static IEnumerator UpdateChannel(string manifestChannel, string storageChannel, string url, int timeoutSeconds, Action<string> fail)
+        private static IEnumerator UpdateChannel(
+            string manifestChannel,
+            string storageChannel,
+            string url,
+            int timeoutSeconds,
+            Action<string> fail)
         {
             byte[] manifest = null;
             yield return Fetch(url, timeoutSeconds, bytes => manifest = bytes, fail);
@@ -60,7 +71,11 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
             NativeContentUpdatePlan plan;
             try
             {
-                plan = NativeContentCore.CreateUpdatePlan(manifest, manifestChannel, ContentUpdatePaths.ChannelRoot(storageChannel), out _);
+                plan = NativeContentCore.CreateUpdatePlan(
+                    manifest,
+                    manifestChannel,
+                    ContentUpdatePaths.ChannelRoot(storageChannel),
+                    out _);
                 Record(plan, manifestChannel, storageChannel, url);
             }
             catch (Exception exception)
@@ -75,7 +90,11 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
                 {
                     var file = plan.GetDownload(download);
                     byte[] data = null;
-                    yield return Fetch(new Uri(new Uri(url), file.Path).AbsoluteUri, timeoutSeconds, bytes => data = bytes, fail);
+                    yield return Fetch(
+                        new Uri(new Uri(url), file.Path).AbsoluteUri,
+                        timeoutSeconds,
+                        bytes => data = bytes,
+                        fail);
                     if (data == null) yield break;
                     var temp = ContentUpdatePaths.FilePath(storageChannel, file.Path + ".download");
                     try
@@ -99,8 +118,14 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
             }
         }
 
-        /// <summary>The plan's version and counts, with the surface bundle's entry when the manifest has one.</summary>
-        private static void Record(NativeContentUpdatePlan plan, string manifestChannel, string storageChannel, string url)
+        /// <summary>
+        /// The plan's version and counts, with the surface bundle's entry when the manifest has one.
+        /// </summary>
+        private static void Record(
+            NativeContentUpdatePlan plan,
+            string manifestChannel,
+            string storageChannel,
+            string url)
         {
             NativeContentUpdateFile tracked = default;
             for (uint index = 0; index < plan.FileCount; index++)
@@ -112,13 +137,23 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
                 plan.DownloadCount, plan.DeleteCount, tracked.Path, tracked.Bytes, tracked.Sha256);
         }
 
-        private static IEnumerator Fetch(string url, int timeoutSeconds, Action<byte[]> received, Action<string> fail)
+        private static IEnumerator Fetch(
+            string url,
+            int timeoutSeconds,
+            Action<byte[]> received,
+            Action<string> fail)
         {
             using var request = UnityWebRequest.Get(url);
             if (timeoutSeconds > 0) request.timeout = timeoutSeconds;
             yield return request.SendWebRequest();
-            if (request.result == UnityWebRequest.Result.Success) received(request.downloadHandler.data ?? Array.Empty<byte>());
-            else fail(url + ": " + request.error);
+            if (request.result == UnityWebRequest.Result.Success)
+            {
+                received(request.downloadHandler.data ?? Array.Empty<byte>());
+            }
+            else
+            {
+                fail(url + ": " + request.error);
+            }
         }
     }
 }

@@ -11,7 +11,8 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
     /// </summary>
     internal sealed class ClientMemoryCleanupCoordinator : IClientMemoryCleanupService, IDisposable
     {
-        private readonly List<IClientMemoryCleanupParticipant> participants = new List<IClientMemoryCleanupParticipant>();
+        private readonly List<IClientMemoryCleanupParticipant> participants =
+            new List<IClientMemoryCleanupParticipant>();
 
         public IDisposable Register(IClientMemoryCleanupParticipant participant)
         {
@@ -35,12 +36,15 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
             participants.Clear();
         }
 
+        /// <summary>Unregisters its participant on the first Dispose; later ones do nothing.</summary>
         private sealed class Registration : IDisposable
         {
             private ClientMemoryCleanupCoordinator owner;
             private readonly IClientMemoryCleanupParticipant participant;
 
-            public Registration(ClientMemoryCleanupCoordinator owner, IClientMemoryCleanupParticipant participant)
+            public Registration(
+                ClientMemoryCleanupCoordinator owner,
+                IClientMemoryCleanupParticipant participant)
             {
                 this.owner = owner;
                 this.participant = participant;

@@ -15,7 +15,8 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
     internal sealed class ClientPrimaryScreenHost : IClientScreenHost, IDisposable
     {
         private readonly IClientMemoryCleanupService memory;
-        private readonly Dictionary<string, ScreenLease> overlays = new Dictionary<string, ScreenLease>(StringComparer.Ordinal);
+        private readonly Dictionary<string, ScreenLease> overlays =
+            new Dictionary<string, ScreenLease>(StringComparer.Ordinal);
         private ScreenLease primary;
 
         public ClientPrimaryScreenHost(IClientMemoryCleanupService memory)

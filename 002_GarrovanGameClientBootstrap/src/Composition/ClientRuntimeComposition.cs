@@ -16,7 +16,9 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
 
         public static ClientRuntimePortBundle Ports { get; private set; }
 
-        /// <summary>Idempotent: creates the runtime and ports once, and the driver while it is missing.</summary>
+        /// <summary>
+        /// Idempotent: creates the runtime and ports once, and the driver while it is missing.
+        /// </summary>
         public static void EnsureInstalled()
         {
             if (Runtime == null)

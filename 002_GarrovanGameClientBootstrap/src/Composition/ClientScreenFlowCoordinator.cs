@@ -31,7 +31,11 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
         private bool returningToLogin;
         private bool disposed;
 
-        public ClientScreenFlowCoordinator(IClientSessionPort session, IRuntimeWorldApplicationPort world, IClientScreenHost screens, IClientMemoryCleanupService memory)
+        public ClientScreenFlowCoordinator(
+            IClientSessionPort session,
+            IRuntimeWorldApplicationPort world,
+            IClientScreenHost screens,
+            IClientMemoryCleanupService memory)
         {
             this.session = session ?? throw new ArgumentNullException(nameof(session));
             this.world = world ?? throw new ArgumentNullException(nameof(world));
@@ -78,7 +82,13 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
                 return;
             }
             // The new primary screen ends the previous one (the login root or the world).
-            characterScreen = CharacterSelectionScreen.Show(screens, session, characters, session.SelectCharacter, PresentLogin, CreateCharacter);
+            characterScreen = CharacterSelectionScreen.Show(
+                screens,
+                session,
+                characters,
+                session.SelectCharacter,
+                PresentLogin,
+                CreateCharacter);
             GameLoadingScreen.HideForCharacterSelection();
         }
 
@@ -163,7 +173,8 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
 
         private void OnWorldReset()
         {
-            if (screens.State == ClientPrimaryScreenState.WorldLoading || screens.State == ClientPrimaryScreenState.InWorld)
+            if (screens.State == ClientPrimaryScreenState.WorldLoading ||
+                screens.State == ClientPrimaryScreenState.InWorld)
             {
                 GameLoadingScreen.Hide();
                 PresentCharacterSelection();
@@ -176,7 +187,12 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
             createCompleted = null;
             createFailed = null;
             // On the login screen the login controller reports the failure itself.
-            if (screens.State == ClientPrimaryScreenState.Startup || screens.State == ClientPrimaryScreenState.Login) return;
+            if (screens.State == ClientPrimaryScreenState.Startup ||
+                screens.State == ClientPrimaryScreenState.Login)
+            {
+                return;
+            }
+
             GarrovanToastService.Show(message, GarrovanToastType.Error, 6f);
             LoginScreenBootstrap.Show();
         }

@@ -40,7 +40,9 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
             try
             {
                 // The content update runs over the next frames and ends the check itself.
-                if (contentUpdates != null && contentUpdates.TryGetStartupConfiguration(out var configuration) && configuration.Enabled)
+                if (contentUpdates != null &&
+                    contentUpdates.TryGetStartupConfiguration(out var configuration) &&
+                    configuration.Enabled)
                 {
                     ClientContentUpdateRun.Begin(configuration, EndStartupCheck);
                     return;

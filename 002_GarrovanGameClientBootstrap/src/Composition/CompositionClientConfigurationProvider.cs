@@ -12,7 +12,10 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
             var settings = ClientCompositionConfig.Load()?.RuntimeSettings;
             configuration = settings == null
                 ? default
-                : new ClientConnectionConfiguration(settings.gatewayHost, settings.gatewayPort, settings.gatewayHttpBaseUrl);
+                : new ClientConnectionConfiguration(
+                    settings.gatewayHost,
+                    settings.gatewayPort,
+                    settings.gatewayHttpBaseUrl);
             return settings != null && configuration.IsValid;
         }
 
@@ -24,7 +27,9 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
         {
             if (!TryGetConnectionConfiguration(out var configuration)) return;
             ClientRuntimeComposition.EnsureInstalled();
-            ClientRuntimeComposition.Ports.Session.ConfigureAuthEndpoint(configuration.GatewayHost, configuration.GatewayPort);
+            ClientRuntimeComposition.Ports.Session.ConfigureAuthEndpoint(
+                configuration.GatewayHost,
+                configuration.GatewayPort);
         }
     }
 

@@ -40,7 +40,8 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
             player.tag = "Player";
 
             EnsureChild(player.transform, "PlayerCameraRoot", new Vector3(0f, 1.375f, 0f));
-            EnsureChild(EnsureChild(player.transform, "PlayerPresentationRoot", Vector3.zero), "PlayerBodyRoot", Vector3.zero);
+            Transform presentationRoot = EnsureChild(player.transform, "PlayerPresentationRoot", Vector3.zero);
+            EnsureChild(presentationRoot, "PlayerBodyRoot", Vector3.zero);
             Ensure<PlayerPresentationRig>(player);
             Ensure<PlayerModelBinding>(player);
             Ensure<CharacterController>(player);
@@ -63,9 +64,14 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
             return true;
         }
 
-        private static void ResolveSpawn(ILocalPlayerNetworkPort network, Vector3 fallback, out Vector3 position, out float yawDegrees)
+        private static void ResolveSpawn(
+            ILocalPlayerNetworkPort network,
+            Vector3 fallback,
+            out Vector3 position,
+            out float yawDegrees)
         {
-            if (network.TryGetLastAuthoritativeRelocation(out var relocation) && relocation.EntityId == network.ActiveEntityId)
+            if (network.TryGetLastAuthoritativeRelocation(out var relocation) &&
+                relocation.EntityId == network.ActiveEntityId)
             {
                 position = relocation.Position;
                 yawDegrees = relocation.YawDegrees;

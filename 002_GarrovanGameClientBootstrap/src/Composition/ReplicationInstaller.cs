@@ -18,8 +18,14 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
         public void Install(WorldCompositionContext context)
         {
             var presenter = Object.FindAnyObjectByType<RemotePlayerPresenter>();
-            if (presenter == null) presenter = new GameObject("RemotePlayers").AddComponent<RemotePlayerPresenter>();
-            presenter.Configure(new AlterenReplicationNetworkAdapter(context.Runtime), context.Config.RemotePlayerPrefab);
+            if (presenter == null)
+            {
+                presenter = new GameObject("RemotePlayers").AddComponent<RemotePlayerPresenter>();
+            }
+
+            presenter.Configure(
+                new AlterenReplicationNetworkAdapter(context.Runtime),
+                context.Config.RemotePlayerPrefab);
         }
     }
 
@@ -30,9 +36,12 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
     /// </summary>
     public sealed class RemotePlayerPresenter : MonoBehaviour
     {
-        private readonly Dictionary<ulong, RemotePlayerMotionSource> players = new Dictionary<ulong, RemotePlayerMotionSource>();
-        private NativeUdpTransport.ReplicationRenderTransform[] renderTransforms = new NativeUdpTransport.ReplicationRenderTransform[64];
-        private NativeUdpTransport.ReplicationInterpolationState[] interpolationStates = new NativeUdpTransport.ReplicationInterpolationState[64];
+        private readonly Dictionary<ulong, RemotePlayerMotionSource> players =
+            new Dictionary<ulong, RemotePlayerMotionSource>();
+        private NativeUdpTransport.ReplicationRenderTransform[] renderTransforms =
+            new NativeUdpTransport.ReplicationRenderTransform[64];
+        private NativeUdpTransport.ReplicationInterpolationState[] interpolationStates =
+            new NativeUdpTransport.ReplicationInterpolationState[64];
         private IReplicationNetworkPort replication;
         private GameObject prefab;
 
@@ -52,7 +61,16 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
 
         private void OnEntityEntered(ReplicatedEntityState state)
         {
-            if (state == null || state.EntityId == replication.ActiveEntityId || !state.HasTransform || players.ContainsKey(state.EntityId)) return;
+            // The local player is not shown here; an entity without a transform yet enters with the
+            // change that brings one.
+            if (state == null ||
+                state.EntityId == replication.ActiveEntityId ||
+                !state.HasTransform ||
+                players.ContainsKey(state.EntityId))
+            {
+                return;
+            }
+
             var player = Instantiate(prefab);
             player.name = "RemotePlayer_" + state.EntityId;
             player.transform.SetParent(transform, false);
@@ -77,7 +95,11 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
                 for (int i = 0; i < count; i++)
                 {
                     var sample = renderTransforms[i];
-                    Apply(sample.EntityId, new Vector3(sample.WorldXMillimeters, sample.WorldYMillimeters, sample.WorldZMillimeters) / 1000f, sample.YawMillidegrees / 1000f);
+                    var position = new Vector3(
+                        sample.WorldXMillimeters,
+                        sample.WorldYMillimeters,
+                        sample.WorldZMillimeters) / 1000f;
+                    Apply(sample.EntityId, position, sample.YawMillidegrees / 1000f);
                 }
                 return;
             }
