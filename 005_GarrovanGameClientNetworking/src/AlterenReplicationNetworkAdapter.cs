@@ -53,7 +53,9 @@ namespace Garrovan.Game.Client.Networking
             remove => runtime.WorldReset -= value;
         }
 
-        public int SampleRenderTransforms(ref NativeUdpTransport.ReplicationRenderTransform[] renderTransforms, ref NativeUdpTransport.ReplicationInterpolationState[] interpolationStates)
+        public int SampleRenderTransforms(
+            ref NativeUdpTransport.ReplicationRenderTransform[] renderTransforms,
+            ref NativeUdpTransport.ReplicationInterpolationState[] interpolationStates)
         {
             return runtime.SampleRenderTransforms(ref renderTransforms, ref interpolationStates);
         }

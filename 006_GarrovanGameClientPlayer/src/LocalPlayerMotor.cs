@@ -26,7 +26,8 @@ namespace Garrovan.Game.Client.Player
         private bool sprinting;
         private ulong lastJumpPressGeneration;
 
-        public PlayerLocomotionState State => grounded ? PlayerLocomotionState.Grounded : PlayerLocomotionState.Airborne;
+        public PlayerLocomotionState State =>
+            grounded ? PlayerLocomotionState.Grounded : PlayerLocomotionState.Airborne;
         public float LookYawDegrees => Resolve() ? orientation.LookYawDegrees : transform.eulerAngles.y;
         public float MovementYawDegrees => Resolve() ? orientation.MovementYawDegrees : transform.eulerAngles.y;
 
@@ -50,11 +51,13 @@ namespace Garrovan.Game.Client.Player
             Vector2 move = Vector2.ClampMagnitude(frame.Move, 1f);
             sprinting = frame.Sprint && move.sqrMagnitude > 0f;
             float speed = (frame.Sprint ? sprintSpeed : walkSpeed) * speedMultiplier;
-            planarVelocity = Quaternion.Euler(0f, MovementYawDegrees, 0f) * new Vector3(move.x, 0f, move.y) * speed;
+            Quaternion movementYaw = Quaternion.Euler(0f, MovementYawDegrees, 0f);
+            planarVelocity = movementYaw * new Vector3(move.x, 0f, move.y) * speed;
 
             // A press counts once; one made in the air is dropped.
             bool jumpPressed = frame.JumpPressGeneration != lastJumpPressGeneration;
             lastJumpPressGeneration = frame.JumpPressGeneration;
+            // A small downward speed on the ground keeps the controller's grounded check true.
             if (grounded && verticalVelocity < 0f) verticalVelocity = -2f;
             if (grounded && jumpPressed) verticalVelocity = Mathf.Sqrt(jumpHeight * -2f * gravity);
             verticalVelocity += gravity * Time.deltaTime;
@@ -73,7 +76,10 @@ namespace Garrovan.Game.Client.Player
             if (controllerWasEnabled) controller.enabled = true;
         }
 
-        public void ApplyAuthoritativeVerticalState(float authoritativeVerticalVelocity, bool authoritativeGrounded, bool jumpLatched)
+        public void ApplyAuthoritativeVerticalState(
+            float authoritativeVerticalVelocity,
+            bool authoritativeGrounded,
+            bool jumpLatched)
         {
             verticalVelocity = authoritativeVerticalVelocity;
             grounded = authoritativeGrounded;

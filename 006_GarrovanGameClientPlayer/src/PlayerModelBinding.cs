@@ -38,7 +38,10 @@ namespace Garrovan.Game.Client.Player
                 renderer.shadowCastingMode = shadowCastingMode;
                 renderer.receiveShadows = receiveShadows;
                 renderer.motionVectorGenerationMode = motionVectors;
-                if (renderer is SkinnedMeshRenderer skinned) skinned.updateWhenOffscreen = updateSkinnedWhenOffscreen;
+                if (renderer is SkinnedMeshRenderer skinned)
+                {
+                    skinned.updateWhenOffscreen = updateSkinnedWhenOffscreen;
+                }
             }
         }
 

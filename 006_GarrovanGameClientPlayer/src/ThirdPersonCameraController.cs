@@ -22,7 +22,8 @@ namespace Garrovan.Game.Client.Player
         private float yaw;
         private float pitch;
 
-        public Transform CameraTarget => cameraTarget != null ? cameraTarget : cameraTarget = transform.Find("PlayerCameraRoot");
+        public Transform CameraTarget =>
+            cameraTarget != null ? cameraTarget : cameraTarget = transform.Find("PlayerCameraRoot");
 
         /// <summary>
         /// Movement is sent in the frame the camera looks along, so both yaws are the camera's.

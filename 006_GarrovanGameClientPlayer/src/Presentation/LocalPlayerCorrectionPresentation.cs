@@ -14,7 +14,10 @@ namespace Garrovan.Game.Client.Player.Presentation
         private PlayerPresentationRig rig;
         private Vector3 offset;
 
-        public void ApplySimulationCorrection(Vector3 previousSimulationPosition, Vector3 correctedSimulationPosition, bool hard)
+        public void ApplySimulationCorrection(
+            Vector3 previousSimulationPosition,
+            Vector3 correctedSimulationPosition,
+            bool hard)
         {
             if (hard)
             {
