@@ -20,9 +20,12 @@ namespace Garrovan.Game.Geo
             var ids = new HashSet<int>();
             foreach (SurfaceDefinition surface in surfaces)
             {
-                if (surface == null) throw new InvalidOperationException("Surface catalog contains a null surface.");
-                if (surface.id < 0 || surface.id > 255) throw new InvalidOperationException($"Surface id {surface.id} is outside 0..255.");
-                if (!ids.Add(surface.id)) throw new InvalidOperationException($"Surface id {surface.id} is defined twice.");
+                if (surface == null)
+                    throw new InvalidOperationException("Surface catalog contains a null surface.");
+                if (surface.id < 0 || surface.id > 255)
+                    throw new InvalidOperationException($"Surface id {surface.id} is outside 0..255.");
+                if (!ids.Add(surface.id))
+                    throw new InvalidOperationException($"Surface id {surface.id} is defined twice.");
                 list.Add(surface);
             }
 
@@ -48,7 +51,8 @@ namespace Garrovan.Game.Geo
 
         public static SurfaceCatalog Parse(string json)
         {
-            if (string.IsNullOrWhiteSpace(json)) throw new InvalidOperationException("Surface catalog is empty.");
+            if (string.IsNullOrWhiteSpace(json))
+                throw new InvalidOperationException("Surface catalog is empty.");
             Document document = JsonUtility.FromJson<Document>(json);
             if (document?.surfaces == null || document.surfaces.Length == 0)
                 throw new InvalidOperationException("Surface catalog has no surfaces.");

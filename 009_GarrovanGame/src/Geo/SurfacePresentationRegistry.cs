@@ -15,7 +15,9 @@ namespace Garrovan.Game.Geo
     /// Maps a surface's texture key to the TerrainLayer that draws it. The fallback layer is
     /// global layer 0: it draws unknown surfaces and the native fallback key.
     /// </summary>
-    [CreateAssetMenu(menuName = "Garrovan Game/Geo/Surface Presentation Registry", fileName = "SurfacePresentationRegistry")]
+    [CreateAssetMenu(
+        menuName = "Garrovan Game/Geo/Surface Presentation Registry",
+        fileName = "SurfacePresentationRegistry")]
     public sealed class SurfacePresentationRegistry : ScriptableObject
     {
         public const string NativeFallbackKey = "__native_fallback__";
@@ -33,9 +35,12 @@ namespace Garrovan.Game.Geo
             for (int i = 0; i < entries.Count; i++)
             {
                 SurfacePresentationEntry entry = entries[i];
-                if (entry == null || string.IsNullOrWhiteSpace(entry.textureKey)) errors.Add($"{name}: entry {i} has no texture key.");
-                else if (!keys.Add(entry.textureKey)) errors.Add($"{name}: texture key '{entry.textureKey}' is listed twice.");
-                if (entry != null && entry.layer == null) errors.Add($"{name}: entry {i} has no TerrainLayer.");
+                if (entry == null || string.IsNullOrWhiteSpace(entry.textureKey))
+                    errors.Add($"{name}: entry {i} has no texture key.");
+                else if (!keys.Add(entry.textureKey))
+                    errors.Add($"{name}: texture key '{entry.textureKey}' is listed twice.");
+                if (entry != null && entry.layer == null)
+                    errors.Add($"{name}: entry {i} has no TerrainLayer.");
             }
             return errors;
         }
@@ -45,7 +50,9 @@ namespace Garrovan.Game.Geo
         /// uses, in catalog order. Surfaces whose key (texture_key, else key) is not registered
         /// are left out of the map, so the palette draws them with layer 0.
         /// </summary>
-        public TerrainLayer[] BuildTerrainLayers(SurfaceCatalog catalog, out Dictionary<int, int> layerBySurfaceId)
+        public TerrainLayer[] BuildTerrainLayers(
+            SurfaceCatalog catalog,
+            out Dictionary<int, int> layerBySurfaceId)
         {
             if (catalog == null) throw new ArgumentNullException(nameof(catalog));
             var layers = new List<TerrainLayer> { fallbackLayer };
@@ -59,7 +66,8 @@ namespace Garrovan.Game.Geo
                     continue;
                 }
 
-                SurfacePresentationEntry entry = entries.Find(candidate => candidate != null && candidate.textureKey == key);
+                SurfacePresentationEntry entry =
+                    entries.Find(candidate => candidate != null && candidate.textureKey == key);
                 if (entry == null || entry.layer == null) continue;
                 int index = layers.IndexOf(entry.layer);
                 if (index < 0)

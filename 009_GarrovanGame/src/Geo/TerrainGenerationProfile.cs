@@ -6,7 +6,9 @@ namespace Garrovan.Game.Geo
     /// World-generation settings shared by terrain and water: an optional fixed seed and the
     /// water profile.
     /// </summary>
-    [CreateAssetMenu(menuName = "Garrovan Game/Geo/Terrain Generation Profile", fileName = "TerrainGenerationProfile")]
+    [CreateAssetMenu(
+        menuName = "Garrovan Game/Geo/Terrain Generation Profile",
+        fileName = "TerrainGenerationProfile")]
     public sealed class TerrainGenerationProfile : ScriptableObject
     {
         [Tooltip("0 keeps the seed derived from the location and version.")]

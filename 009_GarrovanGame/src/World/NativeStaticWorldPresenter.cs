@@ -34,7 +34,10 @@ namespace Garrovan.Game.Client.World
 
             Vector3 center = player.position;
             NativeWorldObject[] objects = NativeInstalledMap.QueryWorldObjects(
-                center.x - radiusMeters, center.z - radiusMeters, center.x + radiusMeters, center.z + radiusMeters);
+                center.x - radiusMeters,
+                center.z - radiusMeters,
+                center.x + radiusMeters,
+                center.z + radiusMeters);
             var seen = new HashSet<ulong>();
             foreach (NativeWorldObject worldObject in objects)
             {
@@ -48,7 +51,9 @@ namespace Garrovan.Game.Client.World
                 var placeholder = new GameObject("WorldObject_" + worldObject.DefinitionId + "_" + worldObject.Id);
                 placeholder.transform.SetParent(objectRoot, false);
                 placeholder.transform.position = new Vector3(
-                    worldObject.WorldXMillimeters / 1000f, worldObject.WorldYMillimeters / 1000f, worldObject.WorldZMillimeters / 1000f);
+                    worldObject.WorldXMillimeters / 1000f,
+                    worldObject.WorldYMillimeters / 1000f,
+                    worldObject.WorldZMillimeters / 1000f);
                 placed[worldObject.Id] = placeholder;
             }
 
