@@ -42,7 +42,13 @@ public sealed class AlterenProtocolFault
 /// <summary>The transport's inventory mirror header; default when the transport keeps none.</summary>
 public readonly struct NativeInventorySnapshot
 {
-    public NativeInventorySnapshot(ulong characterId, ulong revision, ulong contentRevision, ushort slotsTotal, bool valid, int cachedItems)
+    public NativeInventorySnapshot(
+        ulong characterId,
+        ulong revision,
+        ulong contentRevision,
+        ushort slotsTotal,
+        bool valid,
+        int cachedItems)
     {
         CharacterId = characterId;
         Revision = revision;

@@ -57,14 +57,20 @@ public sealed class ReplicationBatchAssembler
         List<ulong> expired = null;
         foreach (KeyValuePair<ulong, PendingBatch> entry in _pending)
         {
-            if (utcNow - entry.Value.FirstSeenUtc >= PendingTimeout) (expired ??= new List<ulong>()).Add(entry.Key);
+            if (utcNow - entry.Value.FirstSeenUtc >= PendingTimeout)
+                (expired ??= new List<ulong>()).Add(entry.Key);
         }
         if (expired == null) return;
         foreach (ulong batchId in expired) Drop(batchId);
         Arm(ReplicationResyncReason.BatchTimeout);
     }
 
-    public bool TryAdd(DecodedReplicationFrame frame, int datagramLength, ulong fingerprint, DateTime utcNow, out DecodedReplicationBatch completed)
+    public bool TryAdd(
+        DecodedReplicationFrame frame,
+        int datagramLength,
+        ulong fingerprint,
+        DateTime utcNow,
+        out DecodedReplicationBatch completed)
     {
         if (frame == null) throw new ArgumentNullException(nameof(frame));
         completed = null;
@@ -75,7 +81,9 @@ public sealed class ReplicationBatchAssembler
             batch = new PendingBatch(frame, utcNow);
             _pending.Add(frame.BatchId, batch);
         }
-        else if (batch.ReplicationEpoch != frame.ReplicationEpoch || batch.Tick != frame.Tick || batch.Frames.Length != frame.FrameCount)
+        else if (batch.ReplicationEpoch != frame.ReplicationEpoch ||
+                 batch.Tick != frame.Tick ||
+                 batch.Frames.Length != frame.FrameCount)
         {
             Drop(frame.BatchId);
             Arm(ReplicationResyncReason.BatchConflict);
@@ -147,7 +155,8 @@ public sealed class ReplicationBatchAssembler
             ulong advance = batchId - HighestCompletedBatchId;
             // A skipped id that is not even pending is a lost batch.
             bool gap = advance > 64;
-            for (ulong skipped = HighestCompletedBatchId + 1; !gap && skipped < batchId; skipped++) gap = !_pending.ContainsKey(skipped);
+            for (ulong skipped = HighestCompletedBatchId + 1; !gap && skipped < batchId; skipped++)
+                gap = !_pending.ContainsKey(skipped);
             if (gap) Arm(ReplicationResyncReason.BatchGap);
             RecentCompletedBitmap = (advance >= 64 ? 0 : RecentCompletedBitmap << (int)advance) | 1;
         }

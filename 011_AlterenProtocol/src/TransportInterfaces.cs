@@ -13,7 +13,14 @@ public interface IAlterenDatagramTransport : IDisposable
 /// </summary>
 public interface IAlterenMessageTransport
 {
-    bool QueueMessage(MessageKind kind, DeliveryClass deliveryClass, TransportChannel channel, ulong requestId, byte[] payload, byte priority, ulong coalesceKey);
+    bool QueueMessage(
+        MessageKind kind,
+        DeliveryClass deliveryClass,
+        TransportChannel channel,
+        ulong requestId,
+        byte[] payload,
+        byte priority,
+        ulong coalesceKey);
 }
 
 /// <summary>A transport that owns the session state instead of the client.</summary>
@@ -33,8 +40,15 @@ public interface IAlterenInventoryStateTransport
     void NoteInventoryChanged(InventoryChanged changed);
 }
 
-/// <summary>A non-native transport that prepares movement samples for <see cref="AlterenClient.Move"/>.</summary>
+/// <summary>
+/// A non-native transport that prepares movement samples for <see cref="AlterenClient.Move"/>.
+/// </summary>
 public interface IAlterenMovementInputVerifierTransport
 {
-    NativeUdpTransport.PreparedMovementInput PrepareLocalMovementInput(sbyte forward, sbyte strafe, float yawRadians, MovementModeRequest mode, bool jump);
+    NativeUdpTransport.PreparedMovementInput PrepareLocalMovementInput(
+        sbyte forward,
+        sbyte strafe,
+        float yawRadians,
+        MovementModeRequest mode,
+        bool jump);
 }
