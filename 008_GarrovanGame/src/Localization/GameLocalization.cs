@@ -72,6 +72,19 @@ namespace Garrovan.Game.Localization
             ["auth.settings_load_failed"] = "Не удалось загрузить настройки клиента.",
             ["auth.signed_in"] = "Вход выполнен.",
 
+            ["build.admin.none"] = "Нет поставленных объектов",
+            ["build.admin.remove"] = "Удалить",
+            ["build.admin.selected"] = "Выбран: {0}",
+            ["build.admin.title"] = "Редактор объектов",
+            ["build.admin.turn"] = "Повернуть 90°",
+            ["build.cancel"] = "Отмена (Esc)",
+            ["build.not_in_world"] = "Некуда ставить: персонаж не в мире",
+            ["build.object.campfire"] = "Костёр",
+            ["build.object.crate"] = "Ящик",
+            ["build.object.fence"] = "Забор",
+            ["build.place"] = "Поставить (Enter)",
+            ["build.title"] = "Строительство",
+
             ["character.appearance_basic"] = "Внешность: базовая. Другие варианты появятся позже.",
             ["character.create.title"] = "Новый персонаж",
             ["character.create_character"] = "Создать персонажа",
@@ -93,6 +106,7 @@ namespace Garrovan.Game.Localization
 
             ["common.apply"] = "Применить",
             ["common.back"] = "Назад",
+            ["common.close"] = "Закрыть",
             ["common.create"] = "Создать",
             ["common.no"] = "Нет",
             ["common.reset"] = "Сбросить",
@@ -103,6 +117,13 @@ namespace Garrovan.Game.Localization
             ["dialog.exit_game.message"] = "Закрыть игру? Настройки будут сохранены.",
             ["dialog.exit_to_menu.title"] = "Выход в меню",
             ["dialog.exit_to_menu.message"] = "Покинуть мир и вернуться к экрану входа?",
+
+            ["inventory.empty"] = "Пусто",
+            ["inventory.no_free_slot"] = "Нет свободного слота",
+            ["inventory.rejected"] = "Сервер отклонил действие: {0}",
+            ["inventory.select_stack"] = "Выберите стопку из нескольких предметов",
+            ["inventory.split"] = "Разделить",
+            ["inventory.title"] = "Инвентарь",
 
             ["loading.startup"] = "Подготовка клиента...",
             ["loading.world"] = "Загрузка мира...",
@@ -246,6 +267,19 @@ namespace Garrovan.Game.Localization
             ["auth.settings_load_failed"] = "Could not load the client settings.",
             ["auth.signed_in"] = "Signed in.",
 
+            ["build.admin.none"] = "No objects placed",
+            ["build.admin.remove"] = "Remove",
+            ["build.admin.selected"] = "Selected: {0}",
+            ["build.admin.title"] = "Object editor",
+            ["build.admin.turn"] = "Turn 90°",
+            ["build.cancel"] = "Cancel (Esc)",
+            ["build.not_in_world"] = "Nowhere to place: the character is not in the world",
+            ["build.object.campfire"] = "Campfire",
+            ["build.object.crate"] = "Crate",
+            ["build.object.fence"] = "Fence",
+            ["build.place"] = "Place (Enter)",
+            ["build.title"] = "Building",
+
             ["character.appearance_basic"] = "Appearance: basic. More options will come later.",
             ["character.create.title"] = "New character",
             ["character.create_character"] = "Create character",
@@ -267,6 +301,7 @@ namespace Garrovan.Game.Localization
 
             ["common.apply"] = "Apply",
             ["common.back"] = "Back",
+            ["common.close"] = "Close",
             ["common.create"] = "Create",
             ["common.no"] = "No",
             ["common.reset"] = "Reset",
@@ -277,6 +312,13 @@ namespace Garrovan.Game.Localization
             ["dialog.exit_game.message"] = "Close the game? Your settings will be saved.",
             ["dialog.exit_to_menu.title"] = "Exit to menu",
             ["dialog.exit_to_menu.message"] = "Leave the world and return to the login screen?",
+
+            ["inventory.empty"] = "Empty",
+            ["inventory.no_free_slot"] = "No free slot",
+            ["inventory.rejected"] = "The server refused the action: {0}",
+            ["inventory.select_stack"] = "Select a stack of several items",
+            ["inventory.split"] = "Split",
+            ["inventory.title"] = "Inventory",
 
             ["loading.startup"] = "Preparing the client...",
             ["loading.world"] = "Loading the world...",
