@@ -199,7 +199,7 @@ public sealed class AlterenServerHost : IDisposable
             {
                 var request = PayloadCodec.DecodeDeveloperConsoleCommandRequest(payload);
                 if (Player(peer, header, request.ZoneSessionId, request.CharacterId) is not { } player) break;
-                if (DeveloperConsole.Execute(_world, player, request.Command) is { } output)
+                if (DeveloperConsole.Execute(player, request.Command) is { } output)
                     peer.Reply(header, MessageKind.DeveloperConsoleCommandAccepted, PayloadCodec.Encode(new DeveloperConsoleCommandAccepted(output)));
                 else peer.Reject(header, MessageKind.DeveloperConsoleCommandRejected, RejectCode.InvalidRequest);
                 break;

@@ -9,7 +9,7 @@ public static class DeveloperConsole
 {
     private const int MaxOutputBytes = 900;
 
-    public static string Execute(ZoneWorld world, ZonePlayer player, string line)
+    public static string Execute(ZonePlayer player, string line)
     {
         string[] parts = line.Trim().TrimStart('/').Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length == 0) return null;
@@ -17,7 +17,6 @@ public static class DeveloperConsole
         string output = parts[0].ToLowerInvariant() switch
         {
             "whoami" => $"account={player.Account.Name} character={c.Name} id={c.Id} entity={player.EntityId} lease={c.LeaseEpoch}",
-            "where" => $"x={Meters(c.X)} y={Meters(c.Y)} z={Meters(c.Z)} yaw={(c.YawMilliradians / 1000.0 * 180 / Math.PI).ToString("F1", CultureInfo.InvariantCulture)} tick={world.Tick}",
             "speed" => Speed(player, parts.Length > 1 ? parts[1] : null),
             "water" => Water(c.X, c.Z),
             "effect" => "effects: none active",
