@@ -1,10 +1,9 @@
 // Part of the engine stand-in: rectangles, colours, bounds, rays and planes.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Rect : IEquatable<Rect>
+    public struct Rect
     {
         public float x;
         public float y;
@@ -12,7 +11,6 @@ namespace UnityEngine
         public float height;
 
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
 
         public float xMin { get => x; set { var xm = xMax; x = value; width = xm - x; } }
         public float yMin { get => y; set { var ym = yMax; y = value; height = ym - y; } }
@@ -23,13 +21,11 @@ namespace UnityEngine
 
         public static bool operator ==(Rect a, Rect b) => a.x == b.x && a.y == b.y && a.width == b.width && a.height == b.height;
         public static bool operator !=(Rect a, Rect b) => !(a == b);
-        public bool Equals(Rect other) => this == other;
         public override bool Equals(object other) => other is Rect r && this == r;
         public override int GetHashCode() => HashCode.Combine(x, y, width, height);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
     }
 
-    public struct Color : IEquatable<Color>
+    public struct Color
     {
         public float r;
         public float g;
@@ -37,18 +33,12 @@ namespace UnityEngine
         public float a;
 
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-        public Color(float r, float g, float b) : this(r, g, b, 1f) { }
 
         public static Color white => new Color(1f, 1f, 1f, 1f);
         public static Color black => new Color(0f, 0f, 0f, 1f);
         public static Color clear => new Color(0f, 0f, 0f, 0f);
 
         public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
-
-        public bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
-        public override bool Equals(object other) => other is Color c && Equals(c);
-        public override int GetHashCode() => HashCode.Combine(r, g, b, a);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
 
     public struct Color32
@@ -56,11 +46,10 @@ namespace UnityEngine
         public byte r;
         public byte g;
         public byte b;
-        public byte a;
 
-        public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public Color32(byte r, byte g, byte b) { this.r = r; this.g = g; this.b = b; }
 
-        public static implicit operator Color32(Color c) => new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
+        public static implicit operator Color32(Color c) => new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b));
         private static byte ToByte(float f) => (byte)Math.Round(Mathf.Clamp01(f) * 255f);
     }
 
@@ -70,9 +59,6 @@ namespace UnityEngine
 
         public Vector3 center { get; set; }
         public Vector3 extents { get; set; }
-        public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
-        public Vector3 min => center - extents;
-        public Vector3 max => center + extents;
     }
 
     public struct Ray
@@ -83,11 +69,5 @@ namespace UnityEngine
         public Vector3 direction { get; set; }
     }
 
-    public struct Plane
-    {
-        public Plane(Vector3 inNormal, float d) { normal = inNormal.normalized; distance = d; }
-
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
-    }
+    public struct Plane { }
 }
