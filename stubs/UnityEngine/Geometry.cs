@@ -55,10 +55,9 @@ namespace UnityEngine
 
     public struct Bounds
     {
-        public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
+        public Bounds(Vector3 center, Vector3 size) { this.center = center; }
 
         public Vector3 center { get; set; }
-        public Vector3 extents { get; set; }
     }
 
     public struct Ray

@@ -8,13 +8,9 @@ namespace UnityEngine
     public sealed class TerrainLayer : Object
     {
         public Texture2D diffuseTexture { get; set; }
-        public Texture2D normalMapTexture { get; set; }
         public Vector2 tileSize { get; set; } = new Vector2(15f, 15f);
-        public Vector2 tileOffset { get; set; }
         public Vector4 diffuseRemapMin { get; set; } = Vector4.zero;
         public Vector4 diffuseRemapMax { get; set; } = Vector4.one;
-        public float smoothness { get; set; }
-        public float metallic { get; set; }
     }
 
     public sealed class TerrainData : Object
@@ -51,7 +47,6 @@ namespace UnityEngine
 
         public int alphamapWidth => alphaResolution;
         public int alphamapHeight => alphaResolution;
-        public int alphamapLayers => terrainLayers.Length;
         public int baseMapResolution { get; set; } = 1024;
         public TerrainLayer[] terrainLayers { get; set; } = new TerrainLayer[0];
 

@@ -5,10 +5,10 @@ using UnityEngine.Experimental.Rendering;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, R16 = 9, RFloat = 18, RGBAFloat = 20 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, RFloat = 14 }
+    public enum TextureFormat { RGBA32 = 4, RFloat = 18 }
+    public enum FilterMode { Bilinear = 1 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
+    public enum RenderTextureFormat { ARGB32 = 0 }
 
     public class Texture : Object
     {
@@ -17,9 +17,7 @@ namespace UnityEngine
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
         public int anisoLevel { get; set; } = 1;
-        public virtual GraphicsFormat graphicsFormat => GraphicsFormat.R8G8B8A8_UNorm;
         public virtual bool isReadable => true;
-        public virtual int mipmapCount => 1;
     }
 
     public class Texture2D : Texture
@@ -57,9 +55,9 @@ namespace UnityEngine
 
         public TextureFormat format { get; private set; }
 
-        public override GraphicsFormat graphicsFormat => format == TextureFormat.RFloat ? GraphicsFormat.R32_SFloat : GraphicsFormat.R8G8B8A8_UNorm;
+        public GraphicsFormat graphicsFormat => format == TextureFormat.RFloat ? GraphicsFormat.R32_SFloat : GraphicsFormat.R8G8B8A8_UNorm;
 
-        public override int mipmapCount
+        public int mipmapCount
         {
             get
             {
@@ -86,8 +84,6 @@ namespace UnityEngine
             Array.Copy(colors, pixels, colors.Length);
         }
 
-        public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
         // Nothing is rendered: a read-back gives the render texture's flat colour.
@@ -130,17 +126,11 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-            new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) => new Sprite();
     }
 }
 
 namespace UnityEngine.Experimental.Rendering
 {
-    public enum GraphicsFormat { None = 0, R8G8B8A8_UNorm = 8, R32_SFloat = 49 }
+    public enum GraphicsFormat { R8G8B8A8_UNorm = 8, R32_SFloat = 49 }
 }
