@@ -86,15 +86,6 @@ namespace UnityEngine.InputSystem
 
     public struct InputBinding
     {
-        [Flags]
-        public enum DisplayStringOptions
-        {
-            DontUseShortDisplayNames = 1 << 0,
-            DontOmitDevice = 1 << 1,
-            DontIncludeInteractions = 1 << 2,
-            IgnoreBindingOverrides = 1 << 3,
-        }
-
         public string name { get; set; }
         public Guid id { get; set; }
         public string path { get; set; }
@@ -342,10 +333,9 @@ namespace UnityEngine.InputSystem
         }
 
         // The control's name in words: "<Keyboard>/leftShift" shows as "Left Shift".
-        public static string GetBindingDisplayString(this InputAction action, int bindingIndex, InputBinding.DisplayStringOptions options = default)
+        public static string GetBindingDisplayString(this InputAction action, int bindingIndex)
         {
-            var binding = action.bindingArray[bindingIndex];
-            var path = (options & InputBinding.DisplayStringOptions.IgnoreBindingOverrides) != 0 ? binding.path : binding.effectivePath;
+            var path = action.bindingArray[bindingIndex].effectivePath;
             var control = (path ?? string.Empty).Substring((path ?? string.Empty).LastIndexOf('/') + 1);
             var words = new System.Text.StringBuilder();
             for (var i = 0; i < control.Length; i++)

@@ -2,7 +2,6 @@
 // pointer states; they take effect at the start of the next frame, which also sets the per-frame
 // press and release edges.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.InputSystem.Utilities;
@@ -32,19 +31,11 @@ namespace UnityEngine.InputSystem
 
         public InputDevice device { get; }
         public string name { get; }
-        public string path => device == null ? "/" + name : "/" + device.name + "/" + name;
 
         // Applies the queued state at the start of a frame.
         internal virtual void Advance() { }
 
         internal virtual void Reset() { }
-    }
-
-    public abstract class InputControl<TValue> : InputControl where TValue : struct
-    {
-        internal InputControl(InputDevice device, string name) : base(device, name) { }
-
-        public abstract TValue ReadValue();
     }
 
     public class InputDevice : InputControl
@@ -132,13 +123,13 @@ namespace UnityEngine.InputSystem
 
 namespace UnityEngine.InputSystem.Controls
 {
-    public class AxisControl : InputControl<float>
+    public class AxisControl : InputControl
     {
         internal AxisControl(InputDevice device, string name) : base(device, name) { }
 
         internal float value;
 
-        public override float ReadValue() => value;
+        public float ReadValue() => value;
     }
 
     public class ButtonControl : AxisControl
@@ -149,7 +140,6 @@ namespace UnityEngine.InputSystem.Controls
 
         public bool isPressed => value > 0.5f;
         public bool wasPressedThisFrame { get; private set; }
-        public bool wasReleasedThisFrame { get; private set; }
 
         // Host side: the state this control takes at the start of the next frame.
         public void QueueState(bool pressed) => queued = pressed;
@@ -160,14 +150,13 @@ namespace UnityEngine.InputSystem.Controls
             if (queued.HasValue) value = queued.Value ? 1f : 0f;
             queued = null;
             wasPressedThisFrame = isPressed && !before;
-            wasReleasedThisFrame = !isPressed && before;
         }
 
         internal override void Reset()
         {
             value = 0f;
             queued = null;
-            wasPressedThisFrame = wasReleasedThisFrame = false;
+            wasPressedThisFrame = false;
         }
     }
 
@@ -190,14 +179,14 @@ namespace UnityEngine.InputSystem.Controls
         }
     }
 
-    public class Vector2Control : InputControl<Vector2>
+    public class Vector2Control : InputControl
     {
         private Vector2 value;
         private Vector2? queued;
 
         internal Vector2Control(InputDevice device, string name) : base(device, name) { }
 
-        public override Vector2 ReadValue() => value;
+        public Vector2 ReadValue() => value;
 
         // Host side: the value this control takes at the start of the next frame.
         public void QueueValue(Vector2 newValue) => queued = newValue;
@@ -218,7 +207,7 @@ namespace UnityEngine.InputSystem.Controls
 
 namespace UnityEngine.InputSystem.Utilities
 {
-    public struct ReadOnlyArray<TValue> : IReadOnlyList<TValue>
+    public struct ReadOnlyArray<TValue>
     {
         private readonly TValue[] array;
 
@@ -228,10 +217,8 @@ namespace UnityEngine.InputSystem.Utilities
         public TValue this[int index] => array[index];
 
         public Enumerator GetEnumerator() => new Enumerator(array);
-        IEnumerator<TValue> IEnumerable<TValue>.GetEnumerator() => GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
-        public struct Enumerator : IEnumerator<TValue>
+        public struct Enumerator
         {
             private readonly TValue[] array;
             private int index;
@@ -243,10 +230,7 @@ namespace UnityEngine.InputSystem.Utilities
             }
 
             public TValue Current => array[index];
-            object IEnumerator.Current => Current;
             public bool MoveNext() => array != null && ++index < array.Length;
-            public void Reset() => index = -1;
-            public void Dispose() { }
         }
     }
 }
