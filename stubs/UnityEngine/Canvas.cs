@@ -2,15 +2,15 @@
 // (anchors, wrap modes, offsets) and screen-to-rectangle conversion. Nothing is rendered.
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum RenderMode { ScreenSpaceOverlay = 0 }
 
-    public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
+    public enum FontStyle { Normal = 0, Bold = 1 }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight }
 
-    public enum HorizontalWrapMode { Wrap = 0, Overflow = 1 }
+    public enum HorizontalWrapMode { Wrap = 0 }
 
-    public enum VerticalWrapMode { Truncate = 0, Overflow = 1 }
+    public enum VerticalWrapMode { Overflow = 1 }
 
     [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour

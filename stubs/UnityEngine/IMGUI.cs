@@ -5,7 +5,7 @@ using UnityEngine.InputSystem;
 
 namespace UnityEngine
 {
-    public enum EventType { KeyDown = 4, Repaint = 7, Layout = 8, Used = 12 }
+    public enum EventType { KeyDown = 4, Repaint = 7, Used = 12 }
 
     public sealed class Event
     {

@@ -11,17 +11,17 @@ namespace TMPro
 {
     public enum TextAlignmentOptions
     {
-        TopLeft = 257, Top = 258, TopRight = 260,
-        Left = 513, Center = 514, Right = 516,
-        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028,
+        TopLeft = 257,
+        Left = 513, Center = 514,
+        BottomLeft = 1025, BottomRight = 1028,
     }
 
     [System.Flags]
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
+    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
 
-    public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2, PreserveWhitespaceNoWrap = 3 }
+    public enum TextWrappingModes { NoWrap = 0, Normal = 1 }
 
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
+    public enum TextOverflowModes { Ellipsis = 1 }
 
     public abstract class TMP_Text : MaskableGraphic
     {
@@ -39,7 +39,7 @@ namespace TMPro
 
     public class TMP_InputField : Selectable, IPointerClickHandler, IDeselectHandler
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+        public enum ContentType { Standard, Password = 7 }
 
         public class OnChangeEvent : UnityEvent<string> { }
         public class SubmitEvent : UnityEvent<string> { }
@@ -87,7 +87,7 @@ namespace TMPro
         // The label shows the text (masked for passwords); the placeholder shows while it is empty.
         public void ForceLabelUpdate()
         {
-            if (textComponent != null) textComponent.text = content == ContentType.Password || content == ContentType.Pin ? new string('*', value.Length) : value;
+            if (textComponent != null) textComponent.text = content == ContentType.Password ? new string('*', value.Length) : value;
             if (placeholder != null) placeholder.enabled = value.Length == 0;
         }
 

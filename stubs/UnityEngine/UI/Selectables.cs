@@ -15,7 +15,6 @@ namespace UnityEngine.UI
         public Color pressedColor { get; set; }
         public Color selectedColor { get; set; }
         public Color disabledColor { get; set; }
-        public float colorMultiplier { get; set; }
         public float fadeDuration { get; set; }
 
         public static ColorBlock defaultColorBlock => new ColorBlock
@@ -25,21 +24,20 @@ namespace UnityEngine.UI
             pressedColor = new Color(0.7843137f, 0.7843137f, 0.7843137f, 1f),
             selectedColor = new Color(0.9607843f, 0.9607843f, 0.9607843f, 1f),
             disabledColor = new Color(0.7843137f, 0.7843137f, 0.7843137f, 0.5019608f),
-            colorMultiplier = 1f,
             fadeDuration = 0.1f,
         };
     }
 
     public struct Navigation
     {
-        public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
+        public enum Mode { None = 0, Automatic = 3 }
 
         public Mode mode { get; set; }
     }
 
     public class Selectable : UIBehaviour
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { ColorTint = 1 }
 
         // The active and enabled selectables, in creation order.
         public static Selectable[] allSelectablesArray => FindObjectsByType<Selectable>().Where(s => s.IsActive()).ToArray();
@@ -165,16 +163,15 @@ namespace UnityEngine.UI
 
     public class Scrollbar : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        public enum Direction { BottomToTop = 2 }
 
-        public RectTransform handleRect { get; set; }
         public Direction direction { get; set; }
     }
 
     public class ScrollRect : UIBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
-        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
+        public enum MovementType { Elastic = 1, Clamped = 2 }
+        public enum ScrollbarVisibility { AutoHideAndExpandViewport = 2 }
 
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
