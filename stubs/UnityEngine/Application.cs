@@ -4,7 +4,7 @@ using System.IO;
 
 namespace UnityEngine
 {
-    public enum RuntimePlatform { WindowsPlayer = 2, OSXPlayer = 1, LinuxPlayer = 13, Android = 11, IPhonePlayer = 8, WindowsEditor = 7 }
+    public enum RuntimePlatform { LinuxPlayer = 13, Android = 11 }
 
     public static class Application
     {
@@ -21,7 +21,6 @@ namespace UnityEngine
         public static int targetFrameRate { get; set; } = -1;
 
         public static void Quit() => EngineHost.RequestQuit();
-        public static void Quit(int exitCode) => EngineHost.RequestQuit();
 
         // Also written to standard error so that a host run shows the log.
         internal static bool echoToConsole = true;

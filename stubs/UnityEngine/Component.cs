@@ -20,7 +20,6 @@ namespace UnityEngine
         public override string name { get => owner?.name ?? base.name; set { if (owner is null) base.name = value; else owner.name = value; } }
 
         public T GetComponent<T>() => owner.GetComponent<T>();
-        public Component GetComponent(Type type) => owner.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
         public T[] GetComponents<T>() => owner.GetComponents<T>();
         public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>(false);

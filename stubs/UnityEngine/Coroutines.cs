@@ -61,7 +61,6 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public virtual bool isDone { get; internal set; }
-        public virtual float progress => isDone ? 1f : 0f;
     }
 
     internal sealed class CoroutineRunner

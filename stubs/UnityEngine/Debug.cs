@@ -17,6 +17,5 @@ namespace UnityEngine
         public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) =>
             Application.RaiseLog(exception.GetType().Name + ": " + exception.Message, exception.ToString(), LogType.Exception);
-        public static void LogException(Exception exception, Object context) => LogException(exception);
     }
 }

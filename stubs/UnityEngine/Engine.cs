@@ -299,13 +299,13 @@ namespace UnityEngine
 
         // ---- instantiation ----
 
-        internal static Object Instantiate(Object original, Transform parent)
+        internal static Object Instantiate(Object original)
         {
             if (!Object.IsAlive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
-            if (original is GameObject g) return CloneTree(g, parent);
+            if (original is GameObject g) return CloneTree(g);
             if (original is Component c)
             {
-                var clone = CloneTree(c.gameObject, parent);
+                var clone = CloneTree(c.gameObject);
                 return clone.components[c.gameObject.components.IndexOf(c)];
             }
             var copy = (Object)Activator.CreateInstance(original.GetType(), true);
@@ -314,7 +314,7 @@ namespace UnityEngine
             return copy;
         }
 
-        private static GameObject CloneTree(GameObject original, Transform parent)
+        private static GameObject CloneTree(GameObject original)
         {
             var map = new Dictionary<Object, Object>();
             GameObject root;
@@ -327,7 +327,6 @@ namespace UnityEngine
                 {
                     if (pair.Key is Component from) CopyFields(from, pair.Value, map);
                 }
-                if (parent is not null) root.transform.SetParent(parent, false);
             }
             finally
             {

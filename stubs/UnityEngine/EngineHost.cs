@@ -38,7 +38,6 @@ namespace UnityEngine
             Engine.ActiveScene = scene;
             RunHooks(hooks, RuntimeInitializeLoadType.SubsystemRegistration);
             RunHooks(hooks, RuntimeInitializeLoadType.AfterAssembliesLoaded);
-            RunHooks(hooks, RuntimeInitializeLoadType.BeforeSplashScreen);
             RunHooks(hooks, RuntimeInitializeLoadType.BeforeSceneLoad);
             scene.loaded = true;
             SceneManager.RaiseSceneLoaded(new Scene(scene), LoadSceneMode.Single);
@@ -80,7 +79,6 @@ namespace UnityEngine
             while (Time.timeScale > 0f && fixedAccumulator >= Time.fixedDeltaTime)
             {
                 fixedAccumulator -= Time.fixedDeltaTime;
-                Time.fixedTime += Time.fixedDeltaTime;
                 Time.deltaTime = Time.fixedDeltaTime;
                 Engine.RunMessage(m => m.FixedUpdate);
                 Engine.Coroutines.ResumeFixed();

@@ -39,7 +39,6 @@ namespace UnityEngine
         }
 
         public Transform transform => transformComponent;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public bool activeSelf => active;
         public bool activeInHierarchy => !isAsset && active && (transformComponent.parent is null || transformComponent.parent.gameObject.activeInHierarchy);

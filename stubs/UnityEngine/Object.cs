@@ -5,9 +5,9 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { DontSave = 52 }
 
-    public enum FindObjectsInactive { Exclude, Include }
+    public enum FindObjectsInactive { Include = 1 }
 
     public class UnityException : Exception
     {
@@ -49,19 +49,14 @@ namespace UnityEngine
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
         public static void Destroy(Object obj) => Engine.MarkForDestroy(obj);
-        public static void Destroy(Object obj, float t) => Engine.MarkForDestroy(obj);
         public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Engine.DestroyNow(obj);
         public static void DontDestroyOnLoad(Object target) => Engine.DontDestroyOnLoad(target);
 
         public static T FindAnyObjectByType<T>() where T : Object => Engine.FindObjects<T>(false).FirstOrDefault();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object =>
-            Engine.FindObjects<T>(findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();
         public static T[] FindObjectsByType<T>() where T : Object => Engine.FindObjects<T>(false).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive) where T : Object =>
             Engine.FindObjects<T>(findObjectsInactive == FindObjectsInactive.Include).ToArray();
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Engine.Instantiate(original, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Instantiate(original, parent);
+        public static T Instantiate<T>(T original) where T : Object => (T)Engine.Instantiate(original);
     }
 }

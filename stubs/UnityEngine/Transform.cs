@@ -60,9 +60,6 @@ namespace UnityEngine
         }
 
         public void Rotate(float xAngle, float yAngle, float zAngle) => localRotation = localRotationValue * Quaternion.Euler(xAngle, yAngle, zAngle);
-        public void Rotate(Vector3 eulers) => Rotate(eulers.x, eulers.y, eulers.z);
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {

@@ -4,14 +4,13 @@ using UnityEngine.Events;
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single = 0, Additive = 1 }
+    public enum LoadSceneMode { Single = 0 }
 
     public struct SceneHandle
     {
         private readonly ulong raw;
         internal SceneHandle(ulong raw) { this.raw = raw; }
         public ulong GetRawData() => raw;
-        public override string ToString() => raw.ToString();
     }
 
     public struct Scene
@@ -23,9 +22,6 @@ namespace UnityEngine.SceneManagement
         public string name => data?.name;
         public SceneHandle handle => new SceneHandle(data == null ? 0UL : (ulong)data.handle);
         public bool IsValid() => data != null && data.loaded;
-
-        public override bool Equals(object other) => other is Scene s && s.data == data;
-        public override int GetHashCode() => data?.handle ?? 0;
     }
 
     public static class SceneManager
@@ -37,7 +33,6 @@ namespace UnityEngine.SceneManagement
 
         // Takes effect at the start of the next frame.
         public static void LoadScene(string sceneName) => Engine.pendingSceneLoad = sceneName;
-        public static void LoadScene(int sceneBuildIndex) => Engine.pendingSceneLoad = EngineHost.SceneName;
 
         internal static void RaiseSceneLoaded(Scene scene, LoadSceneMode mode) => sceneLoaded?.Invoke(scene, mode);
         internal static void RaiseSceneUnloaded(Scene scene) => sceneUnloaded?.Invoke(scene);
