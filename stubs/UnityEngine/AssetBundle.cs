@@ -10,7 +10,6 @@ namespace UnityEngine
     public sealed class AssetBundle : Object
     {
         private static readonly List<AssetBundle> Loaded = new List<AssetBundle>();
-        private Dictionary<string, string> assets;
 
         public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => Loaded.Where(b => b != null).ToArray();
 
@@ -21,11 +20,7 @@ namespace UnityEngine
             {
                 using var document = JsonDocument.Parse(File.ReadAllBytes(path));
                 if (!document.RootElement.TryGetProperty("assets", out var assets) || assets.ValueKind != JsonValueKind.Object) return null;
-                var bundle = new AssetBundle
-                {
-                    name = Path.GetFileName(path),
-                    assets = assets.EnumerateObject().ToDictionary(p => p.Name, p => p.Value.GetRawText()),
-                };
+                var bundle = new AssetBundle { name = Path.GetFileName(path) };
                 Loaded.Add(bundle);
                 return bundle;
             }

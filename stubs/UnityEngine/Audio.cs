@@ -1,10 +1,7 @@
 // Part of the engine stand-in: audio components (values only, nothing is played).
 namespace UnityEngine
 {
-    public sealed class AudioClip : Object
-    {
-        public float length => 0f;
-    }
+    public sealed class AudioClip : Object { }
 
     public sealed class AudioSource : Behaviour
     {
@@ -13,10 +10,8 @@ namespace UnityEngine
         public bool playOnAwake { get; set; } = true;
         public bool ignoreListenerPause { get; set; }
         public bool loop { get; set; }
-        public bool isPlaying => false;
 
         public void PlayOneShot(AudioClip clip) { }
-        public void PlayOneShot(AudioClip clip, float volumeScale) { }
         public void Play() { }
         public void Stop() { }
     }
@@ -24,6 +19,5 @@ namespace UnityEngine
     public sealed class AudioListener : Behaviour
     {
         public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
     }
 }

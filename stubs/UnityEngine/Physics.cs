@@ -4,10 +4,10 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1 }
 
     [Flags]
-    public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
+    public enum CollisionFlags { None = 0, Below = 4 }
 
     public struct RaycastHit
     {
@@ -15,30 +15,18 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
-
-        public virtual bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default;
-            return false;
-        }
     }
 
     public sealed class CharacterController : Collider
     {
         public float height { get; set; } = 2f;
-        public float radius { get; set; } = 0.5f;
-        public Vector3 center { get; set; }
         public float stepOffset { get; set; } = 0.3f;
-        public float slopeLimit { get; set; } = 45f;
         public float skinWidth { get; set; } = 0.08f;
-        public Vector3 velocity { get; private set; }
         public bool isGrounded { get; private set; }
 
         // Collides with terrain only: a move that ends at or below the ground ends on it (the pivot
@@ -55,7 +43,6 @@ namespace UnityEngine
                 end.y = ground.point.y;
                 isGrounded = true;
             }
-            velocity = Time.deltaTime > 0f ? (end - transform.position) / Time.deltaTime : Vector3.zero;
             transform.position = end;
             return isGrounded ? CollisionFlags.Below : CollisionFlags.None;
         }

@@ -136,7 +136,7 @@ namespace UnityEngine
         public TerrainData terrainData { get; set; }
 
         // Only straight-down rays are answered (the only kind the code casts).
-        public override bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
             if (!enabled || terrainData == null || !gameObject.activeInHierarchy) return false;
