@@ -1,6 +1,5 @@
 // Part of the engine stand-in: TextMeshPro text and input fields. The input field holds its text
-// and raises onValueChanged on a change; while it has the keyboard, Enter ends the edit (onSubmit,
-// onEndEdit).
+// and raises onValueChanged on a change; while it has the keyboard, Enter ends the edit (onSubmit).
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -57,7 +56,6 @@ namespace TMPro
         public bool isFocused { get; private set; }
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
-        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
 
         public ContentType contentType
         {
@@ -105,7 +103,6 @@ namespace TMPro
             if (!isFocused) return;
             isFocused = false;
             if (focused == this) focused = null;
-            onEndEdit.Invoke(value);
         }
 
         public virtual void OnPointerClick(PointerEventData eventData)
