@@ -1,4 +1,5 @@
-// Part of the engine stand-in: PNG decoding into a texture (8 bits per channel, rows bottom-up).
+// Part of the engine stand-in: PNG decoding into a texture (rows bottom-up). Only the form the server
+// stand-in writes is decoded: 8-bit greyscale, unfiltered rows, no interlace.
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -9,7 +10,7 @@ namespace UnityEngine
     {
         private static readonly byte[] Signature = { 137, 80, 78, 71, 13, 10, 26, 10 };
 
-        // Returns false, without throwing, for empty or undecodable data (JPEG is not decoded by the stand-in).
+        // Returns false, without throwing, for empty or undecodable data (JPEG and other PNG forms are not decoded by the stand-in).
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
         {
             if (tex == null || data == null || data.Length < Signature.Length) return false;
@@ -28,13 +29,10 @@ namespace UnityEngine
             }
         }
 
-        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
-
         private static Color[] DecodePng(byte[] data, out int width, out int height)
         {
             width = height = 0;
             int bitDepth = 0, colorType = 0, interlace = 0;
-            byte[] palette = null, paletteAlpha = null;
             var idat = new MemoryStream();
             var pos = 8;
             while (pos + 8 <= data.Length)
@@ -52,12 +50,6 @@ namespace UnityEngine
                         colorType = data[start + 9];
                         interlace = data[start + 12];
                         break;
-                    case "PLTE":
-                        palette = data.AsSpan(start, length).ToArray();
-                        break;
-                    case "tRNS":
-                        paletteAlpha = data.AsSpan(start, length).ToArray();
-                        break;
                     case "IDAT":
                         idat.Write(data, start, length);
                         break;
@@ -65,14 +57,9 @@ namespace UnityEngine
                 if (type == "IEND") break;
                 pos = start + length + 4;
             }
-            if (width <= 0 || height <= 0 || interlace != 0) return null;
+            if (width <= 0 || height <= 0 || interlace != 0 || bitDepth != 8 || colorType != 0) return null;
 
-            var channels = colorType switch { 0 => 1, 2 => 3, 3 => 1, 4 => 2, 6 => 4, _ => 0 };
-            if (channels == 0) return null;
-            var bitsPerPixel = channels * bitDepth;
-            var stride = (width * bitsPerPixel + 7) / 8;
-            var bpp = Math.Max(1, bitsPerPixel / 8);
-            var raw = new byte[(stride + 1) * height];
+            var raw = new byte[(width + 1) * height];
             idat.Position = 0;
             using (var z = new ZLibStream(idat, CompressionMode.Decompress))
             {
@@ -85,72 +72,23 @@ namespace UnityEngine
                 }
             }
 
-            var previous = new byte[stride];
-            var line = new byte[stride];
             var result = new Color[width * height];
             for (var y = 0; y < height; y++)
             {
-                var filter = raw[y * (stride + 1)];
-                Array.Copy(raw, y * (stride + 1) + 1, line, 0, stride);
-                for (var i = 0; i < stride; i++)
-                {
-                    var a = i >= bpp ? line[i - bpp] : 0;
-                    var b = previous[i];
-                    var c = i >= bpp ? previous[i - bpp] : 0;
-                    line[i] = (byte)(line[i] + filter switch
-                    {
-                        1 => a,
-                        2 => b,
-                        3 => (a + b) / 2,
-                        4 => Paeth(a, b, c),
-                        _ => 0,
-                    });
-                }
+                var start = y * (width + 1);
+                if (raw[start] != 0) return null;
                 // PNG rows are top-down; the texture keeps rows bottom-up.
                 var row = height - 1 - y;
                 for (var x = 0; x < width; x++)
                 {
-                    float Sample(int channel)
-                    {
-                        if (bitDepth == 16) return line[(x * channels + channel) * 2] / 255f;
-                        if (bitDepth == 8) return line[x * channels + channel] / 255f;
-                        var bitIndex = (x * channels + channel) * bitDepth;
-                        var value = (line[bitIndex / 8] >> (8 - bitDepth - bitIndex % 8)) & ((1 << bitDepth) - 1);
-                        return colorType == 3 ? value : (float)Math.Round(value * 255f / ((1 << bitDepth) - 1)) / 255f;
-                    }
-
-                    Color color;
-                    switch (colorType)
-                    {
-                        case 0: { var g = Sample(0); color = new Color(g, g, g, 1f); break; }
-                        case 2: color = new Color(Sample(0), Sample(1), Sample(2), 1f); break;
-                        case 3:
-                        {
-                            var index = bitDepth == 8 ? line[x] : (int)Sample(0);
-                            var alpha = paletteAlpha != null && index < paletteAlpha.Length ? paletteAlpha[index] / 255f : 1f;
-                            color = new Color(palette[index * 3] / 255f, palette[index * 3 + 1] / 255f, palette[index * 3 + 2] / 255f, alpha);
-                            break;
-                        }
-                        case 4: { var g = Sample(0); color = new Color(g, g, g, Sample(1)); break; }
-                        default: color = new Color(Sample(0), Sample(1), Sample(2), Sample(3)); break;
-                    }
-                    result[row * width + x] = color;
+                    var g = raw[start + 1 + x] / 255f;
+                    result[row * width + x] = new Color(g, g, g, 1f);
                 }
-                (previous, line) = (line, previous);
             }
             return result;
         }
 
         private static int ReadInt(byte[] data, int offset) =>
             (data[offset] << 24) | (data[offset + 1] << 16) | (data[offset + 2] << 8) | data[offset + 3];
-
-        private static int Paeth(int a, int b, int c)
-        {
-            var p = a + b - c;
-            var pa = Math.Abs(p - a);
-            var pb = Math.Abs(p - b);
-            var pc = Math.Abs(p - c);
-            return pa <= pb && pa <= pc ? a : pb <= pc ? b : c;
-        }
     }
 }
