@@ -107,7 +107,6 @@ namespace UnityEngine
             PlayerPrefs.ResetStatics();
             Resources.ResetStatics();
             AssetBundle.ResetStatics();
-            Shader.Globals.Clear();
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
             AudioListener.volume = 1f;

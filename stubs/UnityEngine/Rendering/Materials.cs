@@ -7,7 +7,6 @@ namespace UnityEngine
     public sealed class Shader : Object
     {
         private static readonly Dictionary<string, int> PropertyIds = new Dictionary<string, int>();
-        internal static readonly Dictionary<int, object> Globals = new Dictionary<int, object>();
 
         private Shader(string name) { this.name = name; }
 
@@ -22,9 +21,9 @@ namespace UnityEngine
             return id;
         }
 
-        public static void SetGlobalFloat(int nameID, float value) => Globals[nameID] = value;
-        public static void SetGlobalInt(int nameID, int value) => Globals[nameID] = value;
-        public static void SetGlobalVector(int nameID, Vector4 value) => Globals[nameID] = value;
+        public static void SetGlobalFloat(int nameID, float value) { }
+        public static void SetGlobalInt(int nameID, int value) { }
+        public static void SetGlobalVector(int nameID, Vector4 value) { }
     }
 
     public class Material : Object
