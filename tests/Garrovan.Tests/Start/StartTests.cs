@@ -35,12 +35,12 @@ public sealed class StartTests : ClientScope
     }
 
     [Fact]
-    public void AWrongPasswordShowsTheServersRejection()
+    public void AWrongPasswordSubmittedWithEnterShowsTheServersRejection()
     {
         StartClient();
         Run("type LoginInput nobody");
         Run("type PasswordInput wrong-password");
-        Run("click LoginButton");
+        Run("key Enter press");
 
         Until(() => Run("screen").Contains(nameof(RejectCode.InvalidCredentials)));
         Assert.False(GameLoadingScreen.IsVisible);
