@@ -56,8 +56,6 @@ enum an_state {
     ST_CHARACTER_RELEASING = 8, ST_DISPOSED = 9
 };
 
-typedef struct { uint32_t TxCapacity, RxCapacity, WorkerSleepMicros, TxBurst, RxBurst; } NativeConfig;
-
 typedef struct {
     uint64_t Generation, BytesSent, BytesReceived, DatagramsSent, DatagramsReceived, MalformedDatagrams;
     uint64_t TxEnqueued, TxCoalesced, TxDropped, TxQueueFull;
@@ -272,7 +270,6 @@ typedef struct {
     uint32_t ack_seq;
     uint64_t ack_bits;
     uint64_t created_ms, last_inbound_ms, last_heartbeat_ms, probe_sent_ms;
-    NativeConfig config;
     uint64_t failure_generation, heartbeats_sent, probes_sent, probe_request_id, next_probe_id;
     uint32_t failure_reason, probe_pending, failed;
     NativeStats stats;

@@ -22,7 +22,6 @@
 #include <time.h>
 #include <unistd.h>
 
-_Static_assert(sizeof(NativeConfig) == 20, "NativeConfig");
 _Static_assert(sizeof(NativeStats) == 368, "NativeStats");
 _Static_assert(offsetof(NativeStats, TxQueueDepth) == 200, "NativeStats u32 block");
 _Static_assert(offsetof(NativeStats, MovementInputHistoryOverflows) == 280, "NativeStats movement block");
@@ -181,28 +180,15 @@ AN_EXPORT int alteren_net_schema_sha256(uint8_t *buffer, size_t capacity, size_t
     return an_copy_text(AN_SCHEMA_SHA256, strlen(AN_SCHEMA_SHA256), buffer, capacity, length);
 }
 
-AN_EXPORT int alteren_net_default_config(NativeConfig *config)
-{
-    if (!config) return AN_INVALID_ARGUMENT;
-    config->TxCapacity = 256;
-    config->RxCapacity = 256;
-    config->WorkerSleepMicros = 1000;
-    config->TxBurst = 32;
-    config->RxBurst = 32;
-    return AN_OK;
-}
-
 /* ---- create / destroy ---- */
 
-AN_EXPORT int alteren_net_create_with_config(const NativeConfig *config, uint64_t *out_handle)
+AN_EXPORT int alteren_net_create(uint64_t *out_handle)
 {
-    if (!config || !out_handle) return AN_INVALID_ARGUMENT;
+    if (!out_handle) return AN_INVALID_ARGUMENT;
     *out_handle = 0;
-    if (config->TxCapacity == 0 || config->RxCapacity == 0) return AN_INVALID_ARGUMENT;
     an_instance *inst = calloc(1, sizeof *inst);
     if (!inst) return AN_SYSTEM;
     inst->fd = -1;
-    inst->config = *config;
     inst->created_ms = an_now_ms();
     inst->last_inbound_ms = inst->created_ms;
     inst->stats.Generation = 1;
@@ -221,13 +207,6 @@ AN_EXPORT int alteren_net_create_with_config(const NativeConfig *config, uint64_
     *out_handle = inst->handle;
     pthread_mutex_unlock(&g_lock);
     return AN_OK;
-}
-
-AN_EXPORT int alteren_net_create(uint64_t *out_handle)
-{
-    NativeConfig config;
-    alteren_net_default_config(&config);
-    return alteren_net_create_with_config(&config, out_handle);
 }
 
 AN_EXPORT int alteren_net_destroy(uint64_t handle)
