@@ -115,12 +115,6 @@ typedef struct {
     uint16_t Reserved1;
 } NativeInventoryItem;
 
-typedef struct {
-    uint64_t CharacterId, Revision, ContentRevision;
-    uint16_t SlotsTotal, Valid;
-    uint32_t CachedItems;
-} NativeInventoryState;
-
 typedef struct { float WorldX, WorldZ; } NativeMovementDirection;
 
 typedef struct {
@@ -252,11 +246,9 @@ typedef struct {
 typedef struct { uint64_t request, expected; } an_pending;
 
 typedef struct {
-    NativeInventoryItem *slots;
     uint8_t *present;
     uint32_t capacity, cached;
-    uint64_t character, revision, content_revision;
-    uint16_t slots_total, valid;
+    uint64_t character, revision;
     an_pending pending[AN_PENDING_CAPACITY];
     uint32_t pending_count;
 } an_inventory;

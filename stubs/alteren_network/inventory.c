@@ -1,7 +1,7 @@
 /*
- * Stand-in for the network SDK's native library alteren_network: the inventory mirror (items by
- * slot from InventoryPage, invalidated by a newer InventoryChanged revision) and the queue of
- * pending move/split commands.
+ * Stand-in for the network SDK's native library alteren_network: the inventory mirror (the slots
+ * an InventoryPage fills, counted for the stats, and the revision, which a newer InventoryChanged
+ * overtakes) and the queue of pending move/split commands.
  */
 #include "alteren_network.h"
 
@@ -12,15 +12,12 @@ void an_inventory_reset(an_inventory *inv)
 {
     if (inv->present && inv->capacity) memset(inv->present, 0, inv->capacity);
     inv->cached = 0;
-    inv->character = inv->revision = inv->content_revision = 0;
-    inv->slots_total = 0;
-    inv->valid = 0;
+    inv->character = inv->revision = 0;
     inv->pending_count = 0;
 }
 
 void an_inventory_free(an_inventory *inv)
 {
-    free(inv->slots);
     free(inv->present);
     memset(inv, 0, sizeof *inv);
 }
@@ -30,9 +27,6 @@ static int reserve(an_inventory *inv, uint32_t slots)
     if (slots <= inv->capacity) return 1;
     uint32_t capacity = inv->capacity ? inv->capacity : 64;
     while (capacity < slots) capacity *= 2;
-    NativeInventoryItem *grown = realloc(inv->slots, capacity * sizeof *grown);
-    if (!grown) return 0;
-    inv->slots = grown;
     uint8_t *present = realloc(inv->present, capacity);
     if (!present) return 0;
     memset(present + inv->capacity, 0, capacity - inv->capacity);
@@ -95,7 +89,6 @@ AN_EXPORT int alteren_net_inventory_apply_page(uint64_t handle, const NativeInve
     }
     for (size_t i = 0; i < count; i++) {
         uint16_t slot = items[i].Slot;
-        inv->slots[slot] = items[i];
         if (!inv->present[slot]) {
             inv->present[slot] = 1;
             inv->cached++;
@@ -103,9 +96,6 @@ AN_EXPORT int alteren_net_inventory_apply_page(uint64_t handle, const NativeInve
     }
     inv->character = page->CharacterId;
     inv->revision = page->Revision;
-    inv->content_revision = page->ContentRevision;
-    inv->slots_total = page->SlotsTotal;
-    inv->valid = 1;
     retire_before(inv, page->Revision);
 done:
     an_unlock();
@@ -119,59 +109,8 @@ AN_EXPORT int alteren_net_inventory_note_changed(uint64_t handle, uint64_t chara
     an_inventory *inv = &inst->inventory;
     if ((inv->character == 0 || inv->character == character) && revision > inv->revision) {
         inv->character = character;
-        inv->valid = 0;
         retire_before(inv, revision);
     }
-    an_unlock();
-    return AN_OK;
-}
-
-AN_EXPORT int alteren_net_inventory_get_state(uint64_t handle, NativeInventoryState *state)
-{
-    if (!state) return AN_INVALID_ARGUMENT;
-    an_instance *inst = an_lock(handle);
-    if (!inst) return AN_INVALID_ARGUMENT;
-    an_inventory *inv = &inst->inventory;
-    memset(state, 0, sizeof *state);
-    state->CharacterId = inv->character;
-    state->Revision = inv->revision;
-    state->ContentRevision = inv->content_revision;
-    state->SlotsTotal = inv->slots_total;
-    state->Valid = inv->valid;
-    state->CachedItems = inv->cached;
-    an_unlock();
-    return AN_OK;
-}
-
-AN_EXPORT int alteren_net_inventory_get_item(uint64_t handle, uint16_t slot, NativeInventoryItem *item)
-{
-    if (!item) return AN_INVALID_ARGUMENT;
-    an_instance *inst = an_lock(handle);
-    if (!inst) return AN_INVALID_ARGUMENT;
-    an_inventory *inv = &inst->inventory;
-    int found = slot < inv->capacity && inv->present[slot];
-    if (found) *item = inv->slots[slot];
-    an_unlock();
-    return found ? AN_OK : AN_NOT_FOUND;
-}
-
-AN_EXPORT int alteren_net_inventory_copy_items(uint64_t handle, uint16_t offset, uint16_t count, NativeInventoryItem *output,
-                                               size_t capacity, size_t *written)
-{
-    if (!written) return AN_INVALID_ARGUMENT;
-    *written = 0;
-    an_instance *inst = an_lock(handle);
-    if (!inst) return AN_INVALID_ARGUMENT;
-    an_inventory *inv = &inst->inventory;
-    uint32_t end = (uint32_t)offset + count;
-    if (end > inv->capacity) end = inv->capacity;
-    size_t n = 0;
-    for (uint32_t slot = offset; slot < end && n < capacity; slot++) {
-        if (!inv->present[slot]) continue;
-        if (!output) break;
-        output[n++] = inv->slots[slot];
-    }
-    *written = n;
     an_unlock();
     return AN_OK;
 }

@@ -35,7 +35,6 @@ _Static_assert(sizeof(NativeReplicationInterpolationState) == 40, "NativeReplica
 _Static_assert(sizeof(NativeReplicationRenderTransform) == 48, "NativeReplicationRenderTransform");
 _Static_assert(sizeof(NativeInventoryPageHeader) == 32, "NativeInventoryPageHeader");
 _Static_assert(sizeof(NativeInventoryItem) == 48, "NativeInventoryItem");
-_Static_assert(sizeof(NativeInventoryState) == 32, "NativeInventoryState");
 _Static_assert(sizeof(NativeMovementDirection) == 8, "NativeMovementDirection");
 _Static_assert(sizeof(NativeMovementKernelInput) == 24, "NativeMovementKernelInput");
 _Static_assert(sizeof(MovementKernelOutput) == 28, "MovementKernelOutput");
