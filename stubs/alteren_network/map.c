@@ -15,8 +15,7 @@
  * surface. objects.json: {"objects":[{"id":1,"definition":1001,"x_mm":..,"y_mm":..,"z_mm":..,"flags":0}]}.
  * Opening checks every file's size and SHA-256 and keeps the package in memory; heights are
  * interpolated between samples, classes taken from the nearest sample, positions outside the world
- * clamped to its edge. Partitions are squares of partition_edge, numbered from 1 row by row; streaming
- * keeps the objects of the 3 x 3 partitions around the observer.
+ * clamped to its edge. Partitions are squares of partition_edge, numbered from 1 row by row.
  */
 #define _GNU_SOURCE
 #include "alteren_network.h"
@@ -33,13 +32,11 @@ typedef struct {
     uint32_t PayloadFiles, PartitionCount, TerrainTiles, HeightTiles;
 } NativeMapPackageInfo;
 typedef struct { int32_t HeightMillimeters; uint32_t PartitionId; uint8_t TerrainClass, Flags; } NativeMapWorldSample;
-typedef struct { uint32_t HeightEntries, TerrainEntries; uint64_t HeightHits, HeightMisses, TerrainHits, TerrainMisses; } NativeMapCacheStats;
 typedef struct {
     uint64_t Id, DefinitionId;
     int64_t WorldXMillimeters, WorldYMillimeters, WorldZMillimeters;
     uint32_t PartitionId, Flags;
 } NativeMapWorldObject;
-typedef struct { uint32_t RequestedPartitions, HeightLoaded, TerrainLoaded, CacheHeightEntries, CacheTerrainEntries; } NativeMapPrefetchResult;
 typedef struct {
     int64_t SurfaceYMillimeters, DepthMillimeters;
     uint64_t WaterBodyId;
@@ -47,24 +44,18 @@ typedef struct {
     uint32_t Flags;
     int32_t FlowXMilli, FlowZMilli;
 } NativeMapWaterSample;
-typedef struct { uint32_t EventKind; NativeMapWorldObject Object; } NativeMapWorldObjectStreamEvent;
-typedef struct { uint32_t CenterPartitionId, ActivePartitions, PreloadPartitions; } NativeMapStreamInfo;
 typedef struct { int64_t OriginXMillimeters, OriginZMillimeters, StepXMillimeters, StepZMillimeters; uint32_t Width, Height; } NativeMapHeightGridRequest;
 typedef struct { int64_t MinXMillimeters, MinZMillimeters, MaxXMillimeters, MaxZMillimeters; } NativeMapBoundsQuery;
-typedef struct { int64_t WorldXMillimeters, WorldZMillimeters; int32_t DirectionXMilli, DirectionZMilli; } NativeMapStreamRequest;
 
 _Static_assert(sizeof(NativeMapPackageInfo) == 56, "NativeMapPackageInfo");
 _Static_assert(sizeof(NativeMapWorldSample) == 12, "NativeMapWorldSample");
-_Static_assert(sizeof(NativeMapCacheStats) == 40, "NativeMapCacheStats");
 _Static_assert(sizeof(NativeMapWorldObject) == 48, "NativeMapWorldObject");
 _Static_assert(sizeof(NativeMapWaterSample) == 40, "NativeMapWaterSample");
-_Static_assert(sizeof(NativeMapWorldObjectStreamEvent) == 56, "NativeMapWorldObjectStreamEvent");
 _Static_assert(sizeof(NativeMapHeightGridRequest) == 40, "NativeMapHeightGridRequest");
 
-/* NativeMapOpenReason, NativeWaterFlags, NativeWorldObjectStreamEventKind (011 NativeContentEnums.cs). */
+/* NativeMapOpenReason, NativeWaterFlags (011 NativeContentEnums.cs). */
 enum { OPEN_NOT_FOUND = 1, OPEN_INVALID, OPEN_VERSION, OPEN_CHECKSUM, OPEN_IO };
 enum { WATER_PRESENT = 1, WATER_FRESH = 2 };
-enum { STREAM_ENTERED = 0, STREAM_LEFT = 1 };
 
 #define CONTRACT_VERSION 4
 #define FILE_LIMIT (1u << 30)
@@ -81,9 +72,7 @@ typedef struct map {
     water_body *bodies;
     uint32_t body_count;
     NativeMapWorldObject *objects;
-    uint8_t *streamed;
     uint32_t object_count;
-    NativeMapCacheStats stats;
 } map;
 
 static an_registry g_maps = AN_REGISTRY_INIT;
@@ -97,7 +86,6 @@ static void map_free(map *m)
     free(m->classes);
     free(m->bodies);
     free(m->objects);
-    free(m->streamed);
     free(m);
 }
 
@@ -157,7 +145,6 @@ static int32_t height_at(map *m, int64_t x, int64_t z)
     double fx = gx - x0, fz = gz - z0;
     const int32_t *h = m->heights;
     double near = h[z0 * n + x0] * (1 - fx) + h[z0 * n + x1] * fx, far = h[z1 * n + x0] * (1 - fx) + h[z1 * n + x1] * fx;
-    m->stats.HeightHits++;
     return (int32_t)lround(near * (1 - fz) + far * fz);
 }
 
@@ -165,7 +152,6 @@ static uint8_t class_at(map *m, int64_t x, int64_t z)
 {
     if (!m->classes) return 0;
     uint32_t n = m->class_samples;
-    m->stats.TerrainHits++;
     return m->classes[(uint32_t)lround(grid_position(m, z, n)) * n + (uint32_t)lround(grid_position(m, x, n))];
 }
 
@@ -209,7 +195,7 @@ static uint32_t load_objects(map *m, const char *text)
 {
     const char *objects = an_json_get(text, "objects");
     for (const char *o = an_json_first(objects); o; o = an_json_next(o)) m->object_count++;
-    if (m->object_count && (!(m->objects = calloc(m->object_count, sizeof *m->objects)) || !(m->streamed = calloc(m->object_count, 1)))) return OPEN_IO;
+    if (m->object_count && !(m->objects = calloc(m->object_count, sizeof *m->objects))) return OPEN_IO;
     NativeMapWorldObject *w = m->objects;
     for (const char *o = an_json_first(objects); o; o = an_json_next(o), w++) {
         *w = (NativeMapWorldObject){(uint64_t)json_i64(o, "id", 0), (uint64_t)json_i64(o, "definition", 0),
@@ -274,8 +260,6 @@ static uint32_t map_load(map *m, const char *root)
     }
     if (!reason && !m->heights) reason = OPEN_INVALID;
     free(text);
-    m->stats.HeightEntries = info->HeightTiles;
-    m->stats.TerrainEntries = info->TerrainTiles;
     return reason;
 }
 
@@ -354,14 +338,6 @@ AN_EXPORT int alteren_net_map_sample_terrain_grid(uint64_t h, const NativeMapHei
 AN_EXPORT int alteren_net_map_sample_world_grid(uint64_t h, const NativeMapHeightGridRequest *r, NativeMapWorldSample *out, size_t count) { return sample_grid(h, r, out, count, 2); }
 AN_EXPORT int alteren_net_map_sample_water_grid(uint64_t h, const NativeMapHeightGridRequest *r, NativeMapWaterSample *out, size_t count) { return sample_grid(h, r, out, count, 3); }
 
-AN_EXPORT int alteren_net_map_get_cache_stats(uint64_t handle, NativeMapCacheStats *stats)
-{
-    map *m = stats ? map_lock(handle) : NULL;
-    if (!m) return AN_INVALID_ARGUMENT;
-    *stats = m->stats;
-    return map_unlock(AN_OK);
-}
-
 /* Two passes: without a buffer the count of objects inside the bounds, else up to capacity of them. */
 AN_EXPORT int alteren_net_map_query_world_objects(uint64_t handle, const NativeMapBoundsQuery *query, NativeMapWorldObject *buffer, size_t capacity, size_t *count)
 {
@@ -375,57 +351,5 @@ AN_EXPORT int alteren_net_map_query_world_objects(uint64_t handle, const NativeM
         if (!buffer) ++*count;
         else if (*count < capacity) buffer[(*count)++] = *o;
     }
-    return map_unlock(AN_OK);
-}
-
-/* Partitions within radius (in partitions) of the one holding the position, and the count of them in the world. */
-static uint32_t partitions_around(const map *m, uint32_t center, int radius)
-{
-    int64_t column = (center - 1) % m->columns, row = (center - 1) / m->columns, count = 0;
-    for (int64_t r = row - radius; r <= row + radius; r++)
-        for (int64_t c = column - radius; c <= column + radius; c++) count += r >= 0 && c >= 0 && r < m->columns && c < m->columns;
-    return (uint32_t)count;
-}
-
-static int near_partition(const map *m, uint32_t a, uint32_t b)
-{
-    int64_t dc = (int64_t)((a - 1) % m->columns) - (b - 1) % m->columns, dr = (int64_t)((a - 1) / m->columns) - (b - 1) / m->columns;
-    return dc >= -1 && dc <= 1 && dr >= -1 && dr <= 1;
-}
-
-AN_EXPORT int alteren_net_map_stream_update(uint64_t handle, const NativeMapStreamRequest *request, NativeMapWorldObjectStreamEvent *events, size_t capacity,
-    NativeMapStreamInfo *info, size_t *count)
-{
-    map *m = request && info && count ? map_lock(handle) : NULL;
-    if (!m) return AN_INVALID_ARGUMENT;
-    uint32_t center = partition_at(m, request->WorldXMillimeters, request->WorldZMillimeters);
-    *info = (NativeMapStreamInfo){center, partitions_around(m, center, 1), partitions_around(m, center, 2) - partitions_around(m, center, 1)};
-    *count = 0;
-    for (uint32_t i = 0; i < m->object_count; i++) *count += near_partition(m, m->objects[i].PartitionId, center) != m->streamed[i];
-    if (*count > capacity || (*count && !events)) return map_unlock(AN_BUFFER_TOO_SMALL);
-    for (uint32_t i = 0, e = 0; i < m->object_count; i++) {
-        uint8_t active = (uint8_t)near_partition(m, m->objects[i].PartitionId, center);
-        if (active == m->streamed[i]) continue;
-        m->streamed[i] = active;
-        events[e++] = (NativeMapWorldObjectStreamEvent){active ? STREAM_ENTERED : STREAM_LEFT, m->objects[i]};
-    }
-    return map_unlock(AN_OK);
-}
-
-AN_EXPORT int alteren_net_map_stream_reset(uint64_t handle)
-{
-    map *m = map_lock(handle);
-    if (!m) return AN_INVALID_ARGUMENT;
-    if (m->streamed) memset(m->streamed, 0, m->object_count);
-    return map_unlock(AN_OK);
-}
-
-/* The whole package is in memory: a prefetch only reports the partitions the policy would load. */
-AN_EXPORT int alteren_net_map_stream_prefetch(uint64_t handle, const NativeMapStreamRequest *request, NativeMapPrefetchResult *result)
-{
-    map *m = request && result ? map_lock(handle) : NULL;
-    if (!m) return AN_INVALID_ARGUMENT;
-    *result = (NativeMapPrefetchResult){partitions_around(m, partition_at(m, request->WorldXMillimeters, request->WorldZMillimeters), 2), 0, 0,
-        m->stats.HeightEntries, m->stats.TerrainEntries};
     return map_unlock(AN_OK);
 }
