@@ -536,8 +536,8 @@ static int copy_indexed(uint64_t handle, uint32_t index, int which, uint8_t *buf
 {
     plan *p = plan_lock(handle);
     if (!p) return AN_INVALID_ARGUMENT;
-    if (index >= (which == 2 ? p->delete_count : p->m.count)) return plan_unlock(AN_NOT_FOUND);
-    const char *text = which == 0 ? p->m.files[index].path : which == 1 ? p->m.files[index].sha256 : p->deletes[index];
+    if (index >= p->m.count) return plan_unlock(AN_NOT_FOUND);
+    const char *text = which == 0 ? p->m.files[index].path : p->m.files[index].sha256;
     return plan_unlock(an_copy_text(text, strlen(text), buffer, capacity, length));
 }
 
@@ -549,11 +549,6 @@ AN_EXPORT int alteren_net_content_plan_copy_file_path(uint64_t handle, uint32_t 
 AN_EXPORT int alteren_net_content_plan_copy_file_sha256(uint64_t handle, uint32_t index, uint8_t *buffer, size_t capacity, size_t *length)
 {
     return copy_indexed(handle, index, 1, buffer, capacity, length);
-}
-
-AN_EXPORT int alteren_net_content_plan_copy_delete_path(uint64_t handle, uint32_t index, uint8_t *buffer, size_t capacity, size_t *length)
-{
-    return copy_indexed(handle, index, 2, buffer, capacity, length);
 }
 
 AN_EXPORT int alteren_net_content_plan_get_download_index(uint64_t handle, uint32_t download, uint32_t *file)
