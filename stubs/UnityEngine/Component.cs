@@ -16,7 +16,7 @@ namespace UnityEngine
 
         public GameObject gameObject => owner;
         public Transform transform => owner?.transform;
-        public string tag { get => owner.tag; set => owner.tag = value; }
+        public string tag => owner.tag;
         public override string name { get => owner?.name ?? base.name; set { if (owner is null) base.name = value; else owner.name = value; } }
 
         public T GetComponent<T>() => owner.GetComponent<T>();

@@ -12,11 +12,11 @@ namespace UnityEngine
 
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
 
-        public float xMin { get => x; set { var xm = xMax; x = value; width = xm - x; } }
-        public float yMin { get => y; set { var ym = yMax; y = value; height = ym - y; } }
-        public float xMax { get => x + width; set => width = value - x; }
-        public float yMax { get => y + height; set => height = value - y; }
-        public Vector2 size { get => new Vector2(width, height); set { width = value.x; height = value.y; } }
+        public float xMin => x;
+        public float yMin => y;
+        public float xMax => x + width;
+        public float yMax => y + height;
+        public Vector2 size => new Vector2(width, height);
         public Vector2 min => new Vector2(xMin, yMin);
 
         public static bool operator ==(Rect a, Rect b) => a.x == b.x && a.y == b.y && a.width == b.width && a.height == b.height;

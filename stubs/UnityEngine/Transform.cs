@@ -12,11 +12,7 @@ namespace UnityEngine
         private Quaternion localRotationValue = Quaternion.identity;
         private Vector3 localScaleValue = Vector3.one;
 
-        public Transform parent
-        {
-            get => parentTransform;
-            set => SetParent(value, true);
-        }
+        public Transform parent => parentTransform;
 
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
@@ -40,8 +36,8 @@ namespace UnityEngine
             set => localRotation = parentTransform is null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
+        public Vector3 forward => rotation * Vector3.forward;
 
         public Vector3 TransformPoint(Vector3 point) => position + rotation * Vector3.Scale(lossyScale, point);
 
@@ -106,8 +102,6 @@ namespace UnityEngine
             }
             return t;
         }
-
-        public int GetSiblingIndex() => parentTransform is null ? 0 : parentTransform.children.IndexOf(this);
 
         public void SetSiblingIndex(int index)
         {

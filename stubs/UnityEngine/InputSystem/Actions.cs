@@ -29,7 +29,6 @@ namespace UnityEngine.InputSystem
                 }
                 return projectWideActions;
             }
-            set => projectWideActions = value;
         }
 
         internal static IEnumerable<InputDevice> devices
@@ -449,17 +448,7 @@ namespace UnityEngine.InputSystem
             remove => actionTriggered -= value;
         }
 
-        public InputActionAsset actions
-        {
-            get => m_Actions;
-            set
-            {
-                var active = isActiveAndEnabled;
-                if (active) OnDisable();
-                m_Actions = value;
-                if (active) OnEnable();
-            }
-        }
+        public InputActionAsset actions => m_Actions;
 
         public void ActivateInput()
         {
