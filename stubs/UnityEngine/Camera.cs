@@ -9,12 +9,12 @@ namespace UnityEngine
             Object.FindObjectsByType<Camera>().FirstOrDefault(c => c.enabled && c.gameObject.CompareTag("MainCamera"));
 
         public float fieldOfView { get; set; } = 60f;
-        public int cullingMask { get; set; } = -1;
+        public int cullingMask { get; } = -1;
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
-        public float depth { get; set; } = -1f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
+        public float depth { get; } = -1f;
+        public float nearClipPlane { get; } = 0.3f;
+        public float farClipPlane { get; } = 1000f;
         public bool useOcclusionCulling { get; set; } = true;
     }
 

@@ -17,7 +17,7 @@ namespace UnityEngine
     {
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
-        public Camera worldCamera { get; set; }
+        public Camera worldCamera { get; }
 
         public static void ForceUpdateCanvases() { }
     }

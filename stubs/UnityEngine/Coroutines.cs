@@ -60,7 +60,7 @@ namespace UnityEngine
 
     public class AsyncOperation : YieldInstruction
     {
-        public virtual bool isDone { get; internal set; }
+        public virtual bool isDone { get; }
     }
 
     internal sealed class CoroutineRunner

@@ -21,7 +21,7 @@ namespace UnityEngine
     {
         public static GUIContent none { get; } = new GUIContent();
 
-        public string text { get; set; } = string.Empty;
+        public string text { get; } = string.Empty;
     }
 
     public class GUIStyleState
@@ -55,8 +55,8 @@ namespace UnityEngine
 
     public sealed class GUISkin : ScriptableObject
     {
-        public GUIStyle label { get; set; } = new GUIStyle { alignment = TextAnchor.UpperLeft, wordWrap = true };
-        public GUIStyle box { get; set; } = new GUIStyle { alignment = TextAnchor.UpperCenter };
+        public GUIStyle label { get; } = new GUIStyle { alignment = TextAnchor.UpperLeft, wordWrap = true };
+        public GUIStyle box { get; } = new GUIStyle { alignment = TextAnchor.UpperCenter };
     }
 
     public static class GUI

@@ -24,9 +24,9 @@ namespace UnityEngine
 
     public sealed class CharacterController : Collider
     {
-        public float height { get; set; } = 2f;
-        public float stepOffset { get; set; } = 0.3f;
-        public float skinWidth { get; set; } = 0.08f;
+        public float height { get; } = 2f;
+        public float stepOffset { get; } = 0.3f;
+        public float skinWidth { get; } = 0.08f;
         public bool isGrounded { get; private set; }
 
         // Collides with terrain only: a move that ends at or below the ground ends on it (the pivot

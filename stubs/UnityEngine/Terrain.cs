@@ -7,10 +7,10 @@ namespace UnityEngine
 {
     public sealed class TerrainLayer : Object
     {
-        public Texture2D diffuseTexture { get; set; }
-        public Vector2 tileSize { get; set; } = new Vector2(15f, 15f);
-        public Vector4 diffuseRemapMin { get; set; } = Vector4.zero;
-        public Vector4 diffuseRemapMax { get; set; } = Vector4.one;
+        public Texture2D diffuseTexture { get; }
+        public Vector2 tileSize { get; } = new Vector2(15f, 15f);
+        public Vector4 diffuseRemapMin { get; } = Vector4.zero;
+        public Vector4 diffuseRemapMax { get; } = Vector4.one;
     }
 
     public sealed class TerrainData : Object
@@ -120,7 +120,7 @@ namespace UnityEngine
         public float basemapDistance { get; set; } = 1000f;
         public float heightmapPixelError { get; set; } = 5f;
         public bool allowAutoConnect { get; set; } = true;
-        public bool drawHeightmap { get; set; } = true;
+        public bool drawHeightmap { get; } = true;
         public bool drawTreesAndFoliage { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.TwoSided;
         public int groupingID { get; set; }

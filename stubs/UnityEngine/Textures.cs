@@ -16,7 +16,7 @@ namespace UnityEngine
         public virtual int height { get; protected set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public int anisoLevel { get; set; } = 1;
+        public int anisoLevel { get; } = 1;
         public virtual bool isReadable => true;
     }
 

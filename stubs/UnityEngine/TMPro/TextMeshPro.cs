@@ -54,8 +54,8 @@ namespace TMPro
         public int selectionAnchorPosition { get; set; }
         public int selectionFocusPosition { get; set; }
         public bool isFocused { get; private set; }
-        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-        public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
+        public OnChangeEvent onValueChanged { get; } = new OnChangeEvent();
+        public SubmitEvent onSubmit { get; } = new SubmitEvent();
 
         public ContentType contentType
         {
