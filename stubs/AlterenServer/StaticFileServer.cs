@@ -5,7 +5,7 @@ using System.Net.Sockets;
 
 namespace AlterenServer;
 
-/// <summary>GET/HEAD of a file under the content folder on 127.0.0.1; anything else is 404/405.</summary>
+/// <summary>GET of a file under the content folder on 127.0.0.1; anything else is 404/405.</summary>
 public sealed class StaticFileServer
 {
     private readonly string _root;
@@ -58,7 +58,7 @@ public sealed class StaticFileServer
 
     private void Answer(HttpListenerRequest request, HttpListenerResponse response)
     {
-        if (request.HttpMethod is not ("GET" or "HEAD")) { response.StatusCode = 405; return; }
+        if (request.HttpMethod != "GET") { response.StatusCode = 405; return; }
         string relative = Uri.UnescapeDataString(request.Url.AbsolutePath).TrimStart('/');
         string path = Path.GetFullPath(Path.Combine(_root, relative));
         if (!path.StartsWith(_root + Path.DirectorySeparatorChar, StringComparison.Ordinal) || !File.Exists(path))
@@ -68,7 +68,6 @@ public sealed class StaticFileServer
         }
         response.ContentType = Path.GetExtension(path) == ".json" ? "application/json" : "application/octet-stream";
         response.ContentLength64 = new FileInfo(path).Length;
-        if (request.HttpMethod == "HEAD") return;
         using var file = File.OpenRead(path);
         file.CopyTo(response.OutputStream);
     }
