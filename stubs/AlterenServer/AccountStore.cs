@@ -21,7 +21,7 @@ public sealed class CharacterRecord
     public ushort ClassId { get; init; }
     public CharacterAppearance Appearance { get; init; }
     public Guid CreateOperationId { get; init; }
-    public uint Level { get; init; } = 1;
+    public uint Level { get; } = 1;
     public CharacterInventory Inventory { get; } = new();
     /// <summary>Saved pose: world mm and yaw mrad; kept across release and select.</summary>
     public int X { get; set; }
