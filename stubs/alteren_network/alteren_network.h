@@ -56,8 +56,6 @@ enum an_state {
     ST_CHARACTER_RELEASING = 8, ST_DISPOSED = 9
 };
 
-typedef struct { uint32_t TxCapacity, RxCapacity, WorkerSleepMicros, TxBurst, RxBurst; } NativeConfig;
-
 typedef struct {
     uint64_t Generation, BytesSent, BytesReceived, DatagramsSent, DatagramsReceived, MalformedDatagrams;
     uint64_t TxEnqueued, TxCoalesced, TxDropped, TxQueueFull;
@@ -116,12 +114,6 @@ typedef struct {
     uint8_t Binding, Kind;
     uint16_t Reserved1;
 } NativeInventoryItem;
-
-typedef struct {
-    uint64_t CharacterId, Revision, ContentRevision;
-    uint16_t SlotsTotal, Valid;
-    uint32_t CachedItems;
-} NativeInventoryState;
 
 typedef struct { float WorldX, WorldZ; } NativeMovementDirection;
 
@@ -254,11 +246,9 @@ typedef struct {
 typedef struct { uint64_t request, expected; } an_pending;
 
 typedef struct {
-    NativeInventoryItem *slots;
     uint8_t *present;
     uint32_t capacity, cached;
-    uint64_t character, revision, content_revision;
-    uint16_t slots_total, valid;
+    uint64_t character, revision;
     an_pending pending[AN_PENDING_CAPACITY];
     uint32_t pending_count;
 } an_inventory;
@@ -272,7 +262,6 @@ typedef struct {
     uint32_t ack_seq;
     uint64_t ack_bits;
     uint64_t created_ms, last_inbound_ms, last_heartbeat_ms, probe_sent_ms;
-    NativeConfig config;
     uint64_t failure_generation, heartbeats_sent, probes_sent, probe_request_id, next_probe_id;
     uint32_t failure_reason, probe_pending, failed;
     NativeStats stats;
