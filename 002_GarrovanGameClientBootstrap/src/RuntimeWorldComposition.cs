@@ -82,8 +82,8 @@ namespace Garrovan.Game.Client.Bootstrap
 
             // Adds the control scope on first use so callers never need the player prefab to carry
             // it.
-            var controlScope = player.GetComponent<LocalPlayerControlScope>()
-                               ?? player.gameObject.AddComponent<LocalPlayerControlScope>();
+            var controlScope = player.GetComponent<LocalPlayerControlScope>();
+            if (controlScope == null) controlScope = player.gameObject.AddComponent<LocalPlayerControlScope>();
             controlScope.SetEnabled(enabled);
         }
 

@@ -30,7 +30,8 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
             if (!TryAssignCinemachineTarget(context.FollowCamera, target))
                 UnityEngine.Debug.LogWarning("Cinemachine tracking target was not assigned automatically.");
             ThirdPersonCameraRuntimeSettings.ApplyToWorld();
-            var view = context.Player.GetComponent<PlayerCameraViewController>() ?? context.Player.gameObject.AddComponent<PlayerCameraViewController>();
+            var view = context.Player.GetComponent<PlayerCameraViewController>();
+            if (view == null) view = context.Player.gameObject.AddComponent<PlayerCameraViewController>();
             // The view controller receives false on mobile platforms and true everywhere else.
             view.Configure(context.FollowCamera, !UnityEngine.Application.isMobilePlatform);
             error = string.Empty;
@@ -57,7 +58,8 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
         }
         private static void NormalizeAudioListeners(GameObject preferredCamera)
         {
-            var desired = preferredCamera.GetComponent<UnityEngine.AudioListener>() ?? preferredCamera.AddComponent<UnityEngine.AudioListener>();
+            var desired = preferredCamera.GetComponent<UnityEngine.AudioListener>();
+            if (desired == null) desired = preferredCamera.AddComponent<UnityEngine.AudioListener>();
             var listeners = Object.FindObjectsByType<UnityEngine.AudioListener>(FindObjectsInactive.Include);
             // Exactly one listener stays enabled, inactive objects included, because multiple
             // active listeners make Unity warn.

@@ -38,7 +38,8 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
             loader.ConfigureRuntime(settings.geoBaseUrl, settings.locationId, context.Player, surfaceRegistry, settings.terrainMaterial, settings.terrainHeightmapResolution, settings.terrainAlphamapResolution);
             // The presenter lives on the loader's GameObject and is added only when missing, which
             // avoids duplicate presenters across installs.
-            NativeStaticWorldPresenter staticPresenter = loader.GetComponent<NativeStaticWorldPresenter>() ?? loader.gameObject.AddComponent<NativeStaticWorldPresenter>();
+            NativeStaticWorldPresenter staticPresenter = loader.GetComponent<NativeStaticWorldPresenter>();
+            if (staticPresenter == null) staticPresenter = loader.gameObject.AddComponent<NativeStaticWorldPresenter>();
             staticPresenter.Configure(context.Player);
             context.TerrainLoader = loader;
             context.StaticWorldPresenter = staticPresenter;
