@@ -57,7 +57,8 @@ namespace Garrovan.Game.Client.Player.Camera
             if (cameraTarget != null && !configured)
                 thirdPersonTargetLocalPosition = cameraTarget.localPosition;
             BindModelObserver();
-            CaptureRendererState();
+            // Likewise the renderer snapshot: taken in first person it would hold the hidden body.
+            if (!configured) CaptureRendererState();
             configured = true;
             // Forced so the initial mode is applied even when it equals the current default.
             SetMode(firstPersonByDefault ? PlayerCameraViewMode.FirstPerson : PlayerCameraViewMode.ThirdPerson, force: true);
