@@ -91,9 +91,22 @@ namespace Garrovan.Game.Client.Input
             }
         }
 
+        private void OnDisable()
+        {
+            // Deactivating the object stops the test coroutine before its end (disabling the
+            // component alone does not), so the test ends here and Update sends input again.
+            if (movementTestRunning && !gameObject.activeInHierarchy)
+            {
+                movementTestWriter?.Dispose();
+                movementTestWriter = null;
+                movementTestRunning = false;
+            }
+        }
+
         private void OnDestroy()
         {
             Unsubscribe();
+            movementTestWriter?.Dispose();
         }
 
         private void Unsubscribe()
@@ -712,8 +725,7 @@ namespace Garrovan.Game.Client.Input
                                   $"replicated_entities={runtime.EntityCount}");
             WriteMovementTestLine("Interpretation: ACK proves ingress acceptance only; AUTH proves an authoritative owner transform returned to this client.");
             WriteMovementTestLine("END");
-            // The writer is closed only at the normal end. If the coroutine stops early, the
-            // writer stays open and movementTestRunning stays true, which blocks any new test.
+            // A coroutine stopped early with its object is ended by OnDisable or OnDestroy.
             movementTestWriter.Dispose();
             movementTestWriter = null;
             movementTestRunning = false;

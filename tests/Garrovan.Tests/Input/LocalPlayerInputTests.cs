@@ -181,6 +181,24 @@ public sealed class LocalPlayerInputTests : EngineScope
         Hold(Key.C, false);
         Hold(Key.C, true);
         Assert.True(view.IsFirstPerson);
+
+        // Entering the world again configures the view anew while it is in first person.
+        view.Configure(null, true);
+        view.Toggle();
+        Assert.Equal(UnityEngine.Rendering.ShadowCastingMode.On, body.shadowCastingMode);
+    }
+
+    [Fact]
+    public void A_movement_test_cut_short_with_the_player_object_gives_the_keys_back()
+    {
+        SpawnPlayer();
+        Assert.True(player.GetComponent<LocalPlayerInputBridge>().StartAutomatedMovementTest());
+        Frames(2);
+        player.SetActive(false);
+        player.SetActive(true);
+
+        Hold(Key.W, true);
+        Assert.Equal(127, LastMove.Forward);
     }
 
     [Fact]
