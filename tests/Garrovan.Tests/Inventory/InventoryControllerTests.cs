@@ -4,6 +4,7 @@ using Garrovan.Game.UI.Components;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
 
 namespace Garrovan.Tests.Inventory;
 
@@ -27,6 +28,7 @@ public sealed class InventoryControllerTests : ClientScope
     {
         Drag(0, 10);
         Until(() => Text(10, "Label") == "#1001" && Text(0, "Label") == "Пусто");
+        Assert.Equal(GarrovanUiTheme.Surface, Slot(0).GetComponent<Image>().color);
 
         Run("click InventorySlot10");
         Run("click SplitButton");
@@ -46,6 +48,17 @@ public sealed class InventoryControllerTests : ClientScope
         Run("key Escape press");
         Assert.Null(Find("InventoryCanvas"));
         Assert.True(DesktopInputContextState.AllowsGameplayInput);
+    }
+
+    [Fact]
+    public void ClosingTheWindowMidDragEndsTheDrag()
+    {
+        Slot(0).OnBeginDrag(new PointerEventData(EventSystem.current));
+        Run("key I press");
+        Run("key I press");
+
+        Assert.Null(Find("ItemDragGhost"));
+        Assert.Null(GarrovanItemSlot.ActiveDrag);
     }
 
     [Fact]

@@ -31,7 +31,7 @@ namespace Garrovan.Game.UI.Components
         private CanvasGroup dragCanvasGroup;
         /// <summary>
         /// Static, so there is one drag source at a time for all slots. Only the slot that set it
-        /// clears it, in OnEndDrag.
+        /// clears it, in OnEndDrag, which also runs when the slot is disabled (or destroyed).
         /// </summary>
         public static GarrovanItemSlot ActiveDrag { get; private set; }
         public string SlotId { get; private set; } = string.Empty;
@@ -49,11 +49,12 @@ namespace Garrovan.Game.UI.Components
 
         /// <summary>
         /// Hide takes this slot as owner, so a tooltip shown by this slot does not outlive it when
-        /// the slot is disabled or destroyed.
+        /// the slot is disabled or destroyed; a drag from it ends there too, ghost and all.
         /// </summary>
         private void OnDisable()
         {
             GarrovanTooltip.Hide(this);
+            OnEndDrag(null);
         }
 
         private void OnDestroy()
@@ -101,11 +102,13 @@ namespace Garrovan.Game.UI.Components
 
         /// <summary>
         /// Keeps the slot id, callbacks and tooltip, and resets the item id to 0, the icon and the
-        /// count.
+        /// count. The slot label alone does not make the cleared slot occupied.
         /// </summary>
         public void Clear(string slotLabel = "Пусто")
         {
             Bind(0, SlotId, slotLabel, null, 0, clicked, secondaryClicked, tooltip);
+            Occupied = false;
+            background.color = GarrovanUiTheme.Surface;
         }
 
         public void OnPointerClick(PointerEventData eventData)
@@ -210,11 +213,12 @@ namespace Garrovan.Game.UI.Components
         }
 
         /// <summary>
-        /// Safe to repeat: children are looked up by name and their layout is reapplied each time.
-        /// It runs on Awake, Bind and SetSelected.
+        /// Safe to repeat: children are looked up by name and their layout is reapplied each time,
+        /// and a shown selection border stays shown. It runs on Awake, Bind and SetSelected.
         /// </summary>
         private void EnsureVisuals()
         {
+            bool selected = selectionBorder != null && selectionBorder.enabled;
             // A ternary with != null is used here because Unity overloads equality for destroyed
             // objects, which ?? does not respect.
             background = background != null ? background : GetComponent<Image>();
@@ -254,7 +258,7 @@ namespace Garrovan.Game.UI.Components
             // As the first sibling, the border draws behind the icon and text. Offsets of -2/+2
             // make it stick out 2 units past the slot on every side.
             selectionBorder.transform.SetAsFirstSibling();
-            selectionBorder.enabled = false;
+            selectionBorder.enabled = selected;
         }
 
         private Image FindOrCreateImage(string name)
