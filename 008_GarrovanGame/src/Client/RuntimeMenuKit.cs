@@ -26,10 +26,13 @@ namespace Garrovan.Game.Client
         /// </summary>
         public static Canvas CreateCanvas(GameObject host, int sortingOrder)
         {
-            Canvas canvas = host.GetComponent<Canvas>() ?? host.AddComponent<Canvas>();
+            Canvas canvas = host.GetComponent<Canvas>();
+            if (canvas == null) canvas = host.AddComponent<Canvas>();
             canvas.renderMode = RenderMode.ScreenSpaceOverlay;
             canvas.sortingOrder = sortingOrder;
-            UiPlatformProfile.Configure(host.GetComponent<CanvasScaler>() ?? host.AddComponent<CanvasScaler>());
+            CanvasScaler scaler = host.GetComponent<CanvasScaler>();
+            if (scaler == null) scaler = host.AddComponent<CanvasScaler>();
+            UiPlatformProfile.Configure(scaler);
             if (host.GetComponent<GraphicRaycaster>() == null)
             {
                 host.AddComponent<GraphicRaycaster>();
@@ -185,8 +188,8 @@ namespace Garrovan.Game.Client
             float spacing,
             RectOffset padding = null)
         {
-            VerticalLayoutGroup layout = target.GetComponent<VerticalLayoutGroup>()
-                                         ?? target.AddComponent<VerticalLayoutGroup>();
+            VerticalLayoutGroup layout = target.GetComponent<VerticalLayoutGroup>();
+            if (layout == null) layout = target.AddComponent<VerticalLayoutGroup>();
             layout.spacing = spacing;
             layout.padding = padding ?? new RectOffset();
             layout.childAlignment = TextAnchor.UpperCenter;
@@ -203,8 +206,8 @@ namespace Garrovan.Game.Client
             float spacing,
             RectOffset padding = null)
         {
-            HorizontalLayoutGroup layout = target.GetComponent<HorizontalLayoutGroup>()
-                                           ?? target.AddComponent<HorizontalLayoutGroup>();
+            HorizontalLayoutGroup layout = target.GetComponent<HorizontalLayoutGroup>();
+            if (layout == null) layout = target.AddComponent<HorizontalLayoutGroup>();
             layout.spacing = spacing;
             layout.padding = padding ?? new RectOffset();
             layout.childAlignment = TextAnchor.MiddleCenter;
@@ -223,7 +226,8 @@ namespace Garrovan.Game.Client
             float flexibleWidth = -1f,
             float flexibleHeight = -1f)
         {
-            LayoutElement element = target.GetComponent<LayoutElement>() ?? target.AddComponent<LayoutElement>();
+            LayoutElement element = target.GetComponent<LayoutElement>();
+            if (element == null) element = target.AddComponent<LayoutElement>();
             if (preferredHeight >= 0f)
             {
                 element.preferredHeight = preferredHeight;

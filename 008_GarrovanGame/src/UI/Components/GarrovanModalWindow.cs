@@ -74,7 +74,8 @@ namespace Garrovan.Game.UI.Components
             {
                 return;
             }
-            var layout = GetComponent<VerticalLayoutGroup>() ?? gameObject.AddComponent<VerticalLayoutGroup>();
+            var layout = GetComponent<VerticalLayoutGroup>();
+            if (layout == null) layout = gameObject.AddComponent<VerticalLayoutGroup>();
             layout.padding = new RectOffset(16, 16, 14, 14);
             layout.spacing = 10;
             layout.childControlWidth = true;

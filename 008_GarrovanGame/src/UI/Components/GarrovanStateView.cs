@@ -51,8 +51,8 @@ namespace Garrovan.Game.UI.Components
         /// </summary>
         private void BuildIfNeeded()
         {
-            VerticalLayoutGroup layout = GetComponent<VerticalLayoutGroup>() ??
-                                        gameObject.AddComponent<VerticalLayoutGroup>();
+            VerticalLayoutGroup layout = GetComponent<VerticalLayoutGroup>();
+            if (layout == null) layout = gameObject.AddComponent<VerticalLayoutGroup>();
             layout.padding = new RectOffset(20, 20, 20, 20);
             layout.spacing = 8f;
             layout.childAlignment = TextAnchor.MiddleCenter;
@@ -60,7 +60,9 @@ namespace Garrovan.Game.UI.Components
             layout.childControlHeight = true;
             layout.childForceExpandWidth = true;
             layout.childForceExpandHeight = false;
-            (GetComponent<Image>() ?? gameObject.AddComponent<Image>()).color = GarrovanUiTheme.Surface;
+            Image background = GetComponent<Image>();
+            if (background == null) background = gameObject.AddComponent<Image>();
+            background.color = GarrovanUiTheme.Surface;
             // Accent affects only a title created here; a serialized title keeps its own colour.
             titleText = titleText != null ? titleText : CreateText("Title", 22f, FontStyles.Bold, Accent);
             messageText = messageText != null ? messageText : CreateText("Message", 16f, FontStyles.Normal, GarrovanUiTheme.MutedText);

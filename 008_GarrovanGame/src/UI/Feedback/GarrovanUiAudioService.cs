@@ -33,7 +33,8 @@ namespace Garrovan.Game.UI.Feedback
         {
             if (instance != null && instance != this) { Destroy(gameObject); return; }
             instance = this;
-            source = GetComponent<AudioSource>() ?? gameObject.AddComponent<AudioSource>();
+            source = GetComponent<AudioSource>();
+            if (source == null) source = gameObject.AddComponent<AudioSource>();
             source.playOnAwake = false;
             // Lets interface sounds play while AudioListener.pause is set.
             source.ignoreListenerPause = true;

@@ -22,7 +22,8 @@ namespace Garrovan.Game.UI.Motion
             rectTransform = transform as RectTransform;
             // Alpha, interaction and raycasts are driven through this group, so one is added if
             // missing.
-            canvasGroup = GetComponent<CanvasGroup>() ?? gameObject.AddComponent<CanvasGroup>();
+            canvasGroup = GetComponent<CanvasGroup>();
+            if (canvasGroup == null) canvasGroup = gameObject.AddComponent<CanvasGroup>();
             // Scale captured once at Awake is the resting scale each animation returns to.
             baseScale = rectTransform != null ? rectTransform.localScale : Vector3.one;
         }
