@@ -85,9 +85,9 @@ namespace Garrovan.Game.UI.Components
                 var clear = new GameObject("Clear", typeof(RectTransform), typeof(CanvasRenderer), typeof(Image), typeof(Button), typeof(GarrovanIconButton));
                 clear.transform.SetParent(transform, false);
                 clearButton = clear.GetComponent<GarrovanIconButton>();
-                // This goes through the Text setter, so pressing clear empties the field without
-                // raising Changed.
-                clearButton.Configure("×", () => Text = string.Empty);
+                // This sets the field's own text, so pressing clear empties the field and raises
+                // Changed with the empty query.
+                clearButton.Configure("×", () => input.text = string.Empty);
                 var r = (RectTransform)clear.transform;
                 r.anchorMin = r.anchorMax = new Vector2(1, .5f);
                 r.pivot = new Vector2(1, .5f);
