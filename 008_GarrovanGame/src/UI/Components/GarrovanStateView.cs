@@ -344,24 +344,27 @@ namespace Garrovan.Game.UI.Components
             RectTransform canvasRect = canvas.transform as RectTransform;
             Vector3[] corners = new Vector3[4];
             panel.GetWorldCorners(corners);
+            // The canvas edges are taken in the same world space as the panel's corners.
+            Vector3[] canvasCorners = new Vector3[4];
+            canvasRect.GetWorldCorners(canvasCorners);
             Vector3 adjustment = Vector3.zero;
             // Corner 2 is top-right and corner 0 is bottom-left. If the right edge is at 1950 and
-            // xMax is 1920, adjustment.x is -30.
-            if (corners[2].x > canvasRect.rect.xMax)
+            // the canvas's right edge at 1920, adjustment.x is -30.
+            if (corners[2].x > canvasCorners[2].x)
             {
-                adjustment.x -= corners[2].x - canvasRect.rect.xMax;
+                adjustment.x -= corners[2].x - canvasCorners[2].x;
             }
-            if (corners[0].x < canvasRect.rect.xMin)
+            if (corners[0].x < canvasCorners[0].x)
             {
-                adjustment.x += canvasRect.rect.xMin - corners[0].x;
+                adjustment.x += canvasCorners[0].x - corners[0].x;
             }
-            if (corners[0].y < canvasRect.rect.yMin)
+            if (corners[0].y < canvasCorners[0].y)
             {
-                adjustment.y += canvasRect.rect.yMin - corners[0].y;
+                adjustment.y += canvasCorners[0].y - corners[0].y;
             }
-            if (corners[2].y > canvasRect.rect.yMax)
+            if (corners[2].y > canvasCorners[2].y)
             {
-                adjustment.y -= corners[2].y - canvasRect.rect.yMax;
+                adjustment.y -= corners[2].y - canvasCorners[2].y;
             }
             panel.position += adjustment;
         }
