@@ -15,11 +15,16 @@ namespace Garrovan.Game.UI.Components
         [SerializeField] private RectTransform spinner;
         [SerializeField] private TMP_Text messageText;
         [SerializeField] private Slider progress;
+        private bool showCalled;
 
+        /// <summary>
+        /// An overlay that starts active starts hidden; one that starts inactive wakes in its first
+        /// Show, which it must not undo.
+        /// </summary>
         private void Awake()
         {
             BuildIfNeeded();
-            gameObject.SetActive(false);
+            if (!showCalled) gameObject.SetActive(false);
         }
 
         private void Update()
@@ -32,6 +37,7 @@ namespace Garrovan.Game.UI.Components
         public void Show(string message = "Загрузка...", float normalizedProgress = -1f)
         {
             BuildIfNeeded();
+            showCalled = true;
             gameObject.SetActive(true);
             // Moving to the last sibling draws the overlay above the other children of the same
             // parent.
@@ -90,11 +96,13 @@ namespace Garrovan.Game.UI.Components
             }
             if (progress == null)
             {
-                // The default slider brings its background and fill images, so the bar is visible.
+                // The default slider brings its background and fill images, both plain white without
+                // sprites; the fill takes the primary colour, so the progress shows on the bar.
                 var sliderTransform = DefaultControls.CreateSlider(new DefaultControls.Resources());
                 sliderTransform.name = "Progress";
                 sliderTransform.transform.SetParent(transform, false);
                 progress = sliderTransform.GetComponent<Slider>();
+                progress.fillRect.GetComponent<Image>().color = GarrovanUiTheme.Primary;
                 var t = (RectTransform)sliderTransform.transform;
                 t.anchorMin = t.anchorMax = new Vector2(.5f,.5f);
                 t.anchoredPosition = new Vector2(0,-82);
