@@ -51,8 +51,8 @@ namespace Garrovan.Game.UI.Components
         /// </summary>
         private void BuildIfNeeded()
         {
-            VerticalLayoutGroup layout = GetComponent<VerticalLayoutGroup>() ??
-                                        gameObject.AddComponent<VerticalLayoutGroup>();
+            VerticalLayoutGroup layout = GetComponent<VerticalLayoutGroup>();
+            if (layout == null) layout = gameObject.AddComponent<VerticalLayoutGroup>();
             layout.padding = new RectOffset(20, 20, 20, 20);
             layout.spacing = 8f;
             layout.childAlignment = TextAnchor.MiddleCenter;
@@ -60,7 +60,9 @@ namespace Garrovan.Game.UI.Components
             layout.childControlHeight = true;
             layout.childForceExpandWidth = true;
             layout.childForceExpandHeight = false;
-            (GetComponent<Image>() ?? gameObject.AddComponent<Image>()).color = GarrovanUiTheme.Surface;
+            Image background = GetComponent<Image>();
+            if (background == null) background = gameObject.AddComponent<Image>();
+            background.color = GarrovanUiTheme.Surface;
             // Accent affects only a title created here; a serialized title keeps its own colour.
             titleText = titleText != null ? titleText : CreateText("Title", 22f, FontStyles.Bold, Accent);
             messageText = messageText != null ? messageText : CreateText("Message", 16f, FontStyles.Normal, GarrovanUiTheme.MutedText);
@@ -342,24 +344,27 @@ namespace Garrovan.Game.UI.Components
             RectTransform canvasRect = canvas.transform as RectTransform;
             Vector3[] corners = new Vector3[4];
             panel.GetWorldCorners(corners);
+            // The canvas edges are taken in the same world space as the panel's corners.
+            Vector3[] canvasCorners = new Vector3[4];
+            canvasRect.GetWorldCorners(canvasCorners);
             Vector3 adjustment = Vector3.zero;
             // Corner 2 is top-right and corner 0 is bottom-left. If the right edge is at 1950 and
-            // xMax is 1920, adjustment.x is -30.
-            if (corners[2].x > canvasRect.rect.xMax)
+            // the canvas's right edge at 1920, adjustment.x is -30.
+            if (corners[2].x > canvasCorners[2].x)
             {
-                adjustment.x -= corners[2].x - canvasRect.rect.xMax;
+                adjustment.x -= corners[2].x - canvasCorners[2].x;
             }
-            if (corners[0].x < canvasRect.rect.xMin)
+            if (corners[0].x < canvasCorners[0].x)
             {
-                adjustment.x += canvasRect.rect.xMin - corners[0].x;
+                adjustment.x += canvasCorners[0].x - corners[0].x;
             }
-            if (corners[0].y < canvasRect.rect.yMin)
+            if (corners[0].y < canvasCorners[0].y)
             {
-                adjustment.y += canvasRect.rect.yMin - corners[0].y;
+                adjustment.y += canvasCorners[0].y - corners[0].y;
             }
-            if (corners[2].y > canvasRect.rect.yMax)
+            if (corners[2].y > canvasCorners[2].y)
             {
-                adjustment.y -= corners[2].y - canvasRect.rect.yMax;
+                adjustment.y -= corners[2].y - canvasCorners[2].y;
             }
             panel.position += adjustment;
         }
