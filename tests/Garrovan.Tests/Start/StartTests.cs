@@ -72,6 +72,17 @@ public sealed class StartTests : ClientScope
     }
 
     [Fact]
+    public void ARememberedLoginIsFilledAfterARestartAndItsPasswordIsNotKept()
+    {
+        StartClient();
+        Register("finn");
+        RestartClient();
+
+        Assert.Contains("field LoginInput \"finn\"", Run("screen"));
+        Assert.DoesNotContain("secret-pass", File.ReadAllText(Path.Combine(DataPath, "PlayerPrefs.json")));
+    }
+
+    [Fact]
     public void ACreatedCharacterIsListed()
     {
         StartClient();

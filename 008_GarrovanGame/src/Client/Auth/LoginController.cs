@@ -493,8 +493,10 @@ namespace Garrovan.Game.Client.Auth
                 return;
             }
 
+            // Only the login is remembered; the password is never kept in plain preferences, and
+            // one saved there before is removed.
             PlayerPrefs.SetString(SavedLoginKey, login);
-            PlayerPrefs.SetString(SavedPasswordKey, password ?? string.Empty);
+            PlayerPrefs.DeleteKey(SavedPasswordKey);
             PlayerPrefs.Save();
         }
 
