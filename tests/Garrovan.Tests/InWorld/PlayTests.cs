@@ -80,6 +80,20 @@ public sealed class PlayTests : ClientScope
         Assert.True((Player.position - start).magnitude > 0.1f);
     }
 
+    [Fact]
+    public void OnAPhoneTheTouchControlsStayHiddenUnderAConsoleOpenBeforeTheWorldLoads()
+    {
+        StartClient(mobile: true);
+        Run("click ConsoleButton");
+        EnterWorld("fern");
+
+        // The sprint button's label shows only while the controls are shown.
+        Assert.DoesNotContain("\"БЕГ\"", Run("screen"));
+        Run("key Escape press");
+        Run("frames 1");
+        Assert.Contains("\"БЕГ\"", Run("screen"));
+    }
+
     /// <summary>/tp in the developer console, then the console closed once the player stands there.</summary>
     private static void Teleport(float x, float z)
     {

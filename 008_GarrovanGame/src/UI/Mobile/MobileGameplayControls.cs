@@ -18,7 +18,7 @@ namespace Garrovan.Game.UI.Mobile
         private CanvasGroup canvasGroup;
         private Rect lastSafeArea;
         private Vector2Int lastScreenSize;
-        private bool inputActive;
+        private bool? inputActive;
 
         public static MobileGameplayControls Create()
         {
@@ -159,8 +159,8 @@ namespace Garrovan.Game.UI.Mobile
         private void OnEnable()
         {
             // Input stays off until the next Update decides whether controls should be active.
-            // Because inputActive is false, that first Update reapplies the canvas group state.
-            inputActive = false;
+            // Because inputActive is unset, that first Update reapplies the canvas group state.
+            inputActive = null;
             Input.SetActive(false);
         }
 
