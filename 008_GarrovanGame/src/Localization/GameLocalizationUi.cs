@@ -24,8 +24,8 @@ namespace Garrovan.Game.Localization
 
             // Reuses an existing bridge so rebinding the same label changes its key instead of
             // stacking a second component that would also write the text.
-            var bridge = text.GetComponent<LocalizedText>()
-                         ?? text.gameObject.AddComponent<LocalizedText>();
+            var bridge = text.GetComponent<LocalizedText>();
+            if (bridge == null) bridge = text.gameObject.AddComponent<LocalizedText>();
             bridge.Initialize(key);
         }
 
@@ -39,8 +39,8 @@ namespace Garrovan.Game.Localization
 
             // Reuses an existing bridge so rebinding the same label changes its key instead of
             // stacking a second component that would also write the text.
-            var bridge = text.GetComponent<LocalizedTmpText>()
-                         ?? text.gameObject.AddComponent<LocalizedTmpText>();
+            var bridge = text.GetComponent<LocalizedTmpText>();
+            if (bridge == null) bridge = text.gameObject.AddComponent<LocalizedTmpText>();
             bridge.Initialize(key);
         }
 
@@ -55,8 +55,8 @@ namespace Garrovan.Game.Localization
                 return;
             }
 
-            var bridge = dropdown.GetComponent<LocalizedDropdown>()
-                         ?? dropdown.gameObject.AddComponent<LocalizedDropdown>();
+            var bridge = dropdown.GetComponent<LocalizedDropdown>();
+            if (bridge == null) bridge = dropdown.gameObject.AddComponent<LocalizedDropdown>();
             bridge.Initialize(optionKeys);
         }
     }

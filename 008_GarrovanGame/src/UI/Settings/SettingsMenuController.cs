@@ -355,7 +355,8 @@ namespace Garrovan.Game.UI.Settings
             pageRect.sizeDelta = new Vector2(0f, pageRect.sizeDelta.y);
             // Reuses a fitter the page already has, because adding a second ContentSizeFitter to
             // one object is rejected.
-            ContentSizeFitter pageFitter = activePageObject.GetComponent<ContentSizeFitter>() ?? activePageObject.AddComponent<ContentSizeFitter>();
+            ContentSizeFitter pageFitter = activePageObject.GetComponent<ContentSizeFitter>();
+            if (pageFitter == null) pageFitter = activePageObject.AddComponent<ContentSizeFitter>();
             pageFitter.horizontalFit = ContentSizeFitter.FitMode.Unconstrained;
             pageFitter.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
             // The page is rebuilt before the content root, because the content size depends on the
