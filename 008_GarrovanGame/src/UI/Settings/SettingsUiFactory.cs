@@ -46,9 +46,10 @@ namespace Garrovan.Game.UI.Settings
             layout.spacing = spacing;
             layout.childAlignment = TextAnchor.UpperCenter;
             layout.childControlWidth = true;
-            // Height is left to each child's LayoutElement, which SetHeight fills in, while width
-            // is stretched to the container. This is why every helper here sets a fixed height.
-            layout.childControlHeight = false;
+            // Each child is given its preferred height, which SetHeight fixes in its LayoutElement,
+            // while width is stretched to the container. This is why every helper here sets a
+            // fixed height.
+            layout.childControlHeight = true;
             layout.childForceExpandWidth = true;
             layout.childForceExpandHeight = false;
             ResetForLayout(container.GetComponent<RectTransform>());
@@ -78,7 +79,7 @@ namespace Garrovan.Game.UI.Settings
             layout.spacing = spacing;
             layout.childAlignment = TextAnchor.UpperLeft;
             layout.childControlWidth = true;
-            layout.childControlHeight = false;
+            layout.childControlHeight = true;
             layout.childForceExpandWidth = true;
             layout.childForceExpandHeight = false;
             // PreferredSize makes the card grow to fit the sum of its children's preferred heights
@@ -216,7 +217,7 @@ namespace Garrovan.Game.UI.Settings
             var block = blockObject.GetComponent<VerticalLayoutGroup>();
             block.spacing = 2f;
             block.childControlWidth = true;
-            block.childControlHeight = false;
+            block.childControlHeight = true;
             block.childForceExpandWidth = true;
             block.childForceExpandHeight = false;
             SetFlexible(blockObject, 1f);
