@@ -460,7 +460,8 @@ namespace Garrovan.Game.UI.Settings
         {
             // An existing LayoutElement is reused, so a width and a height set on the same object
             // add up on one component.
-            var layout = target.GetComponent<LayoutElement>() ?? target.AddComponent<LayoutElement>();
+            var layout = target.GetComponent<LayoutElement>();
+            if (layout == null) layout = target.AddComponent<LayoutElement>();
             layout.preferredHeight = value;
             // Min equals preferred, so a layout that is short on room cannot squash the element.
             layout.minHeight = value;
@@ -471,7 +472,8 @@ namespace Garrovan.Game.UI.Settings
         /// </summary>
         public static void SetWidth(GameObject target, float value)
         {
-            var layout = target.GetComponent<LayoutElement>() ?? target.AddComponent<LayoutElement>();
+            var layout = target.GetComponent<LayoutElement>();
+            if (layout == null) layout = target.AddComponent<LayoutElement>();
             layout.preferredWidth = value;
             layout.minWidth = value;
             // A fixed width rules out stretching and cancels any earlier SetFlexible on the same
@@ -484,7 +486,8 @@ namespace Garrovan.Game.UI.Settings
         /// </summary>
         public static void SetMinimumWidth(GameObject target, float value)
         {
-            var layout = target.GetComponent<LayoutElement>() ?? target.AddComponent<LayoutElement>();
+            var layout = target.GetComponent<LayoutElement>();
+            if (layout == null) layout = target.AddComponent<LayoutElement>();
             layout.minWidth = value;
         }
 
@@ -493,7 +496,8 @@ namespace Garrovan.Game.UI.Settings
         /// </summary>
         public static void SetFlexible(GameObject target, float value)
         {
-            var layout = target.GetComponent<LayoutElement>() ?? target.AddComponent<LayoutElement>();
+            var layout = target.GetComponent<LayoutElement>();
+            if (layout == null) layout = target.AddComponent<LayoutElement>();
             layout.flexibleWidth = value;
         }
 
@@ -620,7 +624,8 @@ namespace Garrovan.Game.UI.Settings
         {
             // An existing Outline is reused, so restyling changes it instead of stacking a second
             // one.
-            var outline = target.GetComponent<Outline>() ?? target.AddComponent<Outline>();
+            var outline = target.GetComponent<Outline>();
+            if (outline == null) outline = target.AddComponent<Outline>();
             outline.effectColor = color;
             outline.effectDistance = new Vector2(1f, -1f);
             // Outline and shadow follow the graphic's alpha, so a half-transparent graphic gets an
@@ -633,7 +638,8 @@ namespace Garrovan.Game.UI.Settings
             // GetComponent<Shadow> also finds an Outline, because Outline derives from Shadow. On
             // an object that already has an outline, the outline would be changed instead of a
             // shadow being added.
-            var shadow = target.GetComponent<Shadow>() ?? target.AddComponent<Shadow>();
+            var shadow = target.GetComponent<Shadow>();
+            if (shadow == null) shadow = target.AddComponent<Shadow>();
             shadow.effectColor = new Color(0f, 0f, 0f, alpha);
             shadow.effectDistance = distance;
             shadow.useGraphicAlpha = true;
