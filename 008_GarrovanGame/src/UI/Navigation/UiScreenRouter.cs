@@ -179,9 +179,9 @@ namespace Garrovan.Game.UI.Navigation
                 return;
 
             var selected = EventSystem.current.currentSelectedGameObject;
-            // With no current selection, start stays -1 so forward cycling begins at index 0 and
-            // backward at the last element.
-            var start = -1;
+            // With no current selection, start sits just outside the array on the side cycling
+            // comes from, so forward cycling begins at index 0 and backward at the last element.
+            var start = direction < 0 ? all.Length : -1;
             for (var i = 0; i < all.Length; i++)
             {
                 if (all[i] != null && all[i].gameObject == selected)
