@@ -44,6 +44,7 @@ namespace Garrovan.Game.Geo
         private SurfacePresentationRegistry surfaceRegistry;
         private bool subscribed;
         private PlayerSpawnGate spawnGate;
+        private Coroutine finishRoutine;
 
         public event Action<string> StatusChanged;
         public event Action<float> ProgressChanged;
@@ -132,6 +133,12 @@ namespace Garrovan.Game.Geo
                 return;
             }
 
+            // An earlier load still verifying its surface is stopped, so it cannot open the gate on
+            // the old terrain or complete this load.
+            if (finishRoutine != null)
+            {
+                StopCoroutine(finishRoutine);
+            }
             // The gate is closed before any work starts, so a reload never leaves a previous
             // release open while new terrain builds.
             CloseSpawnGate("waiting for verified terrain surface");
@@ -272,7 +279,7 @@ namespace Garrovan.Game.Geo
 
             // The rest of the build runs as a coroutine because surface verification waits across
             // fixed steps.
-            StartCoroutine(FinishWorldBuild(terrain, package));
+            finishRoutine = StartCoroutine(FinishWorldBuild(terrain, package));
         }
 
         private IEnumerator FinishWorldBuild(Terrain terrain, GeoPackage package)
@@ -470,8 +477,9 @@ namespace Garrovan.Game.Geo
             KeepSpawnGateClosed("waiting for TerrainCollider verification");
             ReportDebug("Spawn Gate закрыт: controller/gravity/input/presentation удерживаются до подтверждения TerrainCollider.");
 
-            // Let one FixedUpdate observe the closed gate before the first probe.
-            yield return new WaitForFixedUpdate();
+            // Let one FixedUpdate observe the closed gate before the first probe. While the time
+            // scale is zero no fixed step runs, so each wait here is a frame instead.
+            yield return Time.timeScale > 0f ? new WaitForFixedUpdate() : null;
             Physics.SyncTransforms();
 
             float deadline = Time.realtimeSinceStartup + Mathf.Max(1f, surfaceReadyTimeoutSeconds);
@@ -524,7 +532,7 @@ namespace Garrovan.Game.Geo
                             ReportDebug(
                                 $"Spawn Gate: collider/native mismatch {pointDelta:0.###} m; " +
                                 $"hitY={hit.point.y:0.###}; canonicalY={expectedPointY:0.###}.");
-                            yield return new WaitForFixedUpdate();
+                            yield return Time.timeScale > 0f ? new WaitForFixedUpdate() : null;
                             continue;
                         }
 
@@ -549,6 +557,11 @@ namespace Garrovan.Game.Geo
                         OpenSpawnGate();
                         yield break;
                     }
+                    // An earlier hit that disagrees with the canonical height is not counted either.
+                    if (Mathf.Abs(hit.point.y - canonicalSpawnY) > Mathf.Max(0.05f, authoritativeGroundTolerance))
+                    {
+                        confirmations = 0;
+                    }
                 }
                 else
                 {
@@ -557,7 +570,7 @@ namespace Garrovan.Game.Geo
                     confirmations = 0;
                 }
 
-                yield return new WaitForFixedUpdate();
+                yield return Time.timeScale > 0f ? new WaitForFixedUpdate() : null;
                 Physics.SyncTransforms();
             }
 
@@ -584,8 +597,8 @@ namespace Garrovan.Game.Geo
         }
 
         /// <summary>
-        /// The gate component is cached after the first lookup. If it is absent, it is added to the
-        /// player. With no player, every gate call does nothing.
+        /// The gate component is cached after the first lookup for the current player. If it is
+        /// absent, it is added to the player. With no player, every gate call does nothing.
         /// </summary>
         private PlayerSpawnGate ResolveSpawnGate()
         {
@@ -594,10 +607,10 @@ namespace Garrovan.Game.Geo
                 return null;
             }
 
-            if (spawnGate == null)
+            if (spawnGate == null || spawnGate.transform != player)
             {
-                spawnGate = player.GetComponent<PlayerSpawnGate>() ??
-                            player.gameObject.AddComponent<PlayerSpawnGate>();
+                spawnGate = player.GetComponent<PlayerSpawnGate>();
+                if (spawnGate == null) spawnGate = player.gameObject.AddComponent<PlayerSpawnGate>();
             }
             return spawnGate;
         }

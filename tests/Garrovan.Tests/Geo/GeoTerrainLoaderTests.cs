@@ -73,6 +73,42 @@ public sealed class GeoTerrainLoaderTests : ClientScope
     }
 
     [Fact]
+    public void LoadingFinishesWhileTimeIsStopped()
+    {
+        StartEngine();
+        Time.timeScale = 0f; // a pausing screen is open while the surface is verified
+
+        var (loader, player, error) = LoadWorld(Server.HttpPort, Vector3.zero);
+
+        Assert.Null(error);
+        Assert.True(loader.IsLoaded);
+        Assert.False(player.GetComponent<PlayerSpawnGate>().IsClosed);
+    }
+
+    [Fact]
+    public void AReloadWithANewPlayerWhileTheSurfaceIsVerifiedFinishesOnlyTheNewLoadOnTheNewPlayer()
+    {
+        var (loader, _, error) = Load();
+        Assert.Null(error);
+        string status = null;
+        int built = 0;
+        var builtAtCompletion = new List<int>();
+        loader.StatusChanged += message => status = message;
+        loader.GetComponent<GeoTerrainPresenter>().Built += (_, _) => built++;
+        loader.LoadingCompleted += () => builtAtCompletion.Add(built);
+
+        loader.ReloadLocation();
+        Until(() => status == "Ожидание физической поверхности...", 60);
+        Transform next = new GameObject("NextPlayer").transform;
+        loader.ConfigureRuntime($"http://127.0.0.1:{Server.HttpPort}/geo", GeoWorld.LocationId, next, null, null, 513, 256);
+        loader.ReloadLocation();
+        Until(() => built == 2 && !loader.IsLoading, 60);
+
+        Assert.Equal(new[] { 2 }, builtAtCompletion);
+        Assert.False(next.GetComponent<PlayerSpawnGate>().IsClosed);
+    }
+
+    [Fact]
     public void AFileWithAWrongSha256FailsTheLoadAndKeepsTheGateClosed()
     {
         string manifest = File.ReadAllText(PackageFile("manifest.json"));
