@@ -21,7 +21,8 @@ namespace Garrovan.Game.Geo {
             ValidateSegment(version, nameof(version));
             ValidateHash(sha256);
             // Backslashes are normalised and leading slashes removed so the relative path cannot
-            // become absolute when combined.
+            // become absolute when combined; other rooted forms, such as a drive on Windows, are
+            // refused below.
             string safeRelative = (relativePath ?? string.Empty).Replace('\\', '/').TrimStart('/');
             // Rejects parent-directory segments; with only ".." at the very end and no trailing
             // slash, the equality test catches it.
@@ -30,6 +31,11 @@ namespace Garrovan.Game.Geo {
             // Layout is root/location/version/lowercase-hash/relative, so different content for
             // the same path lands in different directories.
             string path = Path.Combine(root, locationId, version, sha256.ToLowerInvariant(), safeRelative.Replace('/', Path.DirectorySeparatorChar));
+            // A rooted part makes Combine drop the parts before it, so the full path must still
+            // lie inside the hash folder.
+            string folder = Path.GetFullPath(Path.Combine(root, locationId, version, sha256.ToLowerInvariant())) + Path.DirectorySeparatorChar;
+            if (!Path.GetFullPath(path).StartsWith(folder, StringComparison.Ordinal))
+                throw new ArgumentException("Relative path escapes cache root.", nameof(relativePath));
             return path;
         }
 
