@@ -144,6 +144,9 @@ namespace Garrovan.Game.Geo
             // Cancels any jobs still tied to a previous configuration and advances the generation.
             ResetLifetime();
             configured = true;
+            // A build still in progress belongs to the old configuration; it is restarted so its
+            // stale regions are not taken for a finished, empty ring.
+            if (build != null) RequestRebuild(force: true);
         }
 
         /// <summary>
