@@ -337,12 +337,11 @@ namespace Garrovan.Game.Geo
             float worldX, float worldZ, float directionX, float directionZ)
         {
             NativeMapPackage current;
-            lock (Sync) { current = package; }
+            // Counted under the same lock that reads the package, so a remount after this point
+            // already sees an update in flight and defers disposing it.
+            lock (Sync) { current = package; if (current != null) Interlocked.Increment(ref prefetchRunning); }
             // With nothing mounted this completes at once with the default update.
             if (current == null) return Task.FromResult(default(NativeMapStreamUpdate));
-            // Counted before the task starts so a remount in between already sees an update in
-            // flight.
-            Interlocked.Increment(ref prefetchRunning);
             return Task.Run(() =>
             {
                 try
