@@ -225,7 +225,7 @@ namespace Garrovan.Game.Geo
 
         private void Update()
         {
-            if (!configured || definition == null || target == null || Time.unscaledTime < nextUpdate)
+            if (!configured || definition == null || !definition.Enabled || target == null || Time.unscaledTime < nextUpdate)
             {
                 return;
             }
@@ -348,11 +348,11 @@ namespace Garrovan.Game.Geo
 
         /// <summary>
         /// Ownership is inferred from DontSave, so any DontSave material passed in is destroyed
-        /// when it is replaced or when this object is destroyed.
+        /// when it is replaced by another or when this object is destroyed.
         /// </summary>
         private void SetMaterial(Material material)
         {
-            if (ownsMaterial && waterMaterial != null)
+            if (ownsMaterial && waterMaterial != null && waterMaterial != material)
             {
                 Destroy(waterMaterial);
             }
