@@ -31,12 +31,14 @@ namespace Garrovan.Game.Geo
             if (IsClosed) return;
             HasVerifiedSurface = false;
             VerifiedStandingPosition = default;
-            controller = GetComponent<CharacterController>() ?? GetComponentInParent<CharacterController>();
+            controller = GetComponent<CharacterController>();
+            if (controller == null) controller = GetComponentInParent<CharacterController>();
             controllerWasEnabled = controller != null && controller.enabled;
             // The controller is disabled so it cannot move the player while the gate is closed.
             if (controller != null) controller.enabled = false;
 
-            body = GetComponent<Rigidbody>() ?? GetComponentInParent<Rigidbody>();
+            body = GetComponent<Rigidbody>();
+            if (body == null) body = GetComponentInParent<Rigidbody>();
             if (body != null)
             {
                 bodyWasKinematic = body.isKinematic;
@@ -109,9 +111,9 @@ namespace Garrovan.Game.Geo
                 body.isKinematic = bodyWasKinematic;
                 body.useGravity = bodyUsedGravity;
             }
-            // The controller is re-enabled only while its object is active, whatever its state
-            // before Close.
-            if (controller != null && controller.gameObject.activeInHierarchy)
+            // The controller is re-enabled only if it was enabled before Close and its object is
+            // active.
+            if (controller != null && controllerWasEnabled && controller.gameObject.activeInHierarchy)
             {
                 controller.enabled = true;
             }
