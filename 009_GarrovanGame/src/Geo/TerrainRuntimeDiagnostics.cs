@@ -921,12 +921,13 @@ namespace Garrovan.Game.Geo
 
                 nextWatchAt = Time.unscaledTime + WatchIntervalSeconds;
                 var signature = BuildWatchSignature();
-                // A new snapshot is added only when the signature text differs from the last one
-                // recorded.
-                if (string.Equals(signature, lastSignature, StringComparison.Ordinal))
+                // A new snapshot is added only when the signature text after its leading time
+                // differs from the last one recorded.
+                var state = signature.Substring(signature.IndexOf(' ') + 1);
+                if (string.Equals(state, lastSignature, StringComparison.Ordinal))
                     return;
 
-                lastSignature = signature;
+                lastSignature = state;
                 AddWatchSnapshot(signature);
             }
         }

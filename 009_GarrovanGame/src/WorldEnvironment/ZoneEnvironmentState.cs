@@ -116,7 +116,8 @@ namespace Garrovan.Game.WorldEnvironment
         public void ReplaceFrom(ZoneEnvironmentState source)
         {
             if (source == null) return;
-            Replace(source.Revision, source.ServerTick, source.WaterBodies.Values, source.Weather, source.Fog, source.Ground, source.HasAuthoritativeSnapshot);
+            // The bodies are copied first, because Replace clears them when source is this state.
+            Replace(source.Revision, source.ServerTick, new List<WaterBodyState>(source.WaterBodies.Values), source.Weather, source.Fog, source.Ground, source.HasAuthoritativeSnapshot);
         }
 
         public bool ApplyDelta(ZoneEnvironmentDeltaData delta)
