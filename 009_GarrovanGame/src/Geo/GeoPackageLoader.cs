@@ -295,15 +295,18 @@ namespace Garrovan.Game.Geo
                     blobs[manifest.files.heightmap.path],
                     surfaces,
                     blobs[manifest.files.terrain.path]);
-                // routine is cleared before the events are raised, as Fail does, so a handler can
-                // call Reload and keep the new coroutine. Failures clear it through Fail.
-                routine = null;
                 Progress?.Invoke(1f, "Legacy geo package ready");
                 Loaded?.Invoke(Current);
             }
             catch (Exception e)
             {
                 Fail(e.Message);
+            }
+            finally
+            {
+                // routine is cleared on every exit from parsing, including after success. Earlier
+                // failures clear it through Fail.
+                routine = null;
             }
         }
 
