@@ -1,8 +1,8 @@
 /*
  * Stand-in for the network SDK's native library alteren_network (libalteren_network.so).
  * Shared declarations of the stand-in: the ABI structs NativeUdpTransport marshals
- * (011_AlterenProtocol/src/NativeUdpTransport.cs, sequential layout, natural C alignment),
- * the status codes, the message kinds (the one table of 011 ProtocolEnums.cs) and the
+ * (Alteren.Protocol/NativeUdpTransport.cs, sequential layout, natural C alignment),
+ * the status codes, the message kinds (the one table of Alteren.Protocol/ProtocolEnums.cs) and the
  * per-handle instance the .c files of this folder share.
  */
 #ifndef ALTEREN_NETWORK_H
@@ -31,7 +31,7 @@
 #define AN_HEADER_BYTES 50u
 #define AN_SCHEMA_SHA256 "9c6f4d0863cbceaeff8b2104c2e279ccf492669e45b7faa61285c12805a40451"
 
-/* MessageKind: the same numbers as 011_AlterenProtocol/src/ProtocolEnums.cs. */
+/* MessageKind: the same numbers as Alteren.Protocol/ProtocolEnums.cs. */
 enum an_kind {
     K_AUTH_LOGIN = 1, K_AUTH_GRANTED = 2, K_AUTH_REJECTED = 3, K_AUTH_REGISTER = 4, K_AUTH_REGISTERED = 5,
     K_ZONE_CONNECT = 20, K_ZONE_ACCEPTED = 21, K_ZONE_REJECTED = 22, K_ZONE_HEARTBEAT = 23,
@@ -49,7 +49,7 @@ enum an_kind {
     K_DEVELOPER_CONSOLE_COMMAND_ACCEPTED = 164, K_DEVELOPER_CONSOLE_COMMAND_REJECTED = 165
 };
 
-/* AlterenClientState (011 ProtocolEnums.cs). */
+/* AlterenClientState (Alteren.Protocol/ProtocolEnums.cs). */
 enum an_state {
     ST_DISCONNECTED = 0, ST_ENDPOINT_CONNECTED = 1, ST_AUTHENTICATING = 2, ST_AUTHENTICATED = 3,
     ST_ZONE_CONNECTING = 4, ST_ZONE_CONNECTED = 5, ST_CHARACTER_ACTIVATING = 6, ST_CHARACTER_ACTIVE = 7,

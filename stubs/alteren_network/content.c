@@ -1,6 +1,6 @@
 /*
  * Stand-in for the network SDK's native library alteren_network: the content verifier behind
- * NativeContentCore/NativeContentUpdatePlan (011). A content manifest is JSON:
+ * NativeContentCore/NativeContentUpdatePlan (Alteren.Protocol). A content manifest is JSON:
  *   {"schema_version":1,"channel":"resources","version":"7",
  *    "files":[{"path":"pack-surfaces.bundle","bytes":1234,"sha256":"<64 hex>"}]}
  * A plan compares it with the files under the channel's local root (size and SHA-256): files that
@@ -24,7 +24,7 @@
 _Static_assert(sizeof(NativeContentUpdatePlanInfo) == 40, "NativeContentUpdatePlanInfo");
 _Static_assert(sizeof(NativeContentUpdateFileInfo) == 16, "NativeContentUpdateFileInfo");
 
-/* NativeContentManifestReason (011 NativeContentEnums.cs). */
+/* NativeContentManifestReason (Alteren.Protocol/NativeContentEnums.cs). */
 enum { R_NONE, R_INVALID_JSON, R_SCHEMA, R_CHANNEL, R_VERSION, R_ENTRY, R_UNSAFE_PATH, R_DUPLICATE, R_SHA256, R_TOO_LARGE };
 
 #define MANIFEST_LIMIT (16u << 20)

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the network SDK's native library alteren_network: the installed map package behind
- * NativeMapPackage (011), as NativeInstalledMap (009 Geo) mounts and samples it. A package is a
+ * NativeMapPackage (Alteren.Protocol), as NativeInstalledMap (Garrovan.Game/Geo) mounts and samples it. A package is a
  * folder with map_package.json and its payload files beside it:
  *   {"contract_version":4,"world_revision":1,"world_checksum":"..","package_checksum":"..",
  *    "generator_build":"..","world_min_y_mm":0,"world_max_y_mm":256000,
@@ -53,7 +53,7 @@ _Static_assert(sizeof(NativeMapWorldObject) == 48, "NativeMapWorldObject");
 _Static_assert(sizeof(NativeMapWaterSample) == 40, "NativeMapWaterSample");
 _Static_assert(sizeof(NativeMapHeightGridRequest) == 40, "NativeMapHeightGridRequest");
 
-/* NativeMapOpenReason, NativeWaterFlags (011 NativeContentEnums.cs). */
+/* NativeMapOpenReason, NativeWaterFlags (Alteren.Protocol/NativeContentEnums.cs). */
 enum { OPEN_NOT_FOUND = 1, OPEN_INVALID, OPEN_VERSION, OPEN_CHECKSUM, OPEN_IO };
 enum { WATER_PRESENT = 1, WATER_FRESH = 2 };
 
