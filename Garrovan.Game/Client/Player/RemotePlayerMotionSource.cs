@@ -109,7 +109,7 @@ namespace Garrovan.Game.Client.Player
             var horizontalSpeed = horizontal.magnitude;
             // Normalized against the run speed and capped at length 1; e.g. 2.7 m/s forward at 5.4
             // gives 0.5.
-            var forwardNormalized = horizontalSpeed > idleSpeedThreshold
+            var localMoveNormalized = horizontalSpeed > idleSpeedThreshold
                 ? Vector2.ClampMagnitude(horizontal / Mathf.Max(referenceRunSpeed, 0.1f), 1f)
                 : Vector2.zero;
             var locomotion = movementMode switch
@@ -124,7 +124,7 @@ namespace Garrovan.Game.Client.Player
                                    movementMode == AuthoritativeMovementMode.SwimmingSurface;
             snapshot = new PlayerMotionSnapshot(
                 smoothedVelocity,
-                forwardNormalized,
+                localMoveNormalized,
                 horizontalSpeed,
                 Mathf.Clamp01(horizontalSpeed / Mathf.Max(referenceRunSpeed, 0.1f)),
                 smoothedVelocity.y,
