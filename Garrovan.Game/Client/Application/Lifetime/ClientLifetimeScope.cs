@@ -121,8 +121,7 @@ namespace Garrovan.Game.Client.Application.Lifetime
 
             public void Dispose()
             {
-                var localOwner = owner;
-                localOwner?.Remove(this);
+                owner?.Remove(this);
                 DisposeCore();
             }
 
