@@ -32,10 +32,9 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
             if (loader == null) loader = new GameObject("GeoTerrainLoader").AddComponent<GeoTerrainLoader>();
 
             ClientRuntimeSettings settings = context.Config.RuntimeSettings;
-            var surfaceRegistry = settings.surfaceRegistry;
             // Configuration happens on every install, including for a reused loader, so it always
             // follows the current settings and player.
-            loader.ConfigureRuntime(settings.geoBaseUrl, settings.locationId, context.Player, surfaceRegistry, settings.terrainMaterial, settings.terrainHeightmapResolution, settings.terrainAlphamapResolution);
+            loader.ConfigureRuntime(settings.geoBaseUrl, settings.locationId, context.Player, settings.surfaceRegistry, settings.terrainMaterial, settings.terrainHeightmapResolution, settings.terrainAlphamapResolution);
             // The presenter lives on the loader's GameObject and is added only when missing, which
             // avoids duplicate presenters across installs.
             NativeStaticWorldPresenter staticPresenter = loader.GetComponent<NativeStaticWorldPresenter>();
