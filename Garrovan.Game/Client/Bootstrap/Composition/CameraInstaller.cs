@@ -117,15 +117,15 @@ namespace Garrovan.Game.Client.Bootstrap.Composition
         {
             // Each name is tried as a property and then as a field; the first successful set ends
             // the search.
-            var propertyNames = new[] { "TrackingTarget", "Target", "m_TrackingTarget" };
-            for (var i = 0; i < propertyNames.Length; i++)
+            var memberNames = new[] { "TrackingTarget", "Target", "m_TrackingTarget" };
+            for (var i = 0; i < memberNames.Length; i++)
             {
-                var property = type.GetProperty(propertyNames[i], BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                var property = type.GetProperty(memberNames[i], BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                 if (property != null && property.CanWrite && TryCreateTargetValue(property.PropertyType, target, out var propertyValue))
                 {
                     try { property.SetValue(instance, propertyValue); return true; } catch { }
                 }
-                var field = type.GetField(propertyNames[i], BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                var field = type.GetField(memberNames[i], BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                 if (field != null && TryCreateTargetValue(field.FieldType, target, out var fieldValue))
                 {
                     try { field.SetValue(instance, fieldValue); return true; } catch { }
