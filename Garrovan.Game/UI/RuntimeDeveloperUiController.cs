@@ -705,7 +705,7 @@ namespace Garrovan.Game.UI
 
                         float x;
                         float z;
-                        var yaw3 = 0f;
+                        var yaw = 0f;
                         if (parts.Length == 2 &&
                             string.Equals(
                                 parts[1],
@@ -728,7 +728,7 @@ namespace Garrovan.Game.UI
                                  TryFloat(parts[1], out x) &&
                                  TryFloat(parts[2], out z) &&
                                  (parts.Length != 4 ||
-                                  TryFloat(parts[3], out yaw3)))
+                                  TryFloat(parts[3], out yaw)))
                         {
                         }
                         else
@@ -740,7 +740,7 @@ namespace Garrovan.Game.UI
 
                         // Yaw is typed in degrees and sent in radians; Y is sent as 0 because the
                         // server sets the height.
-                        var yawRadians = yaw3 * Mathf.Deg2Rad;
+                        var yawRadians = yaw * Mathf.Deg2Rad;
                         var correlation =
                             value.RequestDeveloperTeleport(
                                 x,
@@ -748,7 +748,7 @@ namespace Garrovan.Game.UI
                                 z,
                                 yawRadians);
                         WriteConsole(
-                            $"tp requested: x={x:F2} z={z:F2} yaw={yaw3:F1} " +
+                            $"tp requested: x={x:F2} z={z:F2} yaw={yaw:F1} " +
                             $"request={correlation} (Y resolved by server)");
                     }
                     catch (Exception exception)

@@ -28,9 +28,9 @@ namespace Garrovan.Game.UI.Settings
                 File.Delete(FilePath);
                 Debug.Log($"Legacy input binding snapshot removed: {FilePath}");
             }
-            catch (Exception errorRaw)
+            catch (Exception exception)
             {
-                Debug.LogWarning($"Unable to delete legacy input binding snapshot: {errorRaw.Message}");
+                Debug.LogWarning($"Unable to delete legacy input binding snapshot: {exception.Message}");
             }
         }
     }

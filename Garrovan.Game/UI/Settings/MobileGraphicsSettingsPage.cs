@@ -15,9 +15,9 @@ namespace Garrovan.Game.UI.Settings
         {
             var root = SettingsUiFactory.CreateVerticalContainer(parent, "MobileGraphicsPage", 0, 0, 0, 0, 12f);
 
-            var auto = SettingsUiFactory.CreateSectionCard(root.transform, "MobileGraphicsInfo", 16, 6);
-            SettingsUiFactory.AddSectionTitle(auto.transform, "settings.mobile_graphics.title");
-            SettingsUiFactory.AddDescription(auto.transform, "settings.mobile_graphics.description");
+            var info = SettingsUiFactory.CreateSectionCard(root.transform, "MobileGraphicsInfo", 16, 6);
+            SettingsUiFactory.AddSectionTitle(info.transform, "settings.mobile_graphics.title");
+            SettingsUiFactory.AddDescription(info.transform, "settings.mobile_graphics.description");
 
             // If no quality levels are defined, a single "Default" entry stands in so the dropdown
             // is never empty.
