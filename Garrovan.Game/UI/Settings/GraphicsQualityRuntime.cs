@@ -21,12 +21,12 @@ namespace Garrovan.Game.UI.Settings
         {
             // Normalizes the index against the number of presets; with 6 presets, index 3 gives t
             // = 3/5 = 0.6, which is Medium.
-            int maximumQualityLevel = Mathf.Max(1, UnityEngine.QualitySettings.names.Length);
+            int qualityLevelCount = Mathf.Max(1, UnityEngine.QualitySettings.names.Length);
             // With one preset or none there is nothing to interpolate, so the middle value 0.5
             // gives Medium.
-            float t = maximumQualityLevel <= 1
+            float t = qualityLevelCount <= 1
                 ? 0.5f
-                : Mathf.Clamp01(qualityLevel / (float)(maximumQualityLevel - 1));
+                : Mathf.Clamp01(qualityLevel / (float)(qualityLevelCount - 1));
 
             // Tier bands: below 0.2 VeryLow, below 0.4 Low, below 0.7 Medium, below 0.9 High,
             // otherwise Ultra.
@@ -129,9 +129,9 @@ namespace Garrovan.Game.UI.Settings
                 return;
             }
 
-            bool ultraLow = tier == QualityTier.VeryLow || tier == QualityTier.Low;
+            bool lowTier = tier == QualityTier.VeryLow || tier == QualityTier.Low;
             // HDR is turned off on mobile and on the two lowest tiers.
-            main.allowHDR = !ultraLow && !mobile;
+            main.allowHDR = !lowTier && !mobile;
             main.allowMSAA = tier >= QualityTier.Medium;
             main.useOcclusionCulling = true;
         }
