@@ -92,7 +92,7 @@ namespace Garrovan.Game.UI.Settings
                     UnityEngine.QualitySettings.pixelLightCount = mobile ? 2 : 4;
                     UnityEngine.QualitySettings.shadows = ShadowQuality.All;
                     UnityEngine.QualitySettings.shadowDistance = mobile ? 40f : 80f;
-                    UnityEngine.QualitySettings.shadowCascades = mobile ? 2 : 2;
+                    UnityEngine.QualitySettings.shadowCascades = 2;
                     UnityEngine.QualitySettings.lodBias = mobile ? 1.05f : 1.5f;
                     UnityEngine.QualitySettings.maximumLODLevel = 0;
                     UnityEngine.QualitySettings.globalTextureMipmapLimit = 0;
