@@ -218,8 +218,8 @@ namespace Garrovan.Game.UI.Settings
                 resolutions.Add(new ResolutionOption(1920, 1080));
             }
 
-            // Sorted by pixel area, then width: 1280x1024 (1310720) comes after 1600x900
-            // (1440000)? No, before it, because its area is smaller.
+            // Sorted by pixel area, then width: 1280x1024 (1310720) comes before 1600x900
+            // (1440000), because its area is smaller.
             resolutions.Sort((left, right) =>
             {
                 long leftArea = (long)left.Width * left.Height;
