@@ -69,7 +69,6 @@ namespace Garrovan.Game.UI.Components
             // root. A prefab with contentRoot assigned must also assign titleText, since Configure
             // writes to it.
             GetComponent<Image>().color = GarrovanUiTheme.Panel;
-            var rect = (RectTransform)transform;
             if (contentRoot != null)
             {
                 return;
