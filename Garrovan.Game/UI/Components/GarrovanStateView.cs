@@ -134,7 +134,7 @@ namespace Garrovan.Game.UI.Components
                 tab.transform.SetParent(transform, false);
                 GarrovanButton button = tab.GetComponent<GarrovanButton>();
                 button.Configure(labels[index], () => Select(captured));
-                tab.GetComponent<LayoutElement>().preferredHeight = 38f;
+                tab.GetComponent<LayoutElement>().preferredHeight = GarrovanUiTheme.CompactHeight;
                 buttons.Add(button);
             }
             pages.Clear();
