@@ -98,12 +98,12 @@ namespace Garrovan.Game.UI.Components
             {
                 // The default slider brings its background and fill images, both plain white without
                 // sprites; the fill takes the primary colour, so the progress shows on the bar.
-                var sliderTransform = DefaultControls.CreateSlider(new DefaultControls.Resources());
-                sliderTransform.name = "Progress";
-                sliderTransform.transform.SetParent(transform, false);
-                progress = sliderTransform.GetComponent<Slider>();
+                var sliderObject = DefaultControls.CreateSlider(new DefaultControls.Resources());
+                sliderObject.name = "Progress";
+                sliderObject.transform.SetParent(transform, false);
+                progress = sliderObject.GetComponent<Slider>();
                 progress.fillRect.GetComponent<Image>().color = GarrovanUiTheme.Primary;
-                var t = (RectTransform)sliderTransform.transform;
+                var t = (RectTransform)sliderObject.transform;
                 t.anchorMin = t.anchorMax = new Vector2(.5f,.5f);
                 t.anchoredPosition = new Vector2(0,-82);
                 t.sizeDelta = new Vector2(320,14);
