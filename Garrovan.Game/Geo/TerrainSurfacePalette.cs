@@ -132,13 +132,11 @@ namespace Garrovan.Game.Geo
                 localLayerBySurface[pair.Key] = localByGlobal[pair.Value];
             }
 
-            Result result = new(
+            return new Result(
                 localLayers,
                 localLayerBySurface,
                 unknownSampleCount,
                 surfaceIds.Length);
-
-            return result;
         }
     }
 }
