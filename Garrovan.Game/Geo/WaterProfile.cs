@@ -85,9 +85,9 @@ namespace Garrovan.Game.Geo
         /// </summary>
         public WaterDefinitionSnapshot CreateSnapshot()
         {
-            WaterWave[] copiedWaves = waves ?? Array.Empty<WaterWave>();
-            WaterWave[] copy = new WaterWave[copiedWaves.Length];
-            Array.Copy(copiedWaves, copy, copiedWaves.Length);
+            WaterWave[] sourceWaves = waves ?? Array.Empty<WaterWave>();
+            WaterWave[] copy = new WaterWave[sourceWaves.Length];
+            Array.Copy(sourceWaves, copy, sourceWaves.Length);
 
             return new WaterDefinitionSnapshot(
                 enabled,
