@@ -389,7 +389,7 @@ namespace Garrovan.Game.Geo
             if (string.IsNullOrWhiteSpace(remote.TrackedFilePath))
             {
                 sb.Append("  surface_bundle=")
-                    .Append("pack-surfaces.bundle")
+                    .Append(ContentPackNames.SurfacePresentationBundle)
                     .AppendLine(" remoteStatus=NOT_IN_MANIFEST");
                 return;
             }
