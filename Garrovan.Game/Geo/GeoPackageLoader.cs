@@ -217,7 +217,6 @@ namespace Garrovan.Game.Geo
 
         IEnumerator LoadLegacy(string root, string id)
         {
-            // 1. Manifest is fetched first and validated before any terrain file is trusted.
             byte[] manifestBytes = null;
             // The manifest is fetched first because it supplies the version and the paths, sizes
             // and checksums of the three terrain files.
@@ -326,7 +325,7 @@ namespace Garrovan.Game.Geo
                     {
                         Progress?.Invoke(
                             Mathf.Lerp(from, to, Mathf.Max(0f, request.downloadProgress)),
-                            "Downloading " + url + (attempt > 1 ? $" (retry {attempt}/{4})" : string.Empty));
+                            "Downloading " + url + (attempt > 1 ? $" (retry {attempt}/4)" : string.Empty));
                         yield return null;
                     }
 
