@@ -197,11 +197,11 @@ namespace Alteren.Protocol
             int capacity = checked((int)expectedLength);
             if (capacity == 0)
             {
-                int preflight = copy(handle, Array.Empty<byte>(), UIntPtr.Zero, out UIntPtr notNeeded);
+                int preflight = copy(handle, Array.Empty<byte>(), UIntPtr.Zero, out UIntPtr needed);
                 // The -5 value is the buffer-too-small status, which is the expected answer to a
                 // zero-capacity preflight. Any other nonzero status throws.
-                if (preflight != 0 && preflight != -5) ThrowIfFailed(preflight, "content plan text");
-                capacity = checked((int)notNeeded.ToUInt64());
+                if (preflight != StatusOk && preflight != StatusBufferTooSmall) ThrowIfFailed(preflight, "content plan text");
+                capacity = checked((int)needed.ToUInt64());
             }
             var output = new byte[capacity];
             ThrowIfFailed(copy(handle, output, new UIntPtr((uint)output.Length), out UIntPtr written), "content plan text");
@@ -219,9 +219,9 @@ namespace Alteren.Protocol
             int capacity = checked((int)expectedLength);
             if (capacity == 0)
             {
-                int preflight = copy(handle, index, Array.Empty<byte>(), UIntPtr.Zero, out UIntPtr notNeeded);
-                if (preflight != 0 && preflight != -5) ThrowIfFailed(preflight, "content plan indexed text");
-                capacity = checked((int)notNeeded.ToUInt64());
+                int preflight = copy(handle, index, Array.Empty<byte>(), UIntPtr.Zero, out UIntPtr needed);
+                if (preflight != StatusOk && preflight != StatusBufferTooSmall) ThrowIfFailed(preflight, "content plan indexed text");
+                capacity = checked((int)needed.ToUInt64());
             }
             var output = new byte[capacity];
             ThrowIfFailed(copy(handle, index, output, new UIntPtr((uint)output.Length), out UIntPtr written), "content plan indexed text");
