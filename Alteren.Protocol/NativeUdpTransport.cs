@@ -660,23 +660,23 @@ namespace Alteren.Protocol
         {
             EnsureAlive();
             int status;
-            int capacity;
+            int count;
             while (true)
             {
-                // The native call reports in retained the count it needs; on a buffer-too-small
+                // The native call reports in sampleCount the count it needs; on a buffer-too-small
                 // status both scratch arrays grow to at least that count or double, whichever is
                 // larger, and the call repeats. For example 256 slots with 300 entities grows to
                 // 512.
                 status = alteren_net_replication_sample_adaptive_render_transforms(
                     _handle, _renderTransformScratch, _interpolationScratch,
-                    (UIntPtr)_renderTransformScratch.Length, out var retained);
+                    (UIntPtr)_renderTransformScratch.Length, out var sampleCount);
                 // The count is converted before the status is examined because the retry size
                 // depends on it even when the call did not succeed.
-                capacity = checked((int)retained.ToUInt64());
+                count = checked((int)sampleCount.ToUInt64());
                 if (status != StatusBufferTooSmall) break;
                 // Doubling is checked so a runaway growth loop throws OverflowException instead of
                 // wrapping to a negative length.
-                var size = Math.Max(capacity, checked(_renderTransformScratch.Length * 2));
+                var size = Math.Max(count, checked(_renderTransformScratch.Length * 2));
                 Array.Resize(ref _renderTransformScratch, size);
                 Array.Resize(ref _interpolationScratch, size);
             }
@@ -684,18 +684,18 @@ namespace Alteren.Protocol
             // Caller arrays are only grown, never shrunk, and are sized to at least 256 so
             // repeated calls with a small population do not reallocate; entries past the returned
             // count keep stale values.
-            if (transforms is null || transforms.Length < capacity)
-                Array.Resize(ref transforms, Math.Max(capacity, 256));
-            if (interpolation is null || interpolation.Length < capacity)
-                Array.Resize(ref interpolation, Math.Max(capacity, 256));
-            // Only the first capacity entries are meaningful; callers must use the return value,
+            if (transforms is null || transforms.Length < count)
+                Array.Resize(ref transforms, Math.Max(count, 256));
+            if (interpolation is null || interpolation.Length < count)
+                Array.Resize(ref interpolation, Math.Max(count, 256));
+            // Only the first count entries are meaningful; callers must use the return value,
             // not the array length, as the entry count.
-            for (var index = 0; index < capacity; index++)
+            for (var index = 0; index < count; index++)
             {
                 transforms[index] = new ReplicationRenderTransform(_renderTransformScratch[index]);
                 interpolation[index] = new ReplicationInterpolationState(_interpolationScratch[index]);
             }
-            return capacity;
+            return count;
         }
 
         public bool TrySampleReplicationRenderTransform(ulong entityId,
