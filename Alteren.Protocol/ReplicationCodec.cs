@@ -52,19 +52,15 @@ namespace Alteren.Protocol
                 if ((rawMask & ~AllMask) != 0) throw new WireProtocolException($"Unknown change-mask bits 0x{rawMask:X8}.");
                 var mask = (ChangeMask)rawMask;
                 ReplicationOpKind kind;
-                /// <summary>
-                /// Kind and mask must agree. Leave has mask 0, Enter has every bit set, and Delta
-                /// has at least one bit set. Any other pairing throws.
-                /// </summary>
+                // Kind and mask must agree. Leave has mask 0, Enter has every bit set, and Delta
+                // has at least one bit set. Any other pairing throws.
                 if (rawKind == 0 && rawMask == 0) kind = ReplicationOpKind.Leave;
                 else if (rawKind == 1 && rawMask == AllMask) kind = ReplicationOpKind.Enter;
                 else if (rawKind == 2 && rawMask != 0) kind = ReplicationOpKind.Delta;
                 else throw new WireProtocolException("Invalid replication record kind/mask combination.");
                 var components = new DecodedComponents();
-                /// <summary>
-                /// Leave records carry no component bytes, so reading them would misalign every
-                /// following record.
-                /// </summary>
+                // Leave records carry no component bytes, so reading them would misalign every
+                // following record.
                 if (kind != ReplicationOpKind.Leave) DecodeComponents(ref reader, cells, entity, mask, components);
                 operations[record] = new DecodedEntityOp(kind, entity, mask, components);
             }
