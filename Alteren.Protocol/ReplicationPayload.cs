@@ -72,7 +72,7 @@ public sealed class DecodedEntityOp
     public ulong EntityId { get; }
     public ChangeMask Mask { get; }
     public DecodedComponents Components { get; }
-    public DecodedEntityOp(ReplicationOpKind k, ulong id, ChangeMask m, DecodedComponents c) { OpKind = k; EntityId = id; Mask = m; Components = c; }
+    public DecodedEntityOp(ReplicationOpKind opKind, ulong entityId, ChangeMask mask, DecodedComponents components) { OpKind = opKind; EntityId = entityId; Mask = mask; Components = components; }
 }
 
 /// <summary>
@@ -83,5 +83,5 @@ public sealed class DecodedReplicationFrame
 {
     public ulong BatchId { get; } public ulong ReplicationEpoch { get; } public ulong Tick { get; } public ushort FrameIndex { get; } public ushort FrameCount { get; }
     public DecodedEntityOp[] Operations { get; }
-    public DecodedReplicationFrame(ulong b, ulong e, ulong t, ushort i, ushort c, DecodedEntityOp[] ops) { BatchId = b; ReplicationEpoch = e; Tick = t; FrameIndex = i; FrameCount = c; Operations = ops; }
+    public DecodedReplicationFrame(ulong batchId, ulong replicationEpoch, ulong tick, ushort frameIndex, ushort frameCount, DecodedEntityOp[] operations) { BatchId = batchId; ReplicationEpoch = replicationEpoch; Tick = tick; FrameIndex = frameIndex; FrameCount = frameCount; Operations = operations; }
 }
