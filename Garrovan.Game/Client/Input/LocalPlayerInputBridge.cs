@@ -536,7 +536,7 @@ namespace Garrovan.Game.Client.Input
             return $"MOVE DEBUG verbose={(movementDiagnosticsEnabled ? "ON" : "OFF")} gate={gateState} authority={hasAuthority}\n" +
                    $"input move=({frame.Move.x:0.00},{frame.Move.y:0.00}) look=({frame.Look.x:0.00},{frame.Look.y:0.00}) sprint={frame.Sprint} jumpHeld={frame.Jump} jumpGen={frame.JumpPressGeneration}\n" +
                    $"control yaw={controlYaw:0.0} bodyYaw={bodyYaw:0.0} cameraYaw={cameraYaw:0.0} fwd=({forwardPredicted.x:0.00},{forwardPredicted.z:0.00}) right=({rightPredicted.x:0.00},{rightPredicted.z:0.00})\n" +
-                   $"sent fwd={lastSentForward} strafe={lastSentStrafe} yaw={lastSentYawRadians * 57.29578f:0.0} run={lastSentRun} jump={lastSentJump} age={(lastSentAt <= 0f ? -1f : Time.unscaledTime - lastSentAt):0.000}s\n" +
+                   $"sent fwd={lastSentForward} strafe={lastSentStrafe} yaw={lastSentYawRadians * Mathf.Rad2Deg:0.0} run={lastSentRun} jump={lastSentJump} age={(lastSentAt <= 0f ? -1f : Time.unscaledTime - lastSentAt):0.000}s\n" +
                    $"server_admission seq={lastAcceptedSequence} age={(lastAcceptedAt <= 0f ? -1f : Time.unscaledTime - lastAcceptedAt):0.000}s committed={lastCommittedSequence}@{lastCommittedTick} vel=({lastCommittedVelocity.x:0.00},{lastCommittedVelocity.z:0.00}) age={(lastCommittedAt <= 0f ? -1f : Time.unscaledTime - lastCommittedAt):0.000}s\n" +
                    $"server_auth {auth}\n" +
                    $"local pos=({local.x:0.00},{local.y:0.00},{local.z:0.00}) reconcileMode={lastReconcileMode} controller={(controller == null ? "missing" : controller.enabled ? "ON" : "OFF")} motor={(GetLocomotionBehaviour() == null ? "missing" : GetLocomotionBehaviour().enabled ? "ON" : "OFF")}\n" +
@@ -559,7 +559,7 @@ namespace Garrovan.Game.Client.Input
             }
 
             Vector3 local = controlledTransform == null ? Vector3.zero : controlledTransform.position;
-            float yawDegrees = yawRadians * 57.29578f;
+            float yawDegrees = yawRadians * Mathf.Rad2Deg;
             Vector3 projected = HorizontalDirectionFromQuantized(yawDegrees, forward, strafe);
             Debug.Log(
                 $"[MOVE-DIAG][SEND] source={source} input=({frame.Move.x:0.00},{frame.Move.y:0.00}) " +
@@ -777,7 +777,7 @@ namespace Garrovan.Game.Client.Input
                     lastSentJump = false;
                     lastSentAt = now;
                     WriteMovementTestLine($"SEND phase={phase} n={movementTestSendCount} fwd={forward} strafe={strafe} " +
-                                          $"yawDeg={yaw * 57.29578f:0.00} cameraYaw={GetCameraYawDegrees():0.00} " +
+                                          $"yawDeg={yaw * Mathf.Rad2Deg:0.00} cameraYaw={GetCameraYawDegrees():0.00} " +
                                           $"local=({controlledTransform.position.x:0.000},{controlledTransform.position.y:0.000},{controlledTransform.position.z:0.000})");
                 }
 
@@ -833,7 +833,7 @@ namespace Garrovan.Game.Client.Input
             // The dot product is clamped because rounding can push it just past plus or minus 1,
             // which would make Acos return NaN.
             float dot = Mathf.Clamp(Vector3.Dot(expectedDirection.normalized, observedDir), -1f, 1f);
-            float angleDegrees = Mathf.Acos(dot) * 57.29578f;
+            float angleDegrees = Mathf.Acos(dot) * Mathf.Rad2Deg;
             // Verdict bands: up to 15 degrees is OK, 45 degrees or more is MISMATCH, and anything
             // between is CHECK.
             string verdict = angleDegrees <= 15f ? "OK" : angleDegrees >= 45f ? "MISMATCH" : "CHECK";
@@ -929,7 +929,7 @@ namespace Garrovan.Game.Client.Input
                 return float.NaN;
             }
 
-            return Mathf.Atan2(forward.x, forward.z) * 57.29578f;
+            return Mathf.Atan2(forward.x, forward.z) * Mathf.Rad2Deg;
         }
 
         private static Vector3 HorizontalDirectionFromQuantized(float yawDegrees, sbyte forward, sbyte strafe)
