@@ -82,10 +82,10 @@ namespace Garrovan.Game.Client.Input
 
                 // Cleared before invoking so the callback can call Begin again without its new
                 // capture being wiped.
-                Action<Key> capturedKey = completed;
+                Action<Key> completedAction = completed;
                 completed = null;
                 cancelled = null;
-                capturedKey?.Invoke(key.keyCode);
+                completedAction?.Invoke(key.keyCode);
                 return;
             }
         }
