@@ -61,12 +61,12 @@ namespace Garrovan.Game.Client.Input
         public AuthoritativeMovementMode AuthoritativeMovementMode => lastAuthoritativeMovementMode;
 
 
-        public void Configure(ILocalPlayerNetworkPort value, Transform target)
+        public void Configure(ILocalPlayerNetworkPort networkPort, Transform target)
         {
             // Handlers are removed from the previous runtime first, so calling Configure again
             // never doubles the subscriptions.
             Unsubscribe();
-            runtime = value;
+            runtime = networkPort;
             controlledTransform = target;
             // Components are looked up on the target first, then on its parents, so the bridge
             // also works when the target is a child of the player root.
