@@ -62,7 +62,7 @@ namespace Garrovan.Game.Client.Input
             new GameBindingDefinition(GameBindingAction.ToggleView,   GameBindingCategory.Interface, "settings.controls.toggle_view", Key.C),
         };
 
-        public static System.Collections.Generic.IReadOnlyList<GameBindingDefinition> Definitions => definitions;
+        public static IReadOnlyList<GameBindingDefinition> Definitions => definitions;
 
         public static Key Get(GameBindingAction action)
         {
@@ -133,7 +133,7 @@ namespace Garrovan.Game.Client.Input
         public static bool ValidateStoredProfile(out string error)
         {
             error = string.Empty;
-            var usedKeys = new System.Collections.Generic.Dictionary<Key, GameBindingAction>();
+            var usedKeys = new Dictionary<Key, GameBindingAction>();
             foreach (var definition in definitions)
             {
                 // Checks effective keys, overrides first then defaults, across every definition

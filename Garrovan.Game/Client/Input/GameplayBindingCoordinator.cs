@@ -98,7 +98,7 @@ namespace Garrovan.Game.Client.Input
                 File.Delete(path);
                 Debug.Log("Legacy whole-asset input snapshot removed: " + path);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Debug.LogWarning("Unable to delete legacy whole-asset input snapshot: " + ex.Message);
             }
