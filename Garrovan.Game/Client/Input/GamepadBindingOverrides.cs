@@ -5,7 +5,7 @@ using UnityEngine.InputSystem;
 
 namespace Garrovan.Game.Client.Input
 {
-    // Persistance d'overrides gamepad par binding id.
+    // Persists gamepad overrides by binding id.
     public static class GamepadBindingOverrides
     {
         /// <summary>

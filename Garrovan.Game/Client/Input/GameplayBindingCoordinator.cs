@@ -5,8 +5,8 @@ using UnityEngine.InputSystem;
 
 namespace Garrovan.Game.Client.Input
 {
-    // Coordonne le remplacement du fichier monolithique par les overrides par binding.
-    // À appeler après l’activation des PlayerInput/actions d’une instance jouable.
+    // Coordinates the replacement of the monolithic file by per-binding overrides.
+    // To be called after the PlayerInput/actions of a playable instance are enabled.
     public static class GameplayBindingCoordinator
     {
         /// <summary>
@@ -29,7 +29,7 @@ namespace Garrovan.Game.Client.Input
             // from it.
             if (!GameKeyBindings.ValidateStoredProfile(out var profileError))
             {
-                // Corruption de profil : retour aux bindings du build.
+                // Corrupt profile: back to the build's bindings.
                 GameplayKeyBindingStore.ResetAll();
                 Debug.LogWarning("CONTROL_BINDINGS_PROFILE_REPAIRED " + profileError + " action=reset_to_defaults");
             }
