@@ -4,6 +4,7 @@ using TMPro;
 using Alteren.Protocol;
 using Garrovan.Game.Client.Session.Ports;
 using Garrovan.Game.Client.Application.UI.Flow;
+using Garrovan.Game.Localization;
 using System.Collections;
 using System;
 using System.Collections.Generic;
@@ -66,7 +67,7 @@ namespace Garrovan.Game.Client
             // Clearing the selection lets RebuildList pick the first visible card again.
             selected=null;
             RebuildList();
-            SetStatus(characters.Length==0?Garrovan.Game.Localization.GameLocalization.Get("character.empty_description"):Garrovan.Game.Localization.GameLocalization.Get("character.select_description"));
+            SetStatus(characters.Length==0?GameLocalization.Get("character.empty_description"):GameLocalization.Get("character.select_description"));
         }
 
         private void Build(){
@@ -135,10 +136,10 @@ namespace Garrovan.Game.Client
             TMP_Text heading=RuntimeMenuKit.CreateText("CreateHeading",form,"character.create.title",28f,FontStyles.Bold,TextAlignmentOptions.Center);
             RuntimeMenuKit.Layout(heading.gameObject,48f);
             RuntimeMenuKit.Layout(RuntimeMenuKit.CreateText("NameLabel",form,"character.name",20f,FontStyles.Normal,TextAlignmentOptions.Left).gameObject,30f);
-            nameInput=RuntimeMenuKit.CreateInput("CharacterName",form,Garrovan.Game.Localization.GameLocalization.Get("character.name_hint"),62f);
+            nameInput=RuntimeMenuKit.CreateInput("CharacterName",form,GameLocalization.Get("character.name_hint"),62f);
             nameInput.characterLimit=24;
             nameInput.onSubmit.AddListener(_ => SubmitCreate());
-            TMP_Text appearanceInfo=RuntimeMenuKit.CreateText("AppearanceInfo",form,Garrovan.Game.Localization.GameLocalization.Get("character.appearance_basic"),18f,FontStyles.Normal,TextAlignmentOptions.Center);
+            TMP_Text appearanceInfo=RuntimeMenuKit.CreateText("AppearanceInfo",form,GameLocalization.Get("character.appearance_basic"),18f,FontStyles.Normal,TextAlignmentOptions.Center);
             appearanceInfo.color=new Color(.65f,.75f,.85f,1f);
             RuntimeMenuKit.Layout(appearanceInfo.gameObject,62f);
 
@@ -169,7 +170,7 @@ namespace Garrovan.Game.Client
 
             if(selected!=null){
                 ApplySelectionVisuals();
-                SetStatus(Garrovan.Game.Localization.GameLocalization.Format("character.selected",selected.Name));
+                SetStatus(GameLocalization.Format("character.selected",selected.Name));
             }
             // Enter stays disabled while a request is pending, even if a character is selected.
             enterButton.interactable=selected!=null&&!busy;
@@ -180,7 +181,7 @@ namespace Garrovan.Game.Client
             selected=character;
             // busy is known to be false here because of the early return.
             enterButton.interactable=true;
-            SetStatus(Garrovan.Game.Localization.GameLocalization.Format("character.selected",character.Name));
+            SetStatus(GameLocalization.Format("character.selected",character.Name));
             ApplySelectionVisuals();
         }
 
@@ -239,7 +240,7 @@ namespace Garrovan.Game.Client
             // Enter and Create are hidden on the form page; ShowListPage restores them.
             enterButton.gameObject.SetActive(false);
             createCharacterButton.gameObject.SetActive(false);
-            SetStatus(Garrovan.Game.Localization.GameLocalization.Get("character.enter_name"));
+            SetStatus(GameLocalization.Get("character.enter_name"));
             nameInput.SetTextWithoutNotify(string.Empty);
             // Focus is deferred one frame so the input is active and laid out before Select and
             // ActivateInputField run.
@@ -252,7 +253,7 @@ namespace Garrovan.Game.Client
             listPage.SetActive(true);
             enterButton.gameObject.SetActive(true);
             createCharacterButton.gameObject.SetActive(true);
-            SetStatus(characters.Length==0?Garrovan.Game.Localization.GameLocalization.Get("character.empty"):Garrovan.Game.Localization.GameLocalization.Get("character.select_description"));
+            SetStatus(characters.Length==0?GameLocalization.Get("character.empty"):GameLocalization.Get("character.select_description"));
         }
 
         private void SubmitCreate(){
@@ -261,17 +262,17 @@ namespace Garrovan.Game.Client
             // The 3 to 24 limit is checked on the trimmed text; the input's 24 character limit
             // applies before trimming, so "  ab  " trims to "ab" and is rejected.
             if(name.Length<3||name.Length>24){
-                SetStatus(Garrovan.Game.Localization.GameLocalization.Get("character.name_invalid"),true);
+                SetStatus(GameLocalization.Get("character.name_invalid"),true);
                 return;
             }
             if(createCallback==null){
-                SetStatus(Garrovan.Game.Localization.GameLocalization.Get("character.creation_unavailable"),true);
+                SetStatus(GameLocalization.Get("character.creation_unavailable"),true);
                 return;
             }
 
             // Controls are locked before the callback, since it may complete synchronously.
             SetBusy(true);
-            SetStatus(Garrovan.Game.Localization.GameLocalization.Get("character.creating"));
+            SetStatus(GameLocalization.Get("character.creating"));
             createCallback(name,created=>{
                 SetBusy(false);
                 // The created character is appended after the existing ones; with six or more
@@ -284,14 +285,14 @@ namespace Garrovan.Game.Client
                 Select(created);
             },error=>{
                 SetBusy(false);
-                SetStatus(string.IsNullOrWhiteSpace(error)?Garrovan.Game.Localization.GameLocalization.Get("character.creation_failed"):error,true);
+                SetStatus(string.IsNullOrWhiteSpace(error)?GameLocalization.Get("character.creation_failed"):error,true);
             });
         }
 
         private void OnEnterClicked(){
             if(busy||selected==null)return;
             SetBusy(true);
-            SetStatus(Garrovan.Game.Localization.GameLocalization.Get("character.entering_world"));
+            SetStatus(GameLocalization.Get("character.entering_world"));
             // busy stays set after this call; only a connection failure or rejection handler below
             // clears it on this screen.
             selectedCallback?.Invoke(selected.CharacterId);

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using Garrovan.Game.Client.Application.Settings;
 using Garrovan.Game.Client.Input;
+using Garrovan.Game.Localization;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -216,7 +217,7 @@ namespace Garrovan.Game.UI.Settings
             // Each Show starts from a fresh clone, so unapplied edits from an earlier session are
             // thrown away.
             workingCopy = GameSettingsStore.Current.Clone();
-            languageAtOpen = Garrovan.Game.Localization.GameLocalization.CurrentLanguage;
+            languageAtOpen = GameLocalization.CurrentLanguage;
             appliedSinceOpen = false;
             // Keeps the last viewed page across reopenings. The page is rebuilt here so its
             // controls bind to the new working copy rather than the old clone.
@@ -238,9 +239,9 @@ namespace Garrovan.Game.UI.Settings
             // switch to a blank language.
             if (!appliedSinceOpen &&
                 !string.IsNullOrEmpty(languageAtOpen) &&
-                Garrovan.Game.Localization.GameLocalization.CurrentLanguage != languageAtOpen)
+                GameLocalization.CurrentLanguage != languageAtOpen)
             {
-                Garrovan.Game.Localization.GameLocalization.SetLanguage(languageAtOpen);
+                GameLocalization.SetLanguage(languageAtOpen);
             }
             if (root != null)
             {
@@ -261,7 +262,7 @@ namespace Garrovan.Game.UI.Settings
             appliedSinceOpen = true;
             // Apply moves the rollback point forward to the language just saved, so a later Hide
             // in the same session keeps it even if appliedSinceOpen were cleared.
-            languageAtOpen = Garrovan.Game.Localization.GameLocalization.CurrentLanguage;
+            languageAtOpen = GameLocalization.CurrentLanguage;
             SetDirty(false);
         }
 
@@ -322,8 +323,8 @@ namespace Garrovan.Game.UI.Settings
             activePageId = pageId;
             // The header labels are bound to their keys, so they are rebound rather than set: a
             // set text would be rewritten by the binding on the next enable or language change.
-            Garrovan.Game.Localization.GameLocalizationUi.Bind(pageTitle, page.Title);
-            Garrovan.Game.Localization.GameLocalizationUi.Bind(pageDescription, GetDescription(page.Id));
+            GameLocalizationUi.Bind(pageTitle, page.Title);
+            GameLocalizationUi.Bind(pageDescription, GetDescription(page.Id));
             if (activePageObject != null)
             {
                 // Destroy is deferred to the end of the frame, so the old page still takes part in
@@ -414,7 +415,7 @@ namespace Garrovan.Game.UI.Settings
         {
             dirty = value;
             // These are localization keys, like the other label strings here.
-            Garrovan.Game.Localization.GameLocalizationUi.Bind(dirtyIndicator, value ? "settings.unsaved" : "settings.saved");
+            GameLocalizationUi.Bind(dirtyIndicator, value ? "settings.unsaved" : "settings.saved");
             dirtyIndicator.color = value ? new Color(1f, 0.7f, 0.28f, 1f) : new Color(0.45f, 0.78f, 0.6f, 1f);
         }
 
