@@ -15,7 +15,7 @@ namespace Garrovan.Game.Client.Player.Camera
     {
         [SerializeField, Min(0.5f)] private float firstPersonEyeHeight = 1.65f;
 
-        private Garrovan.Game.Client.Player.ThirdPersonCameraController orientation;
+        private ThirdPersonCameraController orientation;
         private PlayerModelBinding modelBinding;
         private GameObject followCameraRoot;
         private Transform cameraTarget;
@@ -28,7 +28,7 @@ namespace Garrovan.Game.Client.Player.Camera
 
         private void Awake()
         {
-            orientation = GetComponent<Garrovan.Game.Client.Player.ThirdPersonCameraController>();
+            orientation = GetComponent<ThirdPersonCameraController>();
             modelBinding = GetComponent<PlayerModelBinding>();
             // The third-person target's authored local position is the base; first person only
             // changes its height.
@@ -49,7 +49,7 @@ namespace Garrovan.Game.Client.Player.Camera
         public void Configure(GameObject followCamera, bool firstPersonByDefault)
         {
             followCameraRoot = followCamera;
-            if (orientation is null) orientation = GetComponent<Garrovan.Game.Client.Player.ThirdPersonCameraController>();
+            if (orientation is null) orientation = GetComponent<ThirdPersonCameraController>();
             if (modelBinding is null) modelBinding = GetComponent<PlayerModelBinding>();
             cameraTarget = orientation != null ? orientation.CameraTarget : cameraTarget;
             // Captured once, so reconfiguring while in first person does not record the eye height
